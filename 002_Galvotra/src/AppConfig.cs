@@ -135,7 +135,7 @@ public static class AppConfig{
     public static ILoggerFactory? MainLoggerFactory{ get; private set; }
 
     public static ILogger<T> GetLogger<T>() => new DelayedLogger<T>();
-    public static ILogger GetLogger(string categoryName) => new DelayedLogger(categoryName);
+    public static Microsoft.Extensions.Logging.ILogger GetLogger(string categoryName) => new DelayedLogger(categoryName);
     #endregion
 
     #region Configuration Files

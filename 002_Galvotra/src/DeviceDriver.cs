@@ -55,9 +55,7 @@ public abstract class DeviceDriver : IDisposable, ITagsOwner, ICalcContext
 
     public TagKey FillTagKey(TagKey tagKey)
     {
-        var key = tagKey;
-        key.DeviceId = DeviceId;
-        return key;
+        return tagKey with { DeviceId = DeviceId };
     }
 
     private DriverState _state;

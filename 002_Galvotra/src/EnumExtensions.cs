@@ -1,4 +1,3 @@
-using Galvotra.Modbus;
 using Galvotra.Opc;
 using Galvotra.Tags;
 

@@ -6,7 +6,7 @@ namespace Galvotra;
 /// <summary>
 /// There is one row per node and app name. Config and Status must hold valid JSON text.
 /// </summary>
-[Table(Name = "network_node_app", SchemaName = "Galvotra")]
+[Table(Name = "network_node_app", Schema = "Galvotra")]
 [UsablePostgreSqlInherits("network_node_app", SchemaName = "Galvotra")]
 public record NetworkNodeAppRecord(
     [property: PrimaryKey(0)] Guid Guid,

@@ -5,7 +5,7 @@ namespace Galvotra;
 /// <summary>
 /// The table name comes from the type name. Only Result has an explicit column name.
 /// </summary>
-[Table(SchemaName = "Galvotra")]
+[Table(Schema = "Galvotra")]
 public record ProcessedSamplesRecord(
     long SamplesId,
     ProcessingOp What,

@@ -12,7 +12,7 @@ public class Unit : ITagsOwner, IHaveTimestamps, IHaveCreateTimestamp, IHaveUpda
         Id = id;
         // The value starts at a zero TimeSpan so the unboxing cast in TotalOpTime_Source never
         // meets null.
-        totalOpTimeTag = new(0, Id, TagCategory.TotalOpTime, saveTemplate: false)
+        totalOpTimeTag = new(0, Id, TagCategory.TotalOpTime, false)
         { Value = default(TimeSpan) };
         unitTags.AddOrUpdate(totalOpTimeTag);
         // Tags merges this unit's own tags with every channel's tags, and follows channels as they

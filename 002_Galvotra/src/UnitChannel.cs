@@ -45,8 +45,8 @@ public class UnitChannel : ITagsOwner, IDisposable, IHaveUpdateTimestamp, ICalcC
             }
             else
             {
-                DependencyDeviceIds = Expr.MentionedTags.Where(d => d.IsDeviceOriginated()).Select(g => g.DeviceId).ToHashSet();
-                DependencyUnitIds = Expr.MentionedTags.Where(i => i.IsUnitOriginated()).Select(k => k.Uid).ToHashSet();
+                DependencyDeviceIds = Expr.MentionedTags.Where(d => d.IsDeviceOriginated).Select(g => g.DeviceId).ToHashSet();
+                DependencyUnitIds = Expr.MentionedTags.Where(i => i.IsUnitOriginated).Select(k => k.Uid).ToHashSet();
                 DetectedCategory = firstDep.Category;
             }
             
@@ -106,7 +106,7 @@ public class UnitChannel : ITagsOwner, IDisposable, IHaveUpdateTimestamp, ICalcC
     }
 
     private MainTag CreateNewMainTag(TagCategory cat) =>
-        new MainTag(CalcOptions.Idle, Uid,$"Ch {No}",cat, $"Канал {Key.No}" ,ValueType, []){SourceChannelNo = Key.No};
+        new MainTag(0, Uid,$"Ch {No}",cat, $"Канал {Key.No}" ,ValueType, []){SourceChannelNo = Key.No};
 
     public ISourceCache<ChannelTrigger,int> Triggers { get; } = new SourceCache<ChannelTrigger, int>(t => t.Id);
 

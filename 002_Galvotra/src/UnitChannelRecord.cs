@@ -6,7 +6,7 @@ namespace Galvotra;
 /// <summary>
 /// The composite primary key is Uid then UnitChannelNo, the same order Key uses.
 /// </summary>
-[Table(Name = "unit_channels", SchemaName = "Galvotra")]
+[Table(Name = "unit_channels", Schema = "Galvotra")]
 [UsablePostgreSqlInherits("unit_channels", SchemaName = "Galvotra")]
 public record UnitChannelRecord(
     [property: PrimaryKey(0)] int Uid,

@@ -5,7 +5,7 @@ namespace Galvotra;
 /// <summary>
 /// Id is an identity column, so the database assigns it on insert.
 /// </summary>
-[Table(Name = "units", SchemaName = "Galvotra")]
+[Table(Name = "units", Schema = "Galvotra")]
 [UsablePostgreSqlInherits("units", SchemaName = "Galvotra")]
 public record UnitRecord(
     [property: Identity] int Id,

@@ -133,7 +133,7 @@ public class ValueLimit : IDisposable, INotifyPropertyChanged
             CalmSince = now;
             TriggeredSince = DateTimeOffset.MaxValue;
         }
-        IsTriggered = now >= CalmSince + CalmDelay;
+        IsTriggered = now < CalmSince + CalmDelay;
         return IsTriggered;
     }
 

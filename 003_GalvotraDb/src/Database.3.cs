@@ -153,11 +153,11 @@ public partial class Database: IDisposable, IHubDataSource,
                 DiagnosticRouteId = run.DiagnosticRouteId,
                 Ts = run.Date,
                 State = (short)run.State,
-                StatesJson = JsonSerializer.Serialize(run.States, Galvotra.Db.Json.Options),
-                SummaryJson = run.Summary is null ? null : JsonSerializer.Serialize(run.Summary, Galvotra.Db.Json.Options),
+                StatesJson = JsonSerializer.Serialize(run.States, Json.Options),
+                SummaryJson = run.Summary is null ? null : JsonSerializer.Serialize(run.Summary, Json.Options),
                 CalculationTraceJson = run.CalculationTrace is null
                     ? null
-                    : JsonSerializer.Serialize(run.CalculationTrace, Galvotra.Db.Json.Options),
+                    : JsonSerializer.Serialize(run.CalculationTrace, Json.Options),
                 Comment = run.Comment
             };
     }

@@ -51,11 +51,11 @@ public class GalvotraNats : IHubDataSource, IDiagnosticHistoryDataSource, IDiagn
     /// Initializes a new instance of GalvotraNats class.
     /// </summary>
     /// <param name="natsUris">Set of NATS instance URIs.</param>
-    /// <param name="connPolicy">The server connection policy to use.</param>
-    public GalvotraNats(IEnumerable<Uri> natsUris, ServerConnPolicy connPolicy)
+    /// <param name="clusterOutConnPolicy">The server connection policy to use.</param>
+    public GalvotraNats(IEnumerable<Uri> natsUris, ServerConnPolicy clusterOutConnPolicy)
     {
         ownTopic = $"galvotra.hub.{AppConfig.NodeGuid:D}";
-        this.connPolicy = connPolicy;
+        this.connPolicy = clusterOutConnPolicy;
         serverUris.AddRange(natsUris);
 
         if (serverUris.Count == 0)
@@ -102,8 +102,6 @@ public class GalvotraNats : IHubDataSource, IDiagnosticHistoryDataSource, IDiagn
     private async static void NatsClientThreadProc(object? arg)
     {
         var self = (arg as GalvotraNats) ?? throw new ArgumentNullException(nameof(arg));
-
-        var serializer = NatsDefaultSerializer<ApiResponse>.Default;
 
         var firstError = false;
         int curServerIx = (self.connPolicy == ServerConnPolicy.RandomServerEveryConn)
@@ -202,7 +200,7 @@ public class GalvotraNats : IHubDataSource, IDiagnosticHistoryDataSource, IDiagn
                             using var secondsHaveExpiredCT = CancellationTokenSource.CreateLinkedTokenSource([self.threadShutdownSource.Token]);
                             secondsHaveExpiredCT.CancelAfter(self.RequestTimeout);
                             NatsSubOpts opts = new NatsSubOpts { IdleTimeout = self.RequestTimeout };
-                            var result = await conn.RequestAsync(ref wrappedReq, GalvotraNats.serializer, serializer, subOpts: opts, cancellationToken: secondsHaveExpiredCT.Token);
+                            var result = await conn.RequestAsync(ref wrappedReq, GalvotraNats.serializer, (INatsDeserialize<ApiResponse>)GalvotraNats.serializer, replyOpts: opts, cancellationToken: secondsHaveExpiredCT.Token);
                             req.Response = result.Data;
                         }
                         catch (OperationCanceledException)
@@ -728,7 +726,7 @@ public class GalvotraNats : IHubDataSource, IDiagnosticHistoryDataSource, IDiagn
     /// <inheritdoc/>
     public IReadOnlyList<DiagnosticHistoryPoint> GetDiagnosticHistory(int uid, int diagnosticRouteId, DateTimeOffset from, DateTimeOffset till)
     {
-        var filter = new DiagnosticHistoryFilter(uid, diagnosticRouteId, from, till);
+        var filter = new DiagnosticHistoryRequestFilter(uid, diagnosticRouteId, from, till);
         var payload = JsonSerializer.SerializeToNode(filter, Json.Options);
         var cmd = new ApiCommand(ApiIface.Hub, "getDiagnosticHistory", payload);
         var res = Request(cmd).GetAwaiter().GetResult();
@@ -851,7 +849,7 @@ public class GalvotraNats : IHubDataSource, IDiagnosticHistoryDataSource, IDiagn
     /// <inheritdoc/>
     public IReadOnlyList<DiagnosticRunRecord> GetDiagnosticRuns(int uid, int diagnosticRouteId, DateTimeOffset from, DateTimeOffset till)
     {
-        var filter = new DiagnosticRunFilter(uid, diagnosticRouteId, from, till);
+        var filter = new DiagnosticRunRequestFilter(uid, diagnosticRouteId, from, till);
         var payload = JsonSerializer.SerializeToNode(filter, Json.Options);
         var cmd = new ApiCommand(ApiIface.Hub, "getDiagnosticRuns", payload);
         var result = Request(cmd).GetAwaiter().GetResult();

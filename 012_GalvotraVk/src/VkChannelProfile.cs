@@ -519,8 +519,11 @@ public record VkChannelProfile(int ChannelNo, int UnitNo = 0, int MountNo = 0, D
         writer.Write(Gain);
         writer.Write(sep);
         writer.Write(Sensitivity);
-        writer.Write(sep);
-        writer.Write(Offset);
+        if (version >= 2)
+        {
+            writer.Write(sep);
+            writer.Write(Offset);
+        }
 
         if (version >= 3)
         {

@@ -1,7 +1,6 @@
 using DynamicData;
 using Microsoft.Extensions.Logging;
 using Galvotra.Aspects;
-using Galvotra.Drivers;
 using Galvotra.Streams;
 using Galvotra.Tags;
 using System.Buffers.Binary;
@@ -248,7 +247,16 @@ public class VkDriver : TcpDeviceDriver
                         response.CommandCode);
                     continue;
                 }
-                HandleCommandResponse(response, request);
+                try
+                {
+                    HandleCommandResponse(response, request);
+                }
+                catch (Exception ex)
+                {
+                    // A bad reply must not stop the buffer compaction below.
+                    logger.LogError(ex, "Failed to handle {response}", response);
+                    NotifyDeviceError(new DeviceError($"Ошибка обработки ответа {response}: {ex.Message}"));
+                }
                 if (response.IsError)
                 {
                     logger.LogWarning("Got error response {response}", response);

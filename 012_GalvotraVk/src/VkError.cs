@@ -1,13 +1,11 @@
 namespace Galvotra.Vk;
 
 /// <summary>
-/// Any code in the fixed capacity and input list below is critical regardless of request. Severity
-/// category comes from IsCommErrorCritical, independently of criticality.
+/// Any code in the fixed capacity and input list below is critical regardless of request.
 /// </summary>
 public record class VkError(CommandErrorCode Code, CommandRequest Request) : DeviceError(
-    IsErrorCritical(Code, Request),
-    IsCommErrorCritical(Code) ? DeviceErrorCode.SetupError : DeviceErrorCode.ConfigurationError,
-    FormatError(Code, Request)
+    FormatError(Code, Request),
+    IsErrorCritical(Code, Request)
 )
 {
     private static string FormatError(CommandErrorCode code, CommandRequest? request)

@@ -267,6 +267,11 @@ public record class VkProfile(
         writer.Write(Rs485ModuleIndex);
         writer.Write('\t');
         writer.Write(Channels.Length);
+        if (version > 1)
+        {
+            writer.Write('\t');
+            writer.Write(SampleRate);
+        }
 
         foreach (var channel in Channels)
         {

@@ -1,7 +1,4 @@
 using Galvotra;
-using Galvotra.DynamicData;
-using Galvotra.Network;
-using Galvotra.Threading;
 using Galvotra.Vk;
 using System;
 using System.Text;

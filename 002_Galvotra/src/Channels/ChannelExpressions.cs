@@ -2,9 +2,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Text;
 
-using Piglet.Lexer;
 using Piglet.Parser;
-using Piglet.Parser.Configuration;
 
 using Galvotra.Tags;
 
@@ -33,7 +31,7 @@ public abstract class ConstantExpression(object value): IChannelExpression
     public IEnumerable<TagKey> MentionedTags { get; } = [];
     public object Value { get; } = value;
     public override string ToString()
-        => Value.ToString() ?? "(null)";
+        => Convert.ToString(Value, CultureInfo.InvariantCulture) ?? "(null)";
 }
 
 public sealed class BooleanConstantExpression: ConstantExpression
@@ -90,11 +88,13 @@ public sealed class QuotedStringExpression(string value) : AnyStringExpression(U
     public string Quoted { get; } = value;
 
     /// <summary>
-    /// Removes one level of backslash escaping: each backslash makes the next character literal, so
-    /// a\"b becomes a"b and a\\b becomes a\b. Quotes at the ends are kept as given.
+    /// Drops the outer quotes and removes one level of backslash escaping: each backslash makes the
+    /// next character literal, so a\"b becomes a"b and a\\b becomes a\b.
     /// </summary>
     static private string UnquoteValue(string value)
     {
+        if (value.Length >= 2 && value[0] == '"' && value[^1] == '"')
+            value = value[1..^1];
         var sb = (StringBuilder)null;
         var isEsc = false;
         for (int i = 0; i < value.Length; i++)

@@ -64,26 +64,27 @@ public abstract class CompareOperator : BinaryOperator
 	}
 
 	/// <summary>
-	/// The comparison type comes from ctx.ValueType, not from the arguments themselves. Every
+	/// The comparison type comes from the argument values themselves (ArgumentsValueType). Every
 	/// argument is parsed as that one type, and any other type fails.
 	/// </summary>
 	protected sealed override ChannelCalcResult CalcImpl(ChannelFuncCtx ctx)
 	{
-		if (ctx.ValueType == TagValueType.Bool)
+		var type = ArgumentsValueType(ctx.Arguments);
+		if (type == TagValueType.Bool)
 		{
 			// Each supported value type pairs with the parser for that type. The Russian type name
 			// is used in the error text.
 			return CalcImplFor<bool>(ctx, ChannelSourceParser.AsBoolean, "булев");
 		}
-		else if (ctx.ValueType == TagValueType.Float)
+		else if (type == TagValueType.Float)
 		{
 			return CalcImplFor<float>(ctx, ChannelSourceParser.AsFloat, "число");
 		}
-		else if (ctx.ValueType == TagValueType.Int)
+		else if (type == TagValueType.Int)
 		{
 			return CalcImplFor<long>(ctx, ChannelSourceParser.AsInteger, "целое число");
 		}
-		else if (ctx.ValueType == TagValueType.Duration)
+		else if (type == TagValueType.Duration)
 		{
 			return CalcImplFor<TimeSpan>(ctx, ChannelSourceParser.AsTime, "время (длительность)");
 		}
@@ -230,19 +231,20 @@ public sealed class ChannelFuncAllEqual : ChannelFunc
 
 	protected sealed override ChannelCalcResult CalcImpl(ChannelFuncCtx ctx)
 	{
-		if (ctx.ValueType == TagValueType.Bool)
+		var type = ArgumentsValueType(ctx.Arguments);
+		if (type == TagValueType.Bool)
 		{
 			return CalcImplFor<bool>(ctx, ChannelSourceParser.AsBoolean, "булев");
 		}
-		else if (ctx.ValueType == TagValueType.Float)
+		else if (type == TagValueType.Float)
 		{
 			return CalcImplFor<float>(ctx, ChannelSourceParser.AsFloat, "число");
 		}
-		else if (ctx.ValueType == TagValueType.Int)
+		else if (type == TagValueType.Int)
 		{
 			return CalcImplFor<long>(ctx, ChannelSourceParser.AsInteger, "целое число");
 		}
-		else if (ctx.ValueType == TagValueType.Duration)
+		else if (type == TagValueType.Duration)
 		{
 			return CalcImplFor<TimeSpan>(ctx, ChannelSourceParser.AsTime, "время (длительность)");
 		}

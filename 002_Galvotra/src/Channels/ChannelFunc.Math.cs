@@ -97,7 +97,7 @@ public sealed class ChannelFuncSub : BinaryOperator
 
 	protected override TagValueType DetermineReturnType(IEnumerable<IChannelExpression> args)
 	{
-		return DetermineNumericFunctionReturnType(args);
+		return TagValueType.Float;
 	}
 
 	/// <summary>
@@ -223,7 +223,7 @@ public sealed class ChannelFuncDiv : BinaryOperator
 
 public sealed class ChannelFuncRem : BinaryOperator
 {
-	internal ChannelFuncRem() : base("ChannelFuncRem", "/", "Остаток от деления")
+	internal ChannelFuncRem() : base("ChannelFuncRem", "%", "Остаток от деления")
 	{
 	}
 
@@ -259,7 +259,7 @@ public sealed class ChannelFuncRem : BinaryOperator
 
 public sealed class ChannelFuncIdiv : BinaryOperator
 {
-	internal ChannelFuncIdiv() : base("ChannelFuncRem", "//", "Целочисленное деление")
+	internal ChannelFuncIdiv() : base(nameof(ChannelFuncIdiv), "//", "Целочисленное деление")
 	{
 	}
 
@@ -396,7 +396,7 @@ public sealed class ChannelFuncExp : ChannelFunc
 
 	protected override TagValueType DetermineReturnType(IEnumerable<IChannelExpression> args)
 	{
-		return DetermineNumericFunctionReturnType(args);
+		return TagValueType.Float;
 	}
 
 	/// <summary>

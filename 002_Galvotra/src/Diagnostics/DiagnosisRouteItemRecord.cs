@@ -1,4 +1,3 @@
-using Galvotra.Mvc.ViewModels;
 using Galvotra.Tags;
 
 namespace Galvotra.Diagnostics;

@@ -1,6 +1,4 @@
 using Microsoft.Extensions.Configuration;
-using Galvotra.Diagnostics.Data;
-using Galvotra.Utilities;
 
 namespace Galvotra.Diagnostics;
 

@@ -53,7 +53,7 @@ public static class DiagnosticDiagnosisSanityBuilder
         // Only a High verdict paired with a medium or low quality level is an error; a lower
         // verdict at the same quality yields the info finding below.
         if (analysis.State == FaultState.High
-            && analysis.Quality.Level is DiagnosticDiagnosisQualityLevel.MediumRisk or DiagnosticDiagnosisQualityLevel.LowRisk)
+            && analysis.Quality.Level is DiagnosticDiagnosisQualityLevel.Medium or DiagnosticDiagnosisQualityLevel.Low)
         {
             issues.Add(new DiagnosticDiagnosisSanityIssue(
                 Severity: DiagnosisParameterImportIssueSeverity.Error,

@@ -1,5 +1,3 @@
-using Galvotra.Models;
-
 namespace Galvotra.Diagnostics;
 
 public static class DiagnosticFrequencyResolver

@@ -8,10 +8,6 @@ using LinqToDB.Data;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
 
-using Galvotra.Commands;
-using Galvotra.Diagnostics.Abstract;
-using Galvotra.Diagnostics.Abstract.Lib;
-using Galvotra.Diagnostics.Lib;
 
 namespace Galvotra.Diagnostics;
 

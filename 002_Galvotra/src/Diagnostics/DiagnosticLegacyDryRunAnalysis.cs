@@ -1,5 +1,3 @@
-using Galvotra.Models.Enums;
-using Galvotra.Sanity.Solver;
 using System;
 using System.Collections.Generic;
 using System.Linq;

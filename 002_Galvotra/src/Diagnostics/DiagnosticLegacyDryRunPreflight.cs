@@ -1,5 +1,3 @@
-using Galvotra.Routes;
-
 namespace Galvotra.Diagnostics;
 
 public sealed record DiagnosticLegacyDryRunPreflight(

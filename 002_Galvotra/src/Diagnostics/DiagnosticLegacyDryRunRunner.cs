@@ -1,10 +1,3 @@
-using Galvotra.Models.Archives;
-using Galvotra.Models.Diag.Import;
-using Galvotra.Models.Diag.Import.Legacy;
-using Galvotra.Models.Diag.Processors;
-using Galvotra.Models.Diag.Routes;
-using Galvotra.Models.Enums;
-
 namespace Galvotra.Diagnostics;
 
 public static class DiagnosticLegacyDryRunRunner

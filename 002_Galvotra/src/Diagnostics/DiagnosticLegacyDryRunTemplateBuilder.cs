@@ -1,6 +1,3 @@
-using Galvotra.Diagnostics.Inputs;
-using Galvotra.Diagnostics.Processors;
-
 namespace Galvotra.Diagnostics;
 
 /// <summary>

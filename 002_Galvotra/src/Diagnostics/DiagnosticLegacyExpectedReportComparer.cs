@@ -258,7 +258,7 @@ public static partial class DiagnosticLegacyExpectedReportComparer
             // A record is a defect contributor when its state is not Ok, or when its severity
             // score or exceed is positive. A null score or exceed does not count.
             var isDefectCandidate =
-                state.State != FaultState.Ok ||
+                state.State != FaultState.None ||
                 (state.SeverityScore is > 0) ||
                 (state.Exceed is > 0);
 

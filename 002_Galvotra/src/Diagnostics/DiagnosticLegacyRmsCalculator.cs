@@ -1,5 +1,3 @@
-using Galvotra.Acquisition.Models;
-
 namespace Galvotra.Diagnostics;
 
 /// <summary>

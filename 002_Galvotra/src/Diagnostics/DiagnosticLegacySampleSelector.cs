@@ -1,7 +1,3 @@
-using Galvotra.Dsp.Pipeline;
-using Galvotra.Storage.KitAnalisys;
-using Galvotra.Mk7.DynamicData;
-
 namespace Galvotra.Diagnostics;
 
 public static class DiagnosticLegacySampleSelector
@@ -217,7 +213,7 @@ public static class DiagnosticLegacySampleSelector
 		LegacyProcFlags flags)
 	{
 		// Legacy flags take priority over the requested mode, in the order RndSpectra,
-		// FullSpectra, OrdSpectra; with no flag set, a None request becomes Ordinary.
+		// FullSpectra, OrdSpectra; with no flag set, an Any request becomes Ordinary.
 		if ((flags & LegacyProcFlags.RndSpectra) != 0)
 		{
 			return ProcessorSpectrumMode.Envelope;
@@ -233,7 +229,7 @@ public static class DiagnosticLegacySampleSelector
 			return ProcessorSpectrumMode.Ordinary;
 		}
 
-		return requestedMode == ProcessorSpectrumMode.None
+		return requestedMode == ProcessorSpectrumMode.Any
 			? ProcessorSpectrumMode.Ordinary
 			: requestedMode;
 	}

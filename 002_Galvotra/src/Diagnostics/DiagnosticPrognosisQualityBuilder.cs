@@ -223,7 +223,7 @@ public static class DiagnosticPrognosisQualityBuilder
         // gets the "none" penalty.
         var groups = result.DefectGroups ?? Array.Empty<DiagnosticDefectGroupPrognosis>();
 
-        if (result.State != FaultState.Normal && groups.Count == 0)
+        if (result.State != FaultState.None && groups.Count == 0)
         {
             factors.Add(new DiagnosticPrognosisQualityFactor(
                 "prognosis.defectGroups.none",

@@ -71,7 +71,7 @@ public static class DiagnosticPrognosisSanityBuilder
                 result.ForecastSeverity));
         }
 
-        if (result.State != FaultState.Normal && !quality.IsReliable)
+        if (result.State != FaultState.None && !quality.IsReliable)
         {
             issues.Add(new DiagnosticPrognosisSanityIssue(
                 DiagnosisParameterImportIssueSeverity.Info,
@@ -181,7 +181,7 @@ public static class DiagnosticPrognosisSanityBuilder
 
         // A non-Normal forecast with no positive group returns after the warning. A Normal
         // forecast with no groups produces no finding at all.
-        if (result.State != FaultState.Normal && groups.Length == 0)
+        if (result.State != FaultState.None && groups.Length == 0)
         {
             issues.Add(new DiagnosticPrognosisSanityIssue(
                 DiagnosisParameterImportIssueSeverity.Warning,

@@ -1,8 +1,3 @@
-using Galvotra.Daq.Catalog;
-using Galvotra.Daq.Legacy;
-using Galvotra.Daq.Storage;
-using Galvotra.Processing.Experimental;
-
 namespace Galvotra.Diagnostics;
 
 /// <summary>

@@ -1,7 +1,5 @@
 using System.Globalization;
 using System.Text;
-using Galvotra.Diagnosis.Parameters.Import;
-using Galvotra.Diagnosis.Parameters.Maintenance;
 
 namespace Galvotra.Diagnostics;
 
@@ -99,10 +97,10 @@ public static class DiagnosticRunMaintenanceAnalyzer
                     nameof(run.Date),
                     $"till={query.Till.Value:O}; actual={run.Date:O}"));
 
-            // This check runs only when states were requested. Otherwise every non-completed run
+            // This check runs only when states were requested. Otherwise every run with a non-None state
             // would be flagged, and that gap is already reported once as statesExcluded. A null
             // States is treated the same as an empty list.
-            if (run.State != DiagnosisState.Completed &&
+            if (run.State != FaultState.None &&
                 (run.States?.Count ?? 0) == 0 &&
                 query.IncludeStates)
                 issues.Add(new(

@@ -91,6 +91,11 @@ public sealed record DiagnosticRunCleanupQuery(
     public const int MaxLimit = 100_000;
 
     /// <summary>
+    /// Whether the query bounds run time from above (olderThan or till).
+    /// </summary>
+    public bool HasTimeBoundary => OlderThan.HasValue || Till.HasValue;
+
+    /// <summary>
     /// Clamps the technical limit to a safe positive execution size.
     /// </summary>
     /// <returns>A normalized cleanup query.</returns>

@@ -1,7 +1,6 @@
 using System.Collections.Immutable;
 using System.Data.Common;
 using Microsoft.Extensions.Configuration;
-using Galvotra.Lifecycle;
 
 namespace Galvotra.Diagnostics;
 

@@ -351,9 +351,9 @@ public static class DiagnosticParameterDependencyVariables
         DiagnosisParameterRecord parameter,
         DiagnosticStateRecord state)
     {
-        // Only Ok states with a value are published; failed or empty results leave their aliases
+        // Only calculated states with a value are published; failed or empty results leave their aliases
         // unset, so a formula that refers to them keeps reporting an unknown variable.
-        if (state.Status != Galvotra.Diagnosis.DiagnosticParameterStatus.Ok
+        if (state.Status != DiagnosticStateStatus.Calculated
             || !state.Value.HasValue)
         {
             return;

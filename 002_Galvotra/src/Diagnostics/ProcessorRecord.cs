@@ -1,5 +1,3 @@
-using Galvotra.Sources;
-
 namespace Galvotra.Diagnostics;
 
 public sealed record ProcessorRecord(

@@ -9,6 +9,7 @@ public enum OpcLimitState : byte
 	/// Значение в пределах ограничений.
 	/// </summary>
 	Ok = 0x00,
+	None = Ok,
 
 	/// <summary>
 	/// Значение ниже нижнего ограничения.

@@ -19,7 +19,7 @@ public class MainTag: Tag
 {
     private static readonly ILogger logger = AppConfig.GetLogger<MainTag>();
 
-    public static readonly Timer RegularLimitChecksTimer = new(TimeSpan.FromMilliseconds(250)) { Enabled = true };
+    public static readonly System.Timers.Timer RegularLimitChecksTimer = new(TimeSpan.FromMilliseconds(250)) { Enabled = true };
 
     private string? _combinedNotes;
     private bool _isArchiveEnabled = false;
@@ -56,6 +56,16 @@ public class MainTag: Tag
 
     public MainTag(int deviceId, int uid, string addr, TagCategory cat, string label, params IEnumerable<Subtag> subtags)
         : this(deviceId, uid, addr, cat, label, cat.DefaultValueType, subtags) { }
+
+    /// <summary>withSubtags: the tag gets every subtag its category suits (limits, override, archive...).</summary>
+    public MainTag(int deviceId, int uid, TagCategory cat, bool withSubtags)
+        : this(deviceId, uid, cat, withSubtags ? GenerateSubtags(deviceId, uid, cat.Code, cat, cat.Label) : []) { }
+
+    public MainTag(int deviceId, int uid, string addr, TagCategory cat, string label, bool withSubtags)
+        : this(deviceId, uid, addr, cat, label, cat.DefaultValueType, withSubtags) { }
+
+    public MainTag(int deviceId, int uid, string addr, TagCategory cat, string label, TagValueType valueType, bool withSubtags)
+        : this(deviceId, uid, addr, cat, label, valueType, withSubtags ? GenerateSubtags(deviceId, uid, addr, cat, label) : []) { }
 
     public SourceCache<Subtag, TagKey> Subtags { get; } = new(x => x.Key);
 

@@ -67,14 +67,6 @@ public readonly record struct TagKey(int DeviceId, int Uid, string Addr, TagCate
 		// Разбираем префиксные части полного тега: Dev/Unit с идентификатором.
 		while (true)
 		{
-			// At least three parts must remain from the current position: keyword, id and one
-			// address part. "Dev 5 X" passes.
-			if (parts.Count <= accessStarts + 2)
-			{
-				error = "полный тег слишком короткий";
-				return false;
-			}
-
 			// The prefix ends at the first non-string part or unknown keyword, and that part
 			// starts the address.
 			if (parts[accessStarts] is not AnyStringExpression { Value: var keyword })
@@ -82,6 +74,14 @@ public readonly record struct TagKey(int DeviceId, int Uid, string Addr, TagCate
 
 			// Keywords match case-insensitively, so "DEV" and "Dev" both work.
 			var prefix = keyword.ToLowerInvariant();
+
+			// At least three parts must remain from a keyword: keyword, id and one address part.
+			// "Dev 5 X" passes.
+			if (prefix is "dev" or "unit" or "uid" && parts.Count <= accessStarts + 2)
+			{
+				error = "полный тег слишком короткий";
+				return false;
+			}
 			if (prefix == "dev")
 			{
 				if (deviceId != 0)

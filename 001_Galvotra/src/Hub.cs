@@ -1,0 +1,71 @@
+using System.Runtime.InteropServices;
+using Microsoft.Extensions.Logging;
+using Galvotra.Nats;
+using Galvotra.Tags;
+
+namespace Galvotra;
+
+/// <summary>
+/// The data hub of this node: it keeps the devices, units and tags of the node in step with the data source and
+/// runs until the stop signal (Ctrl+C, SIGTERM or the shared wannaExit event).
+/// </summary>
+public sealed partial class Hub(IHubDataSource dataSource, ManualResetEventSlim wannaExit)
+{
+    private static readonly ILogger logger = AppConfig.GetLogger<Hub>();
+    private readonly Lock syncLock = new();
+
+    public IReadOnlyDictionary<int, DeviceRecord> Devices { get; private set; } = new Dictionary<int, DeviceRecord>();
+    public IReadOnlyDictionary<int, UnitRecord> Units { get; private set; } = new Dictionary<int, UnitRecord>();
+    public IReadOnlyDictionary<TagKey, Tag> StoredTags { get; private set; } = new Dictionary<TagKey, Tag>();
+
+    public async Task Run()
+    {
+        using var sigInt = PosixSignalRegistration.Create(PosixSignal.SIGINT, OnStopSignal);
+        using var sigTerm = PosixSignalRegistration.Create(PosixSignal.SIGTERM, OnStopSignal);
+        logger.LogInformation("hub {node} starting", AppConfig.NodeGuid);
+        dataSource.NeedSync += OnNeedSync;
+        dataSource.Init();
+        await Task.Run(wannaExit.Wait);
+        logger.LogInformation("hub {node} stopping", AppConfig.NodeGuid);
+        dataSource.NeedSync -= OnNeedSync;
+        if (dataSource is GalvotraNats nats)
+            await nats.DisposeAsync();
+        else
+            (dataSource as IDisposable)?.Dispose();
+    }
+
+    private void OnStopSignal(PosixSignalContext ctx)
+    {
+        ctx.Cancel = true;
+        wannaExit.Set();
+    }
+
+    private void OnNeedSync(object? sender, EventArgs e)
+    {
+        try
+        {
+            Sync();
+        }
+        catch (Exception ex)
+        {
+            logger.LogError(ex, "configuration sync failed");
+        }
+    }
+
+    /// <summary>
+    /// Loads the devices this node handles, the units and the stored tags.
+    /// </summary>
+    private void Sync()
+    {
+        lock (syncLock)
+        {
+            Devices = dataSource.GetActiveDevices()
+                .Where(d => d.DeletedAt is null && d.HandledBy == AppConfig.NodeGuid)
+                .ToDictionary(d => d.Id);
+            var (units, _) = dataSource.GetActiveUnits();
+            Units = units.Where(u => u.DeletedAt is null).ToDictionary(u => u.Id);
+            StoredTags = dataSource.GetAllTags();
+            logger.LogInformation("synced {devices} devices, {units} units, {tags} tags", Devices.Count, Units.Count, StoredTags.Count);
+        }
+    }
+}

@@ -1,0 +1,17 @@
+namespace Galvotra.Diagnostics;
+
+/// <summary>
+/// Состояние привязки входа диагностического параметра к данным.
+/// </summary>
+public enum DiagnosticInputStatus
+{
+    Ready = 0,
+    MissingData,
+    ManualInputRequired,
+    Unsupported,
+    UnresolvedRouteItem,
+    NoArchiveData,
+    MappedArchiveChannel,
+    UnsupportedTag,
+    UnsupportedInput
+}

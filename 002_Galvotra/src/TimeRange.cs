@@ -1,0 +1,3 @@
+namespace Galvotra;
+
+public readonly record struct TimeRange(DateTimeOffset Start, DateTimeOffset End);

@@ -1,0 +1,3 @@
+namespace Galvotra.Nats;
+
+internal record DiagnosisParameterFilter(int Uid, int DiagnosticRouteId);
