@@ -15,7 +15,6 @@ public sealed partial class Hub(IHubDataSource dataSource, ManualResetEventSlim 
     private readonly Lock syncLock = new();
 
     public IReadOnlyDictionary<int, DeviceRecord> Devices { get; private set; } = new Dictionary<int, DeviceRecord>();
-    public IReadOnlyDictionary<int, UnitRecord> Units { get; private set; } = new Dictionary<int, UnitRecord>();
     public IReadOnlyDictionary<TagKey, Tag> StoredTags { get; private set; } = new Dictionary<TagKey, Tag>();
 
     public async Task Run()
@@ -23,11 +22,16 @@ public sealed partial class Hub(IHubDataSource dataSource, ManualResetEventSlim 
         using var sigInt = PosixSignalRegistration.Create(PosixSignal.SIGINT, OnStopSignal);
         using var sigTerm = PosixSignalRegistration.Create(PosixSignal.SIGTERM, OnStopSignal);
         logger.LogInformation("hub {node} starting", AppConfig.NodeGuid);
+        using var stop = new CancellationTokenSource();
+        var loops = new[] { FlushLoop(stop.Token), CalcLoop(stop.Token) };
         dataSource.NeedSync += OnNeedSync;
         dataSource.Init();
         await Task.Run(wannaExit.Wait);
         logger.LogInformation("hub {node} stopping", AppConfig.NodeGuid);
         dataSource.NeedSync -= OnNeedSync;
+        stop.Cancel();
+        await Task.WhenAll(loops).ContinueWith(_ => { });
+        FlushChangedTags();
         if (dataSource is GalvotraNats nats)
             await nats.DisposeAsync();
         else
@@ -62,10 +66,10 @@ public sealed partial class Hub(IHubDataSource dataSource, ManualResetEventSlim 
             Devices = dataSource.GetActiveDevices()
                 .Where(d => d.DeletedAt is null && d.HandledBy == AppConfig.NodeGuid)
                 .ToDictionary(d => d.Id);
-            var (units, _) = dataSource.GetActiveUnits();
-            Units = units.Where(u => u.DeletedAt is null).ToDictionary(u => u.Id);
             StoredTags = dataSource.GetAllTags();
-            logger.LogInformation("synced {devices} devices, {units} units, {tags} tags", Devices.Count, Units.Count, StoredTags.Count);
+            var (unitRecords, channelRecords) = dataSource.GetActiveUnits();
+            SyncUnits(unitRecords.Where(u => u.DeletedAt is null), channelRecords);
+            logger.LogInformation("synced {devices} devices, {units} units, {tags} tags", Devices.Count, units.Count, StoredTags.Count);
         }
     }
 }

@@ -178,7 +178,7 @@ public partial class Database : IDisposable, IHubDataSource, IDiagnosticHistoryD
 
     private record DbTask(Action Action, bool UseTransaction = false, ManualResetEventSlim? Finished = null)
     {
-        public NpgsqlException? Exception { get; set; }
+        public Exception? Exception { get; set; }
     }
 
     /// <summary>

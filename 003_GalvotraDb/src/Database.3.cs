@@ -9,13 +9,9 @@ public partial class Database: IDisposable, IHubDataSource,
     IDiagnosticHistoryDataSource, IDiagnosticRunDataSource, IDiagnosticRunQueryDataSource, 
     IDiagnosticRunCleanupDataSource, IDiagnosisParameterDataSource, IDiagnosisParameterImportDataSource
 {
-    private sealed partial record DiagnosisParameterSourceMetadata(
-        string Source,
-        DateTimeOffset ImportedAt,
-        IReadOnlyDictionary<string, double> LegacyVariables,
-        string DefectGroup);
+    private sealed partial record DiagnosisParameterSourceMetadata;
 
-    [Table(Name = "diagnosis_parameter")]
+    [Table(Name = "diagnosis_parameter", IsColumnAttributeRequired = false)]
     private sealed class DiagnosisParameterDbRow
     {
         [PrimaryKey, Identity]
@@ -105,7 +101,7 @@ public partial class Database: IDisposable, IHubDataSource,
     /// <summary>
     /// History rows mirror diagnosis_run but also carry the per-item states inline as JSON.
     /// </summary>
-    [Table(Name = "diagnosis_history")]
+    [Table(Name = "diagnosis_history", IsColumnAttributeRequired = false)]
     private sealed class DiagnosticHistoryDbRow
     {
         [PrimaryKey, Identity]
@@ -162,7 +158,7 @@ public partial class Database: IDisposable, IHubDataSource,
             };
     }
 
-    [Table(Name = "diagnosis_run")]
+    [Table(Name = "diagnosis_run", IsColumnAttributeRequired = false)]
     private sealed class DiagnosticRunDbRow
     {
         [PrimaryKey, Identity]
@@ -189,7 +185,7 @@ public partial class Database: IDisposable, IHubDataSource,
         public Guid? NodeGuid { get; set; }
     }
 
-    [Table(Name = "diagnosis_state")]
+    [Table(Name = "diagnosis_state", IsColumnAttributeRequired = false)]
     private sealed class DiagnosticStateDbRow
     {
         [PrimaryKey, Identity]
@@ -227,7 +223,7 @@ public partial class Database: IDisposable, IHubDataSource,
         public DateTimeOffset? SourceTimestamp { get; set; }
     }
 
-    [Table(Name = "measurement_samples")]
+    [Table(Name = "measurement_samples", IsColumnAttributeRequired = false)]
     private sealed class MeasurementSamplesDbRow
     {
         [PrimaryKey, Identity]
@@ -297,7 +293,7 @@ public partial class Database: IDisposable, IHubDataSource,
                 Samples);
     }
 
-    [Table(Name = "diagnosis_route")]
+    [Table(Name = "diagnosis_route", IsColumnAttributeRequired = false)]
     private sealed class DiagnosticRouteDbRow
     {
         [PrimaryKey, Identity]
@@ -312,7 +308,7 @@ public partial class Database: IDisposable, IHubDataSource,
         public int? DeviceId { get; set; }
     }
 
-    [Table(Name = "measure_route")]
+    [Table(Name = "measure_route", IsColumnAttributeRequired = false)]
     private sealed class MeasureRouteDbRow
     {
         [PrimaryKey, Identity]
@@ -323,7 +319,7 @@ public partial class Database: IDisposable, IHubDataSource,
         public int RouteTypeId { get; set; }
     }
 
-    [Table(Name = "diagnosis_route_item")]
+    [Table(Name = "diagnosis_route_item", IsColumnAttributeRequired = false)]
     private sealed class DiagnosisRouteItemDbRow
     {
         [PrimaryKey, Identity]
@@ -335,7 +331,7 @@ public partial class Database: IDisposable, IHubDataSource,
         public string? DevicePath { get; set; }
     }
 
-    [Table(Name = "measure_route_item")]
+    [Table(Name = "measure_route_item", IsColumnAttributeRequired = false)]
     private sealed class MeasureRouteItemDbRow
     {
         [PrimaryKey, Identity]

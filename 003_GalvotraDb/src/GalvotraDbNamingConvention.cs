@@ -26,6 +26,19 @@ internal class GalvotraDbNamingConvention : MappingSchema
         SetConverter<AnyRequest?, string?>(r => r is not null
             ? JsonSerializer.Serialize<AnyRequest>(r, Json.Options)
             : null, ConversionType.ToDatabase);
+        SetScalarType(typeof(AnyRequest));
+
+        // Records whose attributes do not match the tables: the [Table] ones name other tables and map only their
+        // key columns, and some columns carry other names.
+        new FluentMappingBuilder(this)
+            .Entity<UnitRecord>().HasTableName("unit").HasSchemaName(null!).IsColumnNotRequired()
+                .Property(x => x.Channels).IsColumn().HasSkipOnInsert().HasSkipOnUpdate()
+            .Entity<UnitChannelRecord>().HasTableName("unitChannel").HasSchemaName(null!).IsColumnNotRequired()
+            .Entity<ProcessedSamplesRecord>().HasTableName("processedSamples").HasSchemaName(null!).IsColumnNotRequired()
+            .Entity<TagConfigRecord>().Property(x => x.TagCategoryId).HasColumnName("tagGroupId")
+            .Entity<CmdRequestRecord>().Property(x => x.RecieverNode).HasColumnName("receiverNode")
+            .Entity<MeasurementSamplesRecord>().Property(x => x.UnitId).HasColumnName("uid")
+            .Build();
     }
 
     private static void UpdateEntity(MappingSchema schema, IEntityChangeDescriptor descriptor)

@@ -1,4 +1,3 @@
-using Galvotra.Lib;
 using System;
 using System.Text.Json;
 using System.Text.Json.Nodes;

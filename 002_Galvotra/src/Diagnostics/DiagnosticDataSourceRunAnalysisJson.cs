@@ -154,7 +154,7 @@ public static class DiagnosticDataSourceRunAnalysisJson
                 "datasource.parameter.none",
                 "Источник данных не вернул диагностические параметры для маршрута.",
                 "dataSource.parameterPlan",
-                fieldName: "Parameters"));
+                Field: "Parameters"));
             return;
         }
 
@@ -165,7 +165,7 @@ public static class DiagnosticDataSourceRunAnalysisJson
                 "datasource.parameter.noEnabled",
                 "Все диагностические параметры отключены.",
                 "dataSource.parameterPlan",
-                fieldName: "Enabled"));
+                Field: "Enabled"));
         }
 
         if (parameters is not null)
@@ -186,7 +186,7 @@ public static class DiagnosticDataSourceRunAnalysisJson
                     "datasource.parameter.unknownInput",
                     "Есть параметры с нераспознанным типом входа.",
                     "dataSource.parameterPlan",
-                    fieldName: "Unknown"));
+                    Field: "Unknown"));
             }
         }
     }
@@ -235,9 +235,9 @@ public static class DiagnosticDataSourceRunAnalysisJson
                 },
                 ReadString(binding, "comment") ?? status.ToString(),
                 "dataSource.inputSet",
-                routeItemId: ReadNullableInt(routeItem, "id"),
-                tagAddr: ReadString(routeItem, "tagAddr"),
-                fieldName: inputKind.ToString()));
+                RouteItemId: ReadNullableInt(routeItem, "id"),
+                TagAddr: ReadString(routeItem, "tagAddr"),
+                Field: inputKind.ToString()));
         }
     }
 
@@ -277,11 +277,11 @@ public static class DiagnosticDataSourceRunAnalysisJson
                 },
                 ReadString(item, "comment") ?? status.ToString(),
                 "dataSource.states",
-                diagnosisParameterId: ReadNullableInt(item, "diagnosisParameterId"),
-                diagnosisParameterName: ReadString(item, "diagnosisParameterName"),
-                routeItemId: ReadNullableInt(item, "routeItemId"),
-                tagAddr: ReadString(item, "tagAddr"),
-                fieldName: status.ToString()));
+                DiagnosisParameterId: ReadNullableInt(item, "diagnosisParameterId"),
+                DiagnosisParameterName: ReadString(item, "diagnosisParameterName"),
+                RouteItemId: ReadNullableInt(item, "routeItemId"),
+                TagAddr: ReadString(item, "tagAddr"),
+                Field: status.ToString()));
         }
 
         // Covers a summary reporting missing states when the states array is absent or empty, so
@@ -318,10 +318,10 @@ public static class DiagnosticDataSourceRunAnalysisJson
                 unsupported ? "datasource.algorithm.unsupported" : "datasource.algorithm.fallback",
                 ReadString(usage, "comment") ?? (unsupported ? "Алгоритм не поддержан." : "Использован fallback алгоритма."),
                 "dataSource.algorithmReport",
-                diagnosisParameterId: ReadNullableInt(usage, "diagnosisParameterId"),
-                diagnosisParameterName: ReadString(usage, "parameterName"),
-                rawAlgorithm: ReadString(usage, "rawAlgorithm"),
-                fieldName: $"profile={ReadString(usage, "profileKind")}; value={ReadString(usage, "valueName")}; resolution={ReadString(usage, "resolution")}"));
+                DiagnosisParameterId: ReadNullableInt(usage, "diagnosisParameterId"),
+                DiagnosisParameterName: ReadString(usage, "parameterName"),
+                Field: ReadString(usage, "rawAlgorithm"),
+                Comment: $"profile={ReadString(usage, "profileKind")}; value={ReadString(usage, "valueName")}; resolution={ReadString(usage, "resolution")}"));
         }
 
         // Mirrors the inferred state check: the count may come from the trace while usages are

@@ -71,8 +71,8 @@ public static class DiagnosticDataSourceRunAnalyzer
                 "datasource.parameter.none",
                 "Источник данных не вернул диагностические параметры для маршрута.",
                 "dataSource.parameterPlan",
-                category: "Parameters",
-                detail: plan.Source));
+                Field: "Parameters",
+                Comment: plan.Source));
 
             return;
         }
@@ -84,8 +84,8 @@ public static class DiagnosticDataSourceRunAnalyzer
                 "datasource.parameter.noEnabled",
                 "Все диагностические параметры отключены.",
                 "dataSource.parameterPlan",
-                category: "Enabled",
-                detail: plan.Source));
+                Field: "Enabled",
+                Comment: plan.Source));
         }
 
         if (plan.UnknownCount > 0)
@@ -95,8 +95,8 @@ public static class DiagnosticDataSourceRunAnalyzer
                 "datasource.parameter.unknownInput",
                 $"Есть параметры с нераспознанным типом входа: {plan.UnknownCount}.",
                 "dataSource.parameterPlan",
-                category: "Unknown",
-                detail: plan.Source));
+                Field: "Unknown",
+                Comment: plan.Source));
         }
     }
 
@@ -146,11 +146,11 @@ public static class DiagnosticDataSourceRunAnalyzer
                 },
                 binding.Comment,
                 "dataSource.inputSet",
-                diagnosisParameterId: null,
-                diagnosisParameterName: null,
-                routeItemId: binding.RouteItem.Id,
-                tagAddr: binding.RouteItem.TagAddr,
-                category: binding.Kind.ToString()));
+                DiagnosisParameterId: null,
+                DiagnosisParameterName: null,
+                RouteItemId: binding.RouteItem.Id,
+                TagAddr: binding.RouteItem.TagAddr,
+                Field: binding.Kind.ToString()));
         }
     }
 
@@ -201,7 +201,7 @@ public static class DiagnosticDataSourceRunAnalyzer
                 state.DiagnosisParameterName,
                 state.RouteItemId,
                 state.TagAddr,
-                category: state.Status.ToString()));
+                Field: state.Status.ToString()));
         }
 
         // If the summary or trace reports missing states but no per-state records came back, the
@@ -239,12 +239,12 @@ public static class DiagnosticDataSourceRunAnalyzer
                     : "datasource.algorithm.fallback",
                 usage.Comment,
                 "dataSource.algorithmReport",
-                diagnosisParameterId: usage.DiagnosisParameterId,
-                diagnosisParameterName: usage.ParameterName,
-                routeItemId: null,
-                tagAddr: null,
-                category: usage.RawAlgorithm,
-                detail: $"profile={usage.ProfileKind}; value={usage.ValueName}; resolution={usage.Resolution}"));
+                DiagnosisParameterId: usage.DiagnosisParameterId,
+                DiagnosisParameterName: usage.ParameterName,
+                RouteItemId: null,
+                TagAddr: null,
+                Field: usage.RawAlgorithm,
+                Comment: $"profile={usage.ProfileKind}; value={usage.ValueName}; resolution={usage.Resolution}"));
         }
 
         var expectedUnsupported = trace?.AlgorithmUnsupportedCount ?? algorithmReport.UnsupportedCount;

@@ -59,11 +59,11 @@ public static class DiagnosticDiagnosisSanityBuilder
                 Severity: DiagnosisParameterImportIssueSeverity.Error,
                 Code: "sanity.highState.lowQuality",
                 Title: "Высокий диагноз получен при низкой достоверности",
-                Detail: $"Итоговое состояние High, но quality={analysis.Quality.Level}, score={Format(analysis.Quality.Score)}. Результат требует ручной сверки входов, fallback и unsupported-конструкций.",
+                Details: $"Итоговое состояние High, но quality={analysis.Quality.Level}, score={Format(analysis.Quality.Score)}. Результат требует ручной сверки входов, fallback и unsupported-конструкций.",
                 State: analysis.State,
                 QualityLevel: analysis.Quality.Level,
                 DefectGroup: analysis.DiagnosisSummary.TechnicalConclusion?.PrimaryGroup,
-                Score: analysis.DiagnosisSummary.MaxSeverityScore));
+                SeverityScore: analysis.DiagnosisSummary.MaxSeverityScore));
         }
 
         // This fires for any non-None state whenever quality is unreliable, so a High verdict at
@@ -74,11 +74,11 @@ public static class DiagnosticDiagnosisSanityBuilder
                 Severity: DiagnosisParameterImportIssueSeverity.Info,
                 Code: "sanity.nonNormal.unreliableQuality",
                 Title: "Ненормальный диагноз при ограниченной достоверности",
-                Detail: $"Итоговое состояние {analysis.State}, quality={analysis.Quality.Level}. Это не отменяет диагноз, но требует проверки факторов качества.",
+                Details: $"Итоговое состояние {analysis.State}, quality={analysis.Quality.Level}. Это не отменяет диагноз, но требует проверки факторов качества.",
                 State: analysis.State,
                 QualityLevel: analysis.Quality.Level,
                 DefectGroup: analysis.DiagnosisSummary.TechnicalConclusion?.PrimaryGroup,
-                Score: analysis.DiagnosisSummary.MaxSeverityScore));
+                SeverityScore: analysis.DiagnosisSummary.MaxSeverityScore));
         }
     }
 
@@ -92,11 +92,11 @@ public static class DiagnosticDiagnosisSanityBuilder
                 Severity: DiagnosisParameterImportIssueSeverity.Warning,
                 Code: "sanity.state.summaryMismatch",
                 Title: "Итоговое состояние и diagnosis summary расходятся",
-                Detail: $"Analysis.State={analysis.State}, DiagnosisSummary.State={analysis.DiagnosisSummary.State}.",
+                Details: $"Analysis.State={analysis.State}, DiagnosisSummary.State={analysis.DiagnosisSummary.State}.",
                 State: analysis.State,
                 QualityLevel: analysis.Quality.Level,
                 DefectGroup: analysis.DiagnosisSummary.TechnicalConclusion?.PrimaryGroup,
-                Score: analysis.DiagnosisSummary.MaxSeverityScore));
+                SeverityScore: analysis.DiagnosisSummary.MaxSeverityScore));
         }
 
         // A non-None state with zero contributing states means the summary cannot show where the
@@ -107,11 +107,11 @@ public static class DiagnosticDiagnosisSanityBuilder
                 Severity: DiagnosisParameterImportIssueSeverity.Warning,
                 Code: "sanity.state.noContributions",
                 Title: "Итоговое состояние ненормальное, но defect contributions отсутствуют",
-                Detail: $"State={analysis.State}, contributingStates=0. Нужна проверка aggregation/trace.",
+                Details: $"State={analysis.State}, contributingStates=0. Нужна проверка aggregation/trace.",
                 State: analysis.State,
                 QualityLevel: analysis.Quality.Level,
                 DefectGroup: analysis.DiagnosisSummary.TechnicalConclusion?.PrimaryGroup,
-                Score: analysis.DiagnosisSummary.MaxSeverityScore));
+                SeverityScore: analysis.DiagnosisSummary.MaxSeverityScore));
         }
 
         // None with any top defect is treated as a hard contradiction, unlike the other summary
@@ -122,11 +122,11 @@ public static class DiagnosticDiagnosisSanityBuilder
                 Severity: DiagnosisParameterImportIssueSeverity.Error,
                 Code: "sanity.none.hasTopDefects",
                 Title: "Состояние None, но есть top defects",
-                Detail: $"State=None, topDefects={analysis.DiagnosisSummary.TopDefects.Count}. Это противоречие aggregation summary.",
+                Details: $"State=None, topDefects={analysis.DiagnosisSummary.TopDefects.Count}. Это противоречие aggregation summary.",
                 State: analysis.State,
                 QualityLevel: analysis.Quality.Level,
                 DefectGroup: analysis.DiagnosisSummary.TechnicalConclusion?.PrimaryGroup,
-                Score: analysis.DiagnosisSummary.MaxSeverityScore));
+                SeverityScore: analysis.DiagnosisSummary.MaxSeverityScore));
         }
     }
 
@@ -144,11 +144,11 @@ public static class DiagnosticDiagnosisSanityBuilder
                 Severity: DiagnosisParameterImportIssueSeverity.Warning,
                 Code: "sanity.none.blockingIssues",
                 Title: "Состояние None при blocking/missing issues",
-                Detail: $"State=None, errors={analysis.ErrorCount}, missingStates={analysis.StateMissingCount}, unsupportedStates={analysis.StateUnsupportedCount}, unresolvedStates={analysis.StateUnresolvedCount}. Возможно, диагноз None означает не норму, а неполный расчет.",
+                Details: $"State=None, errors={analysis.ErrorCount}, missingStates={analysis.StateMissingCount}, unsupportedStates={analysis.StateUnsupportedCount}, unresolvedStates={analysis.StateUnresolvedCount}. Возможно, диагноз None означает не норму, а неполный расчет.",
                 State: analysis.State,
                 QualityLevel: analysis.Quality.Level,
                 DefectGroup: analysis.DiagnosisSummary.TechnicalConclusion?.PrimaryGroup,
-                Score: analysis.DiagnosisSummary.MaxSeverityScore));
+                SeverityScore: analysis.DiagnosisSummary.MaxSeverityScore));
         }
 
         // The StateTotalCount > 0 guard keeps an analysis with no states at all from being flagged
@@ -161,11 +161,11 @@ public static class DiagnosticDiagnosisSanityBuilder
                 Severity: DiagnosisParameterImportIssueSeverity.Warning,
                 Code: "sanity.nonNormal.noCalculatedStates",
                 Title: "Ненормальный диагноз без рассчитанных состояний",
-                Detail: $"State={analysis.State}, calculatedStates=0, totalStates={analysis.StateTotalCount}.",
+                Details: $"State={analysis.State}, calculatedStates=0, totalStates={analysis.StateTotalCount}.",
                 State: analysis.State,
                 QualityLevel: analysis.Quality.Level,
                 DefectGroup: analysis.DiagnosisSummary.TechnicalConclusion?.PrimaryGroup,
-                Score: analysis.DiagnosisSummary.MaxSeverityScore));
+                SeverityScore: analysis.DiagnosisSummary.MaxSeverityScore));
         }
     }
 
@@ -210,11 +210,11 @@ public static class DiagnosticDiagnosisSanityBuilder
             Severity: DiagnosisParameterImportIssueSeverity.Info,
             Code: "sanity.group.closeScores",
             Title: "Несколько групп дефектов имеют близкие вклады",
-            Detail: $"Основная группа {top.Group}:{Format(top.MaxSeverityScore)}, близкие группы: {others}. Для реальной сверки может потребоваться экспертное сравнение дефектов.",
+            Details: $"Основная группа {top.Group}:{Format(top.MaxSeverityScore)}, близкие группы: {others}. Для реальной сверки может потребоваться экспертное сравнение дефектов.",
             State: analysis.State,
             QualityLevel: analysis.Quality.Level,
             DefectGroup: top.Group,
-            Score: top.MaxSeverityScore));
+            SeverityScore: top.MaxSeverityScore));
     }
 
     private static void AddQualityConsistency(
@@ -230,11 +230,11 @@ public static class DiagnosticDiagnosisSanityBuilder
                 Severity: DiagnosisParameterImportIssueSeverity.Info,
                 Code: "sanity.highQuality.hasMinorFactors",
                 Title: "High quality содержит незначительные факторы качества",
-                Detail: $"Quality High, но есть {analysis.Quality.Factors.Count} quality-факторов. Это допустимо, но факторы стоит видеть в экспортированной сводке.",
+                Details: $"Quality High, но есть {analysis.Quality.Factors.Count} quality-факторов. Это допустимо, но факторы стоит видеть в экспортированной сводке.",
                 State: analysis.State,
                 QualityLevel: analysis.Quality.Level,
                 DefectGroup: analysis.DiagnosisSummary.TechnicalConclusion?.PrimaryGroup,
-                Score: analysis.DiagnosisSummary.MaxSeverityScore));
+                SeverityScore: analysis.DiagnosisSummary.MaxSeverityScore));
         }
     }
 

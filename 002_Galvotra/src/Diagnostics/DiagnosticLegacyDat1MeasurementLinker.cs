@@ -165,8 +165,8 @@ public static class DiagnosticLegacyDat1MeasurementLinker
 
         var matchedCount = bindingReports.Count(x => x.IsMatched);
         var coveredCount = itemCoverage.Count(x => x.HasBindingMatch);
-        // The last value is 1 when there is nothing to link or any binding is unmatched, and 0
-        // otherwise.
+        // The warning count is 1 when there is nothing to link or any binding is unmatched, and 0
+        // otherwise; linking reports no errors.
         var summary = new DiagnosticLegacyDat1MeasurementLinkSummary(
             batch.Uid,
             routeSummaries.Length,
@@ -177,7 +177,8 @@ public static class DiagnosticLegacyDat1MeasurementLinker
             bindings.Length - matchedCount,
             coveredCount,
             itemCoverage.Count(x => !x.HasBindingMatch),
-            bindings.Length == 0 || routeItems.Count == 0 || matchedCount < bindings.Length ? 1 : 0);
+            bindings.Length == 0 || routeItems.Count == 0 || matchedCount < bindings.Length ? 1 : 0,
+            0);
 
         var recommendations = BuildRecommendations(summary).ToArray();
         return new DiagnosticLegacyDat1MeasurementLinkReport(summary, routeSummaries, bindingReports, itemCoverage, recommendations);

@@ -181,7 +181,7 @@ public static class DiagnosticLegacyDryRunRunner
             // The value is stored as text in invariant culture so a decimal point is used
             // regardless of the machine locale.
             var record = new ArchiveRecord(0, uid, scalar.ChannelNo, scalar.Ts ?? date, scalar.Value.ToString(System.Globalization.CultureInfo.InvariantCulture), scalar.Quality);
-            bindings.Add(DiagnosticInputBinding.Scalar(item, tag, record));
+            bindings.Add(DiagnosticInputBinding.Scalar(item, tag, [record]));
         }
 
         foreach (var spectrum in input.Spectra ?? Array.Empty<DiagnosticLegacyDryRunSamplesInput>())
@@ -225,7 +225,7 @@ public static class DiagnosticLegacyDryRunRunner
         // Frequency type and direction are kept beside the record rather than in it; unknown names
         // throw here.
         DiagnosticSampleMetadataStore.Set(record, ParseNullableEnum<AcsFreqType>(samples.FrequencyType), ParseNullableEnum<Direction>(samples.Direction));
-        return DiagnosticInputBinding.Samples(item, kind, tag, record);
+        return DiagnosticInputBinding.Samples(item, kind, tag, [record]);
     }
 
     private static DiagnosticRunSummary BuildRunSummary(

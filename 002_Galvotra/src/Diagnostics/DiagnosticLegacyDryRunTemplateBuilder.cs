@@ -74,17 +74,17 @@ public static class DiagnosticLegacyDryRunTemplateBuilder
             Uid: uid,
             DiagnosticRouteId: diagnosticRouteId,
             Date: date,
-            ScalarInputs: scalarInputs.Values
+            Scalars: scalarInputs.Values
                 .OrderBy(x => x.RouteItemId)
                 .ThenBy(x => x.ChannelNo)
                 .ToArray(),
-            SpectrumInputs: spectrumInputs.Values
+            Spectra: spectrumInputs.Values
                 .OrderBy(x => x.RouteItemId)
                 .ThenBy(x => x.ChannelNo)
                 .ThenBy(x => x.Direction)
                 .ThenBy(x => x.FrequencyType)
                 .ToArray(),
-            SignalInputs: signalInputs.Values
+            Signals: signalInputs.Values
                 .OrderBy(x => x.RouteItemId)
                 .ThenBy(x => x.ChannelNo)
                 .ToArray());
@@ -145,7 +145,7 @@ public static class DiagnosticLegacyDryRunTemplateBuilder
             RouteItemId: routeItemId,
             ChannelNo: channelNo,
             Value: value,
-            Date: date,
+            Ts: date,
             Quality: 0,
             TagAddr: tagAddr);
     }
@@ -189,16 +189,14 @@ public static class DiagnosticLegacyDryRunTemplateBuilder
             ChannelNo: channelNo,
             Samples: BuildTemplateSamples(sampleCount),
             UpperFreq: upperFreq,
-            Date: date,
+            Ts: date,
             Duration: duration,
             TagAddr: tagAddr,
-            Quality: 0,
             SpectrumVariant: variant,
-            Source: "Signal",
+            AcsMode: "Signal",
             FrequencyType: null,
             Direction: null,
-            AvgCount: avgCount,
-            ChAccCount: 0);
+            AvgCount: avgCount);
     }
 
     private static void AddSpectra(
@@ -232,16 +230,14 @@ public static class DiagnosticLegacyDryRunTemplateBuilder
                     ChannelNo: channelNo,
                     Samples: BuildTemplateSamples(sampleCount),
                     UpperFreq: upperFreq,
-                    Date: date,
+                    Ts: date,
                     Duration: null,
                     TagAddr: tagAddr,
-                    Quality: 0,
                     SpectrumVariant: BuildSpectrumVariant(acsMode, direction, frequencyType),
-                    Source: acsMode,
+                    AcsMode: acsMode,
                     FrequencyType: frequencyType?.ToString(),
                     Direction: direction?.ToString(),
-                    AvgCount: 1,
-                    ChAccCount: 0);
+                    AvgCount: 1);
             }
     }
 

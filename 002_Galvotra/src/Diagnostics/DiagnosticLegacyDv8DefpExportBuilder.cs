@@ -66,13 +66,13 @@ public static class DiagnosticLegacyDv8DefpExportBuilder
         var velocityRightFrequency = options.VelocityRightFrequency ?? DefaultVelocityRightFrequency;
 
         var selector = new DiagnosticLegacyReferenceRouteSelector(
-            Measurement: "Spectrum",
-            AcsMode: acsMode,
+            TypeName: "Spectrum",
+            ModeName: acsMode,
             Direction: direction,
-            FieldName: "Accel",
+            UnitsName: "Accel",
             FrequencyType: frequencyType,
-            UpperFreq: upper,
-            UseDiagnosticRoute: options.RouteItems is null || options.RouteItems.Count == 0);
+            RequiredUpperFreq: upper,
+            AllowSyntheticFallback: options.RouteItems is null || options.RouteItems.Count == 0);
 
         var templates = BuildTemplates(
             selector,
@@ -92,9 +92,9 @@ public static class DiagnosticLegacyDv8DefpExportBuilder
                 Fo: fo,
                 Templates: templates,
                 Instances: instances,
-                DiagnosticRouteItems: options.RouteItems,
-                DestinationLabel: "ДВ-8",
-                DescriptionNote:
+                RouteItems: options.RouteItems,
+                UnitId: "ДВ-8",
+                Source:
                     "dv8-reference-fixture: generic reference-template export; " +
                     $"Fo={fo.ToString("G17", CultureInfo.InvariantCulture)}; direction={direction}; " +
                     $"{leftFrequency.ToString("G6", CultureInfo.InvariantCulture)}.." +
@@ -111,7 +111,7 @@ public static class DiagnosticLegacyDv8DefpExportBuilder
         double velocityRightFrequency)
     {
         // The СКЗ-А template is listed first because the ДефП template refers to it by key as both
-        // processor and source alias.
+        // dependency and route-selector source.
         var templates = new List<DiagnosticLegacyReferenceParameterTemplate>
         {
             new(
@@ -122,12 +122,10 @@ public static class DiagnosticLegacyDv8DefpExportBuilder
                 ProcScheme: LegacyProcScheme.Rms,
                 ProcFlags: BuildSkzAFlags(direction),
                 ProcessorName: "СКЗ-А",
-                LeftFrequency: leftFrequency.ToString("G17", CultureInfo.InvariantCulture),
-                RightFrequency: rightFrequency.ToString("G17", CultureInfo.InvariantCulture),
-                Selector: selector,
-                FoIndex: 1,
-                DepDepth: 2,
-                GroupName: "Подшипники"),
+                LeftBoundScript: leftFrequency.ToString("G17", CultureInfo.InvariantCulture),
+                RightBoundScript: rightFrequency.ToString("G17", CultureInfo.InvariantCulture),
+                RouteSelector: selector,
+                DefectGroup: "Подшипники"),
             new(
                 Key: DefpTemplateKey,
                 IdPrefix: 84,
@@ -136,13 +134,11 @@ public static class DiagnosticLegacyDv8DefpExportBuilder
                 ProcScheme: LegacyProcScheme.User,
                 ProcFlags: LegacyProcFlags.None,
                 ProcessorName: "ДефП",
-                Formula: "10 * (1 + Fo / 50)",
-                IntermediateText: "{dep}",
-                ProcAlias: SkzATemplateKey,
-                SourceAlias: SkzATemplateKey,
-                FoIndex: 1,
-                DepDepth: 2,
-                GroupName: "Подшипники"),
+                MainDPScript: "10 * (1 + Fo / 50)",
+                DPSetScript: "{dep}",
+                DependencyTemplateKey: SkzATemplateKey,
+                RouteSelectorDependencyTemplateKey: SkzATemplateKey,
+                DefectGroup: "Подшипники"),
         };
 
         if (includeVelocities)
@@ -179,8 +175,8 @@ public static class DiagnosticLegacyDv8DefpExportBuilder
     }
 
     /// <summary>
-    /// Velocity templates always use the diagnostic route with the fixed low-band selector,
-    /// independent of the caller's route items and acceleration settings.
+    /// Velocity templates always use the fixed low-band selector and allow the synthetic route,
+    /// independent of the caller's acceleration settings.
     /// </summary>
     private static DiagnosticLegacyReferenceParameterTemplate BuildVelocityTemplate(
         string key,
@@ -198,18 +194,16 @@ public static class DiagnosticLegacyDv8DefpExportBuilder
             ProcScheme: LegacyProcScheme.Rms,
             ProcFlags: BuildVelocityFlags(direction),
             ProcessorName: processorName,
-            LeftFrequency: leftFrequency.ToString("G17", CultureInfo.InvariantCulture),
-            RightFrequency: rightFrequency.ToString("G17", CultureInfo.InvariantCulture),
-            Selector: new DiagnosticLegacyReferenceRouteSelector(
-                Measurement: "Spectrum",
-                AcsMode: DefaultVelocityAcsMode,
+            LeftBoundScript: leftFrequency.ToString("G17", CultureInfo.InvariantCulture),
+            RightBoundScript: rightFrequency.ToString("G17", CultureInfo.InvariantCulture),
+            RouteSelector: new DiagnosticLegacyReferenceRouteSelector(
+                TypeName: "Spectrum",
+                ModeName: DefaultVelocityAcsMode,
                 Direction: direction,
-                FieldName: "Accel",
+                UnitsName: "Accel",
                 FrequencyType: DefaultVelocityFrequencyType,
-                UpperFreq: DefaultVelocityUpperFreq,
-                UseDiagnosticRoute: true),
-            FoIndex: 1,
-            DepDepth: 2);
+                RequiredUpperFreq: DefaultVelocityUpperFreq,
+                AllowSyntheticFallback: true));
 
     private static IEnumerable<DiagnosticLegacyReferenceParameterInstance> BuildInstances(
         IEnumerable<int> targetPoints,
@@ -223,11 +217,11 @@ public static class DiagnosticLegacyDv8DefpExportBuilder
                 TemplateKey: SkzATemplateKey,
                 TargetPoint: targetPoint);
             // Each ДефП instance follows its СКЗ-А instance for the same point, which it names as
-            // ProcAlias and SourceAlias; points 4 and above get DepDefects 2, lower points 0.5.
+            // dependency and route-selector source; points 4 and above get weight 2, lower points 0.5.
             yield return new DiagnosticLegacyReferenceParameterInstance(
                 TemplateKey: DefpTemplateKey,
                 TargetPoint: targetPoint,
-                DepDefects: targetPoint >= 4
+                Weight: targetPoint >= 4
                     ? 2d
                     : 0.5);
         }
@@ -244,7 +238,7 @@ public static class DiagnosticLegacyDv8DefpExportBuilder
             yield return new DiagnosticLegacyReferenceParameterInstance(
                 TemplateKey: pair.Template,
                 TargetPoint: pair.Point,
-                DepDefects: 0);
+                Weight: 0);
         }
     }
 

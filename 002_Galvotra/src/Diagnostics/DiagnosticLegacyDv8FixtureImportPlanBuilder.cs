@@ -35,7 +35,7 @@ public static class DiagnosticLegacyDv8FixtureImportPlanBuilder
                 Rpm: rpm ?? 994.18,
                 Fo: fo,
                 RouteItems: routeItems,
-                IncludeVelocities: includeVelocities)));
+                IncludeSupportVelocities: includeVelocities)));
         var routeFixture = BuildRouteFixture(uid, diagnosticRouteId, effectiveMeasureRouteId, routeItems, parameters, measurementExport.SourceName);
         // ToArray runs the lazy sequence once, so each record is built and stored in the metadata
         // store only once, and any fallback timestamp is taken only once.
@@ -64,10 +64,9 @@ public static class DiagnosticLegacyDv8FixtureImportPlanBuilder
             .ThenBy(x => x.ChannelNo)
             .ThenBy(x => x.RouteItemId)
             .Select(x => new MeasureRouteItemRecord(
-                RouteItemId: x.RouteItemId,
-                TagAddr: BuildTagAddr(uid, x.ChannelNo, x.TagAddr),
-                Ts: null,
-                DevicePath: BuildDevicePath(x)))
+                id: x.RouteItemId,
+                tagAddr: BuildTagAddr(uid, x.ChannelNo, x.TagAddr),
+                devicePath: BuildDevicePath(x)))
             .ToArray();
 
         // Only route items referenced by at least one parameter binding go into the diagnostic
@@ -85,24 +84,24 @@ public static class DiagnosticLegacyDv8FixtureImportPlanBuilder
             .ThenBy(x => x.ChannelNo)
             .ThenBy(x => x.RouteItemId)
             .Select(x => new DiagnosisRouteItemRecord(
-                RouteItemId: x.RouteItemId,
-                TagAddr: BuildTagAddr(uid, x.ChannelNo, x.TagAddr),
-                DevicePath: BuildDevicePath(x)))
+                id: x.RouteItemId,
+                tagAddr: BuildTagAddr(uid, x.ChannelNo, x.TagAddr),
+                devicePath: BuildDevicePath(x)))
             .ToArray();
 
         var measureRoute = new MeasureRouteRecord(
-            MeasureRouteId: measureRouteId,
+            Id: measureRouteId,
             Uid: uid,
-            Version: 0,
-            RouteItems: orderedRouteItems);
+            RouteTypeId: 0,
+            Items: orderedRouteItems);
 
         var diagnosticRoute = new DiagnosticRouteRecord(
-            DiagnosticRouteId: diagnosticRouteId,
+            Id: diagnosticRouteId,
             Uid: uid,
             MeasureRouteId: measureRouteId,
-            TypeId: null,
+            DeviceId: null,
             Name: $"ДВ-8 legacy test route #{diagnosticRouteId}",
-            DiagnosticRouteItems: diagnosticRouteItems,
+            Items: diagnosticRouteItems,
             MeasureRoute: measureRoute);
 
         return new DiagnosticRouteFixtureImportBatch(uid, diagnosticRoute, measureRoute, $"dv8-dat1-route-fixture: {sourceName}");
@@ -133,16 +132,16 @@ public static class DiagnosticLegacyDv8FixtureImportPlanBuilder
         // Both ids are left at 0. A negative filter frequency becomes 0, an average count below 1
         // becomes 1, and a missing timestamp becomes the current time.
         var record = new MeasurementSamplesRecord(
-            MeasurementSamplesId: 0,
+            Id: 0,
             MeasurementId: 0,
-            Uid: uid,
-            ChannelNo: samples.ChannelNo,
-            ChannelOffset: 0,
-            ChannelScale: samples.ChannelNo,
-            MaxValue: 0,
-            MinValue: 0,
+            UnitId: uid,
+            UnitChannelNo: samples.ChannelNo,
+            DeviceId: 0,
+            DeviceChannelNo: samples.ChannelNo,
+            UsedDeviceProfileId: 0,
+            DeviceOrUnitKey: 0,
             Ts: samples.Ts ?? DateTimeOffset.Now,
-            RecordDuration: samples.Duration ?? TimeSpan.Zero,
+            Duration: samples.Duration ?? TimeSpan.Zero,
             AcsType: acsType,
             AcsMode: ParseAcsModeOrDefault(samples.AcsMode, acsType, AcsMode.Ordinary),
             AcsId: samples.AcsId,

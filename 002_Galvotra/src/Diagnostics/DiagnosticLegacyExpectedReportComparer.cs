@@ -66,21 +66,21 @@ public static partial class DiagnosticLegacyExpectedReportComparer
         var preferredOutside = velocityComparisons.Length - preferredMatched;
 
         var summary = new DiagnosticLegacyExpectedReportComparisonSummary(
-            Unit: expected.Unit,
+            ExpectedUnit: expected.Unit,
             ExpectedDate: expected.DiagnosisDate,
             ActualDate: actual.Result.Date,
             DateDeltaSeconds: Math.Abs((actual.Result.Date - expected.DiagnosisDate).TotalSeconds),
             ActualState: actual.Result.State,
-            ExpectedObjectStateCount: expected.ObjectStates?.Count ?? 0,
-            ExpectedObjectStateMismatchCount: objectStates.Count(x => !x.IsMatch),
+            ExpectedStateCount: expected.ObjectStates?.Count ?? 0,
+            StateMismatchCount: objectStates.Count(x => !x.IsMatch),
             ExpectedDefectCount: expected.Defects?.Count ?? 0,
-            ActualDefectContributorCount: actualDefects.Length,
+            ActualDefectCount: actualDefects.Length,
             MatchedDefectCount: defectComparisons.Count(x => x.IsMatched),
             MissingDefectCount: defectComparisons.Count(x => !x.IsMatched),
-            UnexpectedActualDefectCount: actualDefects.Count(x => !defectComparisons.Any(c => c.Actual == x)),
+            UnexpectedDefectCount: actualDefects.Count(x => !defectComparisons.Any(c => c.Actual == x)),
             ExpectedVelocityCount: expected.SupportVelocities?.Count ?? 0,
-            PreferredActualVelocityFoundCount: velocityComparisons.Count(x => x.PreferredActual is not null),
-            ClosestActualVelocityFoundCount: velocityComparisons.Count(x => x.ClosestActual is not null),
+            PreferredVelocityMatchCount: velocityComparisons.Count(x => x.PreferredActual is not null),
+            ClosestVelocityMatchCount: velocityComparisons.Count(x => x.ClosestActual is not null),
             VelocityWithinToleranceCount: preferredMatched,
             VelocityOutsideToleranceCount: preferredOutside,
             MaxVelocityAbsDiff: diffs.Length == 0 ? null : diffs.Max(),
@@ -224,7 +224,7 @@ public static partial class DiagnosticLegacyExpectedReportComparer
                 ClosestAbsDiff: closest?.AbsDiff,
                 PreferredRelativeDiffPercent: preferred?.RelativeDiffPercent,
                 ClosestRelativeDiffPercent: closest?.RelativeDiffPercent,
-                TopActual: options.IncludeAllVelocityCandidates ? sameMachine : sameMachine.Take(3).ToArray(),
+                Candidates: options.IncludeAllVelocityCandidates ? sameMachine : sameMachine.Take(3).ToArray(),
                 Comment: BuildVelocityComment(expected, preferred, closest, preferredWithinTolerance, closestWithinTolerance));
         }
     }

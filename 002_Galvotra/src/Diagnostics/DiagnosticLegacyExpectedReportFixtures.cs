@@ -16,36 +16,36 @@ public static class DiagnosticLegacyExpectedReportFixtures
     public static DiagnosticLegacyExpectedReport BuildDv8Pdf20190803()
     {
         return new DiagnosticLegacyExpectedReport(
-            ReportTitle: "ДВ-8",
-            CreatedAt: new DateTimeOffset(2019, 8, 3, 13, 35, 1, TimeSpan.Zero),
-            Organization: "Предприятие",
-            Subsystem: "Fabrikam",
-            FaultDateTime: new DateTimeOffset(2019, 8, 4, 0, 0, 0, TimeSpan.Zero),
-            TotalAmplitudeSwing: 994.18d,
-            SourceName: "ДВ-8.pdf / протокол диагностирования старого ДИЭС",
+            Unit: "ДВ-8",
+            DiagnosisDate: new DateTimeOffset(2019, 8, 3, 13, 35, 1, TimeSpan.Zero),
+            Enterprise: "Предприятие",
+            Department: "Fabrikam",
+            NextInspectionDate: new DateTimeOffset(2019, 8, 4, 0, 0, 0, TimeSpan.Zero),
+            Rpm: 994.18d,
+            Source: "ДВ-8.pdf / протокол диагностирования старого ДИЭС",
             Comment: "Комментарий PDF: Дефект подшипника 4 (5.00) в 03.08.2019 13:35:01",
             ObjectStates: new[]
             {
                 new DiagnosticLegacyExpectedObjectState(
-                    Name: "Электродвигатель",
+                    ObjectName: "Электродвигатель",
                     StateText: "Исправен",
-                    ExpectedSeverity: FaultState.None)
+                    State: FaultState.None)
             },
             Defects: new[]
             {
                 new DiagnosticLegacyExpectedDefect(
                     ObjectName: "Дымосос",
                     Name: "Дефект подшипника 3",
-                    Probability: 95d,
-                    Level: "Слабый",
-                    ExpectedSeverity: FaultState.Low),
+                    ProbabilityPercent: 95d,
+                    SeverityText: "Слабый",
+                    State: FaultState.Low),
                 new DiagnosticLegacyExpectedDefect(
                     ObjectName: "Дымосос",
                     Name: "Дефект подшипника 4",
-                    Probability: 95d,
-                    Level: "Сильный",
-                    ExpectedSeverity: FaultState.High,
-                    LegacyVelocity: 5d,
+                    ProbabilityPercent: 95d,
+                    SeverityText: "Сильный",
+                    State: FaultState.High,
+                    Score: 5d,
                     null,
                     "Основной комментарий PDF указывает Дефект подшипника 4 (5.00).")
             },
@@ -65,20 +65,19 @@ public static class DiagnosticLegacyExpectedReportFixtures
     }
 
     /// <summary>
-    /// Every support point shares the same threshold, unit, mode, level name and speed, so only
+    /// Every support point shares the same threshold, unit, mode and level name, so only
     /// point, direction and value vary per row. All listed values sit below the 11.2 mm/s
     /// threshold, the largest being 5.14 at point 4 vertical.
     /// </summary>
     private static DiagnosticLegacyExpectedSupportVelocity Support(int point, string direction, double value)
     {
         return new DiagnosticLegacyExpectedSupportVelocity(
-            MeasurementPoint: point,
+            Point: point,
             Direction: direction,
             Value: value,
-            LowThreshold: 11.2d,
-            Unit: "mm/s",
-            Mode: "Ordinary",
-            LevelName: "Low",
-            Rpm: 1000);
+            AllowedValue: 11.2d,
+            Units: "mm/s",
+            PreferredMode: "Ordinary",
+            PreferredLowHigh: "Low");
     }
 }

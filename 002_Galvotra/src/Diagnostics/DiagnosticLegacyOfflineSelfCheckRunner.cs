@@ -60,8 +60,8 @@ namespace Galvotra.Diagnostics
                 expected,
                 actual,
                 new DiagnosticLegacyDryRunComparisonOptions(
-                    LeftLabel: "expected-synthetic-dry-run",
-                    RightLabel: "actual-synthetic-dry-run",
+                    LeftName: "expected-synthetic-dry-run",
+                    RightName: "actual-synthetic-dry-run",
                     Tolerance: options.Tolerance,
                     IncludeTrace: options.IncludeTrace));
 
@@ -95,16 +95,16 @@ namespace Galvotra.Diagnostics
             ];
 
             return new DiagnosticLegacyOfflineSelfCheckResult(
-                StartedAtUtc: startedAtUtc,
-                CompletedAtUtc: completedAtUtc,
+                StartedAt: startedAtUtc,
+                CompletedAt: completedAtUtc,
                 Fixture: fixture,
-                Expected: expected,
+                ExpectedResult: expected,
                 ExpectedAnalysis: expectedAnalysis,
-                Actual: actual,
+                ActualResult: actual,
                 ActualAnalysis: actualAnalysis,
                 Comparison: comparison,
-                PlannedFiles: plannedFiles,
-                NextCommands: nextCommands);
+                GeneratedArtifactNames: plannedFiles,
+                RecommendedCommands: nextCommands);
         }
     }
 }

@@ -70,14 +70,12 @@ public static class DiagnosticLegacyReferenceExportBuilder
                 Weight: instance.Weight ?? template.Weight,
                 Enabled: instance.Enabled ?? template.Enabled,
                 IsNot: instance.IsNot ?? template.IsNot,
-                Variables: vars,
+                LegacyVariables: vars,
                 DefectGroup: DiagnosticLegacyDefectGroupClassifier.NormalizeGroup(instance.DefectGroup ?? template.DefectGroup),
                 Processor: processor,
-                DependDPProcessor: null,
-                Signals: null,
-                RouteMapId: definition.DiagnosticRouteId,
+                DiagnosticRouteId: definition.DiagnosticRouteId,
                 RouteItemId: route?.RouteItemId,
-                TagAddr: route?.TagAddr,
+                SourceTagAddr: route?.TagAddr,
                 SortOrder: ++rowIndex);
 
             parameters.Add(value);
@@ -207,33 +205,31 @@ public static class DiagnosticLegacyReferenceExportBuilder
         // points only stay distinct while the direction code is below 10.
         var stableTagAddr = targetPoint * 10 + dir;
         var stableRouteItemId = targetPoint * 1000000 + dir * 100000 + 1001;
-        // A missing required upper frequency becomes 0, and that 0 appears in the names and
-        // locator key below.
+        // A missing required upper frequency becomes 0, and that 0 appears in the route key below.
         var upperFreq = selector.RequiredUpperFreq.GetValueOrDefault();
-        var customName = $"{definition.UnitId ?? "legacy"} Pt{targetPoint} {selector.Direction} {selector.ModeName} {selector.FrequencyType} {upperFreq}Hz";
 
         return new DiagnosticLegacyDat1MeasurementRouteItem(
-            LocatorKey: $"{definition.UnitId ?? "legacy"}|pt={targetPoint}|type={selector.TypeName}|mode={selector.ModeName}|dir={selector.Direction}|units={selector.UnitsName}|lowHigh={selector.FrequencyType}|upper={upperFreq}",
+            RouteKey: $"{definition.UnitId ?? "legacy"}|pt={targetPoint}|type={selector.TypeName}|mode={selector.ModeName}|dir={selector.Direction}|units={selector.UnitsName}|lowHigh={selector.FrequencyType}|upper={upperFreq}",
             RouteItemId: stableRouteItemId,
-            TagAddr: stableTagAddr,
-            CustomName: customName,
-            RealName: $"legacy_{selector.ModeName}_{selector.Direction}_{selector.FrequencyType}_{upperFreq}Hz",
+            ChannelNo: stableTagAddr,
+            TagAddr: stableTagAddr.ToString(CultureInfo.InvariantCulture),
+            SpectrumVariant: null,
             UnitId: definition.UnitId ?? "legacy",
             PtNo: targetPoint,
             TypeName: selector.TypeName,
             ModeName: selector.ModeName,
             DirectionName: selector.Direction,
             UnitsName: selector.UnitsName,
-            "Lin",
-            ConvertUnitsName: "Unknown",
+            ScaleName: "Lin",
+            DevTypeName: null,
             LowHighName: selector.FrequencyType,
             UpperFreq: upperFreq,
+            Size: 0,
             RecordCount: 0,
-            WindowCount: 0,
-            AmplitudeSpectrum: null,
-            UnfilteredSpectrum: null,
-            NRec: 0,
-            Aux: Array.Empty<int>());
+            EarliestMeasurementTime: null,
+            LatestMeasurementTime: null,
+            LatestRecordIndex: 0,
+            RecordIndexes: Array.Empty<int>());
     }
 
     private static IReadOnlyDictionary<string, double> BuildVariables(

@@ -151,12 +151,12 @@ public static class DiagnosticLegacySqlDumpAnalyzer
                     Uid: null,
                     UnitId: effectiveUnitId,
                     UnitName: selectedDiagnosis?.UnitName,
-                    DiagEnabled: null,
+                    DiagnosisEnabled: null,
                     RouteName: null,
-                    LastDiagTime: null,
+                    LastDiagnosisTime: null,
                     RouteItemCount: selectedRouteItems.Length,
-                    AcousticRowCount: selectedAcoustics.Length,
-                    DiagnosisRowCount: selectedUnitDiagnoses.Length)
+                    AcousticCount: selectedAcoustics.Length,
+                    DiagnosisCount: selectedUnitDiagnoses.Length)
             ];
         }
 
@@ -168,18 +168,18 @@ public static class DiagnosticLegacySqlDumpAnalyzer
             .ToArray();
 
         var dictionary = new LegacyDiesDictionarySummary(
-            RdiagParamRows: rdiagParams.Length,
-            RdiagStateRows: rdiagStates.Length,
-            BearingRows: CountTable(dump, "bearings"),
-            BearingTypeRows: CountTable(dump, "beartypes"),
-            BearingFirmRows: CountTable(dump, "bearfirms"),
-            CfgBearingRows: CountTable(dump, "cfgbearings"),
-            UnitRows: units.Length,
-            RouteItemRows: routeItems.Length,
-            AcousticRows: acoustics.Length,
-            DiagnosisRows: diagnoses.Length,
-            DParamRows: dparams.Length,
-            DStateRows: dstates.Length);
+            ReferenceParameterCount: rdiagParams.Length,
+            ReferenceStateCount: rdiagStates.Length,
+            BearingCount: CountTable(dump, "bearings"),
+            BearingTypeCount: CountTable(dump, "beartypes"),
+            BearingFirmCount: CountTable(dump, "bearfirms"),
+            ConfigBearingCount: CountTable(dump, "cfgbearings"),
+            UnitCount: units.Length,
+            RouteItemCount: routeItems.Length,
+            AcousticCount: acoustics.Length,
+            DiagnosisCount: diagnoses.Length,
+            DParamCount: dparams.Length,
+            DStateCount: dstates.Length);
 
         // Counts the processing schemes used by the selected diagnosis. A null scheme forms its
         // own group, and OrderBy places it last through int.MaxValue.
@@ -344,22 +344,22 @@ public static class DiagnosticLegacySqlDumpAnalyzer
 
         return new DiagnosticLegacySqlDumpReport(
             SourcePath: options.SourcePath,
-            SelectedUnitId: effectiveUnitId,
-            SelectedDiagnosisId: options.DiagnosisId,
-            SelectedDid: selectedDid,
+            UnitId: effectiveUnitId,
+            RequestedDiagnosisId: options.DiagnosisId,
+            SelectedDiagnosisId: selectedDid,
             TableCounts: tableCounts,
-            Dictionary: dictionary,
+            Dictionaries: dictionary,
             Units: unitSummaries,
-            TopDiagnoses: diagnosisSummaries,
+            DiagnosisHistory: diagnosisSummaries,
             SelectedDiagnosis: selectedDiagnosis is null ? null : BuildDiagnosisSummary(selectedDiagnosis, dparams, dstates),
-            ProcSchemes: procSchemeNamesFromDparams,
-            ReferenceProcSchemes: procSchemeNamesFromRdiag,
-            Acoustics: acousticSummaries,
-            SelectedReferenceParameters: referenceParams,
-            SelectedReferenceStates: referenceStates,
-            SelectedDiagnosisParameters: diagnosisParameters,
-            SelectedDiagnosisStates: diagnosisStates,
-            SelectedRouteItems: routeItemSummaries,
+            LatestDParamSchemeSummary: procSchemeNamesFromDparams,
+            ReferenceParameterSchemeSummary: procSchemeNamesFromRdiag,
+            AcousticSummary: acousticSummaries,
+            ReferenceParameters: referenceParams,
+            ReferenceStates: referenceStates,
+            LatestDParams: diagnosisParameters,
+            LatestDStates: diagnosisStates,
+            RouteItems: routeItemSummaries,
             Warnings: warnings);
     }
 
@@ -395,7 +395,7 @@ public static class DiagnosticLegacySqlDumpAnalyzer
             UnitId: diagnosis.UnitId,
             UnitName: diagnosis.UnitName,
             DiagnosisDate: diagnosis.DDate,
-            RecordDate: diagnosis.IDate,
+            InspectDate: diagnosis.IDate,
             Enabled: diagnosis.Enabled,
             IsPrognosis: diagnosis.IsPrognosis,
             SpinFrequency: diagnosis.SpinFreq,

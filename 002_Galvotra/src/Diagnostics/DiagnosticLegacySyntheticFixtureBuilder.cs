@@ -29,112 +29,89 @@ public static class DiagnosticLegacySyntheticFixtureBuilder
         if( options.IncludeScalar )
         {
             parameters.Add( new LegacyDiesDiagnosisParameterDto(
-                parameterId: 101,
-                name: "Synthetic scalar vibration",
-                measureType: "Scalar",
-                sortOrder: 0,
-                kurtoz: null,
-                maxValue: 10,
-                norma: 1,
-                forAlarm: true,
-                forWarning: false,
-                processorSpecific: null,
-                configHash: null,
-                processor: new LegacyDiesProcessorDto( "SyntheticScalarDP", "Ch 1", 0, false, false, null, null, null, null, null, null, null, null, 33554432, 11, 0, 0 ),
-                copyOf: null,
-                compositeNodes: null ) );
+                Id: 101,
+                Name: "Synthetic scalar vibration",
+                Kind: "Scalar",
+                SortOrder: 0,
+                HiLimit: 10,
+                LoLimit: 1,
+                Processor: new LegacyDiesProcessorDto( "SyntheticScalarDP", "Ch 1", 0, false, false, null, null, null, null, null, null, null, null, 33554432, 11, 0, 0 ) ) );
 
             bindings.Add( new LegacyDiesDiagnosisRouteBindingDto(
-                parameterId: 101,
-                diagnosticRouteId: diagnosticRouteId,
-                routeId: 11,
-                routeName: "Unit 9001 Ch 1",
-                position: ++bindingId ) );
+                DiagnosisParameterId: 101,
+                DiagnosticRouteId: diagnosticRouteId,
+                RouteItemId: 11,
+                SourceTagAddr: "Unit 9001 Ch 1",
+                SortOrder: ++bindingId ) );
 
             scalarSamples.Add( new DiagnosticLegacyDryRunScalarInput(
-                routeId: 11,
-                channelNumber: 1,
-                value: 4.2,
-                timestampUtc: date,
-                routeName: "Unit 9001 Ch 1" ) );
+                RouteItemId: 11,
+                ChannelNo: 1,
+                Value: 4.2,
+                Ts: date,
+                TagAddr: "Unit 9001 Ch 1" ) );
         }
 
         if( options.IncludeSpectrum )
         {
             parameters.Add( new LegacyDiesDiagnosisParameterDto(
-                parameterId: 102,
-                name: "Synthetic spectrum peak",
-                measureType: "A",
-                sortOrder: 0,
-                kurtoz: null,
-                maxValue: 25,
-                norma: 1,
-                forAlarm: true,
-                forWarning: false,
-                processorSpecific: new Dictionary<string, double>( StringComparer.OrdinalIgnoreCase ) { ["spinFreq"] = 10, ["maxSpeed"] = 100 },
-                configHash: null,
-                processor: new LegacyDiesProcessorDto( "SyntheticCADP", "Ch 2", 0, false, false, null, null, null, null, null, null, null, null, 1081345, 4, 0, 0 ),
-                copyOf: null,
-                compositeNodes: null ) );
+                Id: 102,
+                Name: "Synthetic spectrum peak",
+                Kind: "A",
+                SortOrder: 0,
+                HiLimit: 25,
+                LoLimit: 1,
+                LegacyVariables: new Dictionary<string, double>( StringComparer.OrdinalIgnoreCase ) { ["spinFreq"] = 10, ["maxSpeed"] = 100 },
+                Processor: new LegacyDiesProcessorDto( "SyntheticCADP", "Ch 2", 0, false, false, null, null, null, null, null, null, null, null, 1081345, 4, 0, 0 ) ) );
 
             bindings.Add( new LegacyDiesDiagnosisRouteBindingDto(
-                parameterId: 102,
-                diagnosticRouteId: diagnosticRouteId,
-                routeId: 12,
-                routeName: "Unit 9001 Ch 2",
-                position: ++bindingId ) );
+                DiagnosisParameterId: 102,
+                DiagnosticRouteId: diagnosticRouteId,
+                RouteItemId: 12,
+                SourceTagAddr: "Unit 9001 Ch 2",
+                SortOrder: ++bindingId ) );
 
             spectrumSamples.Add( new DiagnosticLegacyDryRunSamplesInput(
-                routeId: 12,
-                channelNumber: 2,
-                rawSamples: BuildSpectrumSamples( sampleCount ),
-                upperFreq: upperFreq,
-                timestampUtc: date,
-                measureDuration: TimeSpan.FromSeconds( 1 ),
-                routeName: "Unit 9001 Ch 2",
-                measureTag: "SyntheticOrdinaryHorz",
-                acsModeText: AcsMode.Ordinary.ToString(),
-                acsFreqTypeText: AcsFreqType.High.ToString(),
-                acsDirectionText: Direction.Horz.ToString(),
-                subtractADC: 1 ) );
+                RouteItemId: 12,
+                ChannelNo: 2,
+                Samples: BuildSpectrumSamples( sampleCount ),
+                UpperFreq: upperFreq,
+                Ts: date,
+                Duration: TimeSpan.FromSeconds( 1 ),
+                TagAddr: "Unit 9001 Ch 2",
+                AcsMode: AcsMode.Ordinary.ToString(),
+                FrequencyType: AcsFreqType.High.ToString(),
+                Direction: Direction.Horz.ToString() ) );
         }
 
         if( options.IncludeSignal )
         {
             parameters.Add( new LegacyDiesDiagnosisParameterDto(
-                parameterId: 103,
-                name: "Synthetic signal RMS",
-                measureType: "SignalRms",
-                sortOrder: 0,
-                kurtoz: null,
-                maxValue: 20,
-                norma: 1,
-                forAlarm: true,
-                forWarning: false,
-                processorSpecific: new Dictionary<string, double>( StringComparer.OrdinalIgnoreCase ) { ["signalNumAvg"] = 1, ["signalCycleLength"] = sampleCount },
-                configHash: null,
-                processor: new LegacyDiesProcessorDto( "SyntheticCSigProcessor", "Ch 3", 0, false, false, null, null, null, null, null, "0", "100", null, 0, 12, 0, 0 ),
-                copyOf: null,
-                compositeNodes: null ) );
+                Id: 103,
+                Name: "Synthetic signal RMS",
+                Kind: "SignalRms",
+                SortOrder: 0,
+                HiLimit: 20,
+                LoLimit: 1,
+                LegacyVariables: new Dictionary<string, double>( StringComparer.OrdinalIgnoreCase ) { ["signalNumAvg"] = 1, ["signalCycleLength"] = sampleCount },
+                Processor: new LegacyDiesProcessorDto( "SyntheticCSigProcessor", "Ch 3", 0, false, false, null, null, null, null, null, "0", "100", null, 0, 12, 0, 0 ) ) );
 
             bindings.Add( new LegacyDiesDiagnosisRouteBindingDto(
-                parameterId: 103,
-                diagnosticRouteId: diagnosticRouteId,
-                routeId: 13,
-                routeName: "Unit 9001 Ch 3",
-                position: ++bindingId ) );
+                DiagnosisParameterId: 103,
+                DiagnosticRouteId: diagnosticRouteId,
+                RouteItemId: 13,
+                SourceTagAddr: "Unit 9001 Ch 3",
+                SortOrder: ++bindingId ) );
 
             signalSamples.Add( new DiagnosticLegacyDryRunSamplesInput(
-                routeId: 13,
-                channelNumber: 3,
-                rawSamples: BuildSignalSamples( sampleCount ),
-                upperFreq: upperFreq,
-                timestampUtc: date,
-                measureDuration: TimeSpan.FromSeconds( sampleCount / (double)upperFreq ),
-                routeName: "Unit 9001 Ch 3",
-                measureTag: "SyntheticSignalRms",
-                acsModeText: "Signal",
-                subtractADC: 1 ) );
+                RouteItemId: 13,
+                ChannelNo: 3,
+                Samples: BuildSignalSamples( sampleCount ),
+                UpperFreq: upperFreq,
+                Ts: date,
+                Duration: TimeSpan.FromSeconds( sampleCount / (double)upperFreq ),
+                TagAddr: "Unit 9001 Ch 3",
+                AcsMode: "Signal" ) );
         }
 
         var export = new LegacyDiesDiagnosisParameterExport(

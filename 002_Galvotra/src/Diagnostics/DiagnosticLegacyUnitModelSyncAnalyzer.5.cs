@@ -471,62 +471,27 @@ public static partial class DiagnosticLegacyUnitModelSyncAnalyzer
             return Array.Empty<LegacyUnitModelUserThresholdCompareEvalItem>();
         }
 
-        // The reference is the median of the computed legacy coefficients in the group. For an
-        // even count it takes the upper middle value. For example, the values 1, 2, 3, 4 skip 2
-        // and give 3, while 5, 7, 9 give 7. Rows without a coefficient are not used. Group keys
-        // are compared case-insensitively, both here and in the lookup.
+        // The reference is the median of the inferred context values in the group. For an even
+        // count it takes the upper middle value. For example, the values 1, 2, 3, 4 skip 2 and
+        // give 3, while 5, 7, 9 give 7. Rows that were not computed are not used. Group keys are
+        // compared case-insensitively, both here and in the lookup.
         var referenceByGroup = evalItems
-            .Where(x => x.LegacyCoefficientValue.HasValue)
-            .GroupBy(BuildThresholdCompareEvalGroup, StringComparer.OrdinalIgnoreCase)
+            .Where(x => x.InferenceStatus == "вычислено" && x.InferredContextValue.HasValue)
+            .GroupBy(x => x.ConsistencyGroup, StringComparer.OrdinalIgnoreCase)
             .ToDictionary(
                 g => g.Key,
                 g => g
-                    .Select(x => x.LegacyCoefficientValue!.Value)
+                    .Select(x => x.InferredContextValue!.Value)
                     .OrderBy(x => x)
                     .Skip(Math.Max(0, g.Count() / 2))
                     .First(),
                 StringComparer.OrdinalIgnoreCase);
 
+        // This replaces the placeholder reference, status and reason set when the row was created.
         return evalItems
-            .Select(x =>
-            {
-                var group = BuildThresholdCompareEvalGroup(x);
-                // A row without its own coefficient gets no reference, even when its group has
-                // one. Such a row then gets no delta and no stability class.
-                var reference = x.LegacyCoefficientValue.HasValue && referenceByGroup.TryGetValue(group, out var value)
-                    ? (double?)value
-                    : null;
-
-                var delta = x.LegacyCoefficientValue.HasValue && reference.HasValue
-                    ? x.LegacyCoefficientValue.Value - reference.Value
-                    : (double?)null;
-
-                // The reference is used as a divisor only when its absolute value is above the
-                // zero tolerance, so a zero or near-zero reference gives no percentage. For
-                // example, a coefficient of 1.2 against a reference of 1.0 gives a delta of 0.2
-                // and 20%.
-                var pctDelta = delta.HasValue && reference.HasValue && Math.Abs(reference.Value) > ConstantDefaults.ToleranceZero
-                    ? delta.Value * 100.0 / reference.Value
-                    : (double?)null;
-
-                var stability = delta.HasValue
-                    ? ClassifyObservedCoefficient(delta.Value)
-                    : "нет базы сравнения";
-
-                // This replaces the placeholder group, reference, stability and reason set when
-                // the row was created.
-                return x with
-                {
-                    EvaluatedGroup = group,
-                    GroupReferenceValue = reference,
-                    DeltaFromGroupValue = delta,
-                    PercentDeltaFromGroupValue = pctDelta,
-                    Stability = stability,
-                    Reason = BuildThresholdCompareEvalReason(x, group, reference, delta, pctDelta)
-                };
-            })
-            .OrderByDescending(x => x.LegacyCoefficientValue.HasValue)
-            .ThenBy(x => x.Stability, StringComparer.OrdinalIgnoreCase)
+            .Select(x => FinalizeThresholdCompareEvalItem(x, referenceByGroup))
+            .OrderByDescending(x => x.InferredContextValue.HasValue)
+            .ThenBy(x => x.ConsistencyStatus, StringComparer.OrdinalIgnoreCase)
             .ThenBy(x => x.ParameterPointNo ?? int.MaxValue)
             .ThenBy(x => x.ParameterId)
             .ToArray();
@@ -561,7 +526,7 @@ public static partial class DiagnosticLegacyUnitModelSyncAnalyzer
                 planItem.ArchiveValue,
                 planItem.ArchiveThreshold,
                 planItem.ThresholdExpression,
-                inference.LegacyValue,
+                inference.Value,
                 inference.Status,
                 group,
                 null,
@@ -572,7 +537,7 @@ public static partial class DiagnosticLegacyUnitModelSyncAnalyzer
                     planItem,
                     contextVariable,
                     inference.Status,
-                    inference.LegacyValue,
+                    inference.Value,
                     group,
                     null,
                     null,

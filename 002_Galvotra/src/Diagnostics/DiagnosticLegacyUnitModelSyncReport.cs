@@ -219,7 +219,7 @@ public sealed record DiagnosticLegacyUnitModelSyncReport(
     // This count and the two below scan all Parameters, including service-frequency ones, unlike
     // the counts built on CountDiagnosticParameters.
     public int ReferenceMatchedParameterCount =>
-        Parameters.Count(x => x.ReferenceIndex != null);
+        Parameters.Count(x => x.ReferenceParameterId != null);
 
     public int ReferenceIdMatchedParameterCount =>
         Parameters.Count(x => x.ReferenceMatchKind == "по id ДП");

@@ -103,11 +103,11 @@ public static class DiagnosticLegacyVelocityCalibrationAnalyzer
             .ToArray();
         // The result is null when no selector was built, and the recommendations then skip the fit
         // lines.
-        var bestScale = (fullCoverageSelectors.Length > 0 ? fullCoverageSelectors : selectors)
+        var bestScale = (fullCoverageSelectors.Length > 0 ? fullCoverageSelectors : (IEnumerable<DiagnosticLegacyVelocityCalibrationSelectorResult>)selectors)
             .OrderBy(x => x.ScaleFit.MeanAbsError)
             .ThenBy(x => x.ScaleFit.MaxAbsError)
             .FirstOrDefault();
-        var bestAffine = (fullCoverageSelectors.Length > 0 ? fullCoverageSelectors : selectors)
+        var bestAffine = (fullCoverageSelectors.Length > 0 ? fullCoverageSelectors : (IEnumerable<DiagnosticLegacyVelocityCalibrationSelectorResult>)selectors)
             .OrderBy(x => x.AffineFit.MeanAbsError)
             .ThenBy(x => x.AffineFit.MaxAbsError)
             .FirstOrDefault();

@@ -39,7 +39,7 @@ public static class DiagnosticPrognosisSanityBuilder
         var comment = BuildComment(errorCount, warningCount, infoCount, sortedIssues);
 
         return new DiagnosticPrognosisSanity(
-            IsPlausible: errorCount == 0,
+            IsConsistent: errorCount == 0,
             ErrorCount: errorCount,
             WarningCount: warningCount,
             InfoCount: infoCount,

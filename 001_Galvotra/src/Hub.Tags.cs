@@ -1,0 +1,109 @@
+using System.Collections.Concurrent;
+using System.ComponentModel;
+using DynamicData;
+using Microsoft.Extensions.Logging;
+using Galvotra.Tags;
+
+namespace Galvotra;
+
+/// <summary>
+/// The tags of every owner (devices, units, unit channels): matched with the stored ones, their value changes written to
+/// the data source in batches, and archived where the tag's archive flag is on.
+/// </summary>
+public sealed partial class Hub
+{
+    private static readonly TimeSpan FlushInterval = TimeSpan.FromMilliseconds(250);
+    private readonly ConcurrentDictionary<TagKey, Tag> tagIndex = new();
+    private readonly ConcurrentDictionary<Tag, byte> changedTags = new();
+
+    /// <summary>Keeps the tag index and the data source in step with the owner's tags, until disposed.</summary>
+    private IDisposable WatchTags(ITagsOwner owner)
+        => owner.Tags.Connect().Subscribe(changes =>
+        {
+            foreach (var change in changes)
+            {
+                if (change.Reason is ChangeReason.Remove or ChangeReason.Update)
+                    ForgetTag(change.Previous.HasValue ? change.Previous.Value : change.Current);
+                if (change.Reason is ChangeReason.Add or ChangeReason.Update)
+                    AddTag(change.Current);
+            }
+        });
+
+    private void AddTag(Tag tag)
+    {
+        tagIndex[tag.Key] = tag;
+        if (StoredTags.TryGetValue(tag.Key, out var stored))
+        {
+            tag.Id = stored.Id;
+            tag.ConfigLastUpdatedAt = stored.ConfigLastUpdatedAt;
+            tag.DataLastUpdatedAt = stored.DataLastUpdatedAt;
+            // What a user may write (settings, limits, flags) is kept across restarts; measured values are not.
+            if (tag.Category.IsWriteable && stored.Value is not null)
+                tag.Value = stored.Value;
+            if (!tag.SameConfigWith(stored))
+                dataSource.AddOrUpdateTagConfig(tag);
+        }
+        else
+        {
+            dataSource.AddOrUpdateTagConfig(tag);
+        }
+        tag.PropertyChanged += OnTagPropertyChanged;
+        if (tag.Value is not null)
+            changedTags[tag] = 0;
+        OnTagChanged(tag);
+    }
+
+    private void ForgetTag(Tag tag)
+    {
+        tag.PropertyChanged -= OnTagPropertyChanged;
+        tagIndex.TryRemove(new KeyValuePair<TagKey, Tag>(tag.Key, tag));
+    }
+
+    private void OnTagPropertyChanged(object? sender, PropertyChangedEventArgs e)
+    {
+        if (e.PropertyName != nameof(Tag.Value) || sender is not Tag tag)
+            return;
+        changedTags[tag] = 0;
+        OnTagChanged(tag);
+    }
+
+    /// <summary>Writes the changed values, then archives the main tags whose archive flag is on.</summary>
+    private void FlushChangedTags()
+    {
+        var batch = changedTags.Keys.Where(t => t.Id != 0).ToArray();
+        if (batch.Length == 0)
+            return;
+        foreach (var tag in batch)
+            changedTags.TryRemove(tag, out _);
+        try
+        {
+            dataSource.UpdateTagData(batch);
+            var archive = batch.OfType<MainTag>().Where(t => t.IsArchiveEnabled && t.Value is not null)
+                .Select(t => new ArchiveRecord(t)).ToArray();
+            if (archive.Length > 0)
+                dataSource.SendToArchive(archive);
+        }
+        catch (Exception ex)
+        {
+            logger.LogError(ex, "writing {count} tag values failed", batch.Length);
+        }
+    }
+
+    private async Task FlushLoop(CancellationToken ct)
+    {
+        using var timer = new PeriodicTimer(FlushInterval);
+        while (await timer.WaitForNextTickAsync(ct).ConfigureAwait(false))
+            FlushChangedTags();
+    }
+
+    public Tag? LookupTag(TagKey tagKey)
+    {
+        if (tagIndex.TryGetValue(tagKey, out var tag))
+            return tag;
+        // A channel's main tag changes its category with its expression; "Ch N" of a unit names it whatever it is.
+        return tagKey.DeviceId == 0 && units.TryGetValue(tagKey.Uid, out var unit)
+            && unit.Channels.Items.FirstOrDefault(c => c.MainTag.Addr == tagKey.Addr) is { } channel
+            ? channel.MainTag
+            : null;
+    }
+}
