@@ -1,4 +1,5 @@
 using System.Collections.Concurrent;
+using DynamicData;
 using Microsoft.Extensions.Logging;
 using Galvotra.Channels;
 using Galvotra.Tags;
