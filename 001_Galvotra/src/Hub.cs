@@ -31,6 +31,8 @@ public sealed partial class Hub(IHubDataSource dataSource, ManualResetEventSlim 
         dataSource.NeedSync -= OnNeedSync;
         stop.Cancel();
         await Task.WhenAll(loops).ContinueWith(_ => { });
+        foreach (var id in drivers.Keys)
+            StopDriver(id);
         FlushChangedTags();
         if (dataSource is GalvotraNats nats)
             await nats.DisposeAsync();
@@ -69,6 +71,7 @@ public sealed partial class Hub(IHubDataSource dataSource, ManualResetEventSlim 
             StoredTags = dataSource.GetAllTags();
             var (unitRecords, channelRecords) = dataSource.GetActiveUnits();
             SyncUnits(unitRecords.Where(u => u.DeletedAt is null), channelRecords);
+            SyncDevices();
             logger.LogInformation("synced {devices} devices, {units} units, {tags} tags", Devices.Count, units.Count, StoredTags.Count);
         }
     }
