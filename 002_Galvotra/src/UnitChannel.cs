@@ -34,6 +34,7 @@ public class UnitChannel : ITagsOwner, IDisposable, IHaveUpdateTimestamp, ICalcC
         {
             // The first mentioned tag decides the category. With no mentioned tags the expression
             // is a constant (Val); with a null Expr the category is NoExpr.
+            ExprValueType = Expr?.ValueType;
             var firstDep = Expr?.MentionedTags.FirstOrDefault() ?? default(TagKey);
             if (Expr == null || firstDep == default)
             {
@@ -55,6 +56,7 @@ public class UnitChannel : ITagsOwner, IDisposable, IHaveUpdateTimestamp, ICalcC
             if (MainTag == null || DetectedCategory!= MainTag.Category )
             {
                 var newMainTag = CreateNewMainTag(DetectedCategory);
+                ApplySubtags(newMainTag, ValueType);
                 // Removing the old tag and adding the new one in a single Edit publishes one
                 // change set, so subscribers never see the channel without a main tag.
                 tags.Edit(updater =>
@@ -78,30 +80,37 @@ public class UnitChannel : ITagsOwner, IDisposable, IHaveUpdateTimestamp, ICalcC
             throw new InvalidOperationException("WhenValueChanged failed to set MainTag");
 
         // Flattens the current main tag and its subtags into one cache keyed by tag key.
-        Tags = this.WhenValueChanged(x => x.MainTag).Cast<MainTag>().ToObservableChangeSet(x => x.Key)
-                .TransformMany(x => x.WithSubtags(), x => x.Key).AsObservableCache();
+        Tags = this.WhenValueChanged(x => x.MainTag).Select(x => x.WithSubtags()).Switch().AsObservableCache();
 
         // Subscribed after MainTag exists, because the handler edits its subtags. It runs once at
         // once for the current ValueType.
         valueTypeSubscription = this.WhenValueChanged(x => x.ValueType).Subscribe(x =>
         {
-            var newSubtagCats = subtagsForValueType[x ?? defaultValueType];
-            MainTag.Subtags.Edit(updater =>
-                {
-                   // Snapshot taken before removing, so the loop does not enumerate items it is
-                   // removing. Subtags whose category stays are kept as they are.
-                   Subtag[] existed = updater.Items.ToArray(); 
-                   foreach (Subtag s in existed)
-                       if (!newSubtagCats.Contains(s.Category))
-                           updater.Remove(s);
-                   foreach (var cat in newSubtagCats)
-                   {
-                       if (!existed.Any(g => g.Category == cat))
-                           updater.AddOrUpdate(new Subtag(MainTag, cat, cat.Label,cat.DefaultValueType)); 
-                   }
-                   
-                }
-            );
+            MainTag.ValueType = x ?? defaultValueType;
+            ApplySubtags(MainTag, x ?? defaultValueType);
+        });
+    }
+
+    /// <summary>
+    /// Gives the main tag the subtags its value type has; subtags whose category stays are kept as they are, but the
+    /// limit thresholds and hysteresis take the value type of the main tag (a Float limit is ignored on an Int channel).
+    /// </summary>
+    private static void ApplySubtags(MainTag mainTag, TagValueType valueType)
+    {
+        var newSubtagCats = subtagsForValueType[valueType];
+        TagValueType TypeOf(TagCategory cat) => limitValueCats.Contains(cat) ? valueType : cat.DefaultValueType;
+        mainTag.Subtags.Edit(updater =>
+        {
+            // Snapshot taken before removing, so the loop does not enumerate items it is removing.
+            Subtag[] existed = updater.Items.ToArray();
+            foreach (Subtag s in existed)
+                if (!newSubtagCats.Contains(s.Category) || s.ValueType != TypeOf(s.Category))
+                    updater.Remove(s);
+            foreach (var cat in newSubtagCats)
+            {
+                if (!existed.Any(g => g.Category == cat && g.ValueType == TypeOf(cat)))
+                    updater.AddOrUpdate(new Subtag(mainTag, cat, cat.Label, TypeOf(cat)));
+            }
         });
     }
 
@@ -129,6 +138,8 @@ public class UnitChannel : ITagsOwner, IDisposable, IHaveUpdateTimestamp, ICalcC
     private string _calcError;
     private MainTag _mainTag;
     
+    private static readonly HashSet<TagCategory> limitValueCats =
+        TagCategory.LimitCatsPerLevel.Skip(1).SelectMany(b => new[] { b.Hi, b.Lo, b.Hysteresis }).ToHashSet();
     private static readonly IEnumerable<TagCategory> commonSubtags =
         [TagCategory.Info, TagCategory.Override, TagCategory.Quality, TagCategory.Status, TagCategory.Archive, TagCategory.ChState];
     private static readonly IEnumerable<TagCategory> numberSubtags =
