@@ -1,6 +1,7 @@
 using System.Collections.Concurrent;
 using System.Text.Json;
 using Microsoft.Extensions.Logging;
+using Galvotra.Pseudo;
 using Galvotra.Vk;
 
 namespace Galvotra;
@@ -22,6 +23,22 @@ public sealed partial class Hub
         var model = EnumLikeBase<DeviceModel>.LookupById(rec.ModelId);
         if (model == DeviceModel.Vk)
             return new VkDriver(rec.Id, uri);
+        if (model == DeviceModel.Aggregator)
+        {
+            var aggregator = new AggregatorDriver(rec.Id, uri);
+            aggregator.SetPlugin(new AggregatorPseudoPlugin(aggregator, this));
+            return aggregator;
+        }
+        if (model == DeviceModel.UnitStat)
+        {
+            var unitStat = new UnitStatDriver(rec.Id, uri);
+            unitStat.SetPlugin(new UnitStatPseudoPlugin(unitStat, this));
+            return unitStat;
+        }
+        if (model == DeviceModel.Trend)
+            return new TrendDriver(rec.Id, uri, this);
+        if (model == DeviceModel.InternalTags)
+            return new InternalTagsDriver(rec.Id, uri);
         logger.LogWarning("device {id}: model {model} is not run by this hub", rec.Id, model?.Code ?? rec.ModelId.ToString());
         return null;
     }
@@ -126,5 +143,6 @@ public sealed partial class Hub
         {
             logger.LogError(ex, "{driver}: samples of measurement {id} not stored", driver, e.Result.Request.MeasurementId);
         }
+        OnMeasurementAnswered(e);
     }
 }

@@ -35,11 +35,13 @@ public sealed partial class Hub
         if (StoredTags.TryGetValue(tag.Key, out var stored))
         {
             tag.Id = stored.Id;
-            tag.ConfigLastUpdatedAt = stored.ConfigLastUpdatedAt;
-            tag.DataLastUpdatedAt = stored.DataLastUpdatedAt;
             // What a user may write (settings, limits, flags) is kept across restarts; measured values are not.
             if (tag.Category.IsWriteable && stored.Value is not null)
+            {
                 tag.Value = stored.Value;
+                tag.DataLastUpdatedAt = stored.DataLastUpdatedAt;
+            }
+            tag.ConfigLastUpdatedAt = stored.ConfigLastUpdatedAt;
             if (!tag.SameConfigWith(stored))
                 dataSource.AddOrUpdateTagConfig(tag);
         }

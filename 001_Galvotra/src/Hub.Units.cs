@@ -57,6 +57,7 @@ public sealed partial class Hub : IExpressionTagSource
             BuildCalcOrder();
             foreach (var unit in units.Values)
                 unitWatches.Add(WatchTags(unit));
+            RenewInterests();
         }
         foreach (var channel in order.Concat(cycled))
             changedKeys.Enqueue(channel.MainTag.Key);

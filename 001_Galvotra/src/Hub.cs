@@ -25,6 +25,8 @@ public sealed partial class Hub(IHubDataSource dataSource, ManualResetEventSlim 
         using var stop = new CancellationTokenSource();
         var loops = new[] { FlushLoop(stop.Token), CalcLoop(stop.Token) };
         dataSource.NeedSync += OnNeedSync;
+        if (dataSource is GalvotraNats natsSource)
+            ListenOnNats(natsSource);
         dataSource.Init();
         await Task.Run(wannaExit.Wait);
         logger.LogInformation("hub {node} stopping", AppConfig.NodeGuid);

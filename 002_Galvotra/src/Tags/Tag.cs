@@ -177,6 +177,7 @@ namespace Galvotra.Tags;
         throw new ArgumentException($"Unexpected {value.GetType()} value when tag '{Key}' is {ValueType}", nameof(value));
 
       _value = value;
+      DataLastUpdatedAt = GalvotraTime.Now;
       OnPropertyChanged(nameof(Value));
     }
   }
