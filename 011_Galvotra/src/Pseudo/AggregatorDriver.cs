@@ -10,7 +10,7 @@ public sealed class AggregatorDriver(int deviceId, Uri uri) : DeviceDriver(devic
 
    protected override Task StartConnection(CancellationToken ct = default)
    {
-      State = DriverState.Block;
+      State = Profile is null ? DriverState.Block : DriverState.Running;
       return Task.CompletedTask;
    }
 

@@ -57,7 +57,7 @@ namespace Galvotra.Pseudo
 			foreach (var rule in profile.Inputs)
 			{
 				var parsed = PseudoMapAddr.Parse(rule.DeviceAddr);
-				if (parsed.Dir == PseudoMapDir.From && TryParseUnitLink(parsed.CleanDeviceAddr, out var srcKey))
+				if (parsed.Dir == PseudoDir.In && TryParseUnitLink(parsed.CleanDeviceAddr, out var srcKey))
 					inputsByName[rule.Name] = new InBinding(rule.TagAddr, rule.Category, srcKey);
 			}
 
@@ -88,7 +88,7 @@ namespace Galvotra.Pseudo
 			foreach (var rule in profile.Inputs)
 			{
 				var parsed = PseudoMapAddr.Parse(rule.DeviceAddr);
-				if (parsed.Dir != PseudoMapDir.From) continue;
+				if (parsed.Dir != PseudoDir.In) continue;
 				if (!TryParseUnitLink(parsed.CleanDeviceAddr, out var key)) continue;
 
 				// Several inputs may share one source unit channel; only one interest and
@@ -280,7 +280,7 @@ namespace Galvotra.Pseudo
 							// The level magnitude indexes the output tag's limit list; a positive
 							// level reports that entry's High bound and a negative one its Low
 							// bound, falling back to 0 when unset.
-							var lim = limits[Math.Abs(alarmState)];
+							var lim = limits[Math.Abs(alarmState) - 1];
 							ownLimit = alarmState > 0 ? (float)(lim.High ?? 0f) : (float)(lim.Low ?? 0f);
 						}
 					}
@@ -373,7 +373,7 @@ namespace Galvotra.Pseudo
 			// The delay is looked up only for high alarms; low alarms always use zero delay and
 			// are written at once.
 			var delay =
-				alarm > 0 ? outTag.Limits[Math.Abs(alarm)].TriggerDelay :
+				alarm > 0 ? outTag.Limits[Math.Abs(alarm) - 1].TriggerDelay :
 				TimeSpan.Zero;
 
 			var key = new TagKey(driver.DeviceId, 0, outRule.TagAddr, outRule.Category);
@@ -571,12 +571,12 @@ namespace Galvotra.Pseudo
 			if (!interests.TryGetValue(binding.SourceKey, out var srcCache))
 				return 0;
 
-			// The source tag is keyed with device id 0 and the source unit id.
+			// The source tag is keyed with device id 0, the source unit id and the unit channel's address.
 			var srcTag = srcCache.Lookup(new TagKey(
-				deviceId: 0,
-				unitId: binding.SourceKey.Uid,
-				addr: binding.TagAddr,
-				category: binding.Category
+				DeviceId: 0,
+				Uid: binding.SourceKey.Uid,
+				Addr: $"Ch {binding.SourceKey.No}",
+				Category: binding.Category
 			));
 
 			if (!srcTag.HasValue || srcTag.Value is not MainTag mainTag)

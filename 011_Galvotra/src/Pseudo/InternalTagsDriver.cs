@@ -1,7 +1,6 @@
 using System.ComponentModel.DataAnnotations;
 using System.Text.Json;
 using DynamicData;
-using Galvotra.Collections;
 using Galvotra.Tags;
 
 namespace Galvotra.Pseudo;
@@ -21,7 +20,7 @@ public sealed class InternalTagsDriver(int deviceId, Uri uri) : DeviceDriver(dev
     {
         // No hardware to reach, so the driver reports itself connected at once and never waits on
         // ct.
-        State = DriverState.Connected;
+        State = Profile is null ? DriverState.Connected : DriverState.Running;
         return Task.CompletedTask;
     }
 
@@ -52,13 +51,13 @@ public sealed class InternalTagsDriver(int deviceId, Uri uri) : DeviceDriver(dev
                 foreach (var channel in prof.ChannelMap)
                 {
                     var newTag = new MainTag(
-                        deviceId: DeviceId,
-                        ch: 0,
-                        uint400: channel.TagAddr,
-                        category: channel.Category,
-                        label: channel.Name,
-                        valueType: channel.ValueType,
-                        isSaved: true);
+                        DeviceId,
+                        0,
+                        channel.TagAddr,
+                        channel.Category,
+                        channel.Name,
+                        channel.ValueType,
+                        true);
                     // AddOrUpdate keys by tag, so a channel already present is replaced, not
                     // duplicated.
                     updater.AddOrUpdate(newTag);

@@ -15,27 +15,31 @@ public record PseudoProfile(string ChannelMapId, IReadOnlyList<DeviceChannelMapp
     [JsonIgnore]
     public string ShortInfo => $"каналов: {ChannelsCount}";
 
+    /// <summary>
+    /// The maps and lists below are built on first use, so a profile with duplicates or a bad dir
+    /// deserializes and Validate can report it.
+    /// </summary>
     [JsonIgnore]
-    public IReadOnlyDictionary<string, DeviceChannelMappingRule> ChannelByName { get; } =
-        ChannelMap?.ToDictionary(x => x.Name) ?? new Dictionary<string, DeviceChannelMappingRule>();
+    public IReadOnlyDictionary<string, DeviceChannelMappingRule> ChannelByName =>
+        field ??= ChannelMap?.ToDictionary(x => x.Name) ?? new Dictionary<string, DeviceChannelMappingRule>();
 
     [JsonIgnore]
-    public IReadOnlyDictionary<string, DeviceChannelMappingRule> ChannelByTagAddr { get; } =
-        ChannelMap?.ToDictionary(x => x.TagAddr) ?? new Dictionary<string, DeviceChannelMappingRule>();
+    public IReadOnlyDictionary<string, DeviceChannelMappingRule> ChannelByTagAddr =>
+        field ??= ChannelMap?.ToDictionary(x => x.TagAddr) ?? new Dictionary<string, DeviceChannelMappingRule>();
 
     /// <summary>
     /// A channel with no dir setting counts as an output. Parse only yields In or Out, so each
     /// channel lands in exactly one of Inputs and Outputs.
     /// </summary>
     [JsonIgnore]
-    public IReadOnlyList<DeviceChannelMappingRule> Inputs { get; } =
-        (ChannelMap ?? [])
+    public IReadOnlyList<DeviceChannelMappingRule> Inputs =>
+        field ??= (ChannelMap ?? [])
         .Where(x => PseudoMapAddr.Parse(x.DeviceAddr).Dir == PseudoDir.In)
         .ToArray();
 
     [JsonIgnore]
-    public IReadOnlyList<DeviceChannelMappingRule> Outputs { get; } =
-        (ChannelMap ?? [])
+    public IReadOnlyList<DeviceChannelMappingRule> Outputs =>
+        field ??= (ChannelMap ?? [])
         .Where(x => PseudoMapAddr.Parse(x.DeviceAddr).Dir == PseudoDir.Out)
         .ToArray();
 
@@ -47,9 +51,10 @@ public record PseudoProfile(string ChannelMapId, IReadOnlyList<DeviceChannelMapp
         // An empty map id is an error only when there are channels.
         if (channelMap.Count > 0 && string.IsNullOrWhiteSpace(ChannelMapId))
             results.Add(new ValidationResult("Пустое имя карты каналов", [nameof(ChannelMapId)]));
-        // The names are compared case-sensitively, and the error is reported against ChannelMapId,
-        // not a channel.
-        if (channelMap.Select(x => x.Name).ToHashSet().Count != channelMap.Count)
+        // Names and tag addresses are compared case-sensitively, and the error is reported against
+        // ChannelMapId, not a channel.
+        if (channelMap.Select(x => x.Name).ToHashSet().Count != channelMap.Count
+            || channelMap.Select(x => x.TagAddr).ToHashSet().Count != channelMap.Count)
             results.Add(new ValidationResult("Карта каналов содержит дубликаты", [nameof(ChannelMapId)]));
 
         foreach (var channel in channelMap)

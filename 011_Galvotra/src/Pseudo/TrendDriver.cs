@@ -37,12 +37,11 @@ public sealed class TrendDriver : DeviceDriver, IPseudoDriverHost
     /// </summary>
     protected override Task StartConnection(CancellationToken ct = default)
     {
-        // The driver reports Connected only once a profile has been loaded. Otherwise it stays in
-        // Connecting.
+        // The driver runs only once a profile has been loaded. Otherwise it stays in Connecting.
         State = DriverState.Connecting;
         if (Profile != null)
         {
-            State = DriverState.Connected;
+            State = DriverState.Running;
         }
         return Task.CompletedTask;
     }
@@ -82,7 +81,7 @@ public sealed class TrendDriver : DeviceDriver, IPseudoDriverHost
         {
             NotifyDeviceError(new DeviceError(
                 $"Карта каналов содержит ошибки: {string.Join("; ", validationResults)}.",
-                CanRestartImmediately: false));
+                isCritical: false));
             // A profile that fails validation is not stored, and the existing tags are kept.
             // Callers get null even though the return type is not nullable.
             return null;
@@ -108,7 +107,7 @@ public sealed class TrendDriver : DeviceDriver, IPseudoDriverHost
                         validAddrs.Add(addr);
 
                         var tag = new MainTag(DeviceId, 0, addr, chMapRule.Category,
-                            chMapRule.Name, chMapRule.ValueType, false);
+                            chMapRule.Name, chMapRule.ValueType, true);
 
                         // Trend subtags are attached before AddOrUpdate, so subscribers never see
                         // an output tag without them.

@@ -7,7 +7,6 @@ using System.Reactive.Linq;
 using System.Runtime.CompilerServices;
 using System.Threading;
 using DynamicData;
-using Galvotra.Common;
 using Galvotra.Tags;
 using Galvotra.Trends;
 
@@ -79,6 +78,9 @@ public sealed class TrendPseudoPlugin : IPseudoPlugin, IDisposable
             // A default timestamp is replaced with the current time. Times are stored in UTC so
             // that ordering and window arithmetic compare like with like.
             if (t == default) t = GalvotraTime.UtcNow;
+            // A sample already buffered under the same time is not added again on the next
+            // recompute pass.
+            if (points.Count > 0 && points[^1].T == t) return;
             points.Add((t.ToUniversalTime(), v));
 
             // Only an out-of-order insert triggers the full sort, so in-order appends stay cheap.
@@ -220,12 +222,13 @@ public sealed class TrendPseudoPlugin : IPseudoPlugin, IDisposable
         else if (maxPoints < 0) throw new ArgumentOutOfRangeException(nameof(req), "number of points must be non-negative");
 
         var decimationMode = DecimationMode.Avg;   // либо последнее значение либо среднее
-        const bool useMinMax      = false;
         var minCoverageInStep     = TimeSpan.FromMinutes(5); // сколько данных в шаге попросили бы для уверенного решения
 
         // One step is chosen for the whole request and passed to every channel, so all responses
-        // share the same time grid and report the same step.
+        // share the same time grid and report the same step. ChooseStep gives at least maxPoints
+        // buckets, so coarser steps are taken until the grid fits into maxPoints.
         var step = TrendStepChooser.ChooseStep(tsStart, tsEnd, maxPoints);
+        while (tsEnd.UtcTicks / step.Ticks - tsStart.UtcTicks / step.Ticks + 1 > maxPoints) step *= 10;
         var svc = new TrendDecimationService(dataSource);
 
         foreach (var unitChannelInx in req.UnitChannelNo)
@@ -238,32 +241,32 @@ public sealed class TrendPseudoPlugin : IPseudoPlugin, IDisposable
             var raw = await svc.GetTrendSeriesAsync(
                 uid: req.Uid,
                 unitChannelNo: inx,
-                start: tsStart,  
-                end: tsEnd,
-                maxPoints: maxPoints,
-                stepOverride: step,
+                from: tsStart,  
+                to: tsEnd,
+                targetPointsCnt: maxPoints,
+                step: step,
                 mode: decimationMode,
-                minCoverageInStep: minCoverageInStep,
-                useMinMax: useMinMax,
-                minMaxWindowCount: null,
-                cancellationToken: ct);
+                chunkSize: minCoverageInStep,
+                ct: ct);
 
             foreach (var r in raw)
             {
                 var vs = r.Value; // string
                 // Each thinned value is written into all four value slots, so open, min, max and
-                // close are equal in every record.
-                thinnedArchiveRecords.Add(new ThinnedArchiveRecord(0,r.Uid, r.UnitChannelNo, r.Ts, step, vs, vs, vs, vs, 1));
+                // close are equal in every record; an empty bucket counts no sample.
+                thinnedArchiveRecords.Add(new ThinnedArchiveRecord(0,r.Uid, r.UnitChannelNo, r.Ts, step, vs, vs, vs, vs, vs is null ? 0 : 1));
             }
 
-            var resp = new TrendResponse(
-                    error: null,
-                    uid: req.Uid,
-                    unitChannelNo: inx,
-                    startTs: tsStart.ToUniversalTime(),
-                    endTs: tsEnd.ToUniversalTime(),
-                    step: step,
-                    records: thinnedArchiveRecords);
+            var resp = new TrendResponse
+            {
+                Error = null,
+                Uid = req.Uid,
+                UnitChannelNo = inx,
+                From = tsStart.ToUniversalTime(),
+                To = tsEnd.ToUniversalTime(),
+                Step = step,
+                Data = thinnedArchiveRecords
+            };
 
             yield return resp;
 
@@ -442,9 +445,9 @@ public sealed class TrendPseudoPlugin : IPseudoPlugin, IDisposable
                 WriteOutput(outAddr, outRule, 0f, "Привратники выключены", TagStatus.OutOfService);
                 return;
             }
-            // Only the raw status codes are compared, so two statuses that differ in other
-            // respects still count as Good here.
-            if ((ushort)gateStatus != (ushort)TagStatus.Good)
+            // Only the quality is compared, so two statuses that differ in other respects still
+            // count as Good here.
+            if (gateStatus.Quality != TagQuality.Good)
             {
                 WriteOutput(outAddr, outRule, 0f, $"Привратник {gate}: {gateStatus}", gateStatus);
                 return;

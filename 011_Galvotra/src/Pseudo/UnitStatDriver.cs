@@ -2,8 +2,6 @@ using DynamicData;
 using System.Text.Json;
 using Galvotra.Tags;
 
-using static Galvotra.Common.Services.Text.JSONLocalization;
-
 namespace Galvotra.Pseudo;
 
 public sealed class UnitStatDriver : DeviceDriver, IPseudoDriverHost {
@@ -24,7 +22,7 @@ public sealed class UnitStatDriver : DeviceDriver, IPseudoDriverHost {
     /// No real link exists; the driver reports Connected at once.
     /// </summary>
     protected override Task StartConnection(CancellationToken ct = default) {
-        State = DriverState.Connected; 
+        State = Profile is null ? DriverState.Connected : DriverState.Running;
         return Task.CompletedTask;
     }
 
@@ -59,12 +57,12 @@ public sealed class UnitStatDriver : DeviceDriver, IPseudoDriverHost {
 
                 foreach(var ch in profile.ChannelMap) {
                     MainTag maintag = new MainTag(
-                        deviceId: DeviceId,
-                        shift: 0,
-                        addr: ch.TagAddr,
-                        category: ch.Category,
-                        name: ch.Name,
-                        dataType: ch.ValueType,
+                        DeviceId,
+                        0,
+                        ch.TagAddr,
+                        ch.Category,
+                        ch.Name,
+                        ch.ValueType,
                         true);
 
                     var mapAddr = PseudoMapAddr.Parse(ch.DeviceAddr);
@@ -98,6 +96,10 @@ public sealed class UnitStatDriver : DeviceDriver, IPseudoDriverHost {
         plugin?.OnProfileUpdated(profile);
 
         return profile;
+    }
+
+    public void SetPlugin(IPseudoPlugin newPlugin) {
+        plugin = newPlugin;
     }
 
     // ============================================================

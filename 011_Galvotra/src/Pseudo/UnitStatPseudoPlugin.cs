@@ -47,7 +47,7 @@ namespace Galvotra.Pseudo
             foreach (var rule in profile.Inputs)
             {
                 var addr = PseudoMapAddr.Parse(rule.DeviceAddr);
-                if (addr.Dir != MapDir.In)
+                if (addr.Dir != PseudoDir.In)
                 {
                     continue;
                 }
@@ -89,7 +89,7 @@ namespace Galvotra.Pseudo
             foreach (var rule in profile.Inputs)
             {
                 var addr = PseudoMapAddr.Parse(rule.DeviceAddr);
-                if (addr.Dir != MapDir.In)
+                if (addr.Dir != PseudoDir.In)
                 {
                     continue;
                 }
@@ -292,9 +292,15 @@ namespace Galvotra.Pseudo
             int h1Count = samples.Count(s => s.State == AggrState.LimitH1);
             int h2Count = samples.Count(s => s.State == AggrState.LimitH2);
 
-            AggrState state = op == AggrOp.And
-                ? GetStateEq(channelsCount, l1Count, h1Count, l2Count, h2Count)
-                : GetStateGt(channelsCount, l1Count, h1Count, l2Count, h2Count);
+            AggrState state = op switch
+            {
+                AggrOp.And    => GetStateEq(channelsCount, l1Count, h1Count, l2Count, h2Count),
+                AggrOp.Single => GetStateEq(1, l1Count, h1Count, l2Count, h2Count),
+                AggrOp.Any2   => GetStateGt(2, l1Count, h1Count, l2Count, h2Count),
+                AggrOp.Any3   => GetStateGt(3, l1Count, h1Count, l2Count, h2Count),
+                AggrOp.AnyN   => GetStateGt(Math.Max(1, nFromMax), l1Count, h1Count, l2Count, h2Count),
+                _             => GetStateGt(1, l1Count, h1Count, l2Count, h2Count),
+            };
 
             // The unit counts as running only when the combined state is an emergency band (L2 or
             // H2). A warning band yields false and clears the info text.
@@ -346,14 +352,14 @@ namespace Galvotra.Pseudo
                     continue;
                 }
 
-                // A rising edge counts one start, in the month of the current UTC time, and resets
+                // A rising edge counts one start, in the current local month, and resets
                 // the baseline so it is taken again after this start's run-up.
                 if (stObj.IsRunning == true && stObj.WasRunning == false)
                 {
                     stObj.WasRunning = true;
                     stObj.LastStartUtc = nowUtc;
                     stObj.StartsTotal++;
-                    stObj.StartsByMonth[nowUtc.Month - 1]++;
+                    stObj.StartsByMonth[GalvotraTime.Now.Month - 1]++;
 
                     stObj.BaseCaptured = false;
                     stObj.BaseValuesJson = null;
@@ -402,7 +408,7 @@ namespace Galvotra.Pseudo
 
                 // Hours, starts and monthly stats are republished every tick, whether the unit is
                 // running or not.
-                float hours = stObj.TotalSeconds / 3600f;
+                float hours = (float)(stObj.TotalSeconds / 3600);
 
                 driver.TrySetSubtagValue(outRule.TagAddr, outRule.Category, TagCategory.WorkHours, hours);
                 driver.TrySetSubtagValue(outRule.TagAddr, outRule.Category, TagCategory.WorkStarts, stObj.StartsTotal);
@@ -527,7 +533,7 @@ namespace Galvotra.Pseudo
                 }
             }
 
-            key = new UnitChannelKey(UnitId: uid, Chan: ch);
+            key = new UnitChannelKey(uid, ch);
             return uid > 0 && ch > 0;
         }
 
@@ -831,8 +837,8 @@ namespace Galvotra.Pseudo
         }
 
         /// <summary>
-        /// The high bands are checked before the low ones, and emergency before warning. Every
-        /// counted sample must fall in a band for it to win. For example, with 3 samples where 2
+        /// The high bands are checked before the low ones, and emergency before warning. At least
+        /// nChannels samples must fall in a band for it to win. For example, with nChannels 3 where 2
         /// are H2 and 1 is H1, H2 (2) &lt; 3 but H1+H2 (3) &gt;= 3, so the result is LimitH1.
         /// </summary>
         private static AggrState GetStateGt(int nChannels, int l1Count, int h1Count, int l2Count, int h2Count)
@@ -1007,7 +1013,7 @@ namespace Galvotra.Pseudo
 
             public DateTimeOffset? LastStartUtc;
 
-            public float TotalSeconds;
+            public double TotalSeconds;
             public int StartsTotal;
 
             public double RunUpSeconds;
@@ -1028,7 +1034,7 @@ namespace Galvotra.Pseudo
                     list.Add(new
                     {
                         month   = i + 1,
-                        hours   = SecondsByMonth[i] / 3600f,
+                        hours   = SecondsByMonth[i] / 3600,
                         starts  = StartsByMonth[i]
                     });
                 }
@@ -1036,7 +1042,7 @@ namespace Galvotra.Pseudo
                 return JsonSerializer.Serialize(list);
             }
             public readonly int[] StartsByMonth   = new int[12];
-            public readonly float[] SecondsByMonth = new float[12];
+            public readonly double[] SecondsByMonth = new double[12];
 
             public List<string> InputNames = new List<string>();
         }

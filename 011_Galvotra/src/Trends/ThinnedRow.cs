@@ -150,15 +150,7 @@ public sealed class TrendDecimationService(Galvotra.Tags.IServerDataSource dataS
          if (acc.Count == 0) continue;
          
          var value = Pick(acc, mode);
-         list.Add(new ArchiveRecord
-         {
-            Id = 0,
-            Uid = uid,
-            UnitChannelNo = unitChannelNo,
-            Ts = dt,
-            Value = value.ToString("G17", CultureInfo.InvariantCulture),
-            Quality = acc.FirstQuality
-         });
+         list.Add(new ArchiveRecord(0, uid, unitChannelNo, dt, value.ToString("G17", CultureInfo.InvariantCulture), acc.FirstQuality));
       }
       
       return list;
@@ -207,28 +199,13 @@ public sealed class TrendDecimationService(Galvotra.Tags.IServerDataSource dataS
          if (hasData)
          {
             var value = Pick(acc!, mode);
-            list.Add(new ArchiveRecord
-            {
-               Id            = 0, // "synthetic" line
-               Uid           = uid,
-               UnitChannelNo = unitChannelNo,
-               Ts            = cur,
-               Value         = value.ToString("G17", CultureInfo.InvariantCulture),
-               Quality       = acc.FirstQuality
-            });
+            // Id 0: "synthetic" line
+            list.Add(new ArchiveRecord(0, uid, unitChannelNo, cur, value.ToString("G17", CultureInfo.InvariantCulture), acc.FirstQuality));
          }
          else
          {
             // GAP-бакет: Quality = -1, Value = null
-            list.Add(new ArchiveRecord
-            {
-               Id            = 0,
-               Uid           = uid,
-               UnitChannelNo = unitChannelNo,
-               Ts            = cur,
-               Value         = null,
-               Quality       = -1
-            });
+            list.Add(new ArchiveRecord(0, uid, unitChannelNo, cur, null, -1));
          }
       }
 
@@ -332,7 +309,7 @@ public sealed class TrendDecimationService(Galvotra.Tags.IServerDataSource dataS
             if (!TryParseDouble(r.Value, out var v)) continue;
 
             var ts = r.Ts;
-            var baseTs = new DateTimeOffset(ts.Ticks / step.Ticks * step.Ticks, TimeSpan.Zero);
+            var baseTs = new DateTimeOffset(ts.UtcTicks / step.Ticks * step.Ticks, TimeSpan.Zero);
 
             if (!buckets.TryGetValue(baseTs, out var acc))
             {
