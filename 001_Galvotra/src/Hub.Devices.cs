@@ -1,6 +1,7 @@
 using System.Collections.Concurrent;
 using System.Text.Json;
 using Microsoft.Extensions.Logging;
+using Galvotra.Modbus;
 using Galvotra.Pseudo;
 using Galvotra.Vk;
 
@@ -23,6 +24,10 @@ public sealed partial class Hub
         var model = EnumLikeBase<DeviceModel>.LookupById(rec.ModelId);
         if (model == DeviceModel.Vk)
             return new VkDriver(rec.Id, uri);
+        if (model == DeviceModel.Modbus)
+            return new MbDriver(rec.Id, uri);
+        if (model == DeviceModel.ModbusSrv)
+            return new MbServerDriver(rec.Id, uri, this);
         if (model == DeviceModel.Aggregator)
         {
             var aggregator = new AggregatorDriver(rec.Id, uri);

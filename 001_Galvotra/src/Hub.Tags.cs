@@ -50,6 +50,7 @@ public sealed partial class Hub
             dataSource.AddOrUpdateTagConfig(tag);
         }
         tag.PropertyChanged += OnTagPropertyChanged;
+        tag.ValueUpdatedByUser += OnTagWrittenByUser;
         if (tag.Value is not null)
             changedTags[tag] = 0;
         OnTagChanged(tag);
@@ -58,6 +59,7 @@ public sealed partial class Hub
     private void ForgetTag(Tag tag)
     {
         tag.PropertyChanged -= OnTagPropertyChanged;
+        tag.ValueUpdatedByUser -= OnTagWrittenByUser;
         tagIndex.TryRemove(new KeyValuePair<TagKey, Tag>(tag.Key, tag));
     }
 
@@ -67,6 +69,13 @@ public sealed partial class Hub
             return;
         changedTags[tag] = 0;
         OnTagChanged(tag);
+    }
+
+    /// <summary>A value a user wrote into a tag of a plugin device goes on to the device.</summary>
+    private void OnTagWrittenByUser(object? sender, EventArgs e)
+    {
+        if (sender is Tag tag && GetDriver(tag.DeviceId) is PluginDriver plugin && !plugin.WriteTag(tag.Addr, tag.Value))
+            logger.LogWarning("{driver}: tag {tag} has no channel to write to", plugin, tag.FullAddr);
     }
 
     /// <summary>Writes the changed values, then archives the main tags whose archive flag is on.</summary>

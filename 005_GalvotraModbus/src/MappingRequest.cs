@@ -1,5 +1,3 @@
-using Galvotra.Abstractions;
-
 namespace Galvotra.Modbus;
 
 /// <summary>

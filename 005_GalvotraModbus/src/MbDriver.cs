@@ -1,6 +1,5 @@
 using DynamicData;
 using Microsoft.Extensions.Logging;
-using Galvotra.Hub.Plugin;
 using Galvotra.Tags;
 using System.Collections.Generic;
 using System.ComponentModel.DataAnnotations;

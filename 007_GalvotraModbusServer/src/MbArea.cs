@@ -1,6 +1,5 @@
 using System.Net.Sockets;
 using Microsoft.Extensions.Logging.Abstractions;
-using Galvotra.Hub.Plugin;
 using Galvotra.Modbus;
 
 namespace Galvotra.Modbus.Server;

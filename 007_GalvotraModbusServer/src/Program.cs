@@ -1,5 +1,4 @@
 using System.Net.Sockets;
-using Galvotra.Hub.Plugin;
 
 namespace Galvotra.Modbus.Server;
 

@@ -176,12 +176,12 @@ public sealed class GalvotraModbusMaster : IAsyncDisposable
     static Parity ParseParity(string p) => Enum.TryParse<Parity>(p, true, out var v) ? v : Parity.None;
     static StopBits ParseStopBits(string s) => Enum.TryParse<StopBits>(s, true, out var v) ? v : StopBits.One;
 
-    // Address normalization (1-based legacy → 0-based PDU)
-    // Coils:            1..9999    -> 0..9998
+    // Address normalization (1-based legacy → 0-based PDU); lower numbers are PDU addresses already
+    // Coils:            no legacy prefix tells them apart, so always PDU addresses
     // Discrete Inputs:  10001..    -> 0..
     // Input Registers:  30001..    -> 0..
     // Holding Regs:     40001..    -> 0..
-    static ushort NormalizeCoil(uint a) => (a is >= 1 and < 100_000) ? (ushort)(a - 1) : (ushort)a;
+    static ushort NormalizeCoil(uint a) => (ushort)a;
     /// <summary>
     /// Ranges 10001..99999 and 100001..999999 are offset to 0-based; anything else passes through
     /// unchanged as a raw PDU address, e.g. 10005 -&gt; 4, 100005 -&gt; 4, 7 -&gt; 7.

@@ -54,6 +54,8 @@ internal class MbClientPlugin : PluginBase
         var nodeIds = request.NodeIds ?? [];
         Console.Error.WriteLine("SUBSCRIBING TO: " + string.Join(", ", nodeIds));
         device.Subscribe(nodeIds);
+        subscriptions.Clear();
+        subscriptions.UnionWith(nodeIds.Select(MbAddr.Parse));
         Console.Error.WriteLine("OkoKOk");
         return new PluginOkMessage();
     }    

@@ -21,12 +21,10 @@ internal static class Program
 
         try
         {
-            var settings = new MbClientSettings();
+            var settings = new MbClientSettings { EndpointUrl = args[0] };
             var device = new SdkDeviceAdapter();
         
-            // args[0] is known to be present here, so the settings endpoint is never used for the
-            // connection.
-            await device.ConnectAsync(args.Length > 0 ? new Uri(args[0]) : new Uri(settings.EndpointUrl));
+            await device.ConnectAsync(new Uri(settings.EndpointUrl));
         
                     
             await new MbClientPlugin(settings, device).Run();
