@@ -20,6 +20,7 @@ public sealed partial class Hub : IExpressionTagSource
     private Dictionary<TagKey, List<UnitChannel>> consumers = [];
     private List<UnitChannel> order = [];
     private HashSet<UnitChannel> cycled = [];
+    private volatile bool calcAll;
 
     private void SyncUnits(IEnumerable<UnitRecord> unitRecords, IEnumerable<UnitChannelRecord> channelRecords)
     {
@@ -59,8 +60,7 @@ public sealed partial class Hub : IExpressionTagSource
                 unitWatches.Add(WatchTags(unit));
             RenewInterests();
         }
-        foreach (var channel in order.Concat(cycled))
-            changedKeys.Enqueue(channel.MainTag.Key);
+        calcAll = true;
         calcSignal.Release();
     }
 
@@ -127,7 +127,8 @@ public sealed partial class Hub : IExpressionTagSource
     /// </summary>
     private void CalcPass()
     {
-        var dirty = new HashSet<UnitChannel>();
+        var dirty = calcAll ? order.Concat(cycled).ToHashSet() : [];
+        calcAll = false;
         void Collect(bool fromCycle)
         {
             while (changedKeys.TryDequeue(out var key))

@@ -17,7 +17,7 @@ namespace Galvotra.Nats;
 /// Implementación por NATS de Diagnostics. Modelo "master-slave".
 /// </summary>
 public class GalvotraNats : IHubDataSource, IDiagnosticHistoryDataSource, IDiagnosticRunDataSource, IDiagnosticRunQueryDataSource,
-    IDiagnosticRunCleanupDataSource, IDiagnosisParameterDataSource, IDiagnosisParameterImportDataSource
+    IDiagnosticRunCleanupDataSource, IDiagnosisParameterDataSource, IDiagnosisParameterImportDataSource, IAsyncDisposable
 {
     private static readonly ILogger logger = AppConfig.GetLogger<GalvotraNats>();
     private readonly string ownTopic;
@@ -44,6 +44,7 @@ public class GalvotraNats : IHubDataSource, IDiagnosticHistoryDataSource, IDiagn
 
     private TimeSpan requestTimeout = TimeSpan.FromSeconds(15);
     private readonly ManualResetEventSlim connectedEvt = new(false);
+    private INatsSub<ApiCommand>? subIncoming;
 
     public event EventHandler? NeedSync;
 
@@ -73,7 +74,7 @@ public class GalvotraNats : IHubDataSource, IDiagnosticHistoryDataSource, IDiagn
     public async ValueTask DisposeAsync()
     {
         this.threadShutdownSource.Cancel();
-        this.threadShutdownSource.Dispose();
+        this.threadAwakeEvt.Set();
     }
 
     /// <summary>
@@ -147,7 +148,7 @@ public class GalvotraNats : IHubDataSource, IDiagnosticHistoryDataSource, IDiagn
                     var delta = now - self.LastAnnounceWasAt;
                     if (delta < pingInterval)
                     {
-                        await Task.Delay(delta, self.threadShutdownSource.Token);
+                        await Task.Delay(pingInterval - delta, self.threadShutdownSource.Token);
                         continue;
                     }
                     var me = new Announce(AppConfig.NodeGuid.ToString("D"));
@@ -229,6 +230,7 @@ public class GalvotraNats : IHubDataSource, IDiagnosticHistoryDataSource, IDiagn
         finally
         {
             await connectedWaiter;
+            await conn.DisposeAsync();
         }
     }
 
@@ -240,7 +242,9 @@ public class GalvotraNats : IHubDataSource, IDiagnosticHistoryDataSource, IDiagn
 
         receivedApiResponse = false;
 
-        var subIncoming = await conn.SubscribeCoreAsync<ApiCommand>(ownTopic, serializer: serializer, cancellationToken: threadShutdownSource.Token);
+        // NATS.Net renews the subscription of the last connection itself; it is dropped so commands are not handled twice.
+        if (this.subIncoming != null) await this.subIncoming.DisposeAsync();
+        var subIncoming = this.subIncoming = await conn.SubscribeCoreAsync<ApiCommand>(ownTopic, serializer: serializer, cancellationToken: threadShutdownSource.Token);
         var me = new Announce(AppConfig.NodeGuid.ToString("D"));
         try
         {
@@ -511,11 +515,13 @@ public class GalvotraNats : IHubDataSource, IDiagnosticHistoryDataSource, IDiagn
             catch (JsonException e)
             {
                 logger.LogWarning(e, "failed to parse '{method}' message", method);
+                x.Bouncer?.ReplyError($"failed to parse '{method}' message: {e.Message}");
                 return;
             }
             if (request == null)
             {
                 logger.LogWarning("got null request upon deserialization of '{method}': {json}", method, x.RequestJson.ToJsonString());
+                x.Bouncer?.ReplyError($"null request for '{method}'");
                 return;
             }
             if (validationCtxObj != null && request is IValidatableObject wrValidatable)
@@ -527,6 +533,7 @@ public class GalvotraNats : IHubDataSource, IDiagnosticHistoryDataSource, IDiagn
                     List<object?> lArgs = [typeof(RequestT).FullName];
                     lArgs.AddRange(result);
                     logger.LogWarning("incoming {type} request failed validation: {errors}", lArgs.ToArray());
+                    x.Bouncer?.ReplyError(string.Join("; ", result.Select(r => r.ErrorMessage)));
                     return;
                 }
             }
@@ -1139,6 +1146,7 @@ public class GalvotraNats : IHubDataSource, IDiagnosticHistoryDataSource, IDiagn
         {
             if (tagDict.Remove(row.Id, out var tag))
             {
+                tag.Value = row.Value == null ? null : tag.ValueType.ConvertFromString(row.Value);
                 tag.DataLastUpdatedAt = row.LastUpdatedAt;
             }
         }

@@ -14,7 +14,7 @@ public record CommandRequest(ushort Mode, byte ChannelNo, CommandCode CommandCod
 
     public uint RequestId { get; set; } = RequestId;
 
-    /// <summary>What the command was sent for: a samples request or the uploaded profile.</summary>
+    /// <summary>What the command was sent for: a samples request, or the profile text to upload.</summary>
     public object? Context { get; init; }
 
     public CommandRequest(object? context, ushort mode, byte channelNo, CommandCode code, uint requestId,

@@ -43,7 +43,7 @@ public class VkDriver : TcpDeviceDriver
         Started += VkDriver_Started;
         DeviceStateChanged += VkDriver_DeviceStateChanged;
         tags.AddOrUpdate(TemprTag = new MainTag(deviceId, 0, TagCategory.Tempr, true));
-        tags.AddOrUpdate(ReadRateASVTag = new MainTag(deviceId, 0, TagCategory.ReadRateASV) { Value = DataRequestInterval});
+        tags.AddOrUpdate(ReadRateASVTag = DataRequestIntervalTag);
         tags.AddOrUpdate(RqTimeoutTag = new MainTag(deviceId, 0, TagCategory.RqTimeout));
         tags.AddOrUpdate(MinChannelsTag = new MainTag(deviceId, 0, TagCategory.MinChannels));
         tags.AddOrUpdate(MaxDevTag = new MainTag(deviceId, 0, TagCategory.MaxDev));
@@ -63,11 +63,12 @@ public class VkDriver : TcpDeviceDriver
 
     private void VkDriver_Started(object? sender, EventArgs e)
     {
-        // Commands queued while the driver was not Started are sent in their original order.
-        // SendCommand throws if an upload is still pending.
+        // Commands queued while the driver was not Started are sent in their original order, up to
+        // a profile upload; the rest wait behind it.
+        _ = WatchRms(GalvotraStream!);
         lock (pendingCommandsLock)
         {
-            while (pendingCommands.TryDequeue(out var cmd))
+            while (profileToUpload is null && pendingCommands.TryDequeue(out var cmd))
             {
                 SendCommand(cmd);
             }
@@ -127,12 +128,10 @@ public class VkDriver : TcpDeviceDriver
             BinaryPrimitives.WriteUInt32BigEndian(bytes, crc);
             crc2 = BinaryPrimitives.ReadUInt32LittleEndian(bytes);
         }
-        var cmd = new CommandRequest(VkProfile, 0, 0, CommandCode.ConfigChange, 0, 0, length, crc2);
-        // The profile bytes are stored after the command, so SendOrQueueCommand does not queue
-        // this command behind its own upload. Once profileToUpload is set, later commands wait in
-        // pendingCommands.
+        // The command carries the profile bytes; SendCommand sets profileToUpload when it sends it,
+        // and later commands then wait in pendingCommands.
+        var cmd = new CommandRequest(p, 0, 0, CommandCode.ConfigChange, 0, 0, length, crc2);
         SendOrQueueCommand(cmd);
-        profileToUpload = p;
 
         if(Profile is not null)
         {
@@ -313,6 +312,7 @@ public class VkDriver : TcpDeviceDriver
     [Log(true)]
     private void HandleDeviceRms(CommandResponse response)
     {
+        lastRmsReply = GalvotraTime.Now;
         if (Profile is null)
             throw new InvalidOperationException("Профиль должен быть получен до остального общения с ВК");
         RmsResponse rms = VkRmsParser.Parse(response.Payload.Span, Profile.Version);
@@ -480,7 +480,7 @@ public class VkDriver : TcpDeviceDriver
                 }
             }
         }
-        logger.LogError("Unexpected channel signal response: F1={request.F1} 1={request.F2} F3={request.F3} F4={request.F4}", request.F1, request.F2, request.F3, request.F4);
+        logger.LogError("Unexpected channel signal response: F1={request.F1} F2={request.F2} F3={request.F3} F4={request.F4}", request.F1, request.F2, request.F3, request.F4);
     }
 
     [LogDebug()]
@@ -521,7 +521,7 @@ public class VkDriver : TcpDeviceDriver
                 return;
             }
         }
-        logger.LogError("Unexpected channel spectrum response: F1={request.F1} 1={request.F2} F3={request.F3} F4={request.F4}", request.F1, request.F2, request.F3, request.F4);
+        logger.LogError("Unexpected channel spectrum response: F1={request.F1} F2={request.F2} F3={request.F3} F4={request.F4}", request.F1, request.F2, request.F3, request.F4);
     }
 
     [LogDebug()]
@@ -589,7 +589,50 @@ public class VkDriver : TcpDeviceDriver
         if (AppConfig.Verbose)
             logger.LogInformation("Sending {cmd}", cmd);
         var req = new VkRequest(cmd, timeout: TimeSpan.FromSeconds(10));
+        if (cmd.Context is byte[] upload)
+            profileToUpload = upload;
         GalvotraStream!.QueueOutput(req);
+        _ = WaitForReply(cmd, req, GalvotraStream);
+    }
+
+    // Resends an unanswered command up to its retry count, then drops and reports it; the Breaking
+    // policy also restarts the connection.
+    private async Task WaitForReply(CommandRequest cmd, VkRequest req, IGalvotraStream stream)
+    {
+        for (var sent = 0; ; sent++)
+        {
+            await Task.Delay(req.Timeout);
+            if (!sentCommands.TryGetValue(cmd.RequestId, out var c) || !ReferenceEquals(c, cmd))
+                return;
+            if (stream != GalvotraStream || sent >= req.SendRetryCount)
+                break;
+            stream.QueueOutput(req);
+        }
+        sentCommands.TryRemove(cmd.RequestId, out _);
+        if (stream != GalvotraStream)
+            return;
+        NotifyDeviceError(new VkError(CommandErrorCode.CommandTimeout, cmd));
+        if (req.DisconnectPolicy == DeviceRequestDisconnectPolicy.Breaking)
+            Kick();
+    }
+
+    private DateTimeOffset lastRmsReply;
+
+    // The RMS poll's timeout: a session whose polls stay unanswered longer is restarted.
+    private async Task WatchRms(IGalvotraStream stream)
+    {
+        lastRmsReply = GalvotraTime.Now;
+        while (stream == GalvotraStream)
+        {
+            var timeout = stream.RegularRequest.Timeout + stream.RegularRequestInterval;
+            await Task.Delay(timeout);
+            if (stream == GalvotraStream && GalvotraTime.Now - lastRmsReply > timeout)
+            {
+                NotifyDeviceError(new VkError(CommandErrorCode.CommandTimeout, new CommandRequest(0, 0, CommandCode.Rms, RMS_REQUEST_ID)));
+                Kick();
+                return;
+            }
+        }
     }
 
     protected override void RequestProfile()

@@ -123,8 +123,9 @@ public static class VkRmsParser
         };
 
         // The overall value read from the buffer is not the first value here; that slot gets rms /
-        // 2√2, e.g. rms 2.828427 gives 1.
-        var result = new ChannelRms( status, rms / shiftFactor, rms, controlledMainValue, safetyLevel, controlledOverallValue, controlledDirectMainValue, controlledInverseMainValue, dcComponent, frequency );
+        // 2√2, e.g. rms 2.828427 gives 1. The DC component is the sensor voltage, the frequency the
+        // rotation frequency.
+        var result = new ChannelRms( status, rms / shiftFactor, rms, controlledMainValue, safetyLevel, SpeedLf: controlledOverallValue, Voltage: dcComponent, Fo: frequency );
 
         return result;
     }
