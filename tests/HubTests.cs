@@ -95,6 +95,53 @@ public sealed class HubTests : IDisposable
         Assert.Equal(0L, Eventually(() => alarm.Value, v => Equals(v, 0L)));
     }
 
+    long Request(string body) => testDb.Scalar<long>("""
+        INSERT INTO "cmdRequest" (sent, expires, "senderApp", "senderNode", "receiverApp", request)
+        VALUES (now(), now() + interval '1 minute', 'Test', $1, 'Hub', $2::jsonb) RETURNING id
+        """, Guid.NewGuid(), body);
+
+    /// <summary>The final answer to a request: "progress|progressText|response".</summary>
+    string Answer(long requestId) => Eventually(() => testDb.Scalar<object>("""
+        SELECT coalesce(max(progress || '|' || coalesce("progressText", '') || '|' || coalesce(response::text, '')), '')
+        FROM "cmdResponse" WHERE "requestId" = $1 AND finished IS NOT NULL
+        """, requestId).ToString()!, a => a.StartsWith("100|"));
+
+    [Fact]
+    public void RequestsInTheTableAreRoutedAndAnswered()
+    {
+        var hub = Start();
+        var input = Input(hub);
+        long write = Request($$$"""{"tagWriteRequest":{"tagAddr":"Dev {{{deviceId}}} Cmd MapAddr \"u1\"","value":"4.5"}}""");
+        Assert.StartsWith("100||", Answer(write));
+        Assert.Equal(4.5f, input.Value);
+
+        Assert.Equal("100|unknown device 999|", Answer(Request("""{"rmsRequest":{"deviceId":999}}""")));
+        Assert.Contains("read-only", Answer(Request($$$"""{"tagWriteRequest":{"tagAddr":"Dev {{{deviceId}}} Conn","value":"true"}}""")));
+        Assert.Contains("unknown tag", Answer(Request($$$"""{"tagWriteRequest":{"tagAddr":"Dev {{{deviceId}}} Cmd MapAddr \"u9\"","value":"1"}}""")));
+        long expired = testDb.Scalar<long>("""
+            INSERT INTO "cmdRequest" (sent, expires, "senderApp", "senderNode", "receiverApp", request)
+            VALUES (now(), now() - interval '1 minute', 'Test', $1, 'Hub', '{"rmsRequest":{"deviceId":1}}') RETURNING id
+            """, Guid.NewGuid());
+        Assert.Equal("100|request expired|", Answer(expired));
+    }
+
+    [Fact]
+    public void RmsAndMeasurementOfAVkDeviceAreAnswered()
+    {
+        using var device = new VkDevice.VkController();
+        int vk = testDb.Scalar<int>("""INSERT INTO device (uri, "modelId", "handledBy") VALUES ($1, 1, $2) RETURNING id""",
+            $"vk://127.0.0.1:{device.Port}", Node);
+        var hub = Start();
+        Eventually(() => hub.GetDriver(vk)?.LastRms, r => r is not null);
+
+        Assert.Contains("channelRms", Answer(Request($$$"""{"rmsRequest":{"deviceId":{{{vk}}}}}""")));
+        long measurement = Request($$$"""
+            {"measurementRequest":{"samplesRequests":[{"deviceId":{{{vk}}},"deviceChannelNo":1,"acsType":"Spectrum","acsId":1}]}}
+            """);
+        Assert.StartsWith("100|", Answer(measurement));
+        Assert.Equal(1L, testDb.Scalar<long>("""SELECT count(*) FROM "measurementSamples" WHERE "deviceId" = $1""", vk));
+    }
+
     public void Dispose()
     {
         wannaExit.Set();

@@ -15,25 +15,38 @@ public sealed class TestDb : IDisposable
 
     public string Name { get; } = "galvotra_t_" + Guid.NewGuid().ToString("N")[..12];
 
+    private static readonly Lazy<bool> migrationsPlaced = new(PlaceMigrations);
+
     public TestDb()
     {
-        PlaceMigrations();
+        _ = migrationsPlaced.Value;
         using var conn = Connect("postgres");
         using var cmd = new NpgsqlCommand($"CREATE DATABASE {Name}", conn);
         cmd.ExecuteNonQuery();
     }
 
-    /// <summary>The migrations are looked for beside the process, which here is the dotnet host: copy them there.</summary>
-    private static void PlaceMigrations()
+    /// <summary>
+    /// The migrations are looked for beside the process, which here is the dotnet host: copy them there, each
+    /// through a rename, so that other test processes read whole files.
+    /// </summary>
+    private static bool PlaceMigrations()
     {
         var target = AppConfig.GetMigrationsDirectory();
         var source = Path.Combine(AppContext.BaseDirectory,
             Path.GetRelativePath(Path.GetDirectoryName(Environment.ProcessPath)!, target));
         if (Path.GetFullPath(source) == Path.GetFullPath(target))
-            return;
+            return true;
         Directory.CreateDirectory(target);
         foreach (var file in Directory.GetFiles(source, "*.sql"))
-            File.Copy(file, Path.Combine(target, Path.GetFileName(file)), true);
+        {
+            var dest = Path.Combine(target, Path.GetFileName(file));
+            if (File.Exists(dest) && File.ReadAllText(dest) == File.ReadAllText(file))
+                continue;
+            var temp = $"{dest}.{Guid.NewGuid():N}";
+            File.Copy(file, temp);
+            File.Move(temp, dest, true);
+        }
+        return true;
     }
 
     public NpgsqlConnection Connect(string? dbname = null)

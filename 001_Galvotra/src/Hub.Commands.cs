@@ -1,5 +1,6 @@
 using System.Collections.Concurrent;
 using Microsoft.Extensions.Logging;
+using Galvotra.Db;
 using Galvotra.Nats;
 using Galvotra.Pseudo;
 using Galvotra.Tags;
@@ -13,6 +14,24 @@ namespace Galvotra;
 public sealed partial class Hub
 {
     private readonly ConcurrentDictionary<long, (MeasurementRecord Record, ICmdBouncer Bouncer, int Total, int Done)> measurements = new();
+
+    /// <summary>New rows of the request table are announced on its NOTIFY channel.</summary>
+    private IDisposable ListenOnDatabase(Database db) => db.Listen("cmdRequest").Subscribe(_ => PickUpRequests(db));
+
+    /// <summary>Claims the pending requests for this node (or any node) and answers them.</summary>
+    private void PickUpRequests(Database db)
+    {
+        try
+        {
+            foreach (var request in db.GetPendingCmdRequests())
+                if (db.CreateResponse(request, out _))
+                    HandleRequest(request.Request, request.Expires, new DbBouncer(db, request.Id));
+        }
+        catch (Exception ex)
+        {
+            logger.LogError(ex, "picking up command requests failed");
+        }
+    }
 
     private void ListenOnNats(GalvotraNats nats)
     {

@@ -1,7 +1,9 @@
 using System.Collections.Concurrent;
 using System.Text.Json;
 using Microsoft.Extensions.Logging;
+using Galvotra.Icp;
 using Galvotra.Modbus;
+using Galvotra.Opc;
 using Galvotra.Pseudo;
 using Galvotra.Vk;
 
@@ -24,10 +26,16 @@ public sealed partial class Hub
         var model = EnumLikeBase<DeviceModel>.LookupById(rec.ModelId);
         if (model == DeviceModel.Vk)
             return new VkDriver(rec.Id, uri);
+        if (model == DeviceModel.I7017)
+            return new IcpDriver(rec.Id, uri);
         if (model == DeviceModel.Modbus)
             return new MbDriver(rec.Id, uri);
         if (model == DeviceModel.ModbusSrv)
             return new MbServerDriver(rec.Id, uri, this);
+        if (model == DeviceModel.OpcUa)
+            return new OpcUaDriver(rec.Id, uri);
+        if (model == DeviceModel.OpcUaSrv)
+            return new OpcUaServerDriver(rec.Id, uri, this);
         if (model == DeviceModel.Aggregator)
         {
             var aggregator = new AggregatorDriver(rec.Id, uri);

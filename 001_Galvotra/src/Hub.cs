@@ -1,5 +1,6 @@
 using System.Runtime.InteropServices;
 using Microsoft.Extensions.Logging;
+using Galvotra.Db;
 using Galvotra.Nats;
 using Galvotra.Tags;
 
@@ -27,6 +28,7 @@ public sealed partial class Hub(IHubDataSource dataSource, ManualResetEventSlim 
         dataSource.NeedSync += OnNeedSync;
         if (dataSource is GalvotraNats natsSource)
             ListenOnNats(natsSource);
+        using var dbCommands = dataSource is Database db ? ListenOnDatabase(db) : null;
         dataSource.Init();
         await Task.Run(wannaExit.Wait);
         logger.LogInformation("hub {node} stopping", AppConfig.NodeGuid);
@@ -74,6 +76,8 @@ public sealed partial class Hub(IHubDataSource dataSource, ManualResetEventSlim 
             var (unitRecords, channelRecords) = dataSource.GetActiveUnits();
             SyncUnits(unitRecords.Where(u => u.DeletedAt is null), channelRecords);
             SyncDevices();
+            if (dataSource is Database db)
+                PickUpRequests(db);
             logger.LogInformation("synced {devices} devices, {units} units, {tags} tags", Devices.Count, units.Count, StoredTags.Count);
         }
     }

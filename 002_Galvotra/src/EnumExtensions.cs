@@ -23,10 +23,10 @@ public static class EnumExtensions
 	}
 	
 	public static bool IsVibro(this Direction dir) => dir is Direction.Vert or Direction.Horz or Direction.Axial;
-	public static TagQuality ToQuality(this OpcDaStatus opcStatus) => TagQuality.FromDa((byte)opcStatus);
-	public static bool IsGood(this OpcDaStatus opcStatus) => TagQuality.FromDa((byte)opcStatus) == TagQuality.Good;
-	public static bool IsUncertain(this OpcDaStatus opcStatus) => TagQuality.FromDa((byte)opcStatus) == TagQuality.Uncertain;
-	public static bool IsBad(this OpcDaStatus opcStatus) => TagQuality.FromDa((byte)opcStatus) == TagQuality.Bad;
+	public static TagQuality ToQuality(this OpcDaStatus opcStatus) => TagQuality.FromDa((ushort)((byte)opcStatus << 8));
+	public static bool IsGood(this OpcDaStatus opcStatus) => TagQuality.FromDa((ushort)((byte)opcStatus << 8)) == TagQuality.Good;
+	public static bool IsUncertain(this OpcDaStatus opcStatus) => TagQuality.FromDa((ushort)((byte)opcStatus << 8)) == TagQuality.Uncertain;
+	public static bool IsBad(this OpcDaStatus opcStatus) => TagQuality.FromDa((ushort)((byte)opcStatus << 8)) == TagQuality.Bad;
 
 	/// <summary>
 	/// Collects public static fields of ContainerT assignable to FieldT and sorts them by Id, so

@@ -356,10 +356,9 @@ public partial class Database : IDisposable, IHubDataSource, IDiagnosticHistoryD
         using var _ = logger.LogTraceScope($"{nameof(Database)}.{nameof(GetPendingCmdRequests)}: ");
 
         List<CmdRequestRecord> requests = [];
-        // This selects Hub requests that have no finished response. An unaddressed request
-        // qualifies only while nobody has claimed it, and a claimed one qualifies only when this
-        // node is the responder, so it can be resumed. A request addressed to a node that has no
-        // response row is not returned.
+        // This selects Hub requests that have no finished response. A request unaddressed or
+        // addressed to this node qualifies while nobody has claimed it, and a claimed one qualifies
+        // only when this node is the responder, so it can be resumed. Expired requests are returned too.
         Run(useTransaction: true, action: () =>
         {
             requests = MainConnection.Query<CmdRequestRecord>(
@@ -367,7 +366,7 @@ public partial class Database : IDisposable, IHubDataSource, IDiagnosticHistoryD
                  SELECT req.* FROM "cmdRequest" req LEFT JOIN "cmdResponse" res ON req.id = res."requestId"
                  WHERE req."receiverApp" = 'Hub'
                      AND res.finished IS NULL
-                     AND ((req."receiverNode" IS NULL AND res."requestId" IS NULL) OR res."responderNode" = @nodeGuid)
+                     AND (((req."receiverNode" IS NULL OR req."receiverNode" = @nodeGuid) AND res."requestId" IS NULL) OR res."responderNode" = @nodeGuid)
                  """, new { nodeGuid = AppConfig.NodeGuid }).ToList();
         });
         return requests;

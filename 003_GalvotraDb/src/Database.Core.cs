@@ -19,6 +19,7 @@ public partial class Database
     private const string TmpTagsTableName = "tag_data_tmp";
     private const string DiesDiagnosticsSchemaMigrationName = "00000002_dies_diagnostics";
     private static readonly TimeSpan ReconnectDelay = TimeSpan.FromSeconds(5);
+    private static readonly TimeSpan ListenPollInterval = TimeSpan.FromSeconds(1);
 
     private readonly DataOptions mainOptions;
     private readonly DataOptions listenOptions;
@@ -167,8 +168,16 @@ public partial class Database
                     if (_dbListeners.TryGetValue(e.Channel, out var subject))
                         subject.OnNext(e.Payload);
                 };
+                var listened = 0;
                 while (true)
-                    conn.WaitAsync(ct).GetAwaiter().GetResult();
+                {
+                    // Channels subscribed after the connection opened are LISTENed within a poll interval.
+                    var count = _dbListeners.Count;
+                    if (count != listened)
+                        SetupExistingListeners(conn);
+                    listened = count;
+                    conn.WaitAsync(ListenPollInterval, ct).GetAwaiter().GetResult();
+                }
             }
             catch (OperationCanceledException) when (ct.IsCancellationRequested)
             {
@@ -180,6 +189,9 @@ public partial class Database
             }
         }
     }
+
+    /// <summary>The payloads of the NOTIFYs on the channel, raised on the LISTEN thread.</summary>
+    public IObservable<string> Listen(string channel) => _dbListeners.GetOrAdd(channel, _ => new Subject<string>());
 
     private void SetupExistingListeners(NpgsqlConnection conn)
     {

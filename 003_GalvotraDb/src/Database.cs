@@ -6,7 +6,6 @@ using LinqToDB.Data;
 using Microsoft.Extensions.Logging;
 
 using Galvotra.Aspects;
-using Galvotra.Common;
 using Galvotra.Diagnostics;
 using Galvotra.Tags;
 
@@ -55,9 +54,8 @@ public partial class Database : IDisposable,
                     this.MainConnection.BulkCopy(copyOpts, tags.Select(TagDataRecord.FromTag));
                     // Only the first returned "lastUpdatedAt" is read, and it is applied to every
                     // tag below; this holds only if every updated row gets the same timestamp
-                    // within the statement. If no row matched, the result is the default value
-                    // rather than null, so updateTs is still set.
-                    updateTs = this.MainConnection.Query<DateTimeOffset>(updateSql).FirstOrDefault();
+                    // within the statement. If no row matched, updateTs stays null.
+                    updateTs = this.MainConnection.Query<DateTimeOffset?>(updateSql).FirstOrDefault();
                 }, useTransaction: true);
                 // Tags whose ids were absent from "tagData" still receive this timestamp, because
                 // the loop below does not check which rows were actually updated.
@@ -98,7 +96,7 @@ public partial class Database : IDisposable,
                     // with an exception; tags already updated in place keep their new values.
                     if (!left.Remove(x.Id, out var t))
                         throw new ApplicationException($"Got unexpected tag from DB, ID {x.Id} was not requested");
-                    t.Value = x.Value;
+                    t.Value = x.Value == null ? null : t.ValueType.ConvertFromString(x.Value);
                     t.DataLastUpdatedAt = x.LastUpdatedAt;
                 }
             }, useTransaction: false);
@@ -163,7 +161,10 @@ public partial class Database : IDisposable,
         }
         List<ArchiveRecord> res = [];
         Run(true, () => {
-            res = MainConnection.Query<ArchiveRecord>(sql, sqlParams.ToArray()).ToList();
+            // ArchiveRecord has two constructors, so rows are read by hand in the column order of the table.
+            res = MainConnection.Query(r => new ArchiveRecord(r.GetInt64(0), r.GetInt32(1), r.GetInt32(2),
+                r.GetFieldValue<DateTimeOffset>(3), r.IsDBNull(4) ? null : r.GetString(4), r.GetInt32(5)),
+                sql, sqlParams.ToArray()).ToList();
         }, useTransaction: false);
         return res;
     }
@@ -441,60 +442,39 @@ public partial class Database : IDisposable,
 
     public void SaveDiagnosticHistoryPoint(DiagnosticHistoryPoint point) {
         // Serialized before Run so a serialization error happens before any database work. Summary
-        // and trace become SQL NULL when absent.
+        // becomes SQL NULL when absent. The point goes to diagnosis_history, which GetDiagnosticHistory
+        // reads; that table keeps no calculation trace.
         var statesJson = JsonSerializer.Serialize(point.States, Json.Options);
         var summaryJson = point.Summary is null ? null : JsonSerializer.Serialize(point.Summary, Json.Options);
-        var calculationTraceJson = point.CalculationTrace is null ? null : JsonSerializer.Serialize(point.CalculationTrace, Json.Options);
 
         Run(true, () => {
             MainConnection.Execute("""
-                INSERT INTO diagnostic_history_point (
+                INSERT INTO diagnosis_history (
                     uid,
-                    diagnostic_route_id,
-                    measurement_id,
+                    diagnosis_route_id,
                     ts,
-                    started_at,
-                    completed_at,
-                    status,
-                    deterioration,
-                    alarm,
-                    source_points_json,
-                    states_json,
-                    summary_json,
-                    calculation_trace_json,
-                    error_message
+                    state,
+                    states,
+                    summary,
+                    comment
                 )
                 VALUES (
                     $1,
                     $2,
                     $3,
                     $4,
-                    $5,
-                    $6,
-                    $7,
-                    $8,
-                    $9,
-                    $10::text::jsonb,
-                    $11::text::jsonb,
-                    $12::text::jsonb,
-                    $13::text::jsonb,
-                    $14
+                    $5::text::jsonb,
+                    $6::text::jsonb,
+                    $7
                 )
                 """,
                 new DataParameter { Value = point.Uid },
                 new DataParameter { Value = point.DiagnosticRouteId },
-                new DataParameter { Value = point.MeasurementId },
-                new DataParameter { Value = point.Ts },
-                new DataParameter { Value = point.StartedAt },
-                new DataParameter { Value = point.CompletedAt },
-                new DataParameter { Value = (int)point.Status },
-                new DataParameter { Value = point.Deterioration },
-                new DataParameter { Value = point.Alarm },
-                new DataParameter { Value = JsonSerializer.Serialize(point.SourcePoints, Json.Options) },
+                new DataParameter { Value = point.Date },
+                new DataParameter { Value = (short)point.State },
                 new DataParameter { Value = statesJson },
-                new DataParameter { Value = summaryJson },
-                new DataParameter { Value = calculationTraceJson },
-                new DataParameter { Value = point.ErrorMessage }
+                new DataParameter { Value = summaryJson, DataType = DataType.Text },
+                new DataParameter { Value = point.Comment, DataType = DataType.Text }
             );
         }, useTransaction: false);
     }

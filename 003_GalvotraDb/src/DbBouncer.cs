@@ -19,12 +19,12 @@ public class DbBouncer(Database db, long requestId) : ICmdBouncer
         var now = GalvotraTime.UtcNow;
         var js = JsonSerializer.Serialize<T>(replyData, Json.Options);
 
-        // Both timestamps take the same instant, and the error field stays null on success.
+        // A reply below 100 is progress and leaves the request unfinished; the error field stays null on success.
         var rsp = new CmdResponseRecord(
             requestId,
             AppConfig.NodeGuid,
             now,
-            now,
+            progress < 100 ? null : now,
             progress,
             null,
             js);

@@ -58,7 +58,7 @@ public partial class Database : IHubDataSource, IDisposable, IDiagnosticHistoryD
 	}
 
 	[Log(false)]
-	public (UnitRecord Unit, IEnumerable<UnitChannelRecord> UpdatedChannels) CreateUnitWithChannels(UnitRecord unit, IEnumerable<UnitChannelRecord> channels)
+	public (UnitRecord Unit, IEnumerable<UnitChannelRecord> Channels) CreateUnitWithChannels(UnitRecord unit, IEnumerable<UnitChannelRecord> channels)
 	{
 		ILogger log = logger;
 		LogLevel level = LogLevel.Trace;
@@ -85,13 +85,14 @@ public partial class Database : IHubDataSource, IDisposable, IDiagnosticHistoryD
 					};
 					foreach (UnitChannelRecord channel in channels)
 					{
-						int num = MainConnection.InsertWithInt32Identity(channel, "unitChannel");
-						// The generated id of each channel row is stored as DeviceId on the
-						// returned copy; the input records keep their old values.
-						updatedChannels.Add(channel with
+						// Each channel is stored under the new unit's id; the input records keep
+						// their old values.
+						UnitChannelRecord unitChannel = channel with
 						{
-							DeviceId = num
-						});
+							Uid = unit.Id
+						};
+						MainConnection.Insert(unitChannel);
+						updatedChannels.Add(unitChannel);
 					}
 					// Without the commit, disposing the transaction rolls back the unit and all
 					// channel inserts together.
@@ -527,10 +528,10 @@ public partial class Database : IHubDataSource, IDisposable, IDiagnosticHistoryD
 			DateTimeOffset? lastUpdatedAt = null;
 			Run(true, (Action)delegate
 			{
-				lastUpdatedAt = MainConnection.Query<DateTimeOffset>(updateSql, dataSqlParams).FirstOrDefault();
+				lastUpdatedAt = MainConnection.Query<DateTimeOffset?>(updateSql, dataSqlParams).FirstOrDefault();
 			}, false);
-			// If no tagData row has this id the query returns no rows, FirstOrDefault gives a
-			// default timestamp, and that value still overwrites DataLastUpdatedAt.
+			// If no tagData row has this id the query returns no rows and DataLastUpdatedAt is
+			// left as it was.
 			if (lastUpdatedAt.HasValue)
 			{
 				tag.DataLastUpdatedAt = lastUpdatedAt.Value;

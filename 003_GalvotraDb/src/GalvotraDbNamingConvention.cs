@@ -1,5 +1,6 @@
 using System.Data.Common;
 using System.Text.Json;
+using LinqToDB;
 using LinqToDB.Mapping;
 
 namespace Galvotra.Db;
@@ -35,6 +36,7 @@ internal class GalvotraDbNamingConvention : MappingSchema
                 .Property(x => x.Channels).IsColumn().HasSkipOnInsert().HasSkipOnUpdate()
             .Entity<UnitChannelRecord>().HasTableName("unitChannel").HasSchemaName(null!).IsColumnNotRequired()
             .Entity<ProcessedSamplesRecord>().HasTableName("processedSamples").HasSchemaName(null!).IsColumnNotRequired()
+                .Property(x => x.What).HasDataType(DataType.Text)
             .Entity<TagConfigRecord>().Property(x => x.TagCategoryId).HasColumnName("tagGroupId")
             .Entity<CmdRequestRecord>().Property(x => x.RecieverNode).HasColumnName("receiverNode")
             .Entity<MeasurementSamplesRecord>().Property(x => x.UnitId).HasColumnName("uid")

@@ -268,8 +268,8 @@ public sealed class IcpDriver : PluginDriver
             foreach (var x in profile.ChannelMap)
             {
               // create tags missing in resulting profile
-              var mt = new MainTag(DeviceId, ImageIndex: 0, x.TagAddr, x.Category, x.Name,
-                                   x.ValueType, isActive: true);
+              var mt = new MainTag(DeviceId, 0, x.TagAddr, x.Category, x.Name,
+                                   x.ValueType, true);
 
               updater.AddOrUpdate(mt);
             }

@@ -1,7 +1,5 @@
 using System.ComponentModel.DataAnnotations;
 using System.Text.Json.Serialization;
-using Humanizer;
-using Galvotra.Common;
 using Galvotra.Tags;
 
 namespace Galvotra.Icp
@@ -10,15 +8,15 @@ namespace Galvotra.Icp
         : IDeviceProfileWithChannelMap, IValidatableObject
     {
         /// <summary>
-        /// Built once at construction, and ToDictionary throws on a duplicate or null Name.
+        /// Built once at construction; the first of duplicate names is kept, Validate reports them.
         /// </summary>
         private readonly IReadOnlyDictionary<string, DeviceChannelMappingRule> channelByName =
-            ChannelMap?.ToDictionary(x => x.Name) ?? [];
+            ChannelMap?.DistinctBy(x => x.Name).ToDictionary(x => x.Name) ?? [];
         /// <summary>
-        /// Same for TagAddr: a duplicate or null address throws here, not in Validate.
+        /// Same for TagAddr: the first channel of a repeated address is kept.
         /// </summary>
         private readonly IReadOnlyDictionary<string, DeviceChannelMappingRule> channelByTagAddr =
-            ChannelMap?.ToDictionary(x => x.TagAddr) ?? [];
+            ChannelMap?.DistinctBy(x => x.TagAddr).ToDictionary(x => x.TagAddr) ?? [];
 
         /// <summary>
         /// Derived views are not serialized; only ChannelMapId and ChannelMap round-trip.
@@ -27,7 +25,7 @@ namespace Galvotra.Icp
         public int ChannelsCount => ChannelMap?.Count ?? 0;
 
         [JsonIgnore]
-        public string ShortInfo => "канал".ToQuantity(ChannelsCount);
+        public string ShortInfo => $"каналов: {ChannelsCount}";
 
         [JsonIgnore]
         public IReadOnlyDictionary<string, DeviceChannelMappingRule> ChannelByName => channelByName;

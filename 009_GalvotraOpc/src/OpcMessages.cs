@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using Galvotra.Hub.Plugin;
 using Galvotra.Tags;
 
 namespace Galvotra.Opc;

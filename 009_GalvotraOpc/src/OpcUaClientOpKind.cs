@@ -1,7 +1,6 @@
 using Microsoft.Extensions.Logging;
 using System.Collections.Concurrent;
 using System.Text.Json;
-using Galvotra.Hub.Plugin;
 
 namespace Galvotra.Opc;
 

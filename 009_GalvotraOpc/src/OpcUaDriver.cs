@@ -261,4 +261,40 @@ public class OpcUaDriver : PluginDriver
     }
 
     TagKey CreateKey(UaListServerTagsItem t) => new(DeviceId, 0, t.NodeId, TagCategory.Val);
+
+    /// <summary>
+    /// The reply to RequestProfile: each variable the server lists becomes a Val tag keyed by its node id and
+    /// takes the listed value; an empty channel map then completes setup, and the variables are subscribed.
+    /// </summary>
+    protected override Task OnResponse(string op, PluginMessage? request, JsonElement message, CancellationToken ct = default)
+    {
+        if (op != "ListTags")
+        {
+            if (op == "ERROR")
+                logger.LogWarning("{request} failed: {error}", request?.GetMessageName(), message);
+            return Task.CompletedTask;
+        }
+        var response = message.Deserialize<ListTagsResponse>(JsonOptions)!;
+        tags.Edit(updater =>
+        {
+            foreach (var item in response.Items.Where(x => !updater.Lookup(CreateKey(x)).HasValue))
+                updater.AddOrUpdate(new MainTag(DeviceId, 0, item.NodeId, TagCategory.Val, item.Name, ValueTypeOf(item), true));
+        });
+        foreach (var item in response.Items)
+            UpdateTagValue(item.NodeId, item.Value, TagQuality.FromUa(item.StatusCode));
+        Profile = new OpcUaProfile(null, []);
+        SendSubscriptionRequest(response.Items.Select(x => x.NodeId));
+        return Task.CompletedTask;
+    }
+
+    /// <summary>Variables of any type (BaseDataType) take the type of the value they hold.</summary>
+    static TagValueType ValueTypeOf(UaListServerTagsItem item) => item.DataType switch
+    {
+        "Boolean" => TagValueType.Bool,
+        "SByte" or "Byte" or "Int16" or "UInt16" or "Int32" or "UInt32" or "Int64" or "UInt64" => TagValueType.Int,
+        "Float" or "Double" => TagValueType.Float,
+        _ => item.Value is JsonElement { ValueKind: JsonValueKind.Number } ? TagValueType.Float
+           : item.Value is JsonElement { ValueKind: JsonValueKind.True or JsonValueKind.False } ? TagValueType.Bool
+           : TagValueType.String,
+    };
 }

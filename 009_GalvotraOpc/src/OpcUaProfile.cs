@@ -4,8 +4,6 @@ using System.Text.Json.Serialization;
 
 using Humanizer;
 
-using Galvotra.Hub.Plugin.Crypt;
-using Galvotra.Hub.Plugin.Device;
 
 namespace Galvotra.Opc;
 

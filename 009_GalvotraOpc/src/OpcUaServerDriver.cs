@@ -8,7 +8,6 @@ using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.Extensions.Logging;
-using Galvotra.Hub.Plugin;
 using Galvotra.Servers;
 using Galvotra.Tags;
 
@@ -159,7 +158,7 @@ public sealed class OpcUaServerDriver : PluginDriver, IServerDriver, IPseudoDriv
         logger.LogInformation("OPC UA server export map built: {cnt} exports, {ch} unit channels", _exports.Count, _interestKeys.Count);
     }
 
-    private static bool TryBuildUaNodeIds(
+    public static bool TryBuildUaNodeIds(
         IReadOnlyDictionary<string, string> targetKv,
         out string valueNodeId,
         out string lastUpdateNodeId,

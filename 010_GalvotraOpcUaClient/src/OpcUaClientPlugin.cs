@@ -1,5 +1,4 @@
 using Galvotra.Opc.Ua.Client.Infrastructure;
-using Galvotra.Opc.Ua.Client.Messages;
 using System.Linq;
 using System.Text.Json;
 

@@ -10,8 +10,6 @@ public enum DiagnosticInputStatus
     ManualInputRequired,
     Unsupported,
     UnresolvedRouteItem,
-    NoArchiveData,
-    MappedArchiveChannel,
     UnsupportedTag,
     UnsupportedInput
 }

@@ -588,18 +588,18 @@ public static partial class DiagnosticLegacyDat1Inspector
 
     private static int BuildDat1RouteItemId(DiagnosticLegacyDat1AcousticCandidate candidate)
     {
-        // Only the last three digits of the upper frequency fit; for example 25600 Hz contributes
-        // 600 times 10.
-        var upperFrequency = Math.Abs(candidate.UpperFreq) % 1000;
-        // For example PtNo 3, Direction 2, Mode 1, upper 400, LowHigh 1 gives
-        // 3000000+200000+1000+4000+1 = 3205001. Fields can overlap, for example Direction 10 adds
-        // as much as PtNo 1, and a point number of 2148 or more overflows and throws.
-        return checked(
-            Math.Max(1, candidate.PtNo) * 1000000 +
-            Math.Max(0, candidate.Direction) * 100000 +
-            Math.Max(0, candidate.Mode) * 1000 +
-            upperFrequency * 10 +
-            Math.Max(0, candidate.LowHigh));
+        // The point number stays readable in the millions; direction, mode, the whole upper
+        // frequency and low/high are folded into the lower six digits by a stable FNV-1a hash, so
+        // fields no longer overlap (1000 Hz and 10000 Hz get different ids). A point number of
+        // 2148 or more overflows and throws.
+        var hash = 2166136261u;
+        foreach (var part in new[] { candidate.Direction, candidate.Mode, candidate.UpperFreq, candidate.LowHigh })
+        {
+            foreach (var b in BitConverter.GetBytes(part))
+                hash = unchecked((hash ^ b) * 16777619u);
+        }
+
+        return checked(Math.Max(1, candidate.PtNo) * 1000000 + (int)(hash % 1000000u));
     }
 
     private static int BuildDat1ChannelNo(DiagnosticLegacyDat1AcousticCandidate candidate)

@@ -471,8 +471,8 @@ public static class DiagnosticLegacyDryRunComparer
     /// <summary>
     /// Null matches only null, and NaN matches only NaN. Otherwise the values are equal when the
     /// absolute difference is at most the tolerance. For example, 1.0 and 1.0000000005 match at
-    /// 1e-9. Two opposite infinities give an infinite difference and never match, and infinity
-    /// against a finite value never matches either.
+    /// 1e-9. Equal infinities match; two opposite infinities give an infinite difference and never
+    /// match, and infinity against a finite value never matches either.
     /// </summary>
     private static bool NullableDoubleEquals(double? left, double? right, double tolerance)
     {
@@ -491,7 +491,7 @@ public static class DiagnosticLegacyDryRunComparer
             return true;
         }
 
-        return Math.Abs(left.Value - right.Value) <= tolerance;
+        return left.Value == right.Value || Math.Abs(left.Value - right.Value) <= tolerance;
     }
 
     /// <summary>

@@ -273,8 +273,7 @@ public static class DiagnosticLegacyReferenceExportBuilder
 
         if (dependencyId.HasValue)
         {
-            // "{dependency}" is replaced before "{dependencyId}", so "{dependencyId}" is never
-            // matched and becomes the id followed by "Id}", e.g. "12Id}". "{dep}" renders as
+            // "{dependency}" and "{dependencyId}" render as the id, e.g. "12"; "{dep}" renders as
             // "p12".
             result = result
                 .Replace("{dependency}", dependencyId.Value.ToString(CultureInfo.InvariantCulture), StringComparison.OrdinalIgnoreCase)

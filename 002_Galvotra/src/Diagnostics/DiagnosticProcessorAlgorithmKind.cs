@@ -4,7 +4,10 @@ namespace Galvotra.Diagnostics;
 public enum DiagnosticProcessorAlgorithmKind
 {
     Unknown = 0,
-    UserFunction
+    UserFunction,
+    SchemeValue,
+    Harmonic,
+    HarmonicRatio
 }
 
 /// <summary>Как был выбран профиль алгоритма процессора.</summary>
@@ -13,5 +16,6 @@ public enum DiagnosticProcessorAlgorithmResolution
     Unknown = 0,
     DefaultActualProcessor1,
     DefaultActualProcessor2,
-    FallbackAfterUnrecognizedHint
+    FallbackAfterUnrecognizedHint,
+    MatchedHint
 }

@@ -88,7 +88,7 @@ public static class DiagnosticProcessorScriptEvaluator
     {
         string text = script.Trim();
         // A leading "return" keyword is dropped; for example "return x+1" evaluates as "x+1".
-        if (text.StartsWith("return", StringComparison.OrdinalIgnoreCase))
+        if (IsReturnStatement(text))
         {
             text = text[6..].TrimStart();
         }
@@ -125,7 +125,7 @@ public static class DiagnosticProcessorScriptEvaluator
 
             // The first return statement ends the block and its value is the result. Statements
             // after it are never evaluated.
-            if (statement.StartsWith("return", StringComparison.OrdinalIgnoreCase))
+            if (IsReturnStatement(statement))
             {
                 double returned = EvaluateExpression(NormalizeSingleExpression(statement), currentContext);
                 return ProcessorScriptResult.Success(returned, string.Join("; ", statements));
@@ -362,6 +362,12 @@ public static class DiagnosticProcessorScriptEvaluator
         return true;
     }
 
+    private static bool IsReturnStatement(string text)
+    {
+        return text.StartsWith("return", StringComparison.OrdinalIgnoreCase) &&
+            (text.Length == 6 || !IsScriptIdentifierChar(text[6]));
+    }
+
     private static bool IsScriptIdentifierStart(char ch)
     {
         return char.IsLetter(ch) || ch == '_';
@@ -369,11 +375,11 @@ public static class DiagnosticProcessorScriptEvaluator
 
     private static bool IsScriptIdentifierChar(char ch)
     {
-        // The target name can contain dots, brackets, angle brackets and similar characters. It
-        // uses the same character set as the parser's identifiers, so a variable assigned in a
-        // block can be read back by the same name.
+        // The target name can contain dots, brackets and similar characters (not '<' or '>', which
+        // compare). It uses the same character set as the parser's identifiers, so a variable
+        // assigned in a block can be read back by the same name.
         return char.IsLetterOrDigit(ch) ||
-            ch is '_' or '.' or '[' or ']' or '<' or '>' or '`' or '\'' or '$' or '#' or '%';
+            ch is '_' or '.' or '[' or ']' or '`' or '\'' or '$' or '#' or '%';
     }
 
     /// <summary>
@@ -747,7 +753,7 @@ public static class DiagnosticProcessorScriptEvaluator
         private static bool IsIdentifierChar(char ch)
         {
             return char.IsLetterOrDigit(ch) ||
-                ch is '_' or '.' or '[' or ']' or '<' or '>' or '`' or '\'' or '$' or '#' or '%';
+                ch is '_' or '.' or '[' or ']' or '`' or '\'' or '$' or '#' or '%';
         }
 
         private static bool IsLegacyPrefixUnaryFunction(string name)

@@ -37,7 +37,7 @@ public static class DiagnosticPrognosisQualityBuilder
         return new DiagnosticPrognosisQuality(
             score,
             level,
-            level is DiagnosticDiagnosisQualityLevel.Low or DiagnosticDiagnosisQualityLevel.Critical,
+            level is DiagnosticDiagnosisQualityLevel.High or DiagnosticDiagnosisQualityLevel.Medium,
             comment,
             factors
                 .OrderByDescending(x => x.Penalty)

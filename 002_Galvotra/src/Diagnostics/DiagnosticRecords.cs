@@ -68,9 +68,9 @@ public sealed record DiagnosticInputBinding(
     }
 
     /// <summary>
-    /// An empty list still yields a binding, marked NoArchiveData instead of failing. The records
-    /// argument must not be null, since its Count is read. Three records give MappedArchiveChannel
-    /// and a comment carrying the count 3.
+    /// An empty list still yields a binding, marked MissingData instead of failing. The records
+    /// argument must not be null, since its Count is read. Three records give Ready and a comment
+    /// carrying the count 3.
     /// </summary>
     public static DiagnosticInputBinding Scalar(
         RouteItem item,
@@ -84,8 +84,8 @@ public sealed record DiagnosticInputBinding(
             records,
             Array.Empty<MeasurementSamplesRecord>(),
             records.Count == 0
-                ? DiagnosticInputStatus.NoArchiveData
-                : DiagnosticInputStatus.MappedArchiveChannel,
+                ? DiagnosticInputStatus.MissingData
+                : DiagnosticInputStatus.Ready,
             records.Count == 0 ? "нет архивных скалярных данных" : $"архивных значений: {records.Count}");
     }
 
@@ -106,8 +106,8 @@ public sealed record DiagnosticInputBinding(
             Array.Empty<ArchiveRecord>(),
             records,
             records.Count == 0
-                ? DiagnosticInputStatus.NoArchiveData
-                : DiagnosticInputStatus.MappedArchiveChannel,
+                ? DiagnosticInputStatus.MissingData
+                : DiagnosticInputStatus.Ready,
             records.Count == 0 ? "нет векторных измерений" : $"измерений: {records.Count}");
     }
 }

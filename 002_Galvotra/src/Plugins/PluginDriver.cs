@@ -114,9 +114,9 @@ public abstract class PluginDriver : DeviceDriver
         if (!ReferenceEquals(sender, process) || IsDisposed)
             return;
         var code = process!.ExitCode;
-        // Exit code 2 means the plugin refused the device URI; restarting would not help.
+        // Exit code 2 means the plugin refused the device URI; restarting would not help. The URI is told without user info (a password).
         if (code == 2)
-            FailConfig($"плагин {pluginExeFileName} отверг адрес устройства {Uri}");
+            FailConfig($"плагин {pluginExeFileName} отверг адрес устройства {Uri.GetComponents(UriComponents.SchemeAndServer | UriComponents.Path, UriFormat.Unescaped)}");
         else
             NotifyDeviceError(new DeviceError($"Плагин {pluginExeFileName} завершился с кодом {code}. Производится повторный запуск.", false));
         Kick();

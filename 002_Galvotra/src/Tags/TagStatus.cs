@@ -68,7 +68,7 @@ public struct TagStatus
         => (UaStatus , DaStatus) = (opcUaStatus, opcDaStatus);
 
     /// <summary>
-    /// OPC-DA 3.0 status code, uint16 with limit in lower 2 bits, substatus[0] in bits [2..7], substatus[1] in bits [8..15].
+    /// OPC-DA 3.0 status code, uint16 with limit in lower 2 bits, quality and substatus (the DA quality byte) in bits [8..15].
     /// </summary>
     public ushort DaStatus { get; set; }
 

@@ -2,6 +2,7 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Text.Json;
 using Opc.Ua;
 using Opc.Ua.Client;
 using Microsoft.Extensions.Logging;
@@ -207,6 +208,19 @@ internal sealed class SdkDeviceAdapter : IDeviceAdapter, IAsyncDisposable, ISdkB
             throw new InvalidOperationException("UA client not connected");
 
         var nid = ParseNodeId(nodeId);
+        // A value from the hub arrives as JSON, which a Variant cannot hold: it is taken as a plain
+        // number, bool or text and converted to the node's data type.
+        if (value is JsonElement json)
+        {
+            var dataType = (await session.ReadAsync(null, 0, TimestampsToReturn.Neither,
+                [new ReadValueId { NodeId = nid, AttributeId = Attributes.DataType }], ct).ConfigureAwait(false)).Results[0].Value as NodeId;
+            value = TypeInfo.Cast(json.ValueKind switch
+            {
+                JsonValueKind.Number => json.GetDouble(),
+                JsonValueKind.True or JsonValueKind.False => json.GetBoolean(),
+                _ => json.ToString(),
+            }, dataType is null ? BuiltInType.Null : TypeInfo.GetBuiltInType(dataType));
+        }
         var writes = new WriteValueCollection
         {
             new() { NodeId = nid, AttributeId = Attributes.Value, Value = new DataValue(new Variant(value)) }
@@ -277,10 +291,15 @@ internal sealed class SdkDeviceAdapter : IDeviceAdapter, IAsyncDisposable, ISdkB
         foreach (var item in itemsChanged)
             item.SamplingInterval = publishingIntervalMs;
 
-        // Removal and addition are only queued on the subscription here; nothing in this method
-        // applies them to the server.
+        // The default subscription reaches the server only once added to the session and created;
+        // later item changes are applied to it.
         session.DefaultSubscription.RemoveItems(itemsRemoved);
         session.DefaultSubscription.AddItems(newMonitoredItems);
+        session.AddSubscription(session.DefaultSubscription);
+        if (!session.DefaultSubscription.Created)
+            session.DefaultSubscription.CreateAsync().GetAwaiter().GetResult();
+        else
+            session.DefaultSubscription.ApplyChangesAsync().GetAwaiter().GetResult();
     }
 
     static async Task<EndpointDescription> SelectEndpointCompatAsync(ApplicationConfiguration appConfig, Uri discoveryUrl, bool useSecurity, CancellationToken ct)
@@ -340,7 +359,7 @@ internal sealed class SdkDeviceAdapter : IDeviceAdapter, IAsyncDisposable, ISdkB
     /// <summary>
     /// Browses variable nodes below <paramref name="startNodeId"/> and returns one page of results with a continuation token.
     /// </summary>
-    public async Task<(IReadOnlyList<UaListServerTagsItem> Items, string? ContinuationToken)> ListTagsAsync(
+    public async Task<(IReadOnlyList<UaListServerTagsItem> Tags, string? NextContinuationToken)> ListTagsAsync(
         string startNodeId,
         bool includeValues,
         int pageSize,
@@ -357,7 +376,7 @@ internal sealed class SdkDeviceAdapter : IDeviceAdapter, IAsyncDisposable, ISdkB
 
         var (items, token) = await UaBrowsing.BrowseVariablesPagedAsync(
             session: session,
-            startNodeIdStr: startNodeId,
+            startNodeId: startNodeId,
             includeValues: includeValues,
             pageSize: pageSize,
             continuationToken: continuationToken,

@@ -85,9 +85,6 @@ internal static class UaBrowsing
                     }
 
                     variables.Add((rd, nodeId));
-                    // Breaking here drops the remaining references of this node; they are not
-                    // re-queued, so they never appear on a later page.
-                    if (variables.Count >= pageSize) break;
                 }
             }
         }
@@ -161,30 +158,30 @@ internal static class UaBrowsing
             {
                 val = dv.WrappedValue.Value;
                 // Source timestamp → Hub.SourceTimestampUtc (UTC offset)
-                if (dv.SourceTimestamp != DateTimeOffset.MinValue)
+                if (dv.SourceTimestamp != DateTime.MinValue)
                     ts = new DateTimeOffset(dv.SourceTimestamp, TimeSpan.Zero);
                 sc = dv.StatusCode.Code;
             }
 
             var refParent = new UaParentLink(
-                ParentNodeId: parent.ToString(),
-                ParentDisplayName: rd.BrowseName?.Name,
+                NodeId: parent.ToString(),
+                BrowseName: rd.BrowseName?.Name,
                 ReferenceTypeId: rd.ReferenceTypeId.ToString(),
-                ReferenceTypeDisplay: await session.NodeCache
+                ReferenceTypeName: await session.NodeCache
                     .GetDisplayTextAsync(rd.ReferenceTypeId)
                     .ConfigureAwait(false),
                 IsForward: rd.IsForward);
 
             var item = new UaListServerTagsItem(
-                BrowseName: rd.DisplayName.Text ?? rd.BrowseName?.Name ?? nid.ToString(),
-                DataTypeName: dataTypeName,
+                Name: rd.DisplayName.Text ?? rd.BrowseName?.Name ?? nid.ToString(),
+                DataType: dataTypeName,
                 Value: val,
                 NodeId: nid.ToString(),
-                HubTagId: $"opcua:{nid}",
-                NamespaceIndex: (int)nid.NamespaceIndex,
-                DisplayName: rd.DisplayName?.Text,
-                AccessLevel: access,
-                SourceTimestampUtc: ts,
+                Address: $"opcua:{nid}",
+                Namespace: (int)nid.NamespaceIndex,
+                BrowsePath: rd.DisplayName?.Text,
+                Access: access,
+                SourceTimestamp: ts,
                 StatusCode: sc) { Parent = refParent };
 
             // Mode "parent" adds nothing here because the parent link is always attached above.
@@ -249,7 +246,7 @@ internal static class UaBrowsing
 
                 links.Add(new UaRefLink(
                     ReferenceTypeId: rd.ReferenceTypeId.ToString(),
-                    ReferenceTypeDisplay: refDisplay,
+                    ReferenceTypeName: refDisplay,
                     IsForward: rd.IsForward,
                     TargetNodeId: rd.NodeId.ToString(),
                     TargetNodeClass: rd.NodeClass.ToString(),
@@ -321,12 +318,12 @@ internal static class UaBrowsing
         var json = Encoding.UTF8.GetString(Convert.FromBase64String(token));
         // DecodeQueue must accept exactly the shape EncodeQueue writes; a malformed token throws
         // here rather than restarting the browse.
-        var arr = JsonSerializer.Deserialize<object[][]>(json, Galvotra.Json.Options);
+        var arr = JsonSerializer.Deserialize<JsonElement[][]>(json, Galvotra.Json.Options);
         var q = new Queue<(NodeId, int)>();
         foreach (var pair in arr!)
         {
-            var nodeIdStr = (string)pair[0];
-            var depth = (int)pair[1];
+            var nodeIdStr = pair[0].GetString()!;
+            var depth = pair[1].GetInt32();
             q.Enqueue((NodeId.Parse(nodeIdStr), depth));
         }
         return q;
