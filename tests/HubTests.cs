@@ -5,53 +5,21 @@ using Xunit;
 namespace Galvotra.Tests;
 
 /// <summary>The hub in-process on a fresh PostgreSQL database, with an internal-tags device as the source.</summary>
-public sealed class HubTests : IDisposable
+public sealed class HubTests : HubHarness
 {
-    static readonly Guid Node = Guid.Parse("5d0a9d3e-7c1b-4b7e-9f3a-2f6c1e8b4a10");
     const string Profile = """{"channelMapId":"m","channelMap":[{"name":"u1","deviceAddr":"u1","dataTypeName":"float","categoryName":"Cmd"}]}""";
 
-    readonly TestDb testDb = new();
-    readonly ManualResetEventSlim wannaExit = new();
     readonly int deviceId, uid;
-    Task? run;
 
     public HubTests()
     {
-        AppConfig.NodeGuid = Node;
-        testDb.Open().Dispose();
-        deviceId = testDb.Scalar<int>("""INSERT INTO device (uri, "modelId", "handledBy") VALUES ('pseudo://internal', 10, $1) RETURNING id""", Node);
-        testDb.Exec("""INSERT INTO "deviceProfile" ("deviceId", contents) VALUES ($1, $2::json)""", deviceId, Profile);
+        deviceId = AddDevice(10, "pseudo://internal", Profile);
         uid = testDb.Scalar<int>("INSERT INTO unit (name) VALUES ('U') RETURNING id");
     }
 
-    Hub Start()
-    {
-        var hub = new Hub(new Database(TestDb.Host, TestDb.Port, testDb.Name, TestDb.Login, TestDb.Password), wannaExit);
-        run = Task.Run(hub.Run);
-        return hub;
-    }
+    void AddChannel(int no, string expr) => AddChannel(uid, no, expr);
 
-    void AddChannel(int no, string expr)
-        => testDb.Exec("""INSERT INTO "unitChannel" (uid, "unitChannelNo", expr) VALUES ($1, $2, $3)""", uid, no, expr);
-
-    /// <summary>A stored tag of channel 1 of the unit (a setting the hub restores into the live subtag).</summary>
-    void StoreChannelSetting(TagCategory cat, string value)
-    {
-        int id = testDb.Scalar<int>("""
-            INSERT INTO "tagConfig" ("deviceId", uid, addr, "tagGroupId", "valueTypeId") VALUES (0, $1, 'Ch 1', $2, $3) RETURNING id
-            """, uid, cat.Id, cat.DefaultValueType.Id);
-        testDb.Exec("""INSERT INTO "tagData" (id, value) VALUES ($1, $2)""", id, value);
-    }
-
-    static T Eventually<T>(Func<T> probe, Func<T, bool> done)
-    {
-        for (var until = DateTime.UtcNow.AddSeconds(20); ; Thread.Sleep(50))
-        {
-            var value = probe();
-            if (done(value) || DateTime.UtcNow > until)
-                return value;
-        }
-    }
+    void StoreChannelSetting(TagCategory cat, string value) => StoreTag(0, uid, "Ch 1", cat, value);
 
     Tag Input(Hub hub) => Eventually(() => hub.LookupTag(new TagKey(deviceId, 0, "Cmd MapAddr \"u1\"", TagCategory.Cmd)), t => t is not null)!;
 
@@ -95,17 +63,6 @@ public sealed class HubTests : IDisposable
         Assert.Equal(0L, Eventually(() => alarm.Value, v => Equals(v, 0L)));
     }
 
-    long Request(string body) => testDb.Scalar<long>("""
-        INSERT INTO "cmdRequest" (sent, expires, "senderApp", "senderNode", "receiverApp", request)
-        VALUES (now(), now() + interval '1 minute', 'Test', $1, 'Hub', $2::jsonb) RETURNING id
-        """, Guid.NewGuid(), body);
-
-    /// <summary>The final answer to a request: "progress|progressText|response".</summary>
-    string Answer(long requestId) => Eventually(() => testDb.Scalar<object>("""
-        SELECT coalesce(max(progress || '|' || coalesce("progressText", '') || '|' || coalesce(response::text, '')), '')
-        FROM "cmdResponse" WHERE "requestId" = $1 AND finished IS NOT NULL
-        """, requestId).ToString()!, a => a.StartsWith("100|"));
-
     [Fact]
     public void RequestsInTheTableAreRoutedAndAnswered()
     {
@@ -140,12 +97,5 @@ public sealed class HubTests : IDisposable
             """);
         Assert.StartsWith("100|", Answer(measurement));
         Assert.Equal(1L, testDb.Scalar<long>("""SELECT count(*) FROM "measurementSamples" WHERE "deviceId" = $1""", vk));
-    }
-
-    public void Dispose()
-    {
-        wannaExit.Set();
-        run?.Wait(TimeSpan.FromSeconds(20));
-        testDb.Dispose();
     }
 }

@@ -21,15 +21,18 @@ public sealed partial class Hub
     /// <summary>Claims the pending requests for this node (or any node) and answers them.</summary>
     private void PickUpRequests(Database db)
     {
-        try
+        foreach (var request in db.GetPendingCmdRequests())
         {
-            foreach (var request in db.GetPendingCmdRequests())
+            try
+            {
+                // Claimed by another node (or by a concurrent claim of this one) is not ours.
                 if (db.CreateResponse(request, out _))
                     HandleRequest(request.Request, request.Expires, new DbBouncer(db, request.Id));
-        }
-        catch (Exception ex)
-        {
-            logger.LogError(ex, "picking up command requests failed");
+            }
+            catch (Exception ex)
+            {
+                logger.LogWarning(ex, "request {id} not claimed", request.Id);
+            }
         }
     }
 

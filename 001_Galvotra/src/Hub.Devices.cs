@@ -73,7 +73,7 @@ public sealed partial class Hub
             }
             catch (Exception ex)
             {
-                logger.LogError(ex, "device {id} ({uri}) could not be started", rec.Id, rec.Uri);
+                logger.LogError(ex, "device {id} could not be started", rec.Id);
             }
         }
     }

@@ -181,7 +181,7 @@ public abstract class DeviceDriver : IDisposable, ITagsOwner, ICalcContext
     public event EventHandler<MeasurementEventArgs> MeasurementUpdated;
     #endregion
 
-    public override string ToString() => $"Device #{DeviceId} at {Uri}";
+    public override string ToString() => $"Device #{DeviceId} at {Uri.GetComponents(UriComponents.SchemeAndServer | UriComponents.Path, UriFormat.Unescaped)}";
 
 
 

@@ -98,7 +98,7 @@ public class UnitChannel : ITagsOwner, IDisposable, IHaveUpdateTimestamp, ICalcC
     private static void ApplySubtags(MainTag mainTag, TagValueType valueType)
     {
         var newSubtagCats = subtagsForValueType[valueType];
-        TagValueType TypeOf(TagCategory cat) => limitValueCats.Contains(cat) ? valueType : cat.DefaultValueType;
+        TagValueType TypeOf(TagCategory cat) => MainTag.LimitValueCats.Contains(cat) ? valueType : cat.DefaultValueType;
         mainTag.Subtags.Edit(updater =>
         {
             // Snapshot taken before removing, so the loop does not enumerate items it is removing.
@@ -138,8 +138,6 @@ public class UnitChannel : ITagsOwner, IDisposable, IHaveUpdateTimestamp, ICalcC
     private string _calcError;
     private MainTag _mainTag;
     
-    private static readonly HashSet<TagCategory> limitValueCats =
-        TagCategory.LimitCatsPerLevel.Skip(1).SelectMany(b => new[] { b.Hi, b.Lo, b.Hysteresis }).ToHashSet();
     private static readonly IEnumerable<TagCategory> commonSubtags =
         [TagCategory.Info, TagCategory.Override, TagCategory.Quality, TagCategory.Status, TagCategory.Archive, TagCategory.ChState];
     private static readonly IEnumerable<TagCategory> numberSubtags =

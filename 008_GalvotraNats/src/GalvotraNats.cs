@@ -656,7 +656,7 @@ public class GalvotraNats : IHubDataSource, IDiagnosticHistoryDataSource, IDiagn
     /// <inheritdoc/>
     public Dictionary<TagKey, Tag> GetAllTags()
     {
-        var filter = new TagFilter(null, null, null, null, null);
+        var filter = new TagFilter(IncludeData: true);
         var payload = JsonSerializer.SerializeToNode(filter, Json.Options);
         var cmd = new ApiCommand(ApiIface.Hub, "getTags", payload);
         var res = Request(cmd).GetAwaiter().GetResult();

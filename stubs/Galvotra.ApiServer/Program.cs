@@ -80,8 +80,9 @@ internal static class Program
 
     private static async Task<int> Serve(NatsConnection conn)
     {
+        await using var sub = await conn.SubscribeCoreAsync<byte[]>("galvotra.hub.*");
         Log($"API server {me} serving {storePath} on {conn.Opts.Url}");
-        await foreach (var msg in conn.SubscribeAsync<byte[]>("galvotra.hub.*"))
+        await foreach (var msg in sub.Msgs.ReadAllAsync())
         {
             try
             {

@@ -37,12 +37,17 @@ public class MainTag: Tag
     private bool _exceededLimit8;
     private bool _exceededLimit9;
 
+    /// <summary>The limit thresholds and hysteresis, which have the value type of their main tag.</summary>
+    internal static readonly HashSet<TagCategory> LimitValueCats =
+        TagCategory.LimitCatsPerLevel.Skip(1).SelectMany(b => new[] { b.Hi, b.Lo, b.Hysteresis }).ToHashSet();
+
     private static IEnumerable<Subtag> GenerateSubtags(int deviceId, int uid, string addr, TagCategory mainCat,
-        string mainLabel)
+        string mainLabel, TagValueType valueType)
     {
         return mainCat
             .GetSuitableSubtags()
-            .Select(subcat => new Subtag(deviceId, uid, addr, subcat, $"{mainLabel} [{subcat.Label}]"));
+            .Select(subcat => new Subtag(deviceId, uid, addr, subcat, $"{mainLabel} [{subcat.Label}]",
+                LimitValueCats.Contains(subcat) ? valueType : subcat.DefaultValueType));
     }
 
     public MainTag(int deviceId, int uid, TagCategory cat, params IEnumerable<Subtag> subtags)
@@ -59,13 +64,13 @@ public class MainTag: Tag
 
     /// <summary>withSubtags: the tag gets every subtag its category suits (limits, override, archive...).</summary>
     public MainTag(int deviceId, int uid, TagCategory cat, bool withSubtags)
-        : this(deviceId, uid, cat, withSubtags ? GenerateSubtags(deviceId, uid, cat.Code, cat, cat.Label) : []) { }
+        : this(deviceId, uid, cat, withSubtags ? GenerateSubtags(deviceId, uid, cat.Code, cat, cat.Label, cat.DefaultValueType) : []) { }
 
     public MainTag(int deviceId, int uid, string addr, TagCategory cat, string label, bool withSubtags)
         : this(deviceId, uid, addr, cat, label, cat.DefaultValueType, withSubtags) { }
 
     public MainTag(int deviceId, int uid, string addr, TagCategory cat, string label, TagValueType valueType, bool withSubtags)
-        : this(deviceId, uid, addr, cat, label, valueType, withSubtags ? GenerateSubtags(deviceId, uid, addr, cat, label) : []) { }
+        : this(deviceId, uid, addr, cat, label, valueType, withSubtags ? GenerateSubtags(deviceId, uid, addr, cat, label, valueType) : []) { }
 
     public SourceCache<Subtag, TagKey> Subtags { get; } = new(x => x.Key);
 
@@ -282,13 +287,12 @@ public class MainTag: Tag
 
     #region Alarms
     /// <summary>
-    /// Setting this raises no change notification itself; the exporter still picks the change up
-    /// through the Observable aspect.
+    /// The change is announced so that the exporter passes it on to the Info subtag.
     /// </summary>
     private string? CombinedNotes
     {
         get => _combinedNotes; 
-        set { if (value != _combinedNotes) _combinedNotes = value; }
+        set { if (value != _combinedNotes) { _combinedNotes = value; OnPropertyChanged(nameof(CombinedNotes)); } }
     }
 
     public bool IsArchiveEnabled

@@ -1,0 +1,179 @@
+using System.Collections.Concurrent;
+using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
+using System.Text.Json.Nodes;
+using Galvotra.Diagnostics;
+using Galvotra.Nats;
+using Galvotra.Tags;
+using Xunit;
+
+namespace Galvotra.Tests;
+
+/// <summary>
+/// The hub on NATS: a nats-server of its own on a free port, the stand-in API server (stubs/Galvotra.ApiServer) on a
+/// store with an internal-tags device (its input holds 3) and a unit whose channel 1 is twice that input.
+/// </summary>
+public sealed class NatsTests : IDisposable
+{
+    static readonly Guid Node = Guid.Parse("5d0a9d3e-7c1b-4b7e-9f3a-2f6c1e8b4a10");
+    const int DeviceId = 1, Uid = 5;
+    const string InputAddr = "Cmd MapAddr \"u1\"";
+    static readonly string Bin = AppContext.BaseDirectory;
+    static readonly string Store = $$$"""
+        {"devices":[{"id":{{{DeviceId}}},"uri":"pseudo://internal","modelId":10,"handledBy":"{{{Node}}}"}],
+         "deviceProfiles":[{"id":1,"deviceId":{{{DeviceId}}},"createdAt":"2024-01-01T00:00:00Z","contents":
+           {"channelMapId":"m","channelMap":[{"name":"u1","deviceAddr":"u1","dataTypeName":"float","categoryName":"Cmd"}]}}],
+         "units":[{"id":{{{Uid}}},"name":"U","channels":[{"uid":{{{Uid}}},"unitChannelNo":1,"name":"","description":"",
+           "expr":"Dev {{{DeviceId}}} Cmd MapAddr \"u1\" * 2"}]}],
+         "tags":[{"id":1,"deviceId":{{{DeviceId}}},"addr":"Cmd MapAddr \"u1\"","uid":0,"tagCategoryId":{{{TagCategory.Cmd.Id}}},
+           "valueTypeId":{{{TagValueType.Float.Id}}},"isWriteable":true,"label":"u1","data":{"id":1,"value":"3"}}]}
+        """;
+
+    readonly string dir = Directory.CreateTempSubdirectory("galvotra-nats-").FullName;
+    readonly List<Process> processes = [];
+    readonly ManualResetEventSlim wannaExit = new();
+    readonly string url;
+    Task? run;
+
+    string StorePath => Path.Combine(dir, "store.json");
+
+    public NatsTests()
+    {
+        AppConfig.NodeGuid = Node;
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        url = $"nats://127.0.0.1:{port}";
+        Start("nats-server", "-a", "127.0.0.1", "-p", port.ToString());
+        Eventually(() => { try { using var c = new TcpClient("127.0.0.1", port); return true; } catch (SocketException) { return false; } }, up => up);
+        File.WriteAllText(StorePath, Store);
+        var apiLog = Start("dotnet", Path.Combine(Bin, "Galvotra.ApiServer.dll"), StorePath, "--nats", url);
+        Assert.Contains(apiLog, line => line.Contains(" serving "));
+    }
+
+    /// <summary>Starts a process of this test; its output lines are collected (the first awaited a few seconds).</summary>
+    ConcurrentQueue<string> Start(string program, params string[] args)
+    {
+        var psi = new ProcessStartInfo(program, args) { RedirectStandardOutput = true, RedirectStandardError = true };
+        var lines = new ConcurrentQueue<string>();
+        var process = Process.Start(psi)!;
+        processes.Add(process);
+        process.OutputDataReceived += (_, e) => { if (e.Data != null) lines.Enqueue(e.Data); };
+        process.ErrorDataReceived += (_, e) => { if (e.Data != null) lines.Enqueue(e.Data); };
+        process.BeginOutputReadLine();
+        process.BeginErrorReadLine();
+        Eventually(() => lines.Count, n => n > 0 || process.HasExited);
+        return lines;
+    }
+
+    static T Eventually<T>(Func<T> probe, Func<T, bool> done)
+    {
+        for (var until = DateTime.UtcNow.AddSeconds(10); ; Thread.Sleep(50))
+        {
+            var value = probe();
+            if (done(value) || DateTime.UtcNow > until)
+                return value;
+        }
+    }
+
+    Hub StartHub()
+    {
+        var hub = new Hub(new GalvotraNats([new Uri(url)], clusterOutConnPolicy: ServerConnPolicy.AsDefined), wannaExit);
+        run = Task.Run(hub.Run);
+        return hub;
+    }
+
+    JsonNode StoreJson() => JsonNode.Parse(File.ReadAllText(StorePath))!;
+
+    /// <summary>The value the API server keeps for a tag, as the hub last wrote it.</summary>
+    string? StoredValue(int deviceId, int uid, string addr, TagCategory cat) => StoreJson()["tags"]!.AsArray()
+        .FirstOrDefault(t => (int)t!["deviceId"]! == deviceId && (int)t["uid"]! == uid && (string)t["addr"]! == addr
+            && (int)t["tagCategoryId"]! == cat.Id)?["data"]?["value"]?.GetValue<string>();
+
+    string? Channel1() => StoredValue(0, Uid, "Ch 1", TagCategory.Cmd);
+
+    /// <summary>A command of the API server to the hub, sent by the stand-in: its exit code and the replies.</summary>
+    (int ExitCode, string Replies) Send(string method, string json)
+    {
+        var psi = new ProcessStartInfo("dotnet", [Path.Combine(Bin, "Galvotra.ApiServer.dll"), StorePath, "--nats", url,
+            "--hub", Node.ToString(), "--send", method, json]) { RedirectStandardOutput = true, RedirectStandardError = true };
+        using var process = Process.Start(psi)!;
+        var stdout = process.StandardOutput.ReadToEndAsync();
+        var stderr = process.StandardError.ReadToEndAsync();
+        Assert.True(process.WaitForExit(10_000));
+        return (process.ExitCode, stdout.Result + stderr.Result);
+    }
+
+    [Fact]
+    public void TheHubLoadsTheStoreAndItsValuesReachIt()
+    {
+        var hub = StartHub();
+        Assert.Equal(DriverState.Running, Eventually(() => hub.GetDriver(DeviceId)?.State, s => s == DriverState.Running));
+        Assert.Contains(Node.ToString(), StoreJson()["hubs"]!.AsArray().Select(h => (string?)h));
+        // The stored input is restored (a writeable tag), the channel follows it and both reach the store.
+        Assert.Equal(3f, hub.LookupTag(new TagKey(DeviceId, 0, InputAddr, TagCategory.Cmd))?.Value);
+        Assert.Equal("6", Eventually(Channel1, v => v == "6"));
+        Assert.Equal("True", Eventually(() => StoredValue(DeviceId, 0, "Conn", TagCategory.Conn), v => v == "True"));
+    }
+
+    [Fact]
+    public void CommandsOfTheApiServerAreAnswered()
+    {
+        var hub = StartHub();
+        var input = Eventually(() => hub.LookupTag(new TagKey(DeviceId, 0, InputAddr, TagCategory.Cmd)), t => t is not null)!;
+
+        var (exitCode, replies) = Send("tagWriteRequest", $$"""{"tagAddr":"Dev {{DeviceId}} {{InputAddr.Replace("\"", "\\\"")}}","value":"4.5"}""");
+        Assert.True(exitCode == 0, replies);
+        Assert.Equal(4.5f, input.Value);
+        Assert.Equal("9", Eventually(Channel1, v => v == "9"));
+
+        (exitCode, replies) = Send("tagWriteRequest", $$"""{"tagAddr":"Dev {{DeviceId}} Conn","value":"true"}""");
+        Assert.Equal(1, exitCode);
+        Assert.Contains("read-only", replies);
+        (exitCode, replies) = Send("tagWriteRequest", "[1]");
+        Assert.Equal(1, exitCode);
+        Assert.Contains("failed to parse", replies);
+    }
+
+    [Fact]
+    public async Task ARequestNobodyAnswersTimesOut()
+    {
+        // The stand-in serves no diagnosisRequest: the request is reported as timed out, not hung on.
+        var nats = new GalvotraNats([new Uri(url)], clusterOutConnPolicy: ServerConnPolicy.AsDefined) { RequestTimeout = TimeSpan.FromSeconds(1) };
+        using var connected = new ManualResetEventSlim();
+        nats.NeedSync += (_, _) => connected.Set();
+        nats.Init();
+        Assert.True(connected.Wait(10_000));
+        var watch = Stopwatch.StartNew();
+        var error = Assert.Throws<InvalidOperationException>(() => nats.RequestDiagnosis(new DiagnosisRequest(Uid, DateTimeOffset.UtcNow, 1, 0, "")));
+        Assert.Equal("timeout", error.Message);
+        Assert.True(watch.Elapsed < TimeSpan.FromSeconds(5), $"took {watch.Elapsed}");
+        await nats.DisposeAsync();
+    }
+
+    [Fact]
+    public void TheHubProgramOnANatsIniFillsTheStore()
+    {
+        var ini = Path.Combine(dir, "galvotra.ini");
+        File.WriteAllText(ini, $"[local]\nnode_guid = {Node}\n[nats]\nserver1 = {url}\n");
+        var log = Start(Path.Combine(Bin, "Galvotra"), "-f", ini);
+        Assert.Equal("6", Eventually(Channel1, v => v == "6"));
+        Assert.Contains(log, line => line.Contains("synced 1 devices, 1 units"));
+    }
+
+    public void Dispose()
+    {
+        wannaExit.Set();
+        run?.Wait(TimeSpan.FromSeconds(10));
+        foreach (var process in Enumerable.Reverse(processes))
+        {
+            if (!process.HasExited)
+                process.Kill(entireProcessTree: true);
+            process.WaitForExit(5000);
+            process.Dispose();
+        }
+        Directory.Delete(dir, recursive: true);
+    }
+}

@@ -1,0 +1,31 @@
+using DynamicData;
+using Galvotra.Tags;
+using Xunit;
+
+namespace Galvotra.Tests;
+
+public class TagLimitTests
+{
+    static void Set(MainTag tag, TagCategory cat, object value) => tag.Subtags.Items.Single(s => s.Category == cat).Value = value;
+
+    [Fact]
+    public void AnIntTagTriggersAndCalmsItsLimitWithHysteresis()
+    {
+        var tag = new MainTag(1, 0, "AI 1", TagCategory.Val, "ai", TagValueType.Int, true);
+        Set(tag, TagCategory.Limit1Hi, 10L);
+        Set(tag, TagCategory.Limit1Hyst, 2L);
+        Set(tag, TagCategory.Limit1IsAlarm, true);
+        Set(tag, TagCategory.CheckLim, true);
+
+        tag.Value = 12L;
+        Assert.Equal(1, tag.AlarmLevel);
+        tag.Value = 9L; // back below the threshold, but within the hysteresis
+        Assert.Equal(1, tag.AlarmLevel);
+        tag.Value = 7L;
+        Assert.Equal(0, tag.AlarmLevel);
+        // The thresholds have the tag's own type, so no type note reaches the Info subtag.
+        Assert.Null(tag.Subtags.Items.Single(s => s.Category == TagCategory.Info).Value);
+        tag.Subtags.Items.Single(s => s.Category == TagCategory.Limit1Lo).ValueType = TagValueType.Float;
+        Assert.NotNull(tag.Subtags.Items.Single(s => s.Category == TagCategory.Info).Value);
+    }
+}
