@@ -87,10 +87,19 @@ public sealed class TestDb : IDisposable
         return cmd;
     }
 
+    /// <summary>Drops the database; an autovacuum worker on it can refuse the first tries, and a database left over is harmless.</summary>
     public void Dispose()
     {
-        using var conn = Connect("postgres");
-        using var cmd = new NpgsqlCommand($"DROP DATABASE IF EXISTS {Name} WITH (FORCE)", conn);
-        cmd.ExecuteNonQuery();
+        for (int attempt = 0; attempt < 5; attempt++, Thread.Sleep(200))
+        {
+            try
+            {
+                using var conn = Connect("postgres");
+                using var cmd = new NpgsqlCommand($"DROP DATABASE IF EXISTS {Name} WITH (FORCE)", conn);
+                cmd.ExecuteNonQuery();
+                return;
+            }
+            catch (PostgresException) { }
+        }
     }
 }
