@@ -27,13 +27,15 @@ public sealed class NatsTests : IDisposable
          "units":[{"id":{{{Uid}}},"name":"U","channels":[{"uid":{{{Uid}}},"unitChannelNo":1,"name":"","description":"",
            "expr":"Dev {{{DeviceId}}} Cmd MapAddr \"u1\" * 2"}]}],
          "tags":[{"id":1,"deviceId":{{{DeviceId}}},"addr":"Cmd MapAddr \"u1\"","uid":0,"tagCategoryId":{{{TagCategory.Cmd.Id}}},
-           "valueTypeId":{{{TagValueType.Float.Id}}},"isWriteable":true,"label":"u1","data":{"id":1,"value":"3"}}]}
+           "valueTypeId":{{{TagValueType.Float.Id}}},"isWriteable":true,"label":"u1","data":{"id":1,"value":"3"}}],
+         "archive":[{"id":1,"uid":{{{Uid}}},"unitChannelNo":1,"ts":"2024-01-01T00:00:00Z","value":"42","quality":0}]}
         """;
 
     readonly string dir = Directory.CreateTempSubdirectory("galvotra-nats-").FullName;
     readonly List<Process> processes = [];
     readonly ManualResetEventSlim wannaExit = new();
     readonly string url;
+    readonly ConcurrentQueue<string> apiLog;
     Task? run;
 
     string StorePath => Path.Combine(dir, "store.json");
@@ -49,7 +51,7 @@ public sealed class NatsTests : IDisposable
         Start("nats-server", "-a", "127.0.0.1", "-p", port.ToString());
         Eventually(() => { try { using var c = new TcpClient("127.0.0.1", port); return true; } catch (SocketException) { return false; } }, up => up);
         File.WriteAllText(StorePath, Store);
-        var apiLog = Start("dotnet", Path.Combine(Bin, "Galvotra.ApiServer.dll"), StorePath, "--nats", url);
+        apiLog = Start("dotnet", Path.Combine(Bin, "Galvotra.ApiServer.dll"), StorePath, "--nats", url);
         Assert.Contains(apiLog, line => line.Contains(" serving "));
     }
 
@@ -106,6 +108,9 @@ public sealed class NatsTests : IDisposable
         return (process.ExitCode, stdout.Result + stderr.Result);
     }
 
+    (int ExitCode, string Replies) WriteInput(string value)
+        => Send("tagWriteRequest", $$"""{"tagAddr":"Dev {{DeviceId}} {{InputAddr.Replace("\"", "\\\"")}}","value":"{{value}}"}""");
+
     [Fact]
     public void TheHubLoadsTheStoreAndItsValuesReachIt()
     {
@@ -124,7 +129,7 @@ public sealed class NatsTests : IDisposable
         var hub = StartHub();
         var input = Eventually(() => hub.LookupTag(new TagKey(DeviceId, 0, InputAddr, TagCategory.Cmd)), t => t is not null)!;
 
-        var (exitCode, replies) = Send("tagWriteRequest", $$"""{"tagAddr":"Dev {{DeviceId}} {{InputAddr.Replace("\"", "\\\"")}}","value":"4.5"}""");
+        var (exitCode, replies) = WriteInput("4.5");
         Assert.True(exitCode == 0, replies);
         Assert.Equal(4.5f, input.Value);
         Assert.Equal("9", Eventually(Channel1, v => v == "9"));
@@ -138,10 +143,40 @@ public sealed class NatsTests : IDisposable
     }
 
     [Fact]
+    public void TheHubAnswersDiagnosticDataRequests()
+    {
+        var hub = StartHub();
+        Eventually(() => hub.GetDriver(DeviceId)?.State, s => s == DriverState.Running);
+        var (exitCode, replies) = Send("getArchive", $$"""
+            {"uid":{{Uid}},"unitChannelNos":[1],"from":"2023-12-31T00:00:00Z","till":"2024-01-02T00:00:00Z"}
+            """);
+        Assert.True(exitCode == 0, replies);
+        Assert.Contains("\"42\"", replies);
+    }
+
+    [Fact]
+    public void TheHubComesBackAfterTheNatsServerRestarts()
+    {
+        var hub = StartHub();
+        var input = Eventually(() => hub.LookupTag(new TagKey(DeviceId, 0, InputAddr, TagCategory.Cmd)), t => t is not null)!;
+        int answered = apiLog.Count(l => l.Contains("answered setApiServer"));
+        var server = processes[0];
+        server.Kill();
+        server.WaitForExit();
+        Start(server.StartInfo.FileName, [.. server.StartInfo.ArgumentList]);
+
+        Eventually(() => apiLog.Count(l => l.Contains("answered setApiServer")), n => n > answered);
+        var (exitCode, replies) = WriteInput("5");
+        Assert.True(exitCode == 0, replies);
+        Assert.Equal(5f, input.Value);
+        Assert.Equal("10", Eventually(Channel1, v => v == "10"));
+    }
+
+    [Fact]
     public async Task ARequestNobodyAnswersTimesOut()
     {
         // The stand-in serves no diagnosisRequest: the request is reported as timed out, not hung on.
-        var nats = new GalvotraNats([new Uri(url)], clusterOutConnPolicy: ServerConnPolicy.AsDefined) { RequestTimeout = TimeSpan.FromSeconds(1) };
+        await using var nats = new GalvotraNats([new Uri(url)], clusterOutConnPolicy: ServerConnPolicy.AsDefined) { RequestTimeout = TimeSpan.FromSeconds(1) };
         using var connected = new ManualResetEventSlim();
         nats.NeedSync += (_, _) => connected.Set();
         nats.Init();
@@ -150,7 +185,6 @@ public sealed class NatsTests : IDisposable
         var error = Assert.Throws<InvalidOperationException>(() => nats.RequestDiagnosis(new DiagnosisRequest(Uid, DateTimeOffset.UtcNow, 1, 0, "")));
         Assert.Equal("timeout", error.Message);
         Assert.True(watch.Elapsed < TimeSpan.FromSeconds(5), $"took {watch.Elapsed}");
-        await nats.DisposeAsync();
     }
 
     [Fact]

@@ -27,7 +27,10 @@ public sealed partial class Hub(IHubDataSource dataSource, ManualResetEventSlim 
         var loops = new[] { FlushLoop(stop.Token), CalcLoop(stop.Token) };
         dataSource.NeedSync += OnNeedSync;
         if (dataSource is GalvotraNats natsSource)
+        {
             ListenOnNats(natsSource);
+            natsSource.RegisterDiagnosticHandlers(natsSource);
+        }
         using var dbCommands = dataSource is Database db ? ListenOnDatabase(db) : null;
         dataSource.Init();
         await Task.Run(wannaExit.Wait);
