@@ -41,8 +41,8 @@ public sealed partial class Hub(IHubDataSource dataSource, ManualResetEventSlim 
         foreach (var id in drivers.Keys)
             StopDriver(id);
         FlushChangedTags();
-        if (dataSource is GalvotraNats nats)
-            await nats.DisposeAsync();
+        if (dataSource is IAsyncDisposable asyncDisposable)
+            await asyncDisposable.DisposeAsync();
         else
             (dataSource as IDisposable)?.Dispose();
     }

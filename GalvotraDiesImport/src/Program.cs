@@ -20,6 +20,8 @@ static class Program
     static readonly JsonSerializerOptions JsonOptions = new(DiagnosticTransportJson.Options)
     {
         WriteIndented = true,
+        // .dat1 floats read from a file may be NaN or infinite; they are written as "NaN"/"Infinity".
+        NumberHandling = JsonNumberHandling.AllowReadingFromString | JsonNumberHandling.AllowNamedFloatingPointLiterals,
         Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping,
         Converters = { new JsonStringEnumConverter() },
     };
@@ -64,7 +66,7 @@ static class Program
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException or InvalidOperationException
                                        or ApplicationException or NotSupportedException or FormatException or TimeoutException
-                                       or System.Data.Common.DbException)
+                                       or OverflowException or System.Data.Common.DbException)
         {
             error.WriteLine($"{validation.Command}: {ex.Message}");
             return 1;
@@ -132,7 +134,10 @@ static class Program
                 output.WriteLine(fixture.Description);
                 foreach (var line in fixture.RecommendedCommands)
                     output.WriteLine(line);
-                return GetBool(options, "run") == true ? NotAvailable("make-diagnose-smoke-fixture --run (diagnose-file)", error) : 0;
+                // --run also does the diagnose-file step of the printed sequence.
+                if (GetBool(options, "run") == true)
+                    WriteJson(Path.Combine(dir, "synthetic-dry-run-result.json"), DiagnosticLegacyDryRunRunner.Run(fixture.Export, fixture.Input));
+                return 0;
             }
             case "make-diagnose-input-template":
             {
@@ -157,6 +162,204 @@ static class Program
                     () => DiagnosticLegacyUnsupportedReportExporter.ToMarkdown(report),
                     () => DiagnosticLegacyUnsupportedReportExporter.ToCsv(report));
                 return 0;
+            }
+            case "inspect-dies-dat1":
+            {
+                var inspection = DiagnosticLegacyDat1Inspector.InspectFile(options["file"], GetDat1InspectionOptions(options));
+                WriteOutputs(options, output, inspection, () => DiagnosticLegacyDat1Inspector.ToMarkdown(inspection));
+                error.WriteLine($"inspect-dies-dat1: {inspection.FormatHint}; CAcsMode {inspection.Summary.AcsModeCount} (plausible {inspection.Summary.PlausibleAcsModeCount}), " +
+                                $"acoustics {inspection.Summary.AcousticCandidateCount} (plausible {inspection.Summary.PlausibleAcousticCandidateCount})");
+                return 0;
+            }
+            case "export-dies-dat1-config":
+            {
+                var defaults = new DiagnosticLegacyDat1ConfigExportOptions();
+                var config = DiagnosticLegacyDat1Inspector.ExportConfigFile(options["file"], defaults with
+                {
+                    Uid = GetInt(options, "uid"),
+                    DiagnosticRouteId = GetRoute(options),
+                    MaxDiagnosticTextHits = GetInt(options, "max-text-hits") ?? defaults.MaxDiagnosticTextHits,
+                    MaxMarkerWindows = GetInt(options, "max-marker-windows") ?? defaults.MaxMarkerWindows,
+                    MarkerWindowContextBytes = GetInt(options, "marker-window-context") ?? defaults.MarkerWindowContextBytes,
+                    InspectionOptions = GetDat1InspectionOptions(options),
+                });
+                WriteOutputs(options, output, config, () => DiagnosticLegacyDat1Inspector.ToMarkdown(config));
+                if ((options.GetValueOrDefault("legacy-export-out") ?? options.GetValueOrDefault("legacy-out")) is { } legacyPath)
+                    WriteJson(legacyPath, config.LegacyExport);
+                error.WriteLine($"export-dies-dat1-config: parameters {config.Summary.ParsedDiagnosticParameterCount}, legacy export parameters/bindings " +
+                                $"{config.Summary.LegacyExportParameterCount}/{config.Summary.LegacyExportBindingCount}");
+                return 0;
+            }
+            case "export-dies-dat1-measurements":
+            {
+                // --out gets the whole export (summary, route index, dry-run input, manifest of
+                // records); --route-map / --route-index get the route index alone; a raw PackedData
+                // dump goes to stdout when --max-raw-dump-items or --raw-dump-context is given.
+                var inspectionOptions = GetDat1InspectionOptions(options);
+                var defaults = new DiagnosticLegacyDat1MeasurementExportOptions();
+                var export = DiagnosticLegacyDat1Inspector.ExportMeasurementsFile(options["file"], defaults with
+                {
+                    Uid = GetInt(options, "uid"),
+                    DiagnosticRouteId = GetRoute(options),
+                    Date = GetDate(options, "date"),
+                    LatestOnly = GetBool(options, "latest-only") ?? defaults.LatestOnly,
+                    IncludeSamples = GetBool(options, "metadata-only") is { } metadataOnly ? !metadataOnly : defaults.IncludeSamples,
+                    MaxSamplesPerRecord = GetInt(options, "max-samples-per-record") ?? defaults.MaxSamplesPerRecord,
+                    MaxNonFiniteExamplesPerRecord = GetInt(options, "max-non-finite-examples") ?? defaults.MaxNonFiniteExamplesPerRecord,
+                    InspectionOptions = inspectionOptions,
+                });
+                WriteOutputs(options, output, export);
+                foreach (var name in new[] { "route-map", "route-index" })
+                {
+                    if (options.TryGetValue(name, out var routeIndexPath))
+                        WriteJson(routeIndexPath, export.RouteIndex);
+                }
+                if (options.ContainsKey("max-raw-dump-items") || options.ContainsKey("raw-dump-context"))
+                {
+                    var dumpDefaults = new DiagnosticLegacyDat1PackedDataDumpOptions();
+                    var dump = DiagnosticLegacyDat1Inspector.DumpPackedDataNonFiniteFile(options["file"], new DiagnosticLegacyDat1PackedDataDumpOptions(
+                        GetInt(options, "max-raw-dump-items") ?? dumpDefaults.MaxItems,
+                        GetInt(options, "raw-dump-context") ?? dumpDefaults.ContextBytes,
+                        inspectionOptions));
+                    output.WriteLine(JsonSerializer.Serialize(dump, JsonOptions));
+                }
+                error.WriteLine($"export-dies-dat1-measurements: records {export.Summary.ExportedCount} (spectra {export.Summary.SpectrumCount}, signals {export.Summary.SignalCount}, " +
+                                $"scalars {export.Summary.ScalarCount}), unpacked {export.Summary.UnpackedCount}, route items {export.Summary.RouteItemCount}");
+                return 0;
+            }
+            case "link-dies-dat1-measurements":
+            {
+                // --file is a legacy export (for example --legacy-export-out of export-dies-dat1-config);
+                // --measurements / --manifest is the export of export-dies-dat1-measurements,
+                // --route-map / --route-index its route index.
+                var legacyExport = ReadJson<LegacyDiesDiagnosisParameterExport>(options["file"]);
+                var defaults = new DiagnosticLegacyDat1MeasurementLinkOptions();
+                var linkOptions = defaults with
+                {
+                    DiagnosticRouteId = GetRoute(options),
+                    MatchThreshold = GetInt(options, "match-threshold") ?? defaults.MatchThreshold,
+                    MaxSuggestionsPerBinding = GetInt(options, "max-suggestions") ?? defaults.MaxSuggestionsPerBinding,
+                };
+                var report = (options.GetValueOrDefault("measurements") ?? options.GetValueOrDefault("manifest")) is { } measurements
+                    ? DiagnosticLegacyDat1MeasurementLinker.Link(legacyExport, ReadJson<DiagnosticLegacyDat1MeasurementExport>(measurements), linkOptions)
+                    : DiagnosticLegacyDat1MeasurementLinker.Link(legacyExport, ReadJson<DiagnosticLegacyDat1MeasurementRouteIndex>(options.GetValueOrDefault("route-map") ?? options["route-index"]), linkOptions);
+                WriteOutputs(options, output, report);
+                error.WriteLine($"link-dies-dat1-measurements: bindings {report.Summary.BindingCount}, matched {report.Summary.MatchedBindingCount}, " +
+                                $"route items {report.Summary.RouteItemCount} (covered {report.Summary.CoveredRouteItemCount})");
+                return 0;
+            }
+            case "scan-dies-acoustic-scalars":
+            {
+                // Expected values (--expected-values 14.666,80.132) are optional; without them no raw
+                // value is searched.
+                var defaults = new DiagnosticLegacyAcousticScalarScanOptions();
+                var scan = DiagnosticLegacyDat1Inspector.ScanAcousticScalarsFile(options["file"], defaults with
+                {
+                    InspectionOptions = GetDat1InspectionOptions(options),
+                    ValueTolerance = GetDouble(options, "value-tolerance") ?? GetDouble(options, "tolerance") ?? defaults.ValueTolerance,
+                    MaxRawValueHits = GetInt(options, "max-raw-hits") ?? defaults.MaxRawValueHits,
+                    ExpectedValues = options.TryGetValue("expected-values", out var values) ? SplitList(values).Select(x => double.Parse(x, CultureInfo.InvariantCulture)).ToArray() : null,
+                });
+                WriteOutputs(options, output, scan);
+                error.WriteLine($"scan-dies-acoustic-scalars: scalar candidates {scan.Summary.ScalarCandidateCount} (unpacked {scan.Summary.UnpackedScalarCount}), raw hits {scan.Summary.RawExpectedValueHitCount}");
+                return 0;
+            }
+            case "analyze-dies-rms-parameters":
+            {
+                // --input is a dry-run input or a whole export of export-dies-dat1-measurements; the
+                // latter also gives the route items unless --route-map / --route-index is given.
+                var measurements = ReadJson<DiagnosticLegacyDat1MeasurementExport>(options["input"]);
+                var input = measurements.Input ?? ReadJson<DiagnosticLegacyDryRunInput>(options["input"]);
+                var routeMap = options.GetValueOrDefault("route-map") ?? options.GetValueOrDefault("route-index");
+                var defaults = new DiagnosticLegacyRmsParameterAnalysisOptions();
+                var targets = options.GetValueOrDefault("target-points") ?? options.GetValueOrDefault("targets");
+                var report = DiagnosticLegacyRmsParameterAnalyzer.Analyze(input, defaults with
+                {
+                    LeftFrequency = GetDouble(options, "left") ?? defaults.LeftFrequency,
+                    RightFrequency = GetDouble(options, "right") ?? defaults.RightFrequency,
+                    WindowCoefficient = GetDouble(options, "window-koef") ?? defaults.WindowCoefficient,
+                    Tolerance = GetDouble(options, "tolerance") ?? defaults.Tolerance,
+                    TargetPoints = targets is null ? null : SplitList(targets).Select(x => int.Parse(x, CultureInfo.InvariantCulture)).ToArray(),
+                    RequiredUpperFreq = GetInt(options, "required-upper-freq") ?? defaults.RequiredUpperFreq,
+                    RouteItems = routeMap is null ? measurements.RouteIndex?.RouteItems : ReadJson<DiagnosticLegacyDat1MeasurementRouteIndex>(routeMap).RouteItems,
+                });
+                WriteOutputs(options, output, report,
+                    () => DiagnosticLegacyRmsParameterAnalyzer.ToMarkdown(report),
+                    () => DiagnosticLegacyRmsParameterAnalyzer.ToCsv(report));
+                error.WriteLine($"analyze-dies-rms-parameters: spectra {report.Summary.SpectrumInputCount}, RMS calculated {report.Summary.CalculatedSpectrumRmsCount}, " +
+                                $"metadata candidates {report.Summary.MetadataCandidateCount}");
+                return 0;
+            }
+            case "diagnose-file":
+            {
+                var input = ReadJson<DiagnosticLegacyDryRunInput>(options["input"]);
+                input = input with { DiagnosticRouteId = GetRoute(options) ?? input.DiagnosticRouteId, Date = GetDate(options, "date") ?? input.Date };
+                var result = DiagnosticLegacyDryRunRunner.Run(ReadJson<LegacyDiesDiagnosisParameterExport>(options["file"]), input);
+                WriteOutputs(options, output, result);
+                error.WriteLine($"diagnose-file: {result.Result.Comment}");
+                return 0;
+            }
+            case "analyze-diagnose-result":
+            {
+                var analysis = DiagnosticLegacyDryRunAnalyzer.Analyze(ReadJson<DiagnosticLegacyDryRunResult>(options["file"]));
+                WriteOutputs(options, output, analysis,
+                    () => DiagnosticLegacyDryRunAnalysisExporter.ToMarkdown(analysis),
+                    () => DiagnosticLegacyDryRunAnalysisExporter.ToCsv(analysis));
+                error.WriteLine(analysis.ToString());
+                return 0;
+            }
+            case "compare-diagnose-results":
+            {
+                var left = options.GetValueOrDefault("left") ?? options["expected"];
+                var right = options.GetValueOrDefault("right") ?? options["actual"];
+                var comparison = DiagnosticLegacyDryRunComparer.Compare(
+                    ReadJson<DiagnosticLegacyDryRunResult>(left),
+                    ReadJson<DiagnosticLegacyDryRunResult>(right),
+                    new DiagnosticLegacyDryRunComparisonOptions(
+                        Path.GetFileName(left),
+                        Path.GetFileName(right),
+                        options.TryGetValue("tolerance", out var tolerance) ? double.Parse(tolerance, CultureInfo.InvariantCulture) : 1e-9,
+                        GetBool(options, "include-trace") ?? true));
+                WriteOutputs(options, output, comparison,
+                    () => DiagnosticLegacyDryRunComparisonExporter.ToMarkdown(comparison),
+                    () => DiagnosticLegacyDryRunComparisonExporter.ToCsv(comparison));
+                error.WriteLine(comparison.ToString());
+                return 0;
+            }
+            case "self-check-diagnose-offline":
+            {
+                var check = DiagnosticLegacyOfflineSelfCheckRunner.Run(new DiagnosticLegacyOfflineSelfCheckOptions(
+                    Uid: GetInt(options, "uid") ?? 9001,
+                    DiagnosticRouteId: GetRoute(options) ?? 7001,
+                    Date: GetDate(options, "date"),
+                    SampleCount: GetInt(options, "sample-count") ?? 64,
+                    UpperFreq: GetInt(options, "upper-freq") ?? 100,
+                    IncludeScalar: GetBool(options, "include-scalar") ?? true,
+                    IncludeSpectrum: GetBool(options, "include-spectrum") ?? true,
+                    IncludeSignal: GetBool(options, "include-signal") ?? true,
+                    Tolerance: options.TryGetValue("tolerance", out var tolerance) ? double.Parse(tolerance, CultureInfo.InvariantCulture) : 1e-9,
+                    IncludeTrace: GetBool(options, "include-trace") ?? true));
+                var dir = options.GetValueOrDefault("out-dir") ?? options["out"];
+                Directory.CreateDirectory(dir);
+                // The files the runner plans, in its order: fixture, check, results, analyses, comparison.
+                object[] contents =
+                [
+                    check.Fixture.Export, check.Fixture.Input, check, check.ExpectedResult, check.ActualResult, check.ExpectedAnalysis, check.ActualAnalysis,
+                    DiagnosticLegacyDryRunAnalysisExporter.ToMarkdown(check.ExpectedAnalysis), DiagnosticLegacyDryRunAnalysisExporter.ToMarkdown(check.ActualAnalysis),
+                    check.Comparison, DiagnosticLegacyDryRunComparisonExporter.ToMarkdown(check.Comparison), DiagnosticLegacyDryRunComparisonExporter.ToCsv(check.Comparison),
+                ];
+                foreach (var (name, content) in check.GeneratedArtifactNames.Zip(contents))
+                {
+                    var path = Path.Combine(dir, name);
+                    if (content is string text)
+                        File.WriteAllText(path, text);
+                    else
+                        File.WriteAllText(path, JsonSerializer.Serialize(content, content.GetType(), JsonOptions));
+                }
+                output.WriteLine(check.ToString());
+                foreach (var line in check.RecommendedCommands)
+                    output.WriteLine(line);
+                return check.IsSuccess ? 0 : 1;
             }
             default:
                 return NotAvailable(command, error);
@@ -260,5 +463,24 @@ static class Program
         if (int.TryParse(text, NumberStyles.Integer, CultureInfo.InvariantCulture, out var number))
             return number != 0;
         return text.Trim().ToLowerInvariant() is "yes" or "y" or "on";
+    }
+
+    static double? GetDouble(Dictionary<string, string> options, string name)
+        => options.TryGetValue(name, out var text) ? double.Parse(text, NumberStyles.Float, CultureInfo.InvariantCulture) : null;
+
+    /// <summary>A list as the contract writes it: items separated by commas or semicolons.</summary>
+    static string[] SplitList(string text) => text.Split([',', ';'], StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+
+    /// <summary>The .dat1 scan limits --max-strings, --max-acsmodes, --max-acoustics, --max-string-length; null when none is given.</summary>
+    static DiagnosticLegacyDat1InspectionOptions? GetDat1InspectionOptions(Dictionary<string, string> options)
+    {
+        if (!new[] { "max-strings", "max-acsmodes", "max-acoustics", "max-string-length" }.Any(options.ContainsKey))
+            return null;
+        var defaults = new DiagnosticLegacyDat1InspectionOptions();
+        return new DiagnosticLegacyDat1InspectionOptions(
+            GetInt(options, "max-strings") ?? defaults.MaxStringHits,
+            GetInt(options, "max-acsmodes") ?? defaults.MaxAcsModeRecords,
+            GetInt(options, "max-acoustics") ?? defaults.MaxAcousticCandidates,
+            GetInt(options, "max-string-length") ?? defaults.MaxStringLength);
     }
 }

@@ -7,8 +7,8 @@ public static partial class DiagnosticLegacyDat1Inspector
     /// <summary>
     /// Builds a parameter from a CAcsMode route item when no CRDiagParam body is parsed. "Signal"
     /// maps to SignalRms and scheme 12, and "Scalar" maps to Scalar and scheme 11. Any other type
-    /// name, including null-like cases, falls to SpectrumRms and scheme 4. The point number doubles
-    /// as FulcrumNo and SortOrder.
+    /// name, including null-like cases, falls to SpectrumRms and scheme 2 (Rms). The point number
+    /// is the FulcrumNo.
     /// </summary>
     private static DiagnosticLegacyDat1ConfigDiagnosticParameter BuildSyntheticDiagnosticParameter(
         int id,
@@ -22,9 +22,9 @@ public static partial class DiagnosticLegacyDat1Inspector
             Offset: offset,
             EndOffset: endOffset,
             Id: id,
+            Guid: string.Empty,
             Name: $"dat1-synthetic-{id.ToString(CultureInfo.InvariantCulture)}",
-            Description: $"DAT1 {channelId}",
-            FulcrumNo: ptNo,
+            TargetEntryNo: 0,
             UserCreated: false,
             ManualInput: false,
             HiLimitScript: null,
@@ -45,12 +45,12 @@ public static partial class DiagnosticLegacyDat1Inspector
             {
                 "Signal" => 12,
                 "Scalar" => 11,
-                _ => 4
+                _ => 2
             },
             Model: 0,
             PolynomialPower: 0,
-            SourceTagAddr: channelId,
-            SortOrder: ptNo,
+            ChannelId: channelId,
+            FulcrumNo: ptNo,
             IsPlausible: true,
             Problem: problem);
 
@@ -70,20 +70,9 @@ public static partial class DiagnosticLegacyDat1Inspector
             .Select(x => new LegacyDiesDiagnosisParameterDto(
                 Id: x.Id,
                 Name: x.Name,
-                Description: null,
                 FulcrumNo: x.FulcrumNo,
-                SourceTagEntryNo: x.TargetEntryNo,
-                SourceTagEntrySubIndex: 0,
-                HihiLimit: null,
-                HiLimit: null,
-                LoLimit: null,
-                LoloLimit: null,
-                DpMultiplier: 1.0,
-                IsPlausible: x.IsPlausible,
-                IsNotUsed: false,
-                WorkConditionHighLimits: null,
-                Problem: null,
-                LegacyProcessor: new LegacyDiesProcessorDto(
+                TargetNo: x.TargetEntryNo,
+                Processor: new LegacyDiesProcessorDto(
                     Name: x.Name,
                     ChannelId: x.ChannelId,
                     TargetEntryNo: x.TargetEntryNo,
@@ -103,7 +92,7 @@ public static partial class DiagnosticLegacyDat1Inspector
                     PolynomialPower: x.PolynomialPower),
                 DiagnosticRouteId: options.DiagnosticRouteId,
                 SourceTagAddr: x.ChannelId,
-                DiagnosisParameterId: x.Id))
+                SortOrder: x.FulcrumNo ?? 0))
             .ToArray();
 
         // Bindings exist only when a route id is given; otherwise the list is empty, never null.
@@ -114,7 +103,6 @@ public static partial class DiagnosticLegacyDat1Inspector
                 .Select(x => new LegacyDiesDiagnosisRouteBindingDto(
                     DiagnosisParameterId: x.Id,
                     DiagnosticRouteId: routeId,
-                    ChannelId: null,
                     SourceTagAddr: x.SourceTagAddr,
                     SortOrder: x.SortOrder))
                 .ToArray();
@@ -123,7 +111,7 @@ public static partial class DiagnosticLegacyDat1Inspector
             Uid: uid,
             Parameters: parameters,
             Bindings: bindings,
-            SourceFormat: "dat1-config-export");
+            Source: "dat1-config-export");
     }
 
     private static DiagnosticLegacyDat1ConfigSummary BuildConfigSummary(
@@ -144,11 +132,11 @@ public static partial class DiagnosticLegacyDat1Inspector
         return new DiagnosticLegacyDat1ConfigSummary(
             LooksLikeDat1: inspection.LooksLikeDat1,
             HasConfigurationMarkers: inspection.Summary.HasConfigurationMarkers,
-            HasDiagnosticParameterCandidates: cRDiagParamCount > 0 || cRDiagStateCount > 0 || diagnosticParameters.Count > 0 || textHits.Any(x => x.Kind is "diagnostic" or "defect"),
+            HasDiagnosticMarkers: cRDiagParamCount > 0 || cRDiagStateCount > 0 || diagnosticParameters.Count > 0 || textHits.Any(x => x.Kind is "diagnostic" or "defect"),
             StringHitCount: inspection.Summary.StringHitCount,
             DistinctStringCount: inspection.Summary.DistinctStringCount,
             ClassMarkerCount: inspection.Summary.ClassMarkerCount,
-            CElementMarkerCount: cElementCount,
+            ElementMarkerCount: cElementCount,
             AcsModeMarkerCount: cAcsModeCount,
             DiagnosticParameterMarkerCount: cRDiagParamCount,
             DiagnosticStateMarkerCount: cRDiagStateCount,
@@ -157,7 +145,7 @@ public static partial class DiagnosticLegacyDat1Inspector
             RouteTextCount: textHits.Count(x => x.Kind == "route"),
             ScriptTextCount: textHits.Count(x => x.Kind == "script"),
             MarkerWindowCount: markerWindows.Count,
-            UnitCandidateCount: unitCandidates.Count,
+            ParsedUnitCandidateCount: unitCandidates.Count,
             ParsedDiagnosticParameterCount: diagnosticParameters.Count,
             LegacyExportParameterCount: legacyExport.Parameters.Count,
             LegacyExportBindingCount: legacyExport.Bindings?.Count ?? 0,
@@ -434,13 +422,13 @@ public static partial class DiagnosticLegacyDat1Inspector
             StringHitCount: strings.Count,
             DistinctStringCount: strings.Select(x => x.Text).Distinct(StringComparer.Ordinal).Count(),
             ClassMarkerCount: classMarkers.Sum(x => x.Count),
-            AcsModeRecordCount: acsModes.Count,
-            PlausibleAcsModeRecordCount: plausibleAcsModes.Length,
+            AcsModeCount: acsModes.Count,
+            PlausibleAcsModeCount: plausibleAcsModes.Length,
             AcousticCandidateCount: acousticCandidates.Count,
             PlausibleAcousticCandidateCount: plausibleAcoustics.Length,
-            TimeRecordCandidateCount: plausibleAcoustics.Count(x => x.Type == 1),
-            DirRecordCandidateCount: plausibleAcoustics.Count(x => x.Type == 2),
-            EndRecordCandidateCount: plausibleAcoustics.Count(x => x.Type == 3),
+            SpectrumCandidateCount: plausibleAcoustics.Count(x => x.Type == 1),
+            SignalCandidateCount: plausibleAcoustics.Count(x => x.Type == 2),
+            ScalarCandidateCount: plausibleAcoustics.Count(x => x.Type == 3),
             ProbableUnitId: probableUnitId,
             ProbableUnitName: probableUnitName,
             EarliestMeasurementTime: measurementTimes.FirstOrDefault() is var first && first != default ? first.ToString("O") : null,
@@ -507,7 +495,7 @@ public static partial class DiagnosticLegacyDat1Inspector
         // before the plausibility check.
         if (!TryReadInt16(data, i, out var ptNoShort)) return false;
         i += 2;
-        var ptNo = ptNoShort;
+        int ptNo = ptNoShort;
 
         if (!TryReadInt32(data, i, out var enabledRaw)) return false;
         i += 4;
@@ -554,7 +542,7 @@ public static partial class DiagnosticLegacyDat1Inspector
 
         if (!TryReadInt16(data, i, out var numAvgRaw)) return false;
         i += 2;
-        var numAvg = numAvgRaw;
+        int numAvg = numAvgRaw;
 
         if (!TryReadInt16(data, i, out var typeParamRaw)) return false;
         i += 2;
@@ -587,27 +575,27 @@ public static partial class DiagnosticLegacyDat1Inspector
             UnitId: unitId,
             PtNo: ptNo,
             Enabled: enabledRaw != 0,
-            TypeByte: typeByte,
+            Type: typeByte,
             TypeName: TypeName(typeByte),
-            ModeByte: modeByte,
+            Mode: modeByte,
             ModeName: ModeName(modeByte),
-            DirectionByte: directionByteValue,
+            Direction: directionByteValue,
             DirectionName: DirectionName(directionByteValue),
-            UnitByte: unitByte,
-            UnitName: UnitsName(unitByte),
-            ScaleByte: scaleByte,
+            Units: unitByte,
+            UnitsName: UnitsName(unitByte),
+            Scale: scaleByte,
             ScaleName: ScaleName(scaleByte),
-            InputByte: inputByte,
+            Input: inputByte,
             InputName: InputName(inputByte),
             DevType: devType,
             DevTypeName: DevTypeName(devType),
             Size: size,
-            UpperFreqHz: upperFreqHz,
-            Fmax: fmax,
+            UpperFreq: upperFreqHz,
+            FilterFreq: fmax,
             NumAvg: numAvg,
-            TypeParam: typeParam,
-            OpTypeByte: opTypeByte,
-            OpTypeString: opTypeStr,
+            Synch: typeParam,
+            GainCode: opTypeByte,
+            Comment: opTypeStr,
             IsPlausible: isPlausible,
             Problem: problems.Count == 0 ? null : string.Join("; ", problems));
         return true;

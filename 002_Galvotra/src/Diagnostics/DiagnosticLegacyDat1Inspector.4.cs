@@ -99,8 +99,8 @@ public static partial class DiagnosticLegacyDat1Inspector
     }
 
     /// <summary>
-    /// Builds two views of the same records: groups by exact measurement time, each split by unit
-    /// and route, and one entry per RouteKey covering all times.
+    /// Builds two views of the same records: groups by exact measurement time, and one entry per
+    /// RouteKey covering all times.
     /// </summary>
     private static DiagnosticLegacyDat1MeasurementRouteIndex BuildMeasurementRouteIndex(IReadOnlyList<DiagnosticLegacyDat1MeasurementRecord> records)
     {
@@ -111,24 +111,13 @@ public static partial class DiagnosticLegacyDat1Inspector
             .GroupBy(static record => record.MeasurementTime!.Value)
             .OrderBy(static group => group.Key)
             .Select(static group => new DiagnosticLegacyDat1MeasurementTimeGroup(
-                group.Key,
+                group.Key.ToString("O"),
                 group.Count(),
-                group.Select(static record => record.DevType).Distinct().OrderBy(static value => value).ToArray(),
-                group.Select(static record => record.Type).Distinct().OrderBy(static value => value).ToArray(),
-                group.Select(static record => record.Mode).Distinct().OrderBy(static value => value).ToArray(),
-                group.Select(static record => record.Direction).Distinct().OrderBy(static value => value).ToArray(),
-                group.Select(static record => record.UnitsName).Distinct().OrderBy(static value => value).ToArray(),
-                group.GroupBy(static record => new { record.UnitId, record.DiagnosticRouteId })
-                    .OrderBy(static routeGroup => routeGroup.Key.UnitId, StringComparer.Ordinal)
-                    .ThenBy(static routeGroup => routeGroup.Key.DiagnosticRouteId ?? int.MaxValue)
-                    .Select(static routeGroup => new DiagnosticLegacyDat1RouteTimeGroup(
-                        routeGroup.Key.UnitId,
-                        routeGroup.Key.DiagnosticRouteId,
-                        routeGroup.Count(),
-                        routeGroup.Select(static record => record.PtNo).Distinct().OrderBy(static value => value).ToArray(),
-                        routeGroup.Select(static record => record.ModeName).Distinct(StringComparer.Ordinal).OrderBy(static value => value).ToArray(),
-                        routeGroup.Select(static record => record.DirectionName).Distinct(StringComparer.Ordinal).OrderBy(static value => value).ToArray()))
-                    .ToArray()))
+                group.Count(static record => record.TypeName == "Spectrum"),
+                group.Count(static record => record.TypeName == "Signal"),
+                group.Count(static record => record.TypeName == "Scalar"),
+                group.Select(static record => record.PtNo).Distinct().Count(),
+                group.Select(static record => record.RouteKey).Distinct(StringComparer.Ordinal).Count()))
             .ToArray();
         // The latest time is taken over records with a time only; with none, latestTime stays null
         // and the latest route count below is 0.
@@ -142,39 +131,34 @@ public static partial class DiagnosticLegacyDat1Inspector
             .ThenBy(static group => group.Min(static record => record.PtNo))
             .Select(static group =>
             {
-                // The earliest record supplies the descriptive fields; records without a time sort
-                // first because null is treated as DateTimeOffset.MinValue.
-                var first = group.OrderBy(static record => record.MeasurementTime ?? DateTimeOffset.MinValue).First();
+                // The earliest record supplies the descriptive fields and the newest one the latest
+                // index; records without a time sort first because null is treated as
+                // DateTimeOffset.MinValue.
+                var ordered = group.OrderBy(static record => record.MeasurementTime ?? DateTimeOffset.MinValue).ThenBy(static record => record.Index).ToArray();
+                var first = ordered[0];
+                var times = group.Select(static record => record.MeasurementTime).OfType<DateTimeOffset>().ToArray();
                 return new DiagnosticLegacyDat1MeasurementRouteItem(
+                    first.RouteKey,
                     first.RouteItemId,
                     first.ChannelNo,
-                    first.RouteKey,
+                    first.TagAddr,
+                    first.SpectrumVariant,
                     first.UnitId,
                     first.PtNo,
-                    first.Type,
                     first.TypeName,
-                    first.Mode,
                     first.ModeName,
-                    first.Direction,
                     first.DirectionName,
-                    first.Units,
                     first.UnitsName,
-                    first.Scale,
                     first.ScaleName,
-                    first.DevType,
                     first.DevTypeName,
-                    first.UpperFreq,
-                    first.FilterFreq,
-                    first.NumAvg,
-                    first.Synch,
-                    first.GainCode,
-                    first.LowHigh,
                     first.LowHighName,
-                    first.PacketSegments,
-                    group.Count(),
-                    group.Select(static record => record.MeasurementTime).OfType<DateTimeOffset>().Distinct().Count(),
-                    group.Min(static record => record.MeasurementTime),
-                    group.Max(static record => record.MeasurementTime));
+                    first.UpperFreq,
+                    first.Size,
+                    ordered.Length,
+                    times.Length == 0 ? null : times.Min().ToString("O"),
+                    times.Length == 0 ? null : times.Max().ToString("O"),
+                    ordered[^1].Index,
+                    ordered.Select(static record => record.Index).Order().ToArray());
             })
             .ToArray();
 
@@ -588,12 +572,13 @@ public static partial class DiagnosticLegacyDat1Inspector
 
     private static int BuildDat1RouteItemId(DiagnosticLegacyDat1AcousticCandidate candidate)
     {
-        // The point number stays readable in the millions; direction, mode, the whole upper
-        // frequency and low/high are folded into the lower six digits by a stable FNV-1a hash, so
-        // fields no longer overlap (1000 Hz and 10000 Hz get different ids). A point number of
-        // 2148 or more overflows and throws.
+        // The point number stays readable in the millions; type, direction, mode, units, scale,
+        // the whole upper frequency, low/high and size are folded into the lower six digits by a
+        // stable FNV-1a hash, so fields no longer overlap (1000 Hz and 10000 Hz, or a spectrum and
+        // a signal of one point, get different ids). A point number of 2148 or more overflows and
+        // throws.
         var hash = 2166136261u;
-        foreach (var part in new[] { candidate.Direction, candidate.Mode, candidate.UpperFreq, candidate.LowHigh })
+        foreach (var part in new[] { candidate.Type, candidate.Direction, candidate.Mode, candidate.Units, candidate.Scale, candidate.UpperFreq, candidate.LowHigh, candidate.Size })
         {
             foreach (var b in BitConverter.GetBytes(part))
                 hash = unchecked((hash ^ b) * 16777619u);

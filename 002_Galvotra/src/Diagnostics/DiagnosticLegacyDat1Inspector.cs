@@ -26,7 +26,7 @@ public static partial class DiagnosticLegacyDat1Inspector
         options ??= new DiagnosticLegacyDat1ConfigExportOptions();
         // Config export uses its own larger scan limits unless inspection options are passed, so
         // it can see more strings and markers than a default inspection.
-        var inspectionOptions = options.InspectionOptions ?? new DiagnosticLegacyDat1InspectionOptions(MaximumScanBytes: 20000, MaximumStringHits: 10000, MaximumAcsModeRecords: 5000, MaximumAcousticCandidates: 1024);
+        var inspectionOptions = options.InspectionOptions ?? new DiagnosticLegacyDat1InspectionOptions(MaxStringHits: 10000, MaxAcsModeRecords: 5000, MaxAcousticCandidates: 1024);
         var inspection = Inspect(data, sourceName, archiveEntryName, inspectionOptions);
         // Negative limits from the options are treated as 0, and the marker window context is held
         // to 0..8192 bytes.

@@ -1,4 +1,5 @@
 using System.Globalization;
+using System.Text.RegularExpressions;
 
 namespace Galvotra.Diagnostics;
 
@@ -321,15 +322,11 @@ public static class DiagnosticLegacyDat1MeasurementLinker
     /// </summary>
     private static string Normalize(string? value) => value?.Trim() ?? string.Empty;
 
+    /// <summary>
+    /// "pt1", "pt 1", "оп1", "точк 1" or "точка 1" as a whole token: "pt12" or "script1" is not point 1.
+    /// </summary>
     private static bool ContainsPointToken(string text, int ptNo)
-    {
-        var value = ptNo.ToString(CultureInfo.InvariantCulture);
-        return text.Contains($"pt{value}", StringComparison.OrdinalIgnoreCase)
-            || text.Contains($"pt {value}", StringComparison.OrdinalIgnoreCase)
-            || text.Contains($"оп{value}", StringComparison.OrdinalIgnoreCase)
-            || text.Contains($"точк {value}", StringComparison.OrdinalIgnoreCase)
-            || text.Contains($"точка {value}", StringComparison.OrdinalIgnoreCase);
-    }
+        => Regex.IsMatch(text, $@"(?<!\p{{L}})(?:pt ?|оп|точка? ){ptNo.ToString(CultureInfo.InvariantCulture)}(?!\d)", RegexOptions.IgnoreCase);
 
     private static bool ContainsDirectionToken(string text, string directionName)
     {
@@ -338,18 +335,18 @@ public static class DiagnosticLegacyDat1MeasurementLinker
         {
             "vert" => text.Contains("vert", StringComparison.OrdinalIgnoreCase) || text.Contains("верт", StringComparison.OrdinalIgnoreCase),
             "horiz" => text.Contains("horiz", StringComparison.OrdinalIgnoreCase) || text.Contains("horz", StringComparison.OrdinalIgnoreCase) || text.Contains("гор", StringComparison.OrdinalIgnoreCase),
-            "axial" => text.Contains("axial", StringComparison.OrdinalIgnoreCase) || text.Contains("ос", StringComparison.OrdinalIgnoreCase) || text.Contains("ax", StringComparison.OrdinalIgnoreCase),
+            // Axial words must stand alone, so "max", "износ" or "состояние" do not count.
+            "axial" => Regex.IsMatch(text, @"(?<!\p{L})(?:ax(?:ial)?|ос(?:ь|ев\p{L}*)?)(?!\p{L})", RegexOptions.IgnoreCase),
             _ => text.Contains(directionName, StringComparison.OrdinalIgnoreCase)
         };
     }
 
     private static bool ContainsFrequencyToken(string text, int upperFreq)
     {
-        // A frequency of zero or below never earns the frequency score.
+        // A frequency of zero or below never earns the frequency score; the number must stand on
+        // its own ("100", "100Hz", "100гц"), so 100 is not found in "1000".
         return upperFreq > 0
-            && (text.Contains(upperFreq.ToString(CultureInfo.InvariantCulture), StringComparison.OrdinalIgnoreCase)
-                || text.Contains(upperFreq.ToString(CultureInfo.InvariantCulture) + "hz", StringComparison.OrdinalIgnoreCase)
-                || text.Contains(upperFreq.ToString(CultureInfo.InvariantCulture) + "гц", StringComparison.OrdinalIgnoreCase));
+            && Regex.IsMatch(text, $@"(?<!\d){upperFreq.ToString(CultureInfo.InvariantCulture)}(?!\d)");
     }
 
     private static bool ContainsModeToken(string text, string modeName)

@@ -11,7 +11,8 @@ public sealed record DiagnosticProcessorAlgorithmProfile(
     string? MatchedText = null)
 {
     /// <summary>Gets whether fallback is active or used.</summary>
-    public bool IsFallback => Resolution is DiagnosticProcessorAlgorithmResolution.DefaultActualProcessor1 or DiagnosticProcessorAlgorithmResolution.DefaultActualProcessor2;
+    public bool IsFallback => Resolution is DiagnosticProcessorAlgorithmResolution.DefaultActualProcessor1 or DiagnosticProcessorAlgorithmResolution.DefaultActualProcessor2
+        or DiagnosticProcessorAlgorithmResolution.FallbackAfterUnrecognizedHint;
 }
 
 /// <summary>Numeric diagnostic processor algorithm result.</summary>
