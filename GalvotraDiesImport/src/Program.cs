@@ -361,6 +361,115 @@ static class Program
                     output.WriteLine(line);
                 return check.IsSuccess ? 0 : 1;
             }
+            case "build-dv8-diagnosis-export":
+            case "build-dv8-defp-diagnosis-export":
+            {
+                var routeMap = options.GetValueOrDefault("route-map") ?? options.GetValueOrDefault("route-index");
+                var targets = options.GetValueOrDefault("target-points") ?? options.GetValueOrDefault("targets");
+                var export = DiagnosticLegacyDv8DefpExportBuilder.Build(new DiagnosticLegacyDv8DefpExportOptions(
+                    Uid: GetInt(options, "uid"),
+                    DiagnosticRouteId: GetRoute(options),
+                    Rpm: GetDouble(options, "rpm"),
+                    Fo: GetDouble(options, "fo"),
+                    TargetPoints: targets is null ? null : SplitList(targets).Select(x => int.Parse(x, CultureInfo.InvariantCulture)).ToArray(),
+                    RequiredUpperFreq: GetInt(options, "required-upper-freq"),
+                    LeftFrequency: GetDouble(options, "left"),
+                    RightFrequency: GetDouble(options, "right"),
+                    RouteItems: routeMap is null ? null : ReadJson<DiagnosticLegacyDat1MeasurementRouteIndex>(routeMap).RouteItems,
+                    IncludeSupportVelocities: GetBool(options, "include-velocities"),
+                    VelocityLeftFrequency: GetDouble(options, "velocity-left"),
+                    VelocityRightFrequency: GetDouble(options, "velocity-right")));
+                WriteOutputs(options, output, export);
+                error.WriteLine($"{command}: parameters {export.Parameters.Count}, bindings {export.Bindings?.Count ?? 0}");
+                return 0;
+            }
+            case "build-dv8-fixture-import":
+            case "import-dv8-fixture-nats":
+            {
+                // The plan (route fixture, parameter batch, samples) goes to --out; its parts to
+                // --route-fixture-out, --parameters-out / --batch-out, --samples-out / --measurements-out.
+                var uid = GetInt(options, "uid") ?? DiagnosticLegacyDv8DefpExportBuilder.DefaultUid;
+                var route = GetRoute(options) ?? DiagnosticLegacyDv8DefpExportBuilder.DefaultDiagnosticRouteId;
+                var defaults = new DiagnosticLegacyDat1MeasurementExportOptions();
+                var measurements = DiagnosticLegacyDat1Inspector.ExportMeasurementsFile(options.GetValueOrDefault("file") ?? options["dat1"], defaults with
+                {
+                    Uid = uid,
+                    DiagnosticRouteId = route,
+                    Date = GetDate(options, "date"),
+                    LatestOnly = GetBool(options, "latest-only") ?? defaults.LatestOnly,
+                    IncludeSamples = GetBool(options, "metadata-only") is { } metadataOnly ? !metadataOnly : defaults.IncludeSamples,
+                    MaxSamplesPerRecord = GetInt(options, "max-samples-per-record") ?? defaults.MaxSamplesPerRecord,
+                    MaxNonFiniteExamplesPerRecord = GetInt(options, "max-non-finite-examples") ?? defaults.MaxNonFiniteExamplesPerRecord,
+                    InspectionOptions = GetDat1InspectionOptions(options),
+                });
+                var plan = DiagnosticLegacyDv8FixtureImportPlanBuilder.Build(measurements, uid, route,
+                    GetInt(options, "measure-route") ?? GetInt(options, "measure-route-id"),
+                    GetBool(options, "include-velocities") ?? true, GetDouble(options, "rpm"), GetDouble(options, "fo"));
+                foreach (var (name, part) in new (string, object)[]
+                         {
+                             ("route-fixture-out", plan.RouteFixture), ("parameters-out", plan.Parameters), ("batch-out", plan.Parameters),
+                             ("samples-out", plan.Samples), ("measurements-out", plan.Samples),
+                         })
+                {
+                    if (options.TryGetValue(name, out var partPath))
+                        File.WriteAllText(partPath, JsonSerializer.Serialize(part, part.GetType(), JsonOptions));
+                }
+                error.WriteLine($"{command}: measure route {plan.RouteFixture.MeasureRoute.Id} items {plan.RouteFixture.MeasureRoute.Items.Count}, diagnostic route " +
+                                $"{plan.RouteFixture.DiagnosticRoute.Id} items {plan.RouteFixture.DiagnosticRoute.Items.Count}, parameters {plan.Parameters.Parameters.Count}, samples {plan.Samples.Count}");
+                if (command == "build-dv8-fixture-import")
+                {
+                    WriteOutputs(options, output, plan);
+                    return 0;
+                }
+
+                // --no-parameters / --no-samples (--no-measurements) leave those parts unsent.
+                var skipSamples = GetBool(options, "no-samples") == true || GetBool(options, "no-measurements") == true;
+                var result = WithNats(options, source => new
+                {
+                    RouteFixture = source.SaveDiagnosticRouteFixture(plan.RouteFixture),
+                    Parameters = GetBool(options, "no-parameters") == true ? null : source.SaveDiagnosisParameters(plan.Parameters),
+                    SamplesSaved = skipSamples ? 0 : plan.Samples.Count(x => source.SendMeasurementSamples(x) > 0),
+                });
+                WriteOutputs(options, output, result);
+                return 0;
+            }
+            case "make-dv8-expected-report":
+                WriteOutputs(options, output, DiagnosticLegacyExpectedReportFixtures.BuildDv8Pdf20190803());
+                return 0;
+            case "compare-expected-report":
+            {
+                var defaults = new DiagnosticLegacyExpectedReportComparisonOptions();
+                var comparison = DiagnosticLegacyExpectedReportComparer.Compare(
+                    ReadJson<DiagnosticLegacyExpectedReport>(GetExpectedReportPath(options)),
+                    ReadJson<DiagnosticLegacyDryRunResult>(options.GetValueOrDefault("actual") ?? options["result"]),
+                    new DiagnosticLegacyExpectedReportComparisonOptions(
+                        GetDouble(options, "velocity-tolerance") ?? defaults.VelocityTolerance,
+                        GetDouble(options, "defect-match-threshold") ?? defaults.DefectNameMatchThreshold,
+                        GetBool(options, "include-candidates") ?? defaults.IncludeAllVelocityCandidates));
+                WriteOutputs(options, output, comparison,
+                    () => DiagnosticLegacyExpectedReportComparisonExporter.ToMarkdown(comparison),
+                    () => DiagnosticLegacyExpectedReportComparisonExporter.ToCsv(comparison));
+                var summary = comparison.Summary;
+                error.WriteLine($"compare-expected-report: defects matched {summary.MatchedDefectCount}/{summary.ExpectedDefectCount}, missing {summary.MissingDefectCount}, " +
+                                $"unexpected {summary.UnexpectedDefectCount}; velocities within tolerance {summary.VelocityWithinToleranceCount}/{summary.ExpectedVelocityCount}");
+                return 0;
+            }
+            case "analyze-expected-velocity-calibration":
+            {
+                // --input is a dry-run input or a whole export of export-dies-dat1-measurements.
+                var measurements = ReadJson<DiagnosticLegacyDat1MeasurementExport>(options["input"]);
+                var report = DiagnosticLegacyVelocityCalibrationAnalyzer.Analyze(
+                    ReadJson<DiagnosticLegacyExpectedReport>(GetExpectedReportPath(options)),
+                    measurements.Input ?? ReadJson<DiagnosticLegacyDryRunInput>(options["input"]),
+                    ReadJson<DiagnosticLegacyDat1MeasurementRouteIndex>(options.GetValueOrDefault("route-map") ?? options["route-index"]),
+                    new DiagnosticLegacyVelocityCalibrationOptions(GetInt(options, "top") ?? new DiagnosticLegacyVelocityCalibrationOptions().TopSelectors));
+                WriteOutputs(options, output, report,
+                    () => DiagnosticLegacyVelocityCalibrationExporter.ToMarkdown(report),
+                    () => DiagnosticLegacyVelocityCalibrationExporter.ToCsv(report));
+                foreach (var line in report.Recommendations)
+                    error.WriteLine(line);
+                return 0;
+            }
             default:
                 return NotAvailable(command, error);
         }
@@ -392,11 +501,14 @@ static class Program
         return database.SaveDiagnosisParameters(batch);
     }
 
+    static DiagnosisParameterImportResult ImportNats(DiagnosisParameterImportBatch batch, Dictionary<string, string> options)
+        => WithNats(options, source => source.SaveDiagnosisParameters(batch));
+
     /// <summary>
     /// Settings come from the hub's ini [nats] section (server1…, login, password, conn_policy);
     /// --server, --login and --password win.
     /// </summary>
-    static DiagnosisParameterImportResult ImportNats(DiagnosisParameterImportBatch batch, Dictionary<string, string> options)
+    static T WithNats<T>(Dictionary<string, string> options, Func<GalvotraNats, T> call)
     {
         var nats = LoadConfig(options).GetSection("nats");
         List<string> servers = options.TryGetValue("server", out var server)
@@ -413,7 +525,7 @@ static class Program
         source.Init();
         try
         {
-            return source.SaveDiagnosisParameters(batch);
+            return call(source);
         }
         finally
         {
@@ -427,6 +539,9 @@ static class Program
         AppConfig.NodeGuid = config.GetSection("local").GetValue("node_guid", Guid.NewGuid());
         return config;
     }
+
+    static string GetExpectedReportPath(Dictionary<string, string> options)
+        => options.GetValueOrDefault("expected") ?? options.GetValueOrDefault("report") ?? options["file"];
 
     static T ReadJson<T>(string path)
         => JsonSerializer.Deserialize<T>(File.ReadAllText(path), JsonOptions) ?? throw new JsonException($"{path}: empty JSON");
