@@ -175,12 +175,18 @@ public sealed class NatsTests : IDisposable
     [Fact]
     public async Task ARequestNobodyAnswersTimesOut()
     {
-        // The stand-in serves no diagnosisRequest: the request is reported as timed out, not hung on.
+        // With the API server gone, the request is reported as timed out, not hung on.
         await using var nats = new GalvotraNats([new Uri(url)], clusterOutConnPolicy: ServerConnPolicy.AsDefined) { RequestTimeout = TimeSpan.FromSeconds(1) };
         using var connected = new ManualResetEventSlim();
         nats.NeedSync += (_, _) => connected.Set();
         nats.Init();
         Assert.True(connected.Wait(10_000));
+        processes[1].Kill();
+        processes[1].WaitForExit();
+        // Someone takes the request and never answers.
+        await using var silent = new NATS.Client.Core.NatsConnection(new NATS.Client.Core.NatsOpts { Url = url });
+        await using var taker = await silent.SubscribeCoreAsync<byte[]>($"galvotra.hub.{Node}");
+        await silent.PingAsync();
         var watch = Stopwatch.StartNew();
         var error = Assert.Throws<InvalidOperationException>(() => nats.RequestDiagnosis(new DiagnosisRequest(Uid, DateTimeOffset.UtcNow, 1, 0, "")));
         Assert.Equal("timeout", error.Message);

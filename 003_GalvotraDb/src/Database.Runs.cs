@@ -41,6 +41,33 @@ public partial class Database
             query.IncludeCalculationTrace ? ParseJson<DiagnosticCalculationTrace>(run.CalculationTraceJson) : null)).ToList();
     }
 
+    /// <summary>A history point as a diagnosis_run row with a diagnosis_state row per state. Runs on the main thread.</summary>
+    private void InsertDiagnosticRun(DiagnosticHistoryPoint point)
+    {
+        static string? ToJson<T>(T? value) where T : class => value is null ? null : JsonSerializer.Serialize(value, Json.Options);
+        var runId = MainConnection.Execute<long>("""
+            INSERT INTO diagnosis_run (uid, diagnosis_route_id, ts, state, summary, calculation_trace, comment, node_guid)
+            VALUES (@uid, @routeId, @ts, @state, @summary::jsonb, @trace::jsonb, @comment, @node) RETURNING id
+            """, new
+        {
+            uid = point.Uid, routeId = point.DiagnosticRouteId, ts = point.Date, state = (short)point.State,
+            summary = ToJson(point.Summary), trace = ToJson(point.CalculationTrace), comment = point.Comment, node = AppConfig.NodeGuid,
+        });
+        foreach (var x in point.States)
+            MainConnection.Execute("""
+                INSERT INTO diagnosis_state (diagnosis_run_id, route_item_id, diagnosis_parameter_id, diagnosis_parameter_name, processor_name,
+                    tag_addr, input_kind, unit_channel_uid, unit_channel_no, value, state, status, source_ts, comment)
+                VALUES (@runId, @routeItemId, @parameterId, @parameterName, @processorName, @tagAddr, @inputKind, @channelUid, @channelNo,
+                    @value, @state, @status, @ts, @comment)
+                """, new
+            {
+                runId, routeItemId = (long)x.RouteItemId, parameterId = x.DiagnosisParameterId, parameterName = x.DiagnosisParameterName,
+                processorName = x.ProcessorName, tagAddr = x.TagAddr, inputKind = (short)x.InputKind, channelUid = x.ChannelKey?.Uid,
+                channelNo = x.ChannelKey?.No, value = x.Value, state = (short)x.State, status = (short)x.Status, ts = x.SourceTimestamp,
+                comment = x.Comment ?? "",
+            });
+    }
+
     private static DiagnosticStateRecord ToStateRecord(DiagnosticStateDbRow x) => new(
         (int)x.RouteItemId, x.TagAddr, (ProcessorInputKind)x.InputKind,
         x is { UnitChannelUid: { } uid, UnitChannelNo: { } no } ? new UnitChannelKey(uid, no) : null,

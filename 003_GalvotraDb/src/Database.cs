@@ -441,42 +441,12 @@ public partial class Database : IDisposable,
     }
 
     public void SaveDiagnosticHistoryPoint(DiagnosticHistoryPoint point) {
-        // Serialized before Run so a serialization error happens before any database work. Summary
-        // becomes SQL NULL when absent. The point goes to diagnosis_history, which GetDiagnosticHistory
-        // reads; that table keeps no calculation trace.
-        var statesJson = JsonSerializer.Serialize(point.States, Json.Options);
-        var summaryJson = point.Summary is null ? null : JsonSerializer.Serialize(point.Summary, Json.Options);
-
+        // The point is stored as a run (diagnosis_run and its diagnosis_state rows), which GetDiagnosticHistory
+        // and the run queries read; diagnosis_history holds older points only.
         Run(true, () => {
-            MainConnection.Execute("""
-                INSERT INTO diagnosis_history (
-                    uid,
-                    diagnosis_route_id,
-                    ts,
-                    state,
-                    states,
-                    summary,
-                    comment
-                )
-                VALUES (
-                    $1,
-                    $2,
-                    $3,
-                    $4,
-                    $5::text::jsonb,
-                    $6::text::jsonb,
-                    $7
-                )
-                """,
-                new DataParameter { Value = point.Uid },
-                new DataParameter { Value = point.DiagnosticRouteId },
-                new DataParameter { Value = point.Date },
-                new DataParameter { Value = (short)point.State },
-                new DataParameter { Value = statesJson },
-                new DataParameter { Value = summaryJson, DataType = DataType.Text },
-                new DataParameter { Value = point.Comment, DataType = DataType.Text }
-            );
-        }, useTransaction: false);
+            EnsureDiagnosisHistorySchema();
+            InsertDiagnosticRun(point);
+        }, useTransaction: true);
     }
 
     public IReadOnlyList<DiagnosticRunRecord> GetDiagnosticRuns(int uid, int diagnosticRouteId, DateTimeOffset from, DateTimeOffset till) {

@@ -1,6 +1,7 @@
 using System.CommandLine;
 using System.Globalization;
 using System.Text.Json;
+using System.Text.Json.Nodes;
 using System.Text.Json.Serialization;
 using Microsoft.Extensions.Configuration;
 using Galvotra.Db;
@@ -470,6 +471,134 @@ static class Program
                     error.WriteLine(line);
                 return 0;
             }
+            case "diagnose-db":
+            case "diagnose-nats":
+            {
+                var request = new DiagnosticDataSourceRunRequest(GetInt(options, "uid")!.Value, GetRoute(options)!.Value,
+                    GetDate(options, "date") ?? DateTimeOffset.Now, GetBool(options, "no-store") != true);
+                var run = WithSource(command, options, source => DiagnosticDataSourceRunner.Run(source, request));
+                WriteOutputs(options, output, run);
+                error.WriteLine($"{command}: state {run.Result.State}, stored {run.Stored}; {run.InputSet}");
+                return 0;
+            }
+            case "analyze-datasource-diagnosis-result":
+            {
+                var analysis = DiagnosticDataSourceRunAnalysisJson.Analyze(File.ReadAllText(options["file"]));
+                WriteOutputs(options, output, analysis,
+                    () => DiagnosticDataSourceRunAnalysisExporter.ToMarkdown(analysis),
+                    () => DiagnosticDataSourceRunAnalysisExporter.ToCsv(analysis));
+                return 0;
+            }
+            case "query-runs-db":
+            case "query-runs-nats":
+            {
+                var query = new DiagnosticRunQuery(GetInt(options, "uid"), GetRoute(options), GetDate(options, "from"), GetDate(options, "till"),
+                    GetInt(options, "limit") ?? DiagnosticRunQuery.DefaultLimit, GetBool(options, "latest-first") ?? true,
+                    GetBool(options, "include-states") ?? true, GetBool(options, "include-trace") ?? true);
+                var result = WithSource(command, options, source => ((IDiagnosticRunQueryDataSource)source).QueryDiagnosticRuns(query));
+                WriteOutputs(options, output, result);
+                error.WriteLine($"{command}: runs {result.Count}{(result.IsLimited ? " (limited)" : "")}");
+                return 0;
+            }
+            case "cleanup-runs-db":
+            case "cleanup-runs-nats":
+            {
+                var query = GetCleanupQuery(options, GetBool(options, "dry-run") ?? false);
+                var result = WithSource(command, options, source => ((IDiagnosticRunCleanupDataSource)source).CleanupDiagnosticRuns(query));
+                WriteOutputs(options, output, result);
+                error.WriteLine($"{command}: matched {result.MatchedTotal}, deleted {result.DeletedTotal}{(result.DryRun ? " (dry run)" : "")}");
+                return 0;
+            }
+            case "analyze-run-query-result":
+            case "analyze-run-cleanup-result":
+            {
+                var node = JsonNode.Parse(File.ReadAllText(options["file"])) ?? throw new JsonException($"{options["file"]}: empty JSON");
+                var analysis = command == "analyze-run-query-result"
+                    ? DiagnosticRunMaintenanceAnalyzer.AnalyzeQuery(DiagnosticTransportJson.ParseRunQueryResult(new DiagnosticRunQuery(), node))
+                    : DiagnosticRunMaintenanceAnalyzer.AnalyzeCleanup(DiagnosticTransportJson.ParseRunCleanupResult(new DiagnosticRunCleanupQuery(), node));
+                WriteOutputs(options, output, analysis,
+                    () => DiagnosticRunMaintenanceAnalysisExporter.ToMarkdown(analysis),
+                    () => DiagnosticRunMaintenanceAnalysisExporter.ToCsv(analysis));
+                return 0;
+            }
+            case "request-diagnosis-nats":
+            case "request-prognosis-date-nats":
+            case "request-prognosis-state-nats":
+            {
+                var (uid, route, author, comment) = (GetInt(options, "uid")!.Value, GetRoute(options)!.Value, GetInt(options, "author") ?? 0, options.GetValueOrDefault("comment") ?? "");
+                var result = WithNats(options, nats =>
+                {
+                    try
+                    {
+                        return command switch
+                        {
+                            "request-diagnosis-nats" => nats.RequestDiagnosis(new DiagnosisRequest(uid, GetDate(options, "date") ?? DateTimeOffset.Now, route, author, comment)),
+                            "request-prognosis-date-nats" => nats.RequestPrognosisForDate(new PrognosisForDateRequest(uid,
+                                (GetDate(options, "prognosis-date") ?? GetDate(options, "date"))!.Value, route, author, comment)),
+                            _ => nats.RequestPrognosisForState(new PrognosisForStateRequest(uid, Enum.Parse<FaultState>(options["state"], true), route, author, comment)),
+                        };
+                    }
+                    catch (InvalidOperationException ex) when (DiagnosticLiveNatsReadinessBuilder.IsApiMethodUnavailable(ex.Message))
+                    {
+                        throw new InvalidOperationException(DiagnosticLiveNatsReadinessBuilder.BuildApiMethodUnavailableMessage(
+                            command, DiagnosticLiveNatsReadinessBuilder.Build(command)!.PrimaryApiMethod, ex.Message), ex);
+                    }
+                });
+                WriteOutputs(options, output, result);
+                error.WriteLine($"{command}: {result.State} on {result.Date:yyyy-MM-dd}: {result.Comment}");
+                return 0;
+            }
+            case "smoke-nats-diagnostics":
+            {
+                // queryDiagnosticRuns, then cleanupDiagnosticRuns as a dry run only, of runs older than now unless
+                // --older-than or --till says; --timeout bounds each request (seconds).
+                var startedAt = DateTimeOffset.Now;
+                var query = new DiagnosticRunQuery(GetInt(options, "uid"), GetRoute(options), GetDate(options, "from"), GetDate(options, "till"),
+                    GetInt(options, "limit") ?? DiagnosticRunQuery.DefaultLimit);
+                var cleanupQuery = GetCleanupQuery(options, true) with { Limit = GetInt(options, "cleanup-limit") ?? DiagnosticRunCleanupQuery.DefaultLimit };
+                if (!cleanupQuery.HasTimeBoundary)
+                    cleanupQuery = cleanupQuery with { OlderThan = startedAt };
+                var result = WithNats(options, nats =>
+                {
+                    if (GetInt(options, "timeout") is { } timeout)
+                        nats.RequestTimeout = TimeSpan.FromSeconds(timeout);
+                    DiagnosticRunQueryResult? queryResult = null;
+                    DiagnosticRunCleanupResult? cleanupResult = null;
+                    string? queryError = null, cleanupError = "cleanupDiagnosticRuns пропущен: queryDiagnosticRuns не прошёл.";
+                    try
+                    {
+                        queryResult = nats.QueryDiagnosticRuns(query);
+                        cleanupError = null;
+                        cleanupResult = nats.CleanupDiagnosticRuns(cleanupQuery);
+                    }
+                    catch (InvalidOperationException ex)
+                    {
+                        if (queryResult is null)
+                            queryError = ex.Message;
+                        else
+                            cleanupError = ex.Message;
+                    }
+                    return DiagnosticNatsSmokeTestAnalyzer.Analyze(startedAt, DateTimeOffset.Now, query, queryResult, queryError, cleanupQuery, cleanupResult, cleanupError);
+                });
+                WriteOutputs(options, output, result,
+                    () => DiagnosticNatsSmokeTestExporter.ToMarkdown(result),
+                    () => DiagnosticNatsSmokeTestExporter.ToCsv(result));
+                error.WriteLine(result.ToString());
+                return result.IsSuccess ? 0 : 1;
+            }
+            case "analyze-prognosis-result":
+            {
+                // --file holds a prognosis or a diagnostics result with one.
+                var node = JsonNode.Parse(File.ReadAllText(options["file"])) ?? throw new JsonException($"{options["file"]}: empty JSON");
+                var prognosis = (node["prognosis"] ?? node).Deserialize<DiagnosticPrognosisResult>(JsonOptions)
+                                ?? throw new JsonException($"{options["file"]}: no prognosis");
+                prognosis = prognosis with { Explanation = prognosis.Explanation ?? DiagnosticPrognosisExplanationBuilder.Build(prognosis) };
+                WriteOutputs(options, output, prognosis,
+                    () => DiagnosticPrognosisExporter.ToMarkdown(prognosis),
+                    () => DiagnosticPrognosisExporter.ToCsv(prognosis));
+                error.WriteLine($"analyze-prognosis-result: {prognosis.Explanation.Summary}");
+                return 0;
+            }
             default:
                 return NotAvailable(command, error);
         }
@@ -486,6 +615,9 @@ static class Program
     /// dbname, login, password; an option of the same name wins.
     /// </summary>
     static DiagnosisParameterImportResult ImportDb(DiagnosisParameterImportBatch batch, Dictionary<string, string> options)
+        => WithDatabase(options, database => database.SaveDiagnosisParameters(batch));
+
+    static T WithDatabase<T>(Dictionary<string, string> options, Func<Database, T> use)
     {
         var config = LoadConfig(options);
         var db = config.GetSection("db");
@@ -498,7 +630,7 @@ static class Program
             login: Setting("login", "galvotra"),
             password: Setting("password", "galvotra"));
         database.Init();
-        return database.SaveDiagnosisParameters(batch);
+        return use(database);
     }
 
     static DiagnosisParameterImportResult ImportNats(DiagnosisParameterImportBatch batch, Dictionary<string, string> options)
@@ -532,6 +664,15 @@ static class Program
             source.DisposeAsync().AsTask().GetAwaiter().GetResult();
         }
     }
+
+    /// <summary>The data source of a "-db" command is the database, else NATS.</summary>
+    static T WithSource<T>(string command, Dictionary<string, string> options, Func<IHubDataSource, T> use)
+        => command.EndsWith("-db", StringComparison.Ordinal) ? WithDatabase(options, use) : WithNats(options, use);
+
+    /// <summary>--uid, --route, --older-than, --from, --till, --limit, --include-history of a cleanup.</summary>
+    static DiagnosticRunCleanupQuery GetCleanupQuery(Dictionary<string, string> options, bool dryRun)
+        => new(GetInt(options, "uid"), GetRoute(options), GetDate(options, "older-than"), GetDate(options, "from"), GetDate(options, "till"),
+            GetInt(options, "limit") ?? DiagnosticRunCleanupQuery.DefaultLimit, GetBool(options, "include-history") ?? true, dryRun);
 
     static IConfigurationRoot LoadConfig(Dictionary<string, string> options)
     {

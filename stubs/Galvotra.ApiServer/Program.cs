@@ -1,8 +1,11 @@
 // Stands in for the NATS API server, which is outside this repo, that the hub's GalvotraNats talks to.
 // Serve: Galvotra.ApiServer store.json [--nats nats://127.0.0.1:4222]
 //   answers each hub announce with sys.setApiServer and the hub's requests from store.json, and keeps there what the hub puts.
+//   diagnosisRequest runs the project's diagnosis on the store's routes, parameters, archive and samples (and keeps the run);
+//   prognosisForDateRequest / prognosisForStateRequest forecast from the stored runs.
 // Send: Galvotra.ApiServer store.json --send <method> '<json>' [--hub <guid>] [--nats …]
 //   sends one command to the hub (or to each hub the store knows) and prints its replies.
+using System.Reflection;
 using System.Text;
 using System.Text.Encodings.Web;
 using System.Text.Json;
@@ -336,5 +339,45 @@ internal static class Program
             store.DiagnosticRuns.RemoveAll(runs.Contains);
             return new DiagnosticRunCleanupResult(q, runs.Count, states, items, 0, runs.Count, states, items, 0);
         }, DiagnosticTransportJson.Options);
+
+        On<DiagnosisRequest>("diagnosisRequest", r => DiagnosticDataSourceRunner.Run(DispatchProxy.Create<IStoreSource, StoreSource>(),
+            new DiagnosticDataSourceRunRequest(r.Uid, r.DiagnosticRouteId, r.Date)).Result, DiagnosticTransportJson.Options);
+        On<PrognosisForDateRequest>("prognosisForDateRequest",
+            r => Prognosis(DiagnosticPrognosisBuilder.ForDate(History(r), r.PrognosisDate)), DiagnosticTransportJson.Options);
+        On<PrognosisForStateRequest>("prognosisForStateRequest",
+            r => Prognosis(DiagnosticPrognosisBuilder.ForState(History(r), r.PrognosisState)), DiagnosticTransportJson.Options);
     }
+
+    private static List<DiagnosticHistoryPoint> History(DiagnosticsBase r)
+        => Runs(r.Uid, r.DiagnosticRouteId, null, null, true).Select(x => x.ToHistoryPoint()).ToList();
+
+    private static DiagnosticsResult Prognosis(DiagnosticPrognosisResult p) => new(p.State, p.Date, p.Comment, Prognosis: p);
+
+    /// <summary>A handler of this server called in-process.</summary>
+    internal static T Call<T>(string method, object data, JsonSerializerOptions? options = null)
+        => handlers[method](JsonSerializer.SerializeToNode(data, data.GetType(), options ?? Json.Options)).Deserialize<T>(options ?? Json.Options)!;
+
+    internal static DiagnosticRouteRecord? Route(int id) => store.DiagnosticRoutes.Find(r => r.Id == id) is { } route
+        ? route with { MeasureRoute = store.MeasureRoutes.Find(m => m.Id == route.MeasureRouteId) }
+        : null;
+}
+
+/// <summary>The store as the data source of the diagnosis: what the diagnosis reads goes through the handlers above.</summary>
+public interface IStoreSource : IHubDataSource, IDiagnosisParameterDataSource, IDiagnosticHistoryDataSource;
+
+public class StoreSource : DispatchProxy
+{
+    protected override object? Invoke(MethodInfo? method, object?[]? a) => method!.Name switch
+    {
+        nameof(IHubDataSource.GetDiagnosticRoute) => Program.Route((int)a![0]!),
+        nameof(IDiagnosisParameterDataSource.GetDiagnosisParameters) =>
+            Program.Call<List<DiagnosisParameterRecord>>("getDiagnosisParameters", new DiagnosisParameterFilter((int)a![0]!, (int)a[1]!)),
+        nameof(IHubDataSource.GetArchive) => Program.Call<List<ArchiveRecord>>("getArchive",
+            new ArchiveFilter((int)a![0]!, [(int)a[1]!], (DateTimeOffset)a[2]!, (DateTimeOffset)a[3]!, null, (int?)a[5])),
+        nameof(IHubDataSource.GetMeasurementSamples) => Program.Call<List<MeasurementSamplesRecord>>("getMeasurementSamples",
+            new MeasurementSamplesFilter((int)a![0]!, (int)a[1]!, (DateTimeOffset)a[2]!, (DateTimeOffset)a[3]!, (AcsType?)a[4], (int?)a[5])),
+        nameof(IDiagnosticHistoryDataSource.SaveDiagnosticHistoryPoint) =>
+            Program.Call<long>("putDiagnosticHistory", a![0]!, DiagnosticTransportJson.Options),
+        _ => throw new NotSupportedException($"the diagnosis of the API server stand-in reads no {method.Name}"),
+    };
 }
