@@ -22,12 +22,15 @@ public sealed class PseudoDeviceTests : HubHarness
     /// <summary>An input of a pseudo device reading channel <paramref name="no"/> of the unit.</summary>
     string In(string name, int no, string type) => Rule(name, $"dir=in;uid={uid};channel={no}", type);
 
-    /// <summary>An internal-tags device with the given tags (category Cmd), each the source of one unit channel, in order.</summary>
-    int AddSources(string type, params string[] names)
+    /// <summary>
+    /// An internal-tags device with the given float tags (category Cmd), each the source of one unit channel, in order:
+    /// the tag itself, or with <paramref name="test"/> after it (" > 1" makes a bool channel).
+    /// </summary>
+    int AddSources(string test, params string[] names)
     {
-        int id = AddDevice(10, "pseudo://internal", Profile([.. names.Select(n => Rule(n, n, type))]));
+        int id = AddDevice(10, "pseudo://internal", Profile([.. names.Select(n => Rule(n, n, "float"))]));
         for (int i = 0; i < names.Length; i++)
-            AddChannel(uid, i + 1, $"Dev {id} Cmd MapAddr \"{names[i]}\"");
+            AddChannel(uid, i + 1, $"Dev {id} Cmd MapAddr \"{names[i]}\"{test}");
         return id;
     }
 
@@ -41,7 +44,7 @@ public sealed class PseudoDeviceTests : HubHarness
     [Fact]
     public void AggregatorCombinesTwoChannelsInAnyAndAndModes()
     {
-        int src = AddSources("bool", "a", "b");
+        int src = AddSources(" > 1", "a", "b");
         int aggr = AddDevice(7, "pseudo://aggregator", Profile(In("a", 1, "bool"), In("b", 2, "bool"),
             Rule("any", "any", "bool", "Val"), Rule("and", "and", "bool", "Val")));
         StoreTag(aggr, 0, "Val MapAddr \"any\"", TagCategory.AggrTag, "Any a b");
@@ -51,14 +54,14 @@ public sealed class PseudoDeviceTests : HubHarness
         var any = Tag(hub, aggr, "Val MapAddr \"any\"", TagCategory.Val);
         var and = Tag(hub, aggr, "Val MapAddr \"and\"", TagCategory.Val);
 
-        a.SetValueFromUser(true);
-        b.SetValueFromUser(false);
+        a.SetValueFromUser(2f);
+        b.SetValueFromUser(0f);
         Assert.Equal(true, Await(any, true));
         Assert.Equal(false, Await(and, false));
-        b.SetValueFromUser(true);
+        b.SetValueFromUser(2f);
         Assert.Equal(true, Await(and, true));
-        a.SetValueFromUser(false);
-        b.SetValueFromUser(false);
+        a.SetValueFromUser(0f);
+        b.SetValueFromUser(0f);
         Assert.Equal(false, Await(any, false));
         Assert.Equal(false, and.Value);
     }
@@ -66,7 +69,7 @@ public sealed class PseudoDeviceTests : HubHarness
     [Fact]
     public void UnitStatCountsAStartAndTheRunTime()
     {
-        int src = AddSources("bool", "run");
+        int src = AddSources(" > 1", "run");
         int stat = AddDevice(8, "pseudo://unitstat", Profile(In("p", 1, "bool"), Rule("pump", "pump", "bool", "Val")));
         const string addr = "Val MapAddr \"pump\"";
         StoreTag(stat, 0, addr, TagCategory.AggrTag, "p");
@@ -76,11 +79,11 @@ public sealed class PseudoDeviceTests : HubHarness
         var starts = Tag(hub, stat, addr, TagCategory.WorkStarts);
         var hours = Tag(hub, stat, addr, TagCategory.WorkHours);
 
-        run.SetValueFromUser(true);
+        run.SetValueFromUser(2f);
         Assert.Equal(true, Await(pump, true));
         Assert.Equal(1L, Await(starts, 1L));
         Thread.Sleep(2500);
-        run.SetValueFromUser(false);
+        run.SetValueFromUser(0f);
         Assert.Equal(false, Await(pump, false));
         Thread.Sleep(1200);
         var seconds = (float)hours.Value! * 3600;
@@ -96,7 +99,7 @@ public sealed class PseudoDeviceTests : HubHarness
     [Fact]
     public void LiveTrendGivesTheDifferenceFromTheSampleBefore()
     {
-        int src = AddSources("float", "x");
+        int src = AddSources("", "x");
         int trend = AddDevice(9, "pseudo://trend", Profile(In("src", 1, "float"), Rule("t", "t", "float", "Val")));
         const string addr = "Val MapAddr \"t\"";
         StoreTag(trend, 0, addr, TagCategory.TrendSamplBack, "1");
@@ -109,6 +112,8 @@ public sealed class PseudoDeviceTests : HubHarness
         Eventually(() => info.Value, v => v is "Недостаточно отсчётов");
         x.SetValueFromUser(4f);
         Assert.Equal(3f, Await(t, 3f));
+        Thread.Sleep(1500); // the stored value and the recompute ticks bring no new sample
+        Assert.Equal(3f, t.Value);
         Assert.Equal("src: 4-1", info.Value);
         x.SetValueFromUser(2.5f);
         Assert.Equal(-1.5f, Await(t, -1.5f));
@@ -156,7 +161,7 @@ public sealed class PseudoDeviceTests : HubHarness
     [Fact]
     public void InternalTagIsWrittenByRequestAndReadBack()
     {
-        int src = AddSources("float", "u1");
+        int src = AddSources("", "u1");
         var hub = Start();
         Source(hub, src, "u1");
         Assert.StartsWith("100||", Answer(Request($$$"""{"tagWriteRequest":{"tagAddr":"Dev {{{src}}} Cmd MapAddr \"u1\"","value":"4.5"}}""")));
@@ -179,6 +184,8 @@ public sealed class PseudoDeviceTests : HubHarness
         var error = Eventually(() => testDb.Scalar<object>("""SELECT string_agg(text, ' ') FROM "deviceError" WHERE "deviceId" = $1""", aggr) as string,
             e => e is not null);
         Assert.Contains("sideways", error);
-        Assert.DoesNotContain(hub.GetDriver(aggr)!.Tags.Items, t => t.Addr.Contains("MapAddr"));
+        var driver = Eventually(() => hub.GetDriver(aggr), d => d is not null)!;
+        Assert.Null(driver.Profile);
+        Assert.DoesNotContain(driver.Tags.Items, t => t.Addr.Contains("MapAddr"));
     }
 }

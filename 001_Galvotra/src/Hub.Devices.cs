@@ -86,8 +86,11 @@ public sealed partial class Hub
         driver.DeviceProfileUpdated += OnDeviceProfileUpdated;
         driver.MeasurementUpdated += OnMeasurementUpdated;
         driver.DeviceStateChanged += OnDeviceStateChanged;
+        // Watched before the profile is loaded: restoring stored values inside the first snapshot of the profile's tags
+        // could deadlock with a pseudo device's plugin, which writes those tags from the channel thread.
+        var tagWatch = WatchTags(driver);
         LoadProfile(driver, dataSource.GetCurrentDeviceProfile(rec.Id));
-        drivers[rec.Id] = (rec, driver, WatchTags(driver));
+        drivers[rec.Id] = (rec, driver, tagWatch);
         driver.Kick();
     }
 

@@ -297,7 +297,9 @@ CompareTagLists(
 
         lastStart = GalvotraTime.Now;
 
-        
+        // A driver disposed during the wait stays down.
+        if (State == DriverState.Disposing)
+            return;
         // Set again after the wait because the state may have changed meanwhile. The setter
         // ignores an unchanged value, so no duplicate events.
         State = DriverState.Connecting;

@@ -86,13 +86,15 @@ public abstract class TcpDeviceDriver : DeviceDriver
 
   protected override void CleanupConnection(bool force = false)
   {
-    if (GalvotraStream is not null)
+    // A reconnect after a close and a dispose can clean up at once: each works on the stream it took.
+    var stream = GalvotraStream;
+    GalvotraStream = null;
+    if (stream is not null)
     {
-      streams.RemoveStream(GalvotraStream);
-      GalvotraStream.StreamReady -= OnSettingUp;
-      GalvotraStream.StreamDataRead -= OnReceive;
-      GalvotraStream.StreamClosed -= OnClose;
-      GalvotraStream = null;
+      streams.RemoveStream(stream);
+      stream.StreamReady -= OnSettingUp;
+      stream.StreamDataRead -= OnReceive;
+      stream.StreamClosed -= OnClose;
     }
   }
 

@@ -49,7 +49,8 @@ namespace Galvotra.Pseudo
 
 		private readonly record struct PrevOut(object Value, string Info, TagStatus Status, int AlarmLevel, DateTimeOffset TimeUtc);
 
-		public void OnProfileUpdated(PseudoProfile profile)
+		// Runs on the worker thread too, like every update, so the dictionaries are only touched from there.
+		public void OnProfileUpdated(PseudoProfile profile) => workScheduler.Schedule(() =>
 		{
 			this.profile = profile;
 
@@ -67,7 +68,7 @@ namespace Galvotra.Pseudo
 
 			BuildSubscriptions(profile);
 			RecalcAll();
-		}
+		});
 
 		public void Dispose()
 		{

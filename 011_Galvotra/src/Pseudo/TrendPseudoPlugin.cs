@@ -78,9 +78,10 @@ public sealed class TrendPseudoPlugin : IPseudoPlugin, IDisposable
             // A default timestamp is replaced with the current time. Times are stored in UTC so
             // that ordering and window arithmetic compare like with like.
             if (t == default) t = GalvotraTime.UtcNow;
-            // A sample already buffered under the same time is not added again on the next
-            // recompute pass.
-            if (points.Count > 0 && points[^1].T == t) return;
+            // A sample already buffered is not added again on the next recompute pass: neither under
+            // the same time, nor as the same value stamped again when the hub stores it (a tag takes
+            // a new time only with a new value, so an unchanged value is no new sample).
+            if (points.Count > 0 && (points[^1].T == t || points[^1].V == v)) return;
             points.Add((t.ToUniversalTime(), v));
 
             // Only an out-of-order insert triggers the full sort, so in-order appends stay cheap.
