@@ -81,14 +81,17 @@ public sealed class PseudoDeviceTests : HubHarness
 
         run.SetValueFromUser(2f);
         Assert.Equal(true, Await(pump, true));
+        var on = System.Diagnostics.Stopwatch.StartNew();
         Assert.Equal(1L, Await(starts, 1L));
         Thread.Sleep(2500);
         run.SetValueFromUser(0f);
         Assert.Equal(false, Await(pump, false));
+        on.Stop();
         Thread.Sleep(1200);
         var seconds = (float)hours.Value! * 3600;
         Thread.Sleep(1200);
-        Assert.InRange(seconds, 1.5f, 5f);
+        // The run time counted is the time the output was on (a loaded machine makes that longer than 2.5 s).
+        Assert.InRange(seconds, 1.5f, (float)on.Elapsed.TotalSeconds + 1.5f);
         Assert.Equal(seconds, (float)hours.Value! * 3600);
         Assert.Equal(1L, starts.Value);
         Assert.Equal("1", Eventually(() => testDb.Scalar<object>("""
