@@ -28,4 +28,11 @@ public class TagLimitTests
         tag.Subtags.Items.Single(s => s.Category == TagCategory.Limit1Lo).ValueType = TagValueType.Float;
         Assert.NotNull(tag.Subtags.Items.Single(s => s.Category == TagCategory.Info).Value);
     }
+
+    [Fact]
+    public void AnExceededLimitStatusKeepsGoodQuality()
+    {
+        Assert.Equal(TagQuality.Good, TagQuality.FromDa(TagStatus.Exceeded[3].DaStatus));
+        Assert.Equal(TagQuality.Good, TagQuality.FromUa(TagStatus.Exceeded[3].UaStatus));
+    }
 }

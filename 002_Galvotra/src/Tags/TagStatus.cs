@@ -44,15 +44,15 @@ public struct TagStatus
     public static readonly TagStatus OutOfService = new(0x80AE0000, 0x1C00);
     public static readonly TagStatus ConfigurationError = new(0x80A40000, 0x0400);
 
-    private static readonly TagStatus Exceeded1 = new(0x00710000, 0xC9);
-    private static readonly TagStatus Exceeded2 = new(0x00720000, 0xCA);
-    private static readonly TagStatus Exceeded3 = new(0x00730000, 0xCB);
-    private static readonly TagStatus Exceeded4 = new(0x00740000, 0xCC);
-    private static readonly TagStatus Exceeded5 = new(0x00750000, 0xCD);
-    private static readonly TagStatus Exceeded6 = new(0x00760000, 0xCE);
-    private static readonly TagStatus Exceeded7 = new(0x00770000, 0xCF);
-    private static readonly TagStatus Exceeded8 = new(0x00780000, 0xD0);
-    private static readonly TagStatus Exceeded9 = new(0x00790000, 0xD1);
+    private static readonly TagStatus Exceeded1 = new(0x00710000, 0xC900);
+    private static readonly TagStatus Exceeded2 = new(0x00720000, 0xCA00);
+    private static readonly TagStatus Exceeded3 = new(0x00730000, 0xCB00);
+    private static readonly TagStatus Exceeded4 = new(0x00740000, 0xCC00);
+    private static readonly TagStatus Exceeded5 = new(0x00750000, 0xCD00);
+    private static readonly TagStatus Exceeded6 = new(0x00760000, 0xCE00);
+    private static readonly TagStatus Exceeded7 = new(0x00770000, 0xCF00);
+    private static readonly TagStatus Exceeded8 = new(0x00780000, 0xD000);
+    private static readonly TagStatus Exceeded9 = new(0x00790000, 0xD100);
 
     /// <summary>
     /// Index n gives the status for limit n. Index 0 is Good, so a limit of zero means plain Good.
