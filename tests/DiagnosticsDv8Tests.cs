@@ -5,6 +5,7 @@ using System.Text;
 using System.Text.Json.Nodes;
 using Galvotra.Diagnostics;
 using Xunit;
+using static Galvotra.Tests.TestWait;
 
 namespace Galvotra.Tests;
 
@@ -215,10 +216,7 @@ public class DiagnosticsDv8Tests : IDisposable
     [Fact]
     public void FixtureImportOverNatsIsStoredByTheApiServer()
     {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
+        var port = FreePort();
         var url = $"nats://127.0.0.1:{port}";
         var store = PathOf("store.json");
         File.WriteAllText(store, "{}");

@@ -3,6 +3,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text.Json.Nodes;
 using Xunit;
+using static Galvotra.Tests.TestWait;
 
 namespace Galvotra.Tests;
 
@@ -131,10 +132,7 @@ public sealed class DiagnosticsLiveNatsTests : DiagnosticsLiveTestBase
     /// of 4.2, 15 and 25 on 1, 5 and 9 January 2026.</summary>
     public DiagnosticsLiveNatsTests()
     {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
+        var port = FreePort();
         url = $"nats://127.0.0.1:{port}";
         processes.Add(Process.Start(new ProcessStartInfo("nats-server", ["-a", "127.0.0.1", "-p", port.ToString()]) { RedirectStandardError = true })!);
         for (var until = DateTime.UtcNow.AddSeconds(10); DateTime.UtcNow < until; Thread.Sleep(50))

@@ -3,21 +3,12 @@ using System.Text.Json;
 using Galvotra.Icp;
 using Galvotra.IcpModule;
 using Xunit;
+using static Galvotra.Tests.TestWait;
 
 namespace Galvotra.Tests;
 
 public class IcpTests
 {
-    static async Task Until(Func<bool> condition, string what)
-    {
-        var watch = Stopwatch.StartNew();
-        while (!condition())
-        {
-            Assert.True(watch.Elapsed < TimeSpan.FromSeconds(15), $"timed out waiting for {what}");
-            await Task.Delay(20);
-        }
-    }
-
     static JsonElement Map(params (string Name, string DeviceAddr)[] channels) => JsonSerializer.SerializeToElement(
         new IcpProfile("I7017", [.. channels.Select(c => new DeviceChannelMappingRule(c.Name, c.DeviceAddr, "float", "Val"))]), Json.Options);
 

@@ -7,6 +7,7 @@ using DynamicData;
 using Galvotra.Modbus;
 using Galvotra.Tags;
 using Xunit;
+using static Galvotra.Tests.TestWait;
 
 namespace Galvotra.Tests;
 
@@ -83,14 +84,6 @@ public class ModbusTests
         }
     }
 
-    static int FreePort()
-    {
-        var l = new TcpListener(IPAddress.Loopback, 0);
-        l.Start();
-        var port = ((IPEndPoint)l.LocalEndpoint).Port;
-        l.Stop();
-        return port;
-    }
 
     static async Task<Plugin> StartServer(int port)
     {
@@ -116,15 +109,7 @@ public class ModbusTests
 
     static bool Holds(MainTag tag, object? value, TagQuality quality) => Equals(tag.Value, value) && tag.GetStatus().Quality == quality;
 
-    static async Task Until(Func<bool> condition, string what)
-    {
-        var watch = Stopwatch.StartNew();
-        while (!condition())
-        {
-            Assert.True(watch.Elapsed < TimeSpan.FromSeconds(10), $"timed out waiting for {what}");
-            await Task.Delay(20);
-        }
-    }
+    static Task Until(Func<bool> condition, string what) => TestWait.Until(condition, what, 10);
 
     [Fact]
     public async Task ModbusServerRegistersReadIntoTagsWithGoodQuality()

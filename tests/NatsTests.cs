@@ -7,6 +7,7 @@ using Galvotra.Diagnostics;
 using Galvotra.Nats;
 using Galvotra.Tags;
 using Xunit;
+using static Galvotra.Tests.TestWait;
 
 namespace Galvotra.Tests;
 
@@ -43,10 +44,7 @@ public sealed class NatsTests : IDisposable
     public NatsTests()
     {
         AppConfig.NodeGuid = Node;
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
+        int port = FreePort();
         url = $"nats://127.0.0.1:{port}";
         Start("nats-server", "-a", "127.0.0.1", "-p", port.ToString());
         Eventually(() => { try { using var c = new TcpClient("127.0.0.1", port); return true; } catch (SocketException) { return false; } }, up => up);

@@ -6,6 +6,7 @@ using DynamicData;
 using Galvotra.Opc;
 using Galvotra.Tags;
 using Xunit;
+using static Galvotra.Tests.TestWait;
 
 namespace Galvotra.Tests;
 
@@ -77,14 +78,6 @@ public class OpcUaTests
         }
     }
 
-    static int FreePort()
-    {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        return port;
-    }
 
     [Fact]
     public async Task ClientListsReadsWritesAndSubscribesNodesOfTheServer()
@@ -140,15 +133,7 @@ public class OpcUaTests
         public void SendTrend(IEnumerable<ThinnedArchiveRecord> rows) => throw new NotSupportedException();
     }
 
-    static async Task Until(Func<bool> condition, string what)
-    {
-        var watch = Stopwatch.StartNew();
-        while (!condition())
-        {
-            Assert.True(watch.Elapsed < TimeSpan.FromSeconds(20), $"timed out waiting for {what}");
-            await Task.Delay(20);
-        }
-    }
+    static Task Until(Func<bool> condition, string what) => TestWait.Until(condition, what, 20);
 
     static JsonElement Profile(string deviceAddr) => JsonDocument.Parse(
         $$"""{"channelMapId":"m","channelMap":[{"name":"Pump","deviceAddr":"{{deviceAddr}}","dataTypeName":"float","categoryName":"Val"}]}""").RootElement;

@@ -3,6 +3,7 @@ using System.Text.Json;
 using Galvotra.Vk;
 using Galvotra.VkDevice;
 using Xunit;
+using static Galvotra.Tests.TestWait;
 
 namespace Galvotra.Tests;
 
@@ -14,16 +15,6 @@ public class VkDriverTests
         if (kick)
             driver.Kick();
         return driver;
-    }
-
-    static async Task Until(Func<bool> condition, string what)
-    {
-        var watch = Stopwatch.StartNew();
-        while (!condition())
-        {
-            Assert.True(watch.Elapsed < TimeSpan.FromSeconds(15), $"timed out waiting for {what}");
-            await Task.Delay(20);
-        }
     }
 
     static object? TagValue(VkDriver driver, string addr) => driver.Tags.Items.FirstOrDefault(t => t.Addr == addr)?.Value;
