@@ -112,9 +112,6 @@ public sealed partial class Hub
         if (tagIndex.TryGetValue(tagKey, out var tag))
             return tag;
         // A channel's main tag changes its category with its expression; "Ch N" of a unit names it whatever it is.
-        return tagKey.DeviceId == 0 && units.TryGetValue(tagKey.Uid, out var unit)
-            && unit.Channels.Items.FirstOrDefault(c => c.MainTag.Addr == tagKey.Addr) is { } channel
-            ? channel.MainTag
-            : null;
+        return ChannelKeyOf(tagKey) is { } key && FindChannel(key) is { } channel ? channel.MainTag : null;
     }
 }

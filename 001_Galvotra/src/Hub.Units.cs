@@ -18,6 +18,7 @@ public sealed partial class Hub : IExpressionTagSource
     private readonly ConcurrentQueue<TagKey> changedKeys = new();
     private readonly SemaphoreSlim calcSignal = new(0);
     private Dictionary<TagKey, List<UnitChannel>> consumers = [];
+    private Dictionary<UnitChannelKey, List<UnitChannel>> channelConsumers = [];
     private List<UnitChannel> order = [];
     private HashSet<UnitChannel> cycled = [];
     private volatile bool calcAll;
@@ -77,15 +78,19 @@ public sealed partial class Hub : IExpressionTagSource
         var channels = units.Values.SelectMany(u => u.Channels.Items).ToDictionary(c => c.Key);
         var edges = new List<(UnitChannelKey, UnitChannelKey)>();
         consumers = [];
+        channelConsumers = [];
         foreach (var channel in channels.Values)
         {
             foreach (var producer in ProducerKeys(channel))
             {
-                if (ChannelKeyOf(producer) is { } src && channels.ContainsKey(src))
-                    edges.Add((src, channel.Key));
-                if (!consumers.TryGetValue(producer, out var list))
-                    consumers[producer] = list = [];
-                list.Add(channel);
+                if (ChannelKeyOf(producer) is { } src)
+                {
+                    if (channels.ContainsKey(src))
+                        edges.Add((src, channel.Key));
+                    AddConsumer(channelConsumers, src, channel);
+                }
+                else
+                    AddConsumer(consumers, producer, channel);
             }
         }
         var (queue, cycledKeys) = UnitChannelOrder.BuildEvaluationQueue(edges, channels.Keys);
@@ -104,11 +109,13 @@ public sealed partial class Hub : IExpressionTagSource
 
     /// <summary>The channels that read the tag: by its exact key, or by "Ch N" whatever category the channel has now.</summary>
     private IEnumerable<UnitChannel> ConsumersOf(TagKey key)
+        => (ChannelKeyOf(key) is { } ch ? channelConsumers.GetValueOrDefault(ch) : consumers.GetValueOrDefault(key)) ?? [];
+
+    private static void AddConsumer<TKey>(Dictionary<TKey, List<UnitChannel>> map, TKey key, UnitChannel channel) where TKey : notnull
     {
-        var byKey = consumers.TryGetValue(key, out var list) ? list : [];
-        return ChannelKeyOf(key) is { } ch
-            ? byKey.Concat(consumers.Where(kv => ChannelKeyOf(kv.Key) == ch).SelectMany(kv => kv.Value)).Distinct()
-            : byKey;
+        if (!map.TryGetValue(key, out var list))
+            map[key] = list = [];
+        list.Add(channel);
     }
 
     private async Task CalcLoop(CancellationToken ct)
