@@ -41,6 +41,9 @@ public sealed class DatabaseDiagnosticsTests(TestDb testDb) : IClassFixture<Test
         Assert.Equal(T0, history[0].Date);
         Assert.Equal(state, history[1].States.Single());
         Assert.Equal(summary, history[1].Summary);
+        Assert.Equal((int)FaultState.Low, testDb.Scalar<int>("""
+            SELECT status FROM diagnostic_history_point WHERE uid = $1 AND diagnostic_route_id = $2 AND ts = $3 AND states_json->0->>'tagAddr' = 'dev1.1.Rms'
+            """, uid, route, T0));
     }
 
     [Fact]

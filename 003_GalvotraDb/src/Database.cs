@@ -441,9 +441,64 @@ public partial class Database : IDisposable,
     }
 
     public void SaveDiagnosticHistoryPoint(DiagnosticHistoryPoint point) {
-        // The point is stored as a run (diagnosis_run and its diagnosis_state rows), which GetDiagnosticHistory
-        // and the run queries read; diagnosis_history holds older points only.
+        // Serialized before Run so a serialization error happens before any database work. Summary
+        // and trace become SQL NULL when absent.
+        var statesJson = JsonSerializer.Serialize(point.States, Json.Options);
+        var summaryJson = point.Summary is null ? null : JsonSerializer.Serialize(point.Summary, Json.Options);
+        var calculationTraceJson = point.CalculationTrace is null ? null : JsonSerializer.Serialize(point.CalculationTrace, Json.Options);
+
         Run(true, () => {
+            MainConnection.Execute("""
+                INSERT INTO diagnostic_history_point (
+                    uid,
+                    diagnostic_route_id,
+                    measurement_id,
+                    ts,
+                    started_at,
+                    completed_at,
+                    status,
+                    deterioration,
+                    alarm,
+                    source_points_json,
+                    states_json,
+                    summary_json,
+                    calculation_trace_json,
+                    error_message
+                )
+                VALUES (
+                    $1,
+                    $2,
+                    $3,
+                    $4,
+                    $5,
+                    $6,
+                    $7,
+                    $8,
+                    $9,
+                    $10::text::jsonb,
+                    $11::text::jsonb,
+                    $12::text::jsonb,
+                    $13::text::jsonb,
+                    $14
+                )
+                """,
+                new DataParameter { Value = point.Uid },
+                new DataParameter { Value = point.DiagnosticRouteId },
+                new DataParameter { Value = point.MeasurementId },
+                new DataParameter { Value = point.Ts },
+                new DataParameter { Value = point.StartedAt },
+                new DataParameter { Value = point.CompletedAt },
+                new DataParameter { Value = (int)point.Status },
+                new DataParameter { Value = point.Deterioration },
+                new DataParameter { Value = point.Alarm },
+                new DataParameter { Value = JsonSerializer.Serialize(point.SourcePoints, Json.Options) },
+                new DataParameter { Value = statesJson },
+                new DataParameter { Value = summaryJson },
+                new DataParameter { Value = calculationTraceJson },
+                new DataParameter { Value = point.ErrorMessage }
+            );
+            // The point is also stored as a run (diagnosis_run and its diagnosis_state rows), which GetDiagnosticHistory
+            // and the run queries read; diagnosis_history holds older points only.
             EnsureDiagnosisHistorySchema();
             InsertDiagnosticRun(point);
         }, useTransaction: true);

@@ -16,7 +16,18 @@ public sealed record DiagnosticHistoryPoint(
     IReadOnlyList<DiagnosticStateRecord> States,
     DiagnosticRunSummary Summary,
     string? Comment,
-    DiagnosticCalculationTrace? CalculationTrace = null);
+    DiagnosticCalculationTrace? CalculationTrace = null,
+    long? MeasurementId = null,
+    DateTimeOffset? StartedAt = null,
+    DateTimeOffset? CompletedAt = null,
+    double? Deterioration = null,
+    bool? Alarm = null,
+    IReadOnlyList<ArchiveRecord>? SourcePoints = null,
+    string? ErrorMessage = null)
+{
+    public DateTimeOffset Ts => Date;
+    public FaultState Status => State;
+}
 
 public sealed record DiagnosticInputSet(
     int Uid,
