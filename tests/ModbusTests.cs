@@ -178,6 +178,21 @@ public class ModbusTests
     }
 
     [Fact]
+    public async Task ModbusBadAddressInTheMapIsADeviceErrorAndTheGoodTagStillReads()
+    {
+        var port = FreePort();
+        using var server = await StartServer(port);
+        await ServerWrite(server, "h=40005", 5);
+        using var driver = new MbDriver(1, new Uri($"mb.tcp://127.0.0.1:{port}"));
+        var errors = new List<string>();
+        driver.DeviceError += (_, e) => errors.Add(e.Error.Text);
+        driver.LoadProfileFromJson(JsonDocument.Parse(Map("h=40005", "h=4000x")).RootElement);
+        driver.Kick();
+        await Until(() => Holds(Tag(driver, "h=40005"), 5f, TagQuality.Good), "the good tag");
+        await Until(() => errors.Any(e => e.Contains("'h=4000x'")), "a device error naming the bad address");
+    }
+
+    [Fact]
     public async Task ModbusTagsTurnBadWhenTheServerGoesAndRecoverWhenItIsBack()
     {
         var port = FreePort();

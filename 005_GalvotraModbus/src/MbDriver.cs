@@ -86,6 +86,9 @@ namespace Galvotra.Modbus
 
         protected override async Task OnResponse(string op, PluginMessage request, JsonElement message, CancellationToken ct = default)
         {
+            // A refused request (a bad address, a failed write, a timeout) is the device's error.
+            if (op == "ERROR")
+                NotifyDeviceError(new DeviceError($"Плагин отклонил запрос {request?.GetMessageName()}: {message.Deserialize<PluginErrorMessage>(JsonOptions)?.Message}", false));
         }
 
         protected void SendSubscriptionRequest(IEnumerable<string> nodeIds)

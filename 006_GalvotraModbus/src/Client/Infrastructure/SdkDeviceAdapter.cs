@@ -77,8 +77,18 @@ internal sealed class SdkDeviceAdapter : IDeviceAdapter
         }, ct);
     }
 
-    /// <summary>Parses every id first, so a bad one fails the request and keeps the old set.</summary>
-    public void Subscribe(IEnumerable<string> nodeIds) => subscribed = [.. nodeIds.Select(MbAddr.Parse)];
+    /// <summary>Subscribes the ids that parse; the bad ones then fail the request, each named in its error.</summary>
+    public void Subscribe(IEnumerable<string> nodeIds)
+    {
+        List<string> errors = [];
+        subscribed = [.. nodeIds.SelectMany<string, MbAddr>(id =>
+        {
+            try { return [MbAddr.Parse(id)]; }
+            catch (FormatException ex) { errors.Add(ex.Message); return []; }
+        })];
+        if (errors.Count > 0)
+            throw new FormatException(string.Join("; ", errors));
+    }
 
     async Task Poll(CancellationToken ct)
     {
