@@ -150,6 +150,14 @@ public sealed class NatsTests : IDisposable
             """);
         Assert.True(exitCode == 0, replies);
         Assert.Contains("\"42\"", replies);
+
+        // A put sent to the hub is the hub's to answer ({"ok":true}); the API server keeps only the copy the hub passes on.
+        (exitCode, replies) = Send("putDiagnosticHistory", $$"""
+            {"uid":{{Uid}},"diagnosticRouteId":1,"date":"2024-01-01T00:00:00Z","state":"Low","states":[],"summary":{},"comment":""}
+            """);
+        Assert.True(exitCode == 0, replies);
+        Assert.Contains("\"ok\":true", replies);
+        Assert.Single(StoreJson()["diagnosticRuns"]!.AsArray());
     }
 
     [Fact]

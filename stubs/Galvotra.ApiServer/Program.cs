@@ -44,6 +44,8 @@ internal static class Program
     private static Store store = new();
     private static string storePath = "";
     private static readonly Guid me = Guid.NewGuid();
+    // The hub's requests and the commands sent to it (--send) share its subject: this header marks the latter.
+    private const string ToHub = "Galvotra-To-Hub";
 
     private static async Task<int> Main(string[] args)
     {
@@ -102,7 +104,7 @@ internal static class Program
                 }
                 var cmd = JsonSerializer.Deserialize<ApiCommand>(msg.Data, Json.Options)!;
                 // Commands for the hub (e.g. from --send) come on the same subject; only the hub's requests are answered.
-                if (cmd.Iface != "hub" || !handlers.TryGetValue(cmd.Method, out var handler))
+                if (msg.Headers?.ContainsKey(ToHub) == true || cmd.Iface != "hub" || !handlers.TryGetValue(cmd.Method, out var handler))
                 {
                     Log($"not answering {cmd.Iface}.{cmd.Method} on {msg.Subject}");
                     continue;
@@ -158,7 +160,8 @@ internal static class Program
         {
             var inbox = conn.NewInbox();
             await using var sub = await conn.SubscribeCoreAsync<byte[]>(inbox);
-            await conn.PublishAsync($"galvotra.hub.{hub:D}", ToJson(new ApiCommand(ApiIface.Hub, method, JsonNode.Parse(json))), replyTo: inbox);
+            await conn.PublishAsync($"galvotra.hub.{hub:D}", ToJson(new ApiCommand(ApiIface.Hub, method, JsonNode.Parse(json))),
+                new NatsHeaders { [ToHub] = "1" }, replyTo: inbox);
             using var cts = new CancellationTokenSource(Timeout);
             try
             {
