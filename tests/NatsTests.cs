@@ -206,7 +206,7 @@ public sealed class NatsTests : IDisposable
         File.WriteAllText(ini, $"[local]\nnode_guid = {Node}\n[nats]\nserver1 = {url}\n");
         var log = Start(Path.Combine(Bin, "Galvotra"), "-f", ini);
         Assert.Equal("6", Eventually(Channel1, v => v == "6"));
-        Assert.Contains(log, line => line.Contains("synced 1 devices, 1 units"));
+        Assert.True(Eventually(() => log.Any(line => line.Contains("synced 1 devices, 1 units")), logged => logged));
     }
 
     public void Dispose()
