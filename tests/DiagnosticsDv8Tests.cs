@@ -214,7 +214,7 @@ public class DiagnosticsDv8Tests : IDisposable
     }
 
     [Fact]
-    public void FixtureImportOverNatsIsStoredByTheApiServer()
+    public void FixtureImportOverNatsIsStoredAndDiagnosedByTheApiServer()
     {
         var port = FreePort();
         var url = $"nats://127.0.0.1:{port}";
@@ -248,6 +248,23 @@ public class DiagnosticsDv8Tests : IDisposable
             Assert.Equal(7001, (int)stored["measureRoutes"]![0]!["id"]!);
             Assert.Equal(8, (int)stored["diagnosisParameters"]![0]!["uid"]!);
             Assert.Equal(12, stored["measurementSamples"]!.AsArray().Count);
+
+            // Its RMS and velocity parameters are calculated from the stored spectra as the offline diagnosis of the .dat1 does;
+            // channels 31 and 41 hold a High and a Low spectrum each, and each route item takes its own.
+            var psiDiagnosis = new ProcessStartInfo(Path.Combine(AppContext.BaseDirectory, "GalvotraDiesImport"),
+                ["request-diagnosis-nats", "--uid", "8", "--route", "7001", "--date", "2019-08-03T12:00:00Z", "--server", url, "--out", PathOf("diagnosis.json")])
+                { RedirectStandardError = true };
+            using var diagnosis = Process.Start(psiDiagnosis)!;
+            error = diagnosis.StandardError.ReadToEndAsync();
+            Assert.True(diagnosis.WaitForExit(60_000));
+            Assert.True(diagnosis.ExitCode == 0, error.Result);
+            ExportMeasurements();
+            RunToJson("defp.json", "build-dv8-defp-diagnosis-export", "--route-map", PathOf("route-map.json"), "--include-velocities", "true");
+            var offline = RunToJson("offline.json", "diagnose-file", "--file", PathOf("defp.json"), "--input", PathOf("input.json"))["result"]!["states"]!.AsArray();
+            var states = Read("diagnosis.json")["states"]!.AsArray();
+            Assert.Equal(14, states.Count(x => (string)x!["status"]! == "Calculated"));
+            Assert.Equal(offline.Select(x => (x!["diagnosisParameterId"]!.ToJsonString(), x["value"]!.ToJsonString())),
+                states.Select(x => (x!["diagnosisParameterId"]!.ToJsonString(), x["value"]!.ToJsonString())));
         }
         finally
         {

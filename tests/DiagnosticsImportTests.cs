@@ -130,6 +130,16 @@ public class DiagnosticsImportTests : IDisposable
         Assert.Equal(25, parameters[1].HiLimit);
     }
 
+    [Fact]
+    public void ImportDbIntoADatabaseThatDoesNotExistExitsWithItsError()
+    {
+        MakeFixture();
+        var (exitCode, _, error) = RunProcess("import-db", "--file", ExportPath, "--config", Path.Combine(AppContext.BaseDirectory, "galvotra.ini"),
+            "--address", TestDb.Host, "--dbname", $"nosuch_{Guid.NewGuid():N}", "--login", TestDb.Login, "--password", TestDb.Password);
+        Assert.True(exitCode == 1, error);
+        Assert.Contains("import-db: 3D000", error);
+    }
+
     [Theory]
     [InlineData("cli.command.unknown", "frobnicate", "--file", "x.json")]
     [InlineData("cli.path.out.required", "export-batch", "--file", "x.json")]

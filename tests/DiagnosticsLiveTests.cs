@@ -116,7 +116,9 @@ public sealed class DiagnosticsLiveDbTests(TestDb testDb) : DiagnosticsLiveTestB
         var analysis = RunToJson("analysis.json", "analyze-datasource-diagnosis-result", "--file", PathOf("run.json"), "--markdown", PathOf("analysis.md"));
         Assert.Equal(3, (int)analysis["stateCalculatedCount"]!);
         Assert.True(File.Exists(PathOf("analysis.md")));
-        Assert.Equal(0, Run("analyze-run-query-result", "--file", PathOf("query.json"), "--out", PathOf("query-analysis.json")).ExitCode);
+        // Each stored run is read back with its calculation trace.
+        var queryAnalysis = RunToJson("query-analysis.json", "analyze-run-query-result", "--file", PathOf("query.json"));
+        Assert.DoesNotContain(queryAnalysis["issues"]!.AsArray(), x => (string)x!["code"]! == "maintenance.query.traceMissing");
         Assert.Equal(0, Run("analyze-run-cleanup-result", "--file", PathOf("cleanup.json"), "--out", PathOf("cleanup-analysis.json")).ExitCode);
     }
 }

@@ -4,6 +4,8 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Text.Json.Serialization;
 using Microsoft.Extensions.Configuration;
+using NATS.Client.Core;
+using Npgsql;
 using Galvotra.Db;
 using Galvotra.Diagnostics;
 using Galvotra.Nats;
@@ -14,7 +16,7 @@ namespace Galvotra.DiesImport;
 /// <c>GalvotraDiesImport &lt;command&gt; --option value …</c>: the command line is checked by
 /// <see cref="DiagnosticCliContractValidator"/>, then the command runs and writes its JSON to --out
 /// (or stdout) and its --markdown / --csv where it has them. Exit codes: 0 done, 1 failed or
-/// invalid input, 2 bad command line, 3 command not available yet.
+/// invalid input, 2 bad command line.
 /// </summary>
 static class Program
 {
@@ -67,7 +69,7 @@ static class Program
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException or InvalidOperationException
                                        or ApplicationException or NotSupportedException or FormatException or TimeoutException
-                                       or OverflowException or System.Data.Common.DbException)
+                                       or OverflowException or System.Data.Common.DbException or NatsException)
         {
             error.WriteLine($"{validation.Command}: {ex.Message}");
             return 1;
@@ -535,7 +537,8 @@ static class Program
                             "request-diagnosis-nats" => nats.RequestDiagnosis(new DiagnosisRequest(uid, GetDate(options, "date") ?? DateTimeOffset.Now, route, author, comment)),
                             "request-prognosis-date-nats" => nats.RequestPrognosisForDate(new PrognosisForDateRequest(uid,
                                 (GetDate(options, "prognosis-date") ?? GetDate(options, "date"))!.Value, route, author, comment)),
-                            _ => nats.RequestPrognosisForState(new PrognosisForStateRequest(uid, Enum.Parse<FaultState>(options["state"], true), route, author, comment)),
+                            _ => nats.RequestPrognosisForState(new PrognosisForStateRequest(uid, Enum.TryParse<FaultState>(options["state"], true, out var state) ? state
+                                : throw new FormatException($"--state '{options["state"]}' is none of {string.Join(", ", Enum.GetNames<FaultState>())}"), route, author, comment)),
                         };
                     }
                     catch (InvalidOperationException ex) when (DiagnosticLiveNatsReadinessBuilder.IsApiMethodUnavailable(ex.Message))
@@ -600,14 +603,9 @@ static class Program
                 return 0;
             }
             default:
-                return NotAvailable(command, error);
+                // The contract's commands are all dispatched above.
+                throw new System.Diagnostics.UnreachableException(command);
         }
-    }
-
-    static int NotAvailable(string command, TextWriter error)
-    {
-        error.WriteLine($"{command}: not available yet in this build (its diagnostics engine is not written yet)");
-        return 3;
     }
 
     /// <summary>
@@ -622,13 +620,16 @@ static class Program
         var config = LoadConfig(options);
         var db = config.GetSection("db");
         string Setting(string name, string fallback) => options.GetValueOrDefault(name) ?? db.GetValue(name, fallback)!;
+        var settings = new NpgsqlConnectionStringBuilder
+        {
+            Host = Setting("address", "127.0.0.1"), Port = ushort.Parse(Setting("port", "5432"), CultureInfo.InvariantCulture),
+            Database = Setting("dbname", "galvotra"), Username = Setting("login", "galvotra"), Password = Setting("password", "galvotra"),
+        };
+        // The hub's Database reconnects for ever; the command gives up when its first connection fails.
+        using (var probe = new NpgsqlConnection(settings.ConnectionString))
+            probe.Open();
         Json.TargetIsPostgres = true;
-        using var database = new Database(
-            address: Setting("address", "127.0.0.1"),
-            port: ushort.Parse(Setting("port", "5432"), CultureInfo.InvariantCulture),
-            dbname: Setting("dbname", "galvotra"),
-            login: Setting("login", "galvotra"),
-            password: Setting("password", "galvotra"));
+        using var database = new Database(settings.Host, (ushort)settings.Port, settings.Database, settings.Username, settings.Password);
         database.Init();
         return use(database);
     }
@@ -653,7 +654,18 @@ static class Program
         if (!Enum.TryParse(nats.GetValue("conn_policy", nameof(ServerConnPolicy.AsDefined)), true, out ServerConnPolicy policy))
             throw new FormatException("invalid NATS server connection policy");
         Json.TargetIsPostgres = false;
-        var source = new GalvotraNats(servers.Select(x => new UriBuilder(x) { UserName = login, Password = password }.Uri), policy);
+        var uris = servers.Select(x => new UriBuilder(x) { UserName = login, Password = password }.Uri).ToList();
+        // GalvotraNats reconnects for ever; the command gives up when its first connection (to any of the servers) fails.
+        var probe = new NatsConnection(NatsOpts.Default with { Url = string.Join(",", uris) });
+        try
+        {
+            probe.ConnectAsync().AsTask().GetAwaiter().GetResult();
+        }
+        finally
+        {
+            probe.DisposeAsync().AsTask().GetAwaiter().GetResult();
+        }
+        var source = new GalvotraNats(uris, policy);
         source.Init();
         try
         {

@@ -61,15 +61,21 @@ public static class DiagnosticDataSourceRunner
         if (parameter is null)
             return null;
 
-        var kind = parameter.Processor?.GetInputRequirements().FirstOrDefault()?.Kind ?? ProcessorInputKind.Unknown;
+        var requirements = parameter.Processor?.GetInputRequirements() ?? [];
+        var kind = requirements.FirstOrDefault()?.Kind ?? ProcessorInputKind.Unknown;
         if (kind == ProcessorInputKind.Manual)
             return DiagnosticInputBinding.Manual(item, null, "параметр вводится вручную");
         if (!item.TryGetUnitChannelKey(uid, out var key))
             return DiagnosticInputBinding.Unresolved(item, kind, $"адрес '{item.TagAddr}' не указывает канал агрегата");
 
+        // A scheme that also takes a spectrum (Rms) falls back to it when the scalar archive has nothing.
+        var archive = kind == ProcessorInputKind.Scalar ? source.GetArchive(key.Uid, key.No, from, till) : [];
+        if (kind == ProcessorInputKind.Scalar && archive.Count == 0 && requirements.Any(x => x.Kind == ProcessorInputKind.Spectrum))
+            kind = ProcessorInputKind.Spectrum;
+
         return kind switch
         {
-            ProcessorInputKind.Scalar => DiagnosticInputBinding.Scalar(item, key, source.GetArchive(key.Uid, key.No, from, till)),
+            ProcessorInputKind.Scalar => DiagnosticInputBinding.Scalar(item, key, archive),
             ProcessorInputKind.Spectrum => DiagnosticInputBinding.Samples(item, kind, key, WithMetadata(item, source.GetMeasurementSamples(key.Uid, key.No, from, till, AcsType.Spectrum))),
             ProcessorInputKind.Signal => DiagnosticInputBinding.Samples(item, kind, key, WithMetadata(item, source.GetMeasurementSamples(key.Uid, key.No, from, till, AcsType.Signal))),
             _ => DiagnosticInputBinding.Unsupported(item, kind, key, "вход процессора не распознан"),
@@ -78,13 +84,14 @@ public static class DiagnosticDataSourceRunner
 
     /// <summary>
     /// Stored samples carry no frequency type or direction; a route item of a legacy import names them in its
-    /// device path (legacy-dies/dat1/{unit}/pt-{point}/{type}/{mode}/{direction}/{units}/{lowHigh}/{upperFreq}).
+    /// device path (legacy-dies/dat1/{unit}/pt-{point}/{type}/{mode}/{direction}/{units}/{lowHigh}/{upperFreq}),
+    /// which holds for the channel's samples of its upper frequency only.
     /// </summary>
     private static List<MeasurementSamplesRecord> WithMetadata(RouteItem item, List<MeasurementSamplesRecord> records)
     {
         if (item.DevicePath?.Split('/') is { Length: 10 } path && path[0] == "legacy-dies")
         {
-            foreach (var record in records)
+            foreach (var record in records.Where(x => $"{x.UpperFreq}" == path[9]))
                 DiagnosticSampleMetadataStore.Set(record, Enum.TryParse<AcsFreqType>(path[8], true, out var type) ? type : null,
                     Enum.TryParse<Direction>(path[6], true, out var direction) ? direction : null);
         }

@@ -99,6 +99,7 @@ public static class DiagnosticTransportJson
             {
                 new JsonStringEnumConverter<FaultState>(),
                 new JsonStringEnumConverter<DiagnosticStateStatus>(),
+                new JsonStringEnumConverter<DiagnosticInputStatus>(),
                 new JsonStringEnumConverter<ProcessorInputKind>()
             }
         };
