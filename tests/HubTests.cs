@@ -64,6 +64,32 @@ public sealed class HubTests : HubHarness
     }
 
     [Fact]
+    public void AChannelsArchiveFlagWrittenByRequestArchivesItsValues()
+    {
+        AddChannel(1, $"Dev {deviceId} Cmd MapAddr \"u1\" * 2");
+        var hub = Start();
+        var input = Input(hub);
+        Assert.Equal("100||{}", Answer(Request($$$"""{"tagWriteRequest":{"tagAddr":"Unit {{{uid}}} Ch 1 Cmd [Archive]","value":"true"}}""")));
+        Assert.Equal(true, Channel(hub, 1, TagCategory.Archive)?.Value);
+
+        input.SetValueFromUser(3f);
+        using var db = testDb.Open();
+        Assert.Contains(Eventually(() => db.GetArchive(uid, 1, DateTimeOffset.UtcNow.AddHours(-1), DateTimeOffset.UtcNow.AddHours(1)),
+            rows => rows.Any(r => r.Value == "6")), r => r.Value == "6");
+    }
+
+    [Fact]
+    public void AStoredValueOfAnotherTypeIsConvertedAndOneThatDoesNotFitStopsNoDevice()
+    {
+        AddChannel(1, "7");
+        StoreChannelSetting(TagCategory.Limit1Hi, "10");
+        StoreChannelSetting(TagCategory.Limit2Hi, "2.5");
+        var hub = Start();
+        Assert.Equal(DriverState.Running, Eventually(() => hub.GetDriver(deviceId)?.State, s => s == DriverState.Running));
+        Assert.Equal(10L, Channel(hub, 1, TagCategory.Limit1Hi)?.Value);
+    }
+
+    [Fact]
     public void RequestsInTheTableAreRoutedAndAnswered()
     {
         var hub = Start();

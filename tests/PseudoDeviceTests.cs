@@ -100,6 +100,21 @@ public sealed class PseudoDeviceTests : HubHarness
     }
 
     [Fact]
+    public void UnitStatCountsAStartOfAnAnalogInputAboveTheLimitWrittenByRequest()
+    {
+        int src = AddSources("", "p");
+        int stat = AddDevice(8, "pseudo://unitstat", Profile(In("p", 1, "float"), Rule("pump", "pump", "bool", "Val")));
+        const string addr = "Val MapAddr \"pump\"";
+        StoreTag(stat, 0, addr, TagCategory.AggrTag, "p");
+        var hub = Start();
+        var starts = Tag(hub, stat, addr, TagCategory.WorkStarts);
+        Assert.Equal("100||{}", Answer(Request($$$"""{"tagWriteRequest":{"tagAddr":"Dev {{{stat}}} Val MapAddr \"pump\" [Limit2Hi]","value":"5"}}""")));
+
+        Source(hub, src, "p").SetValueFromUser(8f);
+        Assert.Equal(1L, Await(starts, 1L));
+    }
+
+    [Fact]
     public void LiveTrendGivesTheDifferenceFromTheSampleBefore()
     {
         int src = AddSources("", "x");

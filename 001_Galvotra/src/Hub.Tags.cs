@@ -2,6 +2,7 @@ using System.Collections.Concurrent;
 using System.ComponentModel;
 using DynamicData;
 using Microsoft.Extensions.Logging;
+using Galvotra.Channels;
 using Galvotra.Tags;
 
 namespace Galvotra;
@@ -38,8 +39,15 @@ public sealed partial class Hub
             // What a user may write (settings, limits, flags) is kept across restarts; measured values are not.
             if (tag.Category.IsWriteable && stored.Value is not null)
             {
-                tag.Value = stored.Value;
-                tag.DataLastUpdatedAt = stored.DataLastUpdatedAt;
+                try
+                {
+                    tag.Value = stored.ValueType.ConvertTo(stored.Value, tag.ValueType);
+                    tag.DataLastUpdatedAt = stored.DataLastUpdatedAt;
+                }
+                catch (Exception ex)
+                {
+                    logger.LogError(ex, "stored value {value} of tag {tag} does not fit its type {type}", stored.Value, tag.FullAddr, tag.ValueType);
+                }
             }
             tag.ConfigLastUpdatedAt = stored.ConfigLastUpdatedAt;
             if (!tag.SameConfigWith(stored))
@@ -109,9 +117,12 @@ public sealed partial class Hub
 
     public Tag? LookupTag(TagKey tagKey)
     {
+        // "Ch N …" of a unit (as a full address has it) names the tags of channel N, whose address is "Ch N".
+        if (tagKey.Uid != 0)
+            tagKey = tagKey.ResolveTagKey(null!);
         if (tagIndex.TryGetValue(tagKey, out var tag))
             return tag;
         // A channel's main tag changes its category with its expression; "Ch N" of a unit names it whatever it is.
-        return ChannelKeyOf(tagKey) is { } key && FindChannel(key) is { } channel ? channel.MainTag : null;
+        return !tagKey.IsSubtag && ChannelKeyOf(tagKey) is { } key && FindChannel(key) is { } channel ? channel.MainTag : null;
     }
 }

@@ -37,7 +37,7 @@ public class MainTag: Tag
     private bool _exceededLimit8;
     private bool _exceededLimit9;
 
-    /// <summary>The limit thresholds and hysteresis, which have the value type of their main tag.</summary>
+    /// <summary>The limit thresholds and hysteresis, which have the value type of their main tag where that is numeric.</summary>
     internal static readonly HashSet<TagCategory> LimitValueCats =
         TagCategory.LimitCatsPerLevel.Skip(1).SelectMany(b => new[] { b.Hi, b.Lo, b.Hysteresis }).ToHashSet();
 
@@ -47,7 +47,8 @@ public class MainTag: Tag
         return mainCat
             .GetSuitableSubtags()
             .Select(subcat => new Subtag(deviceId, uid, addr, subcat, $"{mainLabel} [{subcat.Label}]",
-                LimitValueCats.Contains(subcat) ? valueType : subcat.DefaultValueType));
+                LimitValueCats.Contains(subcat) && (valueType == TagValueType.Float || valueType == TagValueType.Int
+                    || valueType == TagValueType.Duration) ? valueType : subcat.DefaultValueType));
     }
 
     public MainTag(int deviceId, int uid, TagCategory cat, params IEnumerable<Subtag> subtags)

@@ -74,7 +74,7 @@ public sealed class TagValueType : EnumLikeBase<TagValueType>
 
         var valueStr = value is IFormattable formattable2 ? formattable2.ToString(DefaultFormatStr, CultureInfo.InvariantCulture) : value.ToString();
         if (valueStr is not null)
-            return ConvertFromString(valueStr);
+            return desiredType.ConvertFromString(valueStr);
 
         return null;
     }
