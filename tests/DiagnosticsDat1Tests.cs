@@ -223,5 +223,13 @@ public class DiagnosticsDat1Tests : IDisposable
         Assert.True(File.Exists(PathOf("rms.md")) && File.Exists(PathOf("rms.csv")));
     }
 
+    [Fact]
+    public void RmsAnalysisCountsOnlySpectraAsCalculatedSpectrumRms()
+    {
+        RunToJson("measurements.json", "export-dies-dat1-measurements", "--file", WriteDat1(MakeDat1()));
+        var report = RunToJson("rms.json", "analyze-dies-rms-parameters", "--input", PathOf("measurements.json"));
+        Assert.Equal(1, (int)report["summary"]!["calculatedSpectrumRmsCount"]!);
+    }
+
     public void Dispose() => Directory.Delete(dir, true);
 }

@@ -145,7 +145,7 @@ public static class DiagnosticLegacyRmsParameterAnalyzer
         var summary = new DiagnosticLegacyRmsParameterAnalysisSummary(
             ScalarInputCount: input.Scalars?.Count ?? 0,
             SpectrumInputCount: input.Spectra?.Count ?? 0,
-            CalculatedSpectrumRmsCount: rows.Count(row => row.Value.HasValue),
+            CalculatedSpectrumRmsCount: rows.Count(row => row.SourceKind == "spectrum" && row.Value.HasValue),
             MetadataCandidateCount: rows.Count(row => row.IsMetadataCandidate),
             ExpectedMatchCount: matches.Count(x => x.Matched),
             MetadataTargetMatchCount: metadataMatches.Count(x => x.Matched),
