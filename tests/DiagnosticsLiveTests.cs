@@ -188,6 +188,20 @@ public sealed class DiagnosticsLiveNatsTests : DiagnosticsLiveTestBase
         Assert.Equal(["Medium", "Low"], query["runs"]!.AsArray().Select(x => (string)x!["state"]!));
     }
 
+    [Fact]
+    public async Task TheToolTakesNotTheNodeGuidOfItsConfigOnNats()
+    {
+        var hub = Guid.NewGuid();
+        File.WriteAllText(PathOf("hub.ini"), $"[local]\nnode_guid = {hub}\n");
+        await using var conn = new NATS.Client.Core.NatsConnection(new NATS.Client.Core.NatsOpts { Url = url });
+        await using var sub = await conn.SubscribeCoreAsync<byte[]>($"galvotra.hub.{hub:D}");
+        await conn.PingAsync();
+        var (exitCode, error) = Run("query-runs-nats", "--uid", Uid, "--route", Route, "--config", PathOf("hub.ini"));
+        Assert.True(exitCode == 0, error);
+        await conn.PingAsync();
+        Assert.False(sub.Msgs.TryRead(out _));   // that hub would answer the tool's requests as well
+    }
+
     public override void Dispose()
     {
         foreach (var process in Enumerable.Reverse(processes))

@@ -689,7 +689,8 @@ static class Program
     static IConfigurationRoot LoadConfig(Dictionary<string, string> options)
     {
         var config = AppConfig.Load(Path.GetFullPath(options.GetValueOrDefault("config") ?? AppConfig.GetConfigFilePath()));
-        AppConfig.NodeGuid = config.GetSection("local").GetValue("node_guid", Guid.NewGuid());
+        // The tool is not the hub of its ini: on NATS under the hub's node_guid the hub would take its requests too.
+        AppConfig.NodeGuid = Guid.NewGuid();
         return config;
     }
 
