@@ -123,5 +123,14 @@ public sealed class HubTests : HubHarness
             """);
         Assert.StartsWith("100|", Answer(measurement));
         Assert.Equal(1L, testDb.Scalar<long>("""SELECT count(*) FROM "measurementSamples" WHERE "deviceId" = $1""", vk));
+
+        // A part the device refuses (no spectrum 99) is answered with its error, which the samples of the other part keep.
+        long refused = Request($$$"""
+            {"measurementRequest":{"samplesRequests":[{"deviceId":{{{vk}}},"deviceChannelNo":1,"acsType":"Spectrum","acsId":1},
+              {"deviceId":{{{vk}}},"deviceChannelNo":1,"acsType":"Spectrum","acsId":99}]}}
+            """);
+        Eventually(() => testDb.Scalar<long>("""SELECT count(*) FROM "measurementSamples" WHERE "deviceId" = $1""", vk), n => n == 2);
+        Thread.Sleep(500);
+        Assert.Contains("99", Answer(refused));
     }
 }

@@ -119,8 +119,17 @@ public sealed partial class Hub
         record = record with { Id = dataSource.CreateMeasurement(record) };
         measurements[record.Id] = (record, bouncer, request.SamplesRequests.Count, 0);
         bouncer.Reply(record, 0);
-        foreach (var group in byDevice)
-            GetDriver(group.Key)!.AddMeasurementRequest(new DeviceMeasurementRequest(new MeasurementRequest([.. group]), record.Id));
+        try
+        {
+            foreach (var group in byDevice)
+                GetDriver(group.Key)!.AddMeasurementRequest(new DeviceMeasurementRequest(new MeasurementRequest([.. group]), record.Id));
+        }
+        catch
+        {
+            // The error answered for a part a device refuses is final: samples of the other parts don't overwrite it.
+            measurements.TryRemove(record.Id, out _);
+            throw;
+        }
     }
 
     private void OnMeasurementAnswered(MeasurementEventArgs e)
