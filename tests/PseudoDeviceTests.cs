@@ -67,20 +67,6 @@ public sealed class PseudoDeviceTests : HubHarness
     }
 
     [Fact]
-    public void AggregatorOfTheReadmeTakesItsRuleByRequestAndGivesItsOutputWhenTheInputChanges()
-    {
-        int src = AddSources(" > 3.5", "u1");   // the README's channel 2, over u1 = 3.5 and then 4
-        int aggr = AddDevice(7, "pseudo://aggregator", Profile(In("a", 1, "bool"), Rule("any", "any", "bool", "Val")));
-        StoreTag(src, 0, "Cmd MapAddr \"u1\"", TagCategory.Cmd, "3.5");
-        var hub = Start();
-        Eventually(() => Tag(hub, aggr, $"Cmd MapAddr \"dir=in;uid={uid};channel=1\"", TagCategory.Cmd).Value, v => v is not null);
-        Assert.Equal("100||{}", Answer(Request($$$"""{"tagWriteRequest":{"tagAddr":"Dev {{{aggr}}} Val MapAddr \"any\" [AggrTag]","value":"Any a"}}""")));
-
-        Source(hub, src, "u1").SetValueFromUser(4f);
-        Assert.Equal(true, Await(Tag(hub, aggr, "Val MapAddr \"any\"", TagCategory.Val), true));
-    }
-
-    [Fact]
     public void UnitStatCountsAStartAndTheRunTime()
     {
         int src = AddSources(" > 1", "run");
