@@ -30,6 +30,16 @@ public class TagLimitTests
     }
 
     [Fact]
+    public void AnOverrideWrittenAsTextStandsInForTheValueInTheTagsType()
+    {
+        var tag = new MainTag(1, 0, "AI 1", TagCategory.Val, "ai", TagValueType.Float, true) { Value = 1f };
+        Set(tag, TagCategory.Override, "50");
+        Assert.Equal("50", tag.GetStringValue());
+        Set(tag, TagCategory.Override, "x"); // no number: no override
+        Assert.Equal(1f, tag.Value);
+    }
+
+    [Fact]
     public void AnExceededLimitStatusKeepsGoodQuality()
     {
         Assert.Equal(TagQuality.Good, TagQuality.FromDa(TagStatus.Exceeded[3].DaStatus));

@@ -111,7 +111,12 @@ public class MainTag: Tag
             valueLimit.InputChanged += (_, _) => this.RunLimitChecks();
         }
 
-        this.AddSubtagValueObserver(Override, x => this.OverrideValue = x);
+        // The override is text (a String subtag); it stands in for the value in this tag's own type, or not at all.
+        this.AddSubtagValueObserver(Override, x =>
+        {
+            try { this.OverrideValue = TagValueType.String.ConvertTo(x, ValueType); }
+            catch (Exception ex) when (ex is FormatException or ArgumentException or OverflowException) { this.OverrideValue = null; }
+        });
         this.AddSubtagValueObserver(CheckLim, x => this.IsLimitsCheckingEnabled = x is true);
         this.AddSubtagValueObserver(Alarmable, x => this.AreAlarmsEnabled = x is true);
         this.AddSubtagValueObserver(Archive, x => this.IsArchiveEnabled = x is true);
