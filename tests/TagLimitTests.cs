@@ -40,6 +40,19 @@ public class TagLimitTests
     }
 
     [Fact]
+    public void TheTriggerAndCalmDelaysStartAgainAfterAShortExcursion()
+    {
+        var limits = new[] { new ValueLimit { High = 10f, IsAlarm = true, TriggerDelay = TimeSpan.FromSeconds(3), CalmDelay = TimeSpan.FromSeconds(3) } };
+        int Check(float value, int s) => limits.CheckValue(value, x => (float)x, out _, DateTimeOffset.UnixEpoch.AddSeconds(s));
+        Check(12, 0); Check(2, 1);
+        Assert.Equal(0, Check(12, 5));
+        Assert.Equal(1, Check(12, 8));
+        Check(2, 9); Check(12, 10);
+        Assert.Equal(1, Check(2, 14));
+        Assert.Equal(0, Check(2, 17));
+    }
+
+    [Fact]
     public void AnExceededLimitStatusKeepsGoodQuality()
     {
         Assert.Equal(TagQuality.Good, TagQuality.FromDa(TagStatus.Exceeded[3].DaStatus));

@@ -108,7 +108,8 @@ public class ValueLimit : IDisposable, INotifyPropertyChanged
     
     public bool TryToTrigger(DateTimeOffset now)
     {
-        if (IsTriggered) return false;
+        // Still beyond the limit: a calm delay begun meanwhile starts again when the value is back.
+        if (IsTriggered) { CalmSince = DateTimeOffset.MaxValue; return false; }
         
         // The first call starts the trigger timer and stops the calm timer. With a 5 s
         // TriggerDelay and a first call at t, IsTriggered becomes true on a call at t+5 s or
@@ -124,7 +125,8 @@ public class ValueLimit : IDisposable, INotifyPropertyChanged
     }
     public bool TryToCalmDown(DateTimeOffset now)
     {
-        if (!IsTriggered) return false;
+        // Back before the trigger delay ran out: the next excursion waits the whole delay again.
+        if (!IsTriggered) { TriggeredSince = DateTimeOffset.MaxValue; return false; }
         
         // The first call starts the calm timer and clears TriggeredSince, so the next trigger
         // attempt starts its delay again.
