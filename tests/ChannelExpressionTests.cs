@@ -50,6 +50,17 @@ public class ChannelExpressionTests
     }
 
     [Theory]
+    [InlineData("7", 3, 7f)]
+    [InlineData("7.0 + 1", 2, 8L)]
+    public void AChannelOfARequestedValueTypeTakesItsValueConverted(string text, int typeId, object expected)
+    {
+        using var channel = new UnitChannel(new UnitChannelKey(1, 1), TagValueType.LookupById(typeId), new ChannelSourceParser().Parse(text))
+            { Name = "", Description = "", LastUpdatedAt = default };
+        channel.Calc(new TagSource());
+        Assert.Equal(expected, channel.MainTag.Value);
+    }
+
+    [Theory]
     [InlineData("1 +")]
     [InlineData("(1")]
     [InlineData("foo")]

@@ -283,7 +283,8 @@ public class UnitChannel : ITagsOwner, IDisposable, IHaveUpdateTimestamp, ICalcC
         try
         {
             var (value, error, status) = Expr.Calc(tagSource, this);
-            MainTag.Value = value;
+            // A requested value type other than the expression's takes the value converted.
+            MainTag.Value = Expr.ValueType is { } exprType && exprType != ValueType ? exprType.ConvertTo(value, ValueType) : value;
             CalcError = error;
             MainTag.SetStatus(status);
         }
