@@ -1,6 +1,7 @@
 using System.Text;
 using System.Text.Json.Nodes;
 using Xunit;
+using static Galvotra.Tests.DiesTool;
 
 namespace Galvotra.Tests;
 
@@ -19,14 +20,6 @@ public class DiagnosticsDat1Tests : IDisposable
     readonly string dir = Directory.CreateTempSubdirectory("dies-dat1-").FullName;
 
     static DiagnosticsDat1Tests() => Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
-
-    static (int ExitCode, string Output, string Error) Run(params string[] args)
-    {
-        var output = new StringWriter();
-        var error = new StringWriter();
-        var exitCode = DiesImport.Program.Run(args, output, error);
-        return (exitCode, output.ToString(), error.ToString());
-    }
 
     string PathOf(string name) => Path.Combine(dir, name);
 

@@ -5,6 +5,7 @@ using System.Text;
 using System.Text.Json.Nodes;
 using Galvotra.Diagnostics;
 using Xunit;
+using static Galvotra.Tests.DiesTool;
 using static Galvotra.Tests.TestWait;
 
 namespace Galvotra.Tests;
@@ -24,14 +25,6 @@ public class DiagnosticsDv8Tests : IDisposable
     static DiagnosticsDv8Tests() => Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
 
     string PathOf(string name) => Path.Combine(dir, name);
-
-    static (int ExitCode, string Output, string Error) Run(params string[] args)
-    {
-        var output = new StringWriter();
-        var error = new StringWriter();
-        var exitCode = DiesImport.Program.Run(args, output, error);
-        return (exitCode, output.ToString(), error.ToString());
-    }
 
     JsonNode RunToJson(string outName, params string[] args)
     {

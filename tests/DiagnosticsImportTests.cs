@@ -2,6 +2,7 @@ using System.Diagnostics;
 using System.Text.Json.Nodes;
 using Galvotra.Diagnostics;
 using Xunit;
+using static Galvotra.Tests.DiesTool;
 
 namespace Galvotra.Tests;
 
@@ -11,29 +12,6 @@ public class DiagnosticsImportTests : IDisposable
     readonly string dir = Directory.CreateTempSubdirectory("dies-import-").FullName;
 
     string ExportPath => Path.Combine(dir, "synthetic-legacy-export.json");
-
-    static (int ExitCode, string Output, string Error) Run(params string[] args)
-    {
-        var output = new StringWriter();
-        var error = new StringWriter();
-        var exitCode = DiesImport.Program.Run(args, output, error);
-        return (exitCode, output.ToString(), error.ToString());
-    }
-
-    /// <summary>import-db sets process-wide settings (node guid, JSON target) as the hub does, so it runs apart.</summary>
-    static (int ExitCode, string Output, string Error) RunProcess(params string[] args)
-    {
-        var psi = new ProcessStartInfo(Path.Combine(AppContext.BaseDirectory, "GalvotraDiesImport")) { RedirectStandardOutput = true, RedirectStandardError = true };
-        foreach (var arg in args)
-            psi.ArgumentList.Add(arg);
-        using var process = Process.Start(psi)!;
-        var output = process.StandardOutput.ReadToEndAsync();
-        var error = process.StandardError.ReadToEndAsync();
-        if (!process.WaitForExit(60_000))
-            process.Kill();
-        process.WaitForExit();
-        return (process.ExitCode, output.Result, error.Result);
-    }
 
     JsonNode MakeFixture()
     {

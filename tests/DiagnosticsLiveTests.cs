@@ -26,16 +26,8 @@ public abstract class DiagnosticsLiveTestBase : IDisposable
     /// <summary>The command with the data source options; its --out file when it has one.</summary>
     protected (int ExitCode, string Error) Run(params string[] args)
     {
-        var psi = new ProcessStartInfo(Path.Combine(AppContext.BaseDirectory, "GalvotraDiesImport")) { RedirectStandardOutput = true, RedirectStandardError = true };
-        foreach (var arg in args.Concat(args[0].EndsWith("-db") || args[0].EndsWith("-nats") || args[0].StartsWith("smoke") ? SourceOptions : []))
-            psi.ArgumentList.Add(arg);
-        using var process = Process.Start(psi)!;
-        var output = process.StandardOutput.ReadToEndAsync();
-        var error = process.StandardError.ReadToEndAsync();
-        if (!process.WaitForExit(60_000))
-            process.Kill();
-        process.WaitForExit();
-        return (process.ExitCode, output.Result + error.Result);
+        var (exitCode, output, error) = DiesTool.RunProcess([.. args.Concat(args[0].EndsWith("-db") || args[0].EndsWith("-nats") || args[0].StartsWith("smoke") ? SourceOptions : [])]);
+        return (exitCode, output + error);
     }
 
     protected JsonNode RunToJson(string outName, params string[] args)

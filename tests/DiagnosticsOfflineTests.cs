@@ -1,5 +1,6 @@
 using System.Text.Json.Nodes;
 using Xunit;
+using static Galvotra.Tests.DiesTool;
 
 namespace Galvotra.Tests;
 
@@ -9,14 +10,6 @@ public class DiagnosticsOfflineTests : IDisposable
     readonly string dir = Directory.CreateTempSubdirectory("dies-offline-").FullName;
 
     string PathOf(string name) => Path.Combine(dir, name);
-
-    static (int ExitCode, string Output, string Error) Run(params string[] args)
-    {
-        var output = new StringWriter();
-        var error = new StringWriter();
-        var exitCode = DiesImport.Program.Run(args, output, error);
-        return (exitCode, output.ToString(), error.ToString());
-    }
 
     (JsonNode Export, JsonNode Input) MakeFixture()
     {

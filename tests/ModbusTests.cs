@@ -207,20 +207,6 @@ public class ModbusTests
         await Until(() => Holds(Tag(driver, Float), 3.5f, TagQuality.Good), "the value after reconnecting");
     }
 
-    /// <summary>The hub side of a ModbusSrv device: one unit channel whose main tag the test sets.</summary>
-    sealed class UnitChannelSource : IServerDataSource
-    {
-        public readonly MainTag Tag = new(0, 1, "x", TagCategory.Val, "x", TagValueType.Float, false);
-        readonly SourceCache<Tag, TagKey> cache = new(t => t.Key);
-        public UnitChannelSource() => cache.AddOrUpdate(Tag);
-        public IObservableCache<Tag, TagKey> RecordUnitChannelInterest(object interesant, UnitChannelKey key) => cache.AsObservableCache();
-        public void ForgetUnitChannelInterest(object interesant, UnitChannelKey key) { }
-        public Tag LookupTag(TagKey tagKey) => throw new NotSupportedException();
-        public Task<List<ArchiveRecord>> GetArchiveAsync(int uid, int unitChannelNo, DateTimeOffset from, DateTimeOffset to,
-            int? quality = null, int? limit = null, CancellationToken ct = default) => throw new NotSupportedException();
-        public void SendTrend(IEnumerable<ThinnedArchiveRecord> rows) => throw new NotSupportedException();
-    }
-
     [Fact]
     public async Task ModbusServerDeviceExportsTheUnitChannelValueToItsRegister()
     {

@@ -120,19 +120,6 @@ public class OpcUaTests
         Assert.Equal(0u, update.GetProperty("body").GetProperty("quality").GetUInt32());
     }
 
-    sealed class UnitChannelSource : IServerDataSource
-    {
-        public readonly MainTag Tag = new(0, 1, "x", TagCategory.Val, "x", TagValueType.Float, false);
-        readonly SourceCache<Tag, TagKey> cache = new(t => t.Key);
-        public UnitChannelSource() => cache.AddOrUpdate(Tag);
-        public IObservableCache<Tag, TagKey> RecordUnitChannelInterest(object interesant, UnitChannelKey key) => cache.AsObservableCache();
-        public void ForgetUnitChannelInterest(object interesant, UnitChannelKey key) { }
-        public Tag LookupTag(TagKey tagKey) => throw new NotSupportedException();
-        public Task<List<ArchiveRecord>> GetArchiveAsync(int uid, int unitChannelNo, DateTimeOffset from, DateTimeOffset to,
-            int? quality = null, int? limit = null, CancellationToken ct = default) => throw new NotSupportedException();
-        public void SendTrend(IEnumerable<ThinnedArchiveRecord> rows) => throw new NotSupportedException();
-    }
-
     static Task Until(Func<bool> condition, string what) => TestWait.Until(condition, what, 20);
 
     static JsonElement Profile(string deviceAddr) => JsonDocument.Parse(
