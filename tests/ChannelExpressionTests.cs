@@ -61,6 +61,18 @@ public class ChannelExpressionTests
     }
 
     [Theory]
+    [InlineData(2, 41L, 41f)]
+    [InlineData(1, true, 1f)]
+    public void AChannelOfATagWhoseTypeIsNotItsCategorysTakesItsValueConverted(int typeId, object value, float expected)
+    {
+        var tag = new MainTag(5, 0, "A Cmd", TagCategory.Cmd, "a", TagValueType.LookupById(typeId), false) { Value = value };
+        using var channel = new UnitChannel(new UnitChannelKey(1, 1), null, new ChannelSourceParser().Parse("Dev 5 A Cmd"))
+            { Name = "", Description = "", LastUpdatedAt = default };
+        channel.Calc(new TagSource(tag));
+        Assert.Equal(expected, channel.MainTag.Value);
+    }
+
+    [Theory]
     [InlineData("1 +")]
     [InlineData("(1")]
     [InlineData("foo")]

@@ -283,8 +283,9 @@ public class UnitChannel : ITagsOwner, IDisposable, IHaveUpdateTimestamp, ICalcC
         try
         {
             var (value, error, status) = Expr.Calc(tagSource, this);
-            // A requested value type other than the expression's takes the value converted.
-            MainTag.Value = Expr.ValueType is { } exprType && exprType != ValueType ? exprType.ConvertTo(value, ValueType) : value;
+            // The value is converted from the type it has to the channel's: a requested value type other than the
+            // expression's, or a tag whose type is not its category's (an Int tag in a Float channel).
+            MainTag.Value = TagValueType.Of(value).ConvertTo(value, ValueType);
             CalcError = error;
             MainTag.SetStatus(status);
         }

@@ -56,8 +56,12 @@ public sealed class TagValueType : EnumLikeBase<TagValueType>
                     : throw new ArgumentException($"Invalid value for {Name} tag value type", nameof(valueStr))
             : throw new ArgumentException($"Invalid value for {Name} tag value type", nameof(valueStr));
 
+    /// <summary>The type whose values have the CLR type of this value; String for any other.</summary>
+    public static TagValueType Of(object? value)
+        => value switch { bool => Bool, long => Int, float => Float, TimeSpan => Duration, DateTimeOffset => Timestamp, _ => String };
+
     /// <summary>
-    /// A null value yields null for any target type.
+    /// A null value yields null for any target type; a Bool gives 1 or 0 to the other types.
     /// </summary>
     public object? ConvertTo(object? value, TagValueType desiredType)
     {
@@ -72,7 +76,7 @@ public sealed class TagValueType : EnumLikeBase<TagValueType>
         if (desiredType == String)
             return value is IFormattable formattable ? formattable.ToString(DefaultFormatStr, CultureInfo.InvariantCulture) : value.ToString();
 
-        var valueStr = value is IFormattable formattable2 ? formattable2.ToString(DefaultFormatStr, CultureInfo.InvariantCulture) : value.ToString();
+        var valueStr = value is bool b ? (b ? "1" : "0") : value is IFormattable formattable2 ? formattable2.ToString(DefaultFormatStr, CultureInfo.InvariantCulture) : value.ToString();
         if (valueStr is not null)
             return desiredType.ConvertFromString(valueStr);
 
