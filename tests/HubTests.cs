@@ -25,6 +25,11 @@ public sealed class HubTests : HubHarness
 
     Tag? Channel(Hub hub, int no, TagCategory cat) => hub.LookupTag(new TagKey(0, uid, $"Ch {no}", cat));
 
+    /// <summary>The value in tagData of channel no's main tag, once it is the one expected (or after the wait).</summary>
+    string StoredValue(int no, string expected) => Eventually(() => testDb.Scalar<object>("""
+        SELECT d.value FROM "tagData" d JOIN "tagConfig" c ON c.id = d.id WHERE c.uid = $1 AND c.addr = $2 AND c."tagGroupId" = $3
+        """, uid, $"Ch {no}", TagCategory.Cmd.Id).ToString()!, v => v == expected);
+
     [Fact]
     public void ChannelsFollowTheirSourceInOrderAndReachTheDatabase()
     {
@@ -36,9 +41,7 @@ public sealed class HubTests : HubHarness
 
         Input(hub).SetValueFromUser(3f);
         Assert.Equal(7f, Eventually(() => Channel(hub, 2, TagCategory.Cmd)?.Value, v => Equals(v, 7f)));
-        Assert.Equal("7", Eventually(() => testDb.Scalar<object>("""
-            SELECT d.value FROM "tagData" d JOIN "tagConfig" c ON c.id = d.id WHERE c.uid = $1 AND c.addr = 'Ch 2' AND c."tagGroupId" = $2
-            """, uid, TagCategory.Cmd.Id).ToString(), v => v == "7"));
+        Assert.Equal("7", StoredValue(2, "7"));
 
         using var db = testDb.Open();
         var archive = Eventually(() => db.GetArchive(uid, 1, DateTimeOffset.UtcNow.AddHours(-1), DateTimeOffset.UtcNow.AddHours(1)),
@@ -76,6 +79,40 @@ public sealed class HubTests : HubHarness
         using var db = testDb.Open();
         Assert.Contains(Eventually(() => db.GetArchive(uid, 1, DateTimeOffset.UtcNow.AddHours(-1), DateTimeOffset.UtcNow.AddHours(1)),
             rows => rows.Any(r => r.Value == "6")), r => r.Value == "6");
+    }
+
+    [Fact]
+    public void AChannelsOverrideWrittenByRequestAndClearedReachesItsTagData()
+    {
+        AddChannel(1, $"Dev {deviceId} Cmd MapAddr \"u1\" * 2");
+        var hub = Start();
+        Input(hub).SetValueFromUser(3f);
+        Assert.Equal("6", StoredValue(1, "6"));
+        Assert.Equal("100||{}", Answer(Request($$$"""{"tagWriteRequest":{"tagAddr":"Unit {{{uid}}} Ch 1 Cmd [Override]","value":"5"}}""")));
+        Assert.Equal("5", StoredValue(1, "5"));
+        Assert.Equal("100||{}", Answer(Request($$$"""{"tagWriteRequest":{"tagAddr":"Unit {{{uid}}} Ch 1 Cmd [Override]","value":""}}""")));
+        Assert.Equal("6", StoredValue(1, "6"));
+    }
+
+    [Fact]
+    public void ASubtagWrittenByRequestStaysInTheHubWhileItsMainTagReadsThePluginDevice()
+    {
+        var port = TestWait.FreePort();
+        AddChannel(1, "7");
+        AddDevice(5, $"mb.tcp://127.0.0.1:{port}", $$$"""
+            {"channelMapId":"s","channelMap":[{"name":"s","deviceAddr":"uid={{{uid}}};unitChannel=1;h=40001;type=float","dataTypeName":"float","categoryName":"Val"}]}
+            """);
+        int client = AddDevice(4, $"mb.tcp://127.0.0.1:{port}", """
+            {"channelMapId":"c","channelMap":[{"name":"c","deviceAddr":"h=40001;type=float","dataTypeName":"float","categoryName":"Val"}]}
+            """);
+        var hub = Start();
+        var tag = Eventually(() => hub.LookupTag(new TagKey(client, 0, "Val MapAddr \"h=40001;type=float\"", TagCategory.Val)),
+            t => Equals(t?.Value, 7f))!;
+        Assert.Equal("100||{}", Answer(Request($$$"""
+            {"tagWriteRequest":{"tagAddr":"Dev {{{client}}} Val MapAddr \"h=40001;type=float\" [Limit1Hi]","value":"123.5"}}
+            """)));
+        Thread.Sleep(1500);   // three polls of the register
+        Assert.Equal(7f, tag.Value);
     }
 
     [Fact]

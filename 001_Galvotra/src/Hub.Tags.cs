@@ -73,16 +73,17 @@ public sealed partial class Hub
 
     private void OnTagPropertyChanged(object? sender, PropertyChangedEventArgs e)
     {
-        if (e.PropertyName != nameof(Tag.Value) || sender is not Tag tag)
+        // An override stands in for the value, so setting or clearing it changes what is written.
+        if (e.PropertyName is not (nameof(Tag.Value) or nameof(Tag.OverrideValue)) || sender is not Tag tag)
             return;
         changedTags[tag] = 0;
         OnTagChanged(tag);
     }
 
-    /// <summary>A value a user wrote into a tag of a plugin device goes on to the device.</summary>
+    /// <summary>A value a user wrote into a main tag of a plugin device goes on to the device; its subtags stay in the hub.</summary>
     private void OnTagWrittenByUser(object? sender, EventArgs e)
     {
-        if (sender is Tag tag && GetDriver(tag.DeviceId) is PluginDriver plugin && !plugin.WriteTag(tag.Addr, tag.Value))
+        if (sender is MainTag tag && GetDriver(tag.DeviceId) is PluginDriver plugin && !plugin.WriteTag(tag.Addr, tag.Value))
             logger.LogWarning("{driver}: tag {tag} has no channel to write to", plugin, tag.FullAddr);
     }
 
