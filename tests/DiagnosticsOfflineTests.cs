@@ -11,9 +11,9 @@ public class DiagnosticsOfflineTests : IDisposable
 
     string PathOf(string name) => Path.Combine(dir, name);
 
-    (JsonNode Export, JsonNode Input) MakeFixture()
+    (JsonNode Export, JsonNode Input) MakeFixture(params string[] options)
     {
-        Assert.Equal(0, Run("make-diagnose-smoke-fixture", "--out-dir", dir).ExitCode);
+        Assert.Equal(0, Run(["make-diagnose-smoke-fixture", "--out-dir", dir, .. options]).ExitCode);
         return (JsonNode.Parse(File.ReadAllText(PathOf("synthetic-legacy-export.json")))!,
                 JsonNode.Parse(File.ReadAllText(PathOf("synthetic-diagnostic-inputs.json")))!);
     }
@@ -33,6 +33,15 @@ public class DiagnosticsOfflineTests : IDisposable
 
     static JsonNode State(JsonNode result, int parameterId)
         => result["result"]!["states"]!.AsArray().Single(x => (int)x!["diagnosisParameterId"]! == parameterId)!;
+
+    [Fact]
+    public void TheFixtureOfAnotherUnitNamesItsTagsInThatUnit()
+    {
+        var (export, input) = MakeFixture("--uid", "42");
+        Assert.All(export["bindings"]!.AsArray(), b => Assert.StartsWith("Unit 42 Ch ", (string)b!["sourceTagAddr"]!));
+        Assert.All(new[] { "scalars", "spectra", "signals" }.SelectMany(k => input[k]!.AsArray()),
+            x => Assert.StartsWith("Unit 42 Ch ", (string)x!["tagAddr"]!));
+    }
 
     [Fact]
     public void DiagnoseFileGivesTheStatesItsInputsImply()

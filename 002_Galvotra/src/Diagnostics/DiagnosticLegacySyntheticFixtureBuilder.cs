@@ -41,7 +41,7 @@ public static class DiagnosticLegacySyntheticFixtureBuilder
                 DiagnosisParameterId: 101,
                 DiagnosticRouteId: diagnosticRouteId,
                 RouteItemId: 11,
-                SourceTagAddr: "Unit 9001 Ch 1",
+                SourceTagAddr: $"Unit {uid} Ch 1",
                 SortOrder: ++bindingId ) );
 
             scalarSamples.Add( new DiagnosticLegacyDryRunScalarInput(
@@ -49,7 +49,7 @@ public static class DiagnosticLegacySyntheticFixtureBuilder
                 ChannelNo: 1,
                 Value: 4.2,
                 Ts: date,
-                TagAddr: "Unit 9001 Ch 1" ) );
+                TagAddr: $"Unit {uid} Ch 1" ) );
         }
 
         if( options.IncludeSpectrum )
@@ -68,7 +68,7 @@ public static class DiagnosticLegacySyntheticFixtureBuilder
                 DiagnosisParameterId: 102,
                 DiagnosticRouteId: diagnosticRouteId,
                 RouteItemId: 12,
-                SourceTagAddr: "Unit 9001 Ch 2",
+                SourceTagAddr: $"Unit {uid} Ch 2",
                 SortOrder: ++bindingId ) );
 
             spectrumSamples.Add( new DiagnosticLegacyDryRunSamplesInput(
@@ -78,7 +78,7 @@ public static class DiagnosticLegacySyntheticFixtureBuilder
                 UpperFreq: upperFreq,
                 Ts: date,
                 Duration: TimeSpan.FromSeconds( 1 ),
-                TagAddr: "Unit 9001 Ch 2",
+                TagAddr: $"Unit {uid} Ch 2",
                 AcsMode: AcsMode.Ordinary.ToString(),
                 FrequencyType: AcsFreqType.High.ToString(),
                 Direction: Direction.Horz.ToString() ) );
@@ -100,7 +100,7 @@ public static class DiagnosticLegacySyntheticFixtureBuilder
                 DiagnosisParameterId: 103,
                 DiagnosticRouteId: diagnosticRouteId,
                 RouteItemId: 13,
-                SourceTagAddr: "Unit 9001 Ch 3",
+                SourceTagAddr: $"Unit {uid} Ch 3",
                 SortOrder: ++bindingId ) );
 
             signalSamples.Add( new DiagnosticLegacyDryRunSamplesInput(
@@ -110,7 +110,7 @@ public static class DiagnosticLegacySyntheticFixtureBuilder
                 UpperFreq: upperFreq,
                 Ts: date,
                 Duration: TimeSpan.FromSeconds( sampleCount / (double)upperFreq ),
-                TagAddr: "Unit 9001 Ch 3",
+                TagAddr: $"Unit {uid} Ch 3",
                 AcsMode: "Signal" ) );
         }
 
