@@ -101,7 +101,7 @@ public sealed class DiagnosticsLiveDbTests(TestDb testDb) : DiagnosticsLiveTestB
         Assert.Equal(3, query["runs"]![0]!["states"]!.AsArray().Count);
 
         var cleanup = RunToJson("cleanup.json", "cleanup-runs-db", "--uid", Uid, "--route", Route, "--older-than", day.ToString("O"));
-        Assert.Equal((1, 1), ((int)cleanup["matchedRuns"]!, (int)cleanup["deletedRuns"]!));
+        Assert.Equal((1, 1, 3), ((int)cleanup["matchedRuns"]!, (int)cleanup["deletedRuns"]!, (int)cleanup["deletedTraceItems"]!));
         query = RunToJson("query2.json", "query-runs-db", "--uid", Uid, "--route", Route);
         Assert.Equal([day.AddHours(12)], query["runs"]!.AsArray().Select(x => DateTimeOffset.Parse((string)x!["date"]!)));
 

@@ -41,7 +41,10 @@ public partial class Database
             query.IncludeCalculationTrace ? ParseJson<DiagnosticCalculationTrace>(run.CalculationTraceJson) : null)).ToList();
     }
 
-    /// <summary>A history point as a diagnosis_run row with a diagnosis_state row per state. Runs on the main thread.</summary>
+    /// <summary>
+    /// A history point as a diagnosis_run row with a diagnosis_state row per state and a diagnosis_calculation_trace_item row per
+    /// item of its trace. Runs on the main thread.
+    /// </summary>
     private void InsertDiagnosticRun(DiagnosticHistoryPoint point)
     {
         static string? ToJson<T>(T? value) where T : class => value is null ? null : JsonSerializer.Serialize(value, Json.Options);
@@ -65,6 +68,23 @@ public partial class Database
                 processorName = x.ProcessorName, tagAddr = x.TagAddr, inputKind = (short)x.InputKind, channelUid = x.ChannelKey?.Uid,
                 channelNo = x.ChannelKey?.No, value = x.Value, state = (short)x.State, status = (short)x.Status, ts = x.SourceTimestamp,
                 comment = x.Comment ?? "",
+            });
+        foreach (var x in point.CalculationTrace?.Items ?? [])
+            MainConnection.Execute("""
+                INSERT INTO diagnosis_calculation_trace_item (diagnosis_run_id, diagnosis_parameter_id, diagnosis_parameter_name, route_item_id,
+                    tag_addr, input_kind, input_status, state_status, state, has_value, has_explicit_limits, has_limit_scripts, has_main_scripts,
+                    has_bounds_scripts, processor_name, algorithm, algorithm_profile, algorithm_fallback, algorithm_unsupported, comment)
+                VALUES (@runId, @parameterId, @parameterName, @routeItemId, @tagAddr, @inputKind, @inputStatus, @stateStatus, @state, @hasValue,
+                    @hasExplicitLimits, @hasLimitScripts, @hasMainScripts, @hasBoundsScripts, @processorName, @algorithm, @algorithmProfile,
+                    @algorithmFallback, @algorithmUnsupported, @comment)
+                """, new
+            {
+                runId, parameterId = x.DiagnosisParameterId, parameterName = x.DiagnosisParameterName, routeItemId = (long?)x.RouteItemId,
+                tagAddr = x.TagAddr, inputKind = (short)x.InputKind, inputStatus = (short?)x.InputStatus, stateStatus = (short?)x.StateStatus,
+                state = (short?)x.State, hasValue = x.HasValue, hasExplicitLimits = x.HasExplicitLimits, hasLimitScripts = x.HasLimitScripts,
+                hasMainScripts = x.HasMainScripts, hasBoundsScripts = x.HasBoundsScripts, processorName = x.ProcessorName,
+                algorithm = x.Algorithm, algorithmProfile = x.AlgorithmProfile, algorithmFallback = x.AlgorithmFallback,
+                algorithmUnsupported = x.AlgorithmUnsupported, comment = x.Comment ?? "",
             });
     }
 
