@@ -29,7 +29,8 @@ public sealed class NatsTests : IDisposable
            "expr":"Dev {{{DeviceId}}} Cmd MapAddr \"u1\" * 2"}]}],
          "tags":[{"id":1,"deviceId":{{{DeviceId}}},"addr":"Cmd MapAddr \"u1\"","uid":0,"tagCategoryId":{{{TagCategory.Cmd.Id}}},
            "valueTypeId":{{{TagValueType.Float.Id}}},"isWriteable":true,"label":"u1","data":{"id":1,"value":"3"}}],
-         "archive":[{"id":1,"uid":{{{Uid}}},"unitChannelNo":1,"ts":"2024-01-01T00:00:00Z","value":"42","quality":0}]}
+         "archive":[{"id":1,"uid":{{{Uid}}},"unitChannelNo":1,"ts":"2024-01-01T00:00:00Z","value":"42","quality":0},
+           {"id":2,"uid":{{{Uid}}},"unitChannelNo":1,"ts":"2024-01-01T01:00:00Z","value":"13","quality":-2147483648}]}
         """;
 
     readonly string dir = Directory.CreateTempSubdirectory("galvotra-nats-").FullName;
@@ -150,6 +151,11 @@ public sealed class NatsTests : IDisposable
             """);
         Assert.True(exitCode == 0, replies);
         Assert.Contains("\"42\"", replies);
+        (exitCode, replies) = Send("getArchive", $$"""
+            {"uid":{{Uid}},"unitChannelNos":[1],"from":"2023-12-31T00:00:00Z","till":"2024-01-02T00:00:00Z","statuses":[0]}
+            """);   // DA word 0: Bad
+        Assert.True(exitCode == 0, replies);
+        Assert.Equal((true, false), (replies.Contains("\"13\""), replies.Contains("\"42\"")));
 
         // A put sent to the hub is the hub's to answer ({"ok":true}); the API server keeps only the copy the hub passes on.
         (exitCode, replies) = Send("putDiagnosticHistory", $$"""
