@@ -7,7 +7,8 @@ public static partial class ValueLimitExtensions
     /// <summary>
     /// Moves every limit's trigger state on for the value at the moment now: outside High/Low it triggers (after
     /// TriggerDelay), back inside by more than Hysteresis it calms down (after CalmDelay). Returns the level
-    /// (1-based position) of the highest triggered alarm limit, 0 for none; needRecheckSoon while a delay runs.
+    /// (1-based position) of the highest triggered alarm limit, negative where the value is on its Low side, 0 for
+    /// none; needRecheckSoon while a delay runs.
     /// </summary>
     public static int CheckValue<T>(this IEnumerable<ValueLimit> limits, object valueObj,
         Func<object, T> valueConverter, out bool needRecheckSoon, DateTimeOffset now)
@@ -30,7 +31,7 @@ public static partial class ValueLimitExtensions
                      && value.CompareTo(low is { } l ? l + hysteresis : value) >= 0)
                 needRecheckSoon |= limit.TryToCalmDown(now);
             if (limit.IsTriggered && limit.IsAlarm)
-                alarmLevel = level;
+                alarmLevel = high is not { } hi || low is { } lo && (value - lo).CompareTo(hi - value) < 0 ? -level : level;
         }
         return alarmLevel;
     }
