@@ -155,6 +155,9 @@ public sealed class PseudoDeviceTests : HubHarness
         Assert.Equal("src: 4-1", info.Value);
         x.SetValueFromUser(2.5f);
         Assert.Equal(-1.5f, Await(t, -1.5f));
+        // A reset (of a latch) writes the neutral value of the difference.
+        Assert.Equal("100||{}", Answer(Request($$$"""{"tagWriteRequest":{"tagAddr":"Dev {{{trend}}} Val MapAddr \"t\" [TrendReset]","value":"true"}}""")));
+        Assert.Equal(0f, Await(t, 0f));
     }
 
     [Fact]

@@ -92,6 +92,7 @@ internal static class PseudoSubtags
         AddSubtagIfMissing(TagCategory.TrendMaximum, TagCategory.TrendMaximum.Label, TagValueType.Float);
         AddSubtagIfMissing(TagCategory.TrendMinimum, TagCategory.TrendMinimum.Label, TagValueType.Float);
         AddSubtagIfMissing(TagCategory.TrendHyster, TagCategory.TrendHyster.Label, TagValueType.Float);
+        AddSubtagIfMissing(TagCategory.TrendReset, TagCategory.TrendReset.Label, TagValueType.Bool);
         AddSubtagIfMissing(TagCategory.Archive, TagCategory.Archive.Label, TagValueType.Bool);
         // TrendMode is added just above, so it is normally present; only an empty or whitespace
         // value is replaced by "Dif", a set mode is kept.
