@@ -116,6 +116,18 @@ public sealed class HubTests : HubHarness
     }
 
     [Fact]
+    public void AUnitDeletedWhileTheHubRunsHasNoTagsAfterTheResync()
+    {
+        AddChannel(1, "5 + 1");
+        var hub = Start();
+        Assert.Equal(6L, Eventually(() => Channel(hub, 1, TagCategory.Val)?.Value, v => Equals(v, 6L)));
+        testDb.Exec("""UPDATE unit SET "deletedAt" = now() WHERE id = $1""", uid);
+        // The hub syncs again when its listening connection comes back.
+        testDb.Scalar<object>("SELECT count(pg_terminate_backend(pid)) FROM pg_stat_activity WHERE datname = $1 AND query LIKE 'LISTEN%'", testDb.Name);
+        Assert.Null(Eventually(() => Channel(hub, 1, TagCategory.Limit1Hi), t => t is null));
+    }
+
+    [Fact]
     public void AStoredValueOfAnotherTypeIsConvertedAndOneThatDoesNotFitStopsNoDevice()
     {
         AddChannel(1, "7");

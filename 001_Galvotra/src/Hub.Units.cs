@@ -31,8 +31,13 @@ public sealed partial class Hub : IExpressionTagSource
                 watch.Dispose();
             unitWatches.Clear();
             foreach (var unit in units.Values)
+            {
+                // Their tags leave the index as well: a unit or channel gone, or a tag its channel no longer has, takes no writes.
+                foreach (var tag in unit.Tags.Items)
+                    ForgetTag(tag);
                 foreach (var channel in unit.Channels.Items)
                     channel.Dispose();
+            }
             units.Clear();
 
             var parser = new ChannelSourceParser();
