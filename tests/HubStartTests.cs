@@ -32,10 +32,19 @@ public class HubStartTests
         Assert.Equal(0, RunHub("-n", "-f", sample).ExitCode);
     }
 
+    [Fact]
+    public void HelpPrintsTheOptionsInsteadOfStarting()
+    {
+        var (exitCode, output) = RunHub("-h", "-n");
+        Assert.Equal(0, exitCode);
+        Assert.Contains("Prints internal stuff on console", output);
+    }
+
     [Theory]
+    [InlineData("[db\nport = 5\n", "Configuration loading failed")]
     [InlineData("[nats]\nserver1 = nats://127.0.0.1:4222\nserver2 = http://127.0.0.1:4222\n", "invalid NATS server2 line")]
     [InlineData("[nats]\nconn_policy = Sometimes\n", "invalid NATS server connection policy: Sometimes")]
-    public void CheckOnlyRejectsBadNatsSection(string ini, string message)
+    public void CheckOnlyRejectsABadConfiguration(string ini, string message)
     {
         var (exitCode, output) = RunHub("-n", "-f", WriteIni(ini));
         Assert.Equal(1, exitCode);

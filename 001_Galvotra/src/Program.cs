@@ -70,11 +70,14 @@ static partial class Program
             return Usage(string.Join(Environment.NewLine,
                                      parseResult.Errors.Select(pe => pe.Message)));
         }
+        // -h (--help, -?) and --version print their text instead of starting the hub.
+        if (parseResult.Action is not null)
+            return parseResult.Invoke();
         bool checkOnly = parseResult.GetValue(checkOnlyOption);
-        Microsoft.Extensions.Configuration.IConfigurationRoot config = AppConfig.Load(parseResult.GetValue(configFileOption).FullName);
         Galvotra.IHubDataSource dataSource;
         try
         {
+            Microsoft.Extensions.Configuration.IConfigurationRoot config = AppConfig.Load(parseResult.GetValue(configFileOption).FullName);
             // A missing or empty node_guid gives a fresh random Guid on every start, so the node
             // identity is not stable across restarts unless it is configured.
             AppConfig.NodeGuid = config.GetSection("local").GetValue<Guid>("node_guid", Guid.NewGuid());
