@@ -78,6 +78,7 @@ public sealed class PseudoDeviceTests : HubHarness
         var hub = Start();
         var (x, y) = (Source(hub, src, "x"), Source(hub, src, "y"));
         var f = Tag(hub, aggr, addr, TagCategory.Val);
+        Await(Tag(hub, aggr, addr, TagCategory.Limit2IsAlarm), true);   // the stored settings are in
 
         y.SetValueFromUser(2f);
         x.SetValueFromUser(1f);
