@@ -62,6 +62,11 @@ public sealed class DiagnosticsLiveDbTests(TestDb testDb) : DiagnosticsLiveTestB
         testDb.Exec("INSERT INTO diagnosis_route (id, uid, measure_route_id, name) VALUES (7001, 9001, $1, 'r')", measureRoute);
         foreach (var (item, addr) in new[] { (11, "Unit 9001 Ch 1"), (12, "Unit 9001 Ch 2"), (13, "Unit 9001 Ch 3") })
             testDb.Exec("INSERT INTO diagnosis_route_item (id, diagnosis_route_id, tag_addr) VALUES ($1, 7001, $2)", item, addr);
+        // Parameter 101's value comes from a script over its legacy variables (x * 2 / 2), which are stored with it.
+        var export = Read("synthetic-legacy-export.json");
+        export["parameters"]![0]!["legacyVariables"] = new JsonObject { ["k"] = 2 };
+        export["parameters"]![0]!["processor"]!["mainDPScript"] = "x * k / 2";
+        File.WriteAllText(PathOf("synthetic-legacy-export.json"), export.ToJsonString());
         Assert.Equal(0, Run("import-db", "--file", PathOf("synthetic-legacy-export.json")).ExitCode);
 
         // The day of the fixture: channel 1 reads 25 (2.5 times its limit), channels 2 and 3 hold the fixture's

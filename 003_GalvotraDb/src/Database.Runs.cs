@@ -139,5 +139,6 @@ public partial class Database
             x.LeftBoundScript, x.RightBoundScript, x.GearMeshFrequencyScript,
             (LegacyProcFlags)x.ProcFlags, (LegacyProcScheme)x.ProcScheme, x.Model, x.PolynomialPower),
         [], x.DiagnosticRouteId, x.RouteItemId, x.SourceTagAddr,
+        LegacyVariables: ParseJson<DiagnosisParameterSourceMetadata>(x.SourceJson)?.LegacyVariables,
         DefectGroup: TryReadDiagnosisParameterDefectGroup(x.SourceJson));
 }
