@@ -26,6 +26,7 @@ public class ChannelExpressionTests
     [InlineData("7 < 5", false)]
     [InlineData("7 // 2 + 7 % 3", 4L)]
     [InlineData("ChannelFuncPow(2, 10)", 1024f)]
+    [InlineData("!ChannelFuncPow(2, 0)", false)]
     [InlineData("\"a\\\"b\"", "a\"b")]
     public void ConstantsOperatorsAndFunctionsCompute(string text, object expected)
         => Assert.Equal(expected, Convert.ChangeType(Compute(text), expected.GetType()));

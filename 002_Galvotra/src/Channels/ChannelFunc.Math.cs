@@ -333,11 +333,11 @@ public sealed class ChannelFuncLog : ChannelFunc
 				return ChannelFuncCtx.Fail($"не удаётся интерпретировать аргумент №2 как число");
 			}
 			// Math.Log works in double. It returns NaN for a negative x and -infinity for x of 0.
-			return ChannelFuncCtx.Success(Math.Log(x, n));
+			return ChannelFuncCtx.Success((float)Math.Log(x, n));
 		}
 		else
 		{
-			return ChannelFuncCtx.Success(Math.Log(x));
+			return ChannelFuncCtx.Success((float)Math.Log(x));
 		}
 	}
 }
@@ -382,7 +382,7 @@ public sealed class ChannelFuncPow : ChannelFunc
 		}
 
 		// For example, Pow(2, 10) is 1024. A negative base with a fractional exponent gives NaN.
-		return ChannelFuncCtx.Success(Math.Pow(x, n));
+		return ChannelFuncCtx.Success((float)Math.Pow(x, n));
 	}
 }
 
@@ -416,6 +416,6 @@ public sealed class ChannelFuncExp : ChannelFunc
 			return ChannelFuncCtx.Fail($"не удаётся интерпретировать аргумент №1 как число");
 		}
 
-		return ChannelFuncCtx.Success(Math.Exp(x));
+		return ChannelFuncCtx.Success((float)Math.Exp(x));
 	}
 }
