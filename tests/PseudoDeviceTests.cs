@@ -173,10 +173,10 @@ public sealed class PseudoDeviceTests : HubHarness
             """, uid, t0.UtcDateTime);
         Start();
 
-        JsonElement Trend(int count)
+        JsonElement Trend(int count, int years = 0)
         {
             var answer = Answer(Request($$$"""
-                {"trendRequest":{"uid":{{{uid}}},"unitChannelNo":[1],"ts":{"start":"{{{t0:O}}}","end":"{{{t0.AddSeconds(99):O}}}"},"count":{{{count}}}}}
+                {"trendRequest":{"uid":{{{uid}}},"unitChannelNo":[1],"ts":{"start":"{{{t0.AddYears(-years):O}}}","end":"{{{t0.AddSeconds(99):O}}}"},"count":{{{count}}}}}
                 """));
             Assert.StartsWith("100||", answer);
             return JsonDocument.Parse(answer[(answer.IndexOf('{'))..]).RootElement;
@@ -198,6 +198,8 @@ public sealed class PseudoDeviceTests : HubHarness
         var few = Trend(3).GetProperty("data").EnumerateArray().ToArray();
         Assert.InRange(few.Length, 1, 3);
         Assert.Equal("49.5", few[0].GetProperty("avg").GetString());
+        // Ten years in ten intervals are read an interval at a time, and answered at once.
+        Assert.Equal("49.5", Trend(10, years: 10).GetProperty("data").EnumerateArray().Last().GetProperty("avg").GetString());
     }
 
     [Fact]

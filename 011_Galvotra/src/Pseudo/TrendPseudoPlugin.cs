@@ -247,7 +247,7 @@ public sealed class TrendPseudoPlugin : IPseudoPlugin, IDisposable
                 targetPointsCnt: maxPoints,
                 step: step,
                 mode: decimationMode,
-                chunkSize: minCoverageInStep,
+                chunkSize: step,   // the archive is read a step at a time: a query per interval, whatever the range
                 ct: ct);
 
             foreach (var r in raw)
