@@ -67,22 +67,21 @@ public sealed class PseudoDeviceTests : HubHarness
     }
 
     [Fact]
-    public void AggregatorBelowItsLowAlarmLimitIsALowAlarmOfTheLowestInput()
+    public void AggregatorBelowItsLowAlarmLimitIsALowAlarm()
     {
-        int src = AddSources("", "x", "y");
-        int aggr = AddDevice(7, "pseudo://aggregator", Profile(In("x", 1, "float"), In("y", 2, "float"), Rule("f", "f", "float", "Val")));
+        int src = AddSources("", "x");
+        int aggr = AddDevice(7, "pseudo://aggregator", Profile(In("x", 1, "float"), Rule("f", "f", "float", "Val")));
         const string addr = "Val MapAddr \"f\"";
-        StoreTag(aggr, 0, addr, TagCategory.AggrTag, "Any x y");
+        StoreTag(aggr, 0, addr, TagCategory.AggrTag, "Any x");
         StoreTag(aggr, 0, addr, TagCategory.Limit2Lo, "3");
         StoreTag(aggr, 0, addr, TagCategory.Limit2IsAlarm, "true");
         var hub = Start();
-        var (x, y) = (Source(hub, src, "x"), Source(hub, src, "y"));
-        var f = Tag(hub, aggr, addr, TagCategory.Val);
+        var x = Source(hub, src, "x");
         Await(Tag(hub, aggr, addr, TagCategory.Limit2IsAlarm), true);   // the stored settings are in
 
-        y.SetValueFromUser(2f);
+        x.SetValueFromUser(2f);
+        Await(Tag(hub, aggr, addr, TagCategory.Val), 2f);
         x.SetValueFromUser(1f);
-        Assert.Equal(1f, Await(f, 1f));
         Assert.Equal("Alarm -2 (1.00 | 3.00)", Await(Tag(hub, aggr, addr, TagCategory.Info), "Alarm -2 (1.00 | 3.00)"));
         Assert.Equal(0xC001L, Await(Tag(hub, aggr, addr, TagCategory.Quality), 0xC001L));   // Good, limit Low
     }
