@@ -34,13 +34,11 @@ public static class AcsMath
       for (int i = 1; i < lastIndex; i++)
          dst[i] = (float)((src[i] - src[i - 1]) / dt);
       
-      // The last slot has no forward partner inside the loop range, so it repeats the previous
-      // derivative; the loop stops one short to leave it for this.
-      dst[lastIndex] = dst[lastIndex - 1];
+      // The loop stops one short; the last slot is differenced against its predecessor here.
+      dst[lastIndex] = (float)((src[lastIndex] - src[lastIndex - 1]) / dt);
 
-      // Stores the second-to-last sample, not the last, because the next block's first difference
-      // is taken against it; the last sample is never differenced.
-      state.Start1R = src[lastIndex - 1];
+      // Stores the last sample, because the next block's first difference is taken against it.
+      state.Start1R = src[lastIndex];
    }
 
    /// <summary>
@@ -67,11 +65,10 @@ public static class AcsMath
          dst[i] = (float) (src[i] * dt + dst[i - 1]);
 
       // The carry is taken before Center runs, so the next block continues the raw, uncentred sum.
-      state.SumR1 = dst[lastIndex - 1];
+      state.SumR1 = (float)(src[lastIndex] * dt + dst[lastIndex - 1]);
 
-      // The final sample is not integrated; it copies its neighbour, mirroring Derivative so block
-      // lengths stay equal.
-      dst[lastIndex] = dst[lastIndex - 1];
+      // The loop stops one short; the final sample is added to the running sum here.
+      dst[lastIndex] = (float)(src[lastIndex] * dt + dst[lastIndex - 1]);
       Center(dst);
       
    }
