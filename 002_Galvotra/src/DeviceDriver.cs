@@ -297,8 +297,8 @@ CompareTagLists(
 
         lastStart = GalvotraTime.Now;
 
-        // A driver disposed during the wait stays down.
-        if (State == DriverState.Disposing)
+        // A driver disposed or failed in its configuration during the wait stays down.
+        if (State == DriverState.Disposing || State == DriverState.ConfigError)
             return;
         // Set again after the wait because the state may have changed meanwhile. The setter
         // ignores an unchanged value, so no duplicate events.
