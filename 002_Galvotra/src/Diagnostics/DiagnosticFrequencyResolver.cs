@@ -257,6 +257,7 @@ public static class DiagnosticFrequencyResolver
                 variables,
                 out var transmission,
                 "transmissionFreq",
+                "transmissionFrequency",
                 "transFreq",
                 "transmFreq",
                 "tansmFreq",
