@@ -31,7 +31,7 @@ public static partial class DiagnosticLegacyUnitModelSyncAnalyzer
                 GroupDeltaAbs = 0,
                 GroupDeltaPercent = 0,
                 ConsistencyStatus = "согласовано",
-                Reason = BuildThresholdCompareEvalReason(item, item.InferredContextValue, 0, 0)
+                Reason = BuildThresholdCompareEvalReason(item with { ConsistencyStatus = "согласовано" }, item.InferredContextValue, 0, 0)
             };
         }
 
@@ -55,7 +55,7 @@ public static partial class DiagnosticLegacyUnitModelSyncAnalyzer
             GroupDeltaAbs = deltaAbs,
             GroupDeltaPercent = deltaPercent,
             ConsistencyStatus = status,
-            Reason = BuildThresholdCompareEvalReason(item, reference, deltaAbs, deltaPercent)
+            Reason = BuildThresholdCompareEvalReason(item with { ConsistencyStatus = status }, reference, deltaAbs, deltaPercent)
         };
     }
 
