@@ -51,7 +51,7 @@ namespace Galvotra.Diagnostics {
             var frequencyBased = leftFreq || rightFreq;
             var binWidth = GetBinWidth(sampleCount, upperFreq);
             var leftValue = leftBound ?? 0d;
-            var rightValue = rightBound ?? sampleCount - 1;
+            var rightValue = rightBound ?? (rightFreq ? IndexToFrequency(sampleCount - 1, sampleCount, upperFreq) : sampleCount - 1);
 
             int leftIndex;
             int rightExclusive;
@@ -79,6 +79,9 @@ namespace Galvotra.Diagnostics {
                                      ? FrequencyToCeilIndex(rightValue, sampleCount, upperFreq)
                                      : (int)Math.Round(rightValue, MidpointRounding.AwayFromZero)) + 1;
             }
+
+            if (rightExclusive - 1 < leftIndex)
+                return null;
 
             // By default each edge moves one sample outward. NoLeftExt and NoRightExt do not just
             // skip that step: they move the edge one sample inward.
