@@ -26,7 +26,7 @@ public static class DiagnosticPrognosisExplanationBuilder
         var primaryGroup = result.PrimaryDefectGroup?.Group ?? groups.FirstOrDefault()?.Group;
         var primaryDefect = result.PrimaryDefectGroup
             ?.TopDefects
-            .OrderByDescending(x => x.SeverityScore)
+            ?.OrderByDescending(x => x.SeverityScore)
             .ThenBy(x => x.DiagnosisParameterId ?? int.MaxValue)
             .FirstOrDefault()
             ?.Name;
