@@ -38,14 +38,14 @@ public static class DiagnosticRunQueryResultJson
             // Fallback for an object already shaped like the result type; here the query comes
             // from the payload, not from the caller.
             var deserialized = JsonSerializer.Deserialize<DiagnosticRunQueryResult>(resultObject, options);
-            if (deserialized is not null)
+            if (deserialized is not null && deserialized.Runs is not null && deserialized.Query is not null)
             {
                 return deserialized;
             }
         }
 
-        // Reached for scalars, for objects with no run list whose deserialization yields null, and
-        // for JSON null in a recognized shape.
+        // Reached for scalars, for objects with no run list whose deserialization yields null or
+        // lacks runs or query, and for JSON null in a recognized shape.
         throw new InvalidOperationException("NATS queryDiagnosticRuns response has unsupported JSON shape: " + data.GetType().Name + ".");
     }
 
