@@ -25,6 +25,7 @@ public class TestTimeProvider : TimeProvider
   /// </summary>
   public override DateTimeOffset GetUtcNow() => ts;
   public override long GetTimestamp() => ts.Ticks;
+  public override long TimestampFrequency => TimeSpan.TicksPerSecond;
 
   public void Adjust(TimeSpan adj) => ts += adj;
 }
