@@ -26,8 +26,13 @@ public class SafeFloatConverter : JsonConverter<float>
       Type typeToConvert,
       JsonSerializerOptions options)
   {
-    // Only numeric tokens are accepted; a null written by Write for NaN or infinity throws here
-    // when read back.
+    // Only numeric tokens are accepted; a null written by Write for NaN or infinity is read back
+    // as NaN.
+    if (reader.TokenType == JsonTokenType.Null)
+    {
+      return float.NaN;
+    }
+
     if (reader.TokenType != JsonTokenType.Number)
     {
       throw new JsonException();
