@@ -9,13 +9,13 @@ public class SocketPair : IDisposable
     {
         // Port 0 lets the system choose a free loopback port, which LocalEndpoint reports after
         // Start.
-        TcpListener listener = new(System.Net.IPAddress.Loopback, 0){ ExclusiveAddressUse = true };
-        listener.Server.Blocking = blocking;
+        using TcpListener listener = new(System.Net.IPAddress.Loopback, 0){ ExclusiveAddressUse = true };
         listener.Start();
         client = new(){ ExclusiveAddressUse = true };
-        client.Client.Blocking = blocking;
         client.Connect((System.Net.IPEndPoint)listener.LocalEndpoint);
         Socket1 = listener.AcceptSocket();
+        Socket1.Blocking = blocking;
+        client.Client.Blocking = blocking;
         // Only the listener is closed; the accepted socket stays open and belongs to this pair.
         listener.Dispose();
     }
