@@ -24,7 +24,7 @@ public class MainTag: Tag
     private string? _combinedNotes;
     private bool _isArchiveEnabled = false;
     private bool _isLimitsCheckingEnabled = false;
-    private bool _areAlarmsEnabled = false;
+    private bool _areAlarmsEnabled = true;
     private long _alarmLevel = 0;
 
     private bool _exceededLimit1;
@@ -118,7 +118,8 @@ public class MainTag: Tag
             catch (Exception ex) when (ex is FormatException or ArgumentException or OverflowException) { this.OverrideValue = null; }
         });
         this.AddSubtagValueObserver(CheckLim, x => this.IsLimitsCheckingEnabled = x is true);
-        this.AddSubtagValueObserver(Alarmable, x => this.AreAlarmsEnabled = x is true);
+        // Alarms are on unless the Alarmable subtag says false; an unset subtag leaves them on.
+        this.AddSubtagValueObserver(Alarmable, x => this.AreAlarmsEnabled = x is not false);
         this.AddSubtagValueObserver(Archive, x => this.IsArchiveEnabled = x is true);
 
         // Limit checks rerun when the value, the override or either enable flag changes;
@@ -271,7 +272,7 @@ public class MainTag: Tag
     public IObservableCache<Tag, TagKey> WithSubtags()
     {
         var changes = (IChangeSet<Tag, TagKey>)new ChangeSet<Tag, TagKey>(
-            [new Change<Tag, TagKey>(ChangeReason.Add, this, this, 0)]);
+            [new Change<Tag, TagKey>(ChangeReason.Add, Key, this, 0)]);
         return Subtags.Cast<Subtag, TagKey, Tag>(s => s).Prepend(changes).AsObservableCache(false);
     }
 
@@ -425,7 +426,7 @@ public class MainTag: Tag
         }
 
         notes.RemoveKey(TagInfoLine.NoLimitsForValueType);
-        this.AlarmLevel = alarmLevel;
+        this.AlarmLevel = AreAlarmsEnabled ? alarmLevel : 0;
 
         // The shared 250 ms timer re-runs the checks only while some limit is waiting on a delay.
         if (needsRegularCheck) this.EnableRegularLimitChecks();
