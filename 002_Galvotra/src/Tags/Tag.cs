@@ -66,7 +66,7 @@ namespace Galvotra.Tags;
     get => _sourceChannelNo;
     // FullAddr is notified together with SourceChannelNo because the channel number is part of the
     // address text.
-    set { if (_sourceChannelNo != value) { _sourceChannelNo = value; OnPropertyChanged(nameof(FullAddr)); OnPropertyChanged(nameof(SourceChannelNo)); } }
+    set { if (_sourceChannelNo != value) { _sourceChannelNo = value; _fullAddr = null; OnPropertyChanged(nameof(FullAddr)); OnPropertyChanged(nameof(SourceChannelNo)); } }
   }
 
 
@@ -155,8 +155,8 @@ namespace Galvotra.Tags;
         case double f64: if (double.IsFinite(f64) && f64 > float.MaxValue) value = float.MaxValue;
                          else if (double.IsFinite(f64) && f64 < float.MinValue) value = float.MinValue;
                          else value = (float)f64; break;
-        case decimal d: if (d > (decimal)Math.Ceiling(float.MaxValue)) value = float.MaxValue;
-                        else if (d < (decimal)Math.Floor(float.MinValue)) value = float.MinValue;
+        case decimal d: if ((double)d > Math.Ceiling(float.MaxValue)) value = float.MaxValue;
+                        else if ((double)d < Math.Floor(float.MinValue)) value = float.MinValue;
                         else value = (float)(float)d; break;
 
       }
