@@ -125,11 +125,17 @@ public struct TagStatus
     public static implicit operator ushort(TagStatus opcState)
         => opcState.DaStatus;
     /// <summary>
-    /// Only DaStatus is set. UaStatus stays 0, which reads as Good quality whatever the DA word
-    /// holds.
+    /// DaStatus is set from the word, and UaStatus is set to the base UA code of the DA quality
+    /// bits (Good, Uncertain, or Bad otherwise).
     /// </summary>
     public static explicit operator TagStatus(ushort opcStateValue)
-        => new() { DaStatus = opcStateValue };
+    {
+        var daQuality = opcStateValue & TagQuality.Mask.Da;
+        var uaStatus = daQuality == (Good.DaStatus & TagQuality.Mask.Da) ? Good.UaStatus
+                     : daQuality == (Uncertain.DaStatus & TagQuality.Mask.Da) ? Uncertain.UaStatus
+                     : Bad.UaStatus;
+        return new(uaStatus, opcStateValue);
+    }
 
     /// <summary>
     /// Maps every public static TagStatus field to its name. The lookup uses the struct's value
