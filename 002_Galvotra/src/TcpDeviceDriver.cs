@@ -74,10 +74,12 @@ public abstract class TcpDeviceDriver : DeviceDriver
     }
     catch
     {
+      streams.RemoveStream(GalvotraStream);
       GalvotraStream.StreamReady -= OnSettingUp;
       GalvotraStream.StreamDataRead -= OnReceive;
       GalvotraStream.StreamClosed -= OnClose;
       GalvotraStream = null;
+      client.Dispose();
       throw;
     }
   }
