@@ -432,8 +432,9 @@ public partial class Database : IDisposable, IHubDataSource, IDiagnosticHistoryD
 
         // With ON CONFLICT DO NOTHING the CTE returns no row when a response already exists. The
         // second branch then reads the stored row, and NOT EXISTS keeps it from adding a row when
-        // the insert succeeded. Either way exactly one row comes back, and "inserted" says which
-        // case it was.
+        // the insert succeeded. Usually exactly one row comes back, and "inserted" says which
+        // case it was; when a concurrent claim commits first, the row is outside the statement's
+        // snapshot, so the statement runs once more and then reads the committed row.
         var sql = """
             WITH ins AS (
                 INSERT INTO "cmdResponse"
@@ -453,7 +454,8 @@ public partial class Database : IDisposable, IHubDataSource, IDiagnosticHistoryD
         InsertedCmdResponseRecord? dbRec = null;
         Run(useTransaction: true, action: () =>
         {
-            dbRec = MainConnection.Query<InsertedCmdResponseRecord>(sql, queryParams).First();
+            dbRec = MainConnection.Query<InsertedCmdResponseRecord>(sql, queryParams).FirstOrDefault()
+                ?? MainConnection.Query<InsertedCmdResponseRecord>(sql, queryParams).First();
         });
         // The caller's record is replaced by the stored row. When another responder got there
         // first, the caller sees that responder's node, start time and progress.
