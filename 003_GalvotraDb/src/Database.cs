@@ -83,8 +83,11 @@ public partial class Database : IDisposable,
             var left = new Dictionary<int, Tag>(
                 tags.Select(x => new KeyValuePair<int, Tag>(x.Id, x))
             );
-            // The timestamp and ids are formatted into the SQL text rather than bound. With no
-            // tags the list is empty, "id IN ()" is invalid SQL, and the query fails.
+            // With no tags there is nothing to query, so the empty result is returned directly.
+            if (left.Count == 0) {
+                return left;
+            }
+            // The timestamp and ids are formatted into the SQL text rather than bound.
             string sql = $"""
             SELECT * FROM "tagData" WHERE "lastUpdatedAt" > '{ts:O}' AND id IN (
             {string.Join(',', left.Keys)}
@@ -155,8 +158,9 @@ public partial class Database : IDisposable,
             sqlParams.Add(new DataParameter { Value = quality });
         }
         if (limit is not null) {
-            // No ORDER BY is applied, so the rows a LIMIT keeps are not predictable.
-            sql += $" LIMIT ${sqlParams.Count + 1}";
+            // ORDER BY must come before LIMIT, so the newest rows in the range are kept, as in
+            // GetMeasurementSamples.
+            sql += $" ORDER BY ts DESC LIMIT ${sqlParams.Count + 1}";
             sqlParams.Add(new DataParameter { Value = limit });
         }
         List<ArchiveRecord> res = [];
