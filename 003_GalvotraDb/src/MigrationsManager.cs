@@ -107,7 +107,8 @@ internal class MigrationsManager : IReadOnlyList<Migration>, IReadOnlyDictionary
 
             return migrationCmd.ExecuteScalar() as string;
         }
-        catch (PostgresException)
+        catch (PostgresException ex) when (ex.SqlState is PostgresErrorCodes.UndefinedTable
+                                               or PostgresErrorCodes.InvalidRowCountInResultOffsetClause)
         {
             return null;
         }
@@ -124,7 +125,8 @@ internal class MigrationsManager : IReadOnlyList<Migration>, IReadOnlyDictionary
 
             return await migrationCmd.ExecuteScalarAsync(cancellationToken) as string;
         }
-        catch (PostgresException)
+        catch (PostgresException ex) when (ex.SqlState is PostgresErrorCodes.UndefinedTable
+                                               or PostgresErrorCodes.InvalidRowCountInResultOffsetClause)
         {
             return null;
         }
