@@ -255,9 +255,8 @@ namespace Galvotra.Modbus
             if (vt == TagValueType.Int)
             {
                 if (v is int c) return c;
-                // The long-to-int cast is unchecked, so values outside the int range wrap instead
-                // of throwing.
-                if (v is long i) return (int)i;
+                // An Int tag holds a long, so a value outside the int range is kept, not wrapped.
+                if (v is long i) return i;
                 if (v is string s) return TagValueType.Int.ConvertFromString(s);
                 return Convert.ToInt32(v, CultureInfo.InvariantCulture);
             }
