@@ -8,6 +8,9 @@ internal partial record OpcUaProfile
 {
     public IEnumerable<ValidationResult> Validate(ValidationContext validationContext)
     {
+        if (ChannelMap is null)
+            yield break;
+
         // An empty map may have no name; a non-empty one must.
         if (ChannelMap.Count > 0 && string.IsNullOrWhiteSpace(ChannelMapId))
             yield return new ValidationResult("Пустое имя карты каналов", [nameof(ChannelMapId)]);
