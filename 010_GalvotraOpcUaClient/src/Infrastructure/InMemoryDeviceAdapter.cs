@@ -76,7 +76,8 @@ internal sealed class InMemoryDeviceAdapter : IDeviceAdapter, IAsyncDisposable
     public Task WriteAsync(string nodeId, object? value, CancellationToken ct = default)
     {
         // A write can create a new node, which can then be subscribed to.
-        store[nodeId] = value;
+        lock (store)
+            store[nodeId] = value;
         return Task.CompletedTask;
     }
 
@@ -88,24 +89,29 @@ internal sealed class InMemoryDeviceAdapter : IDeviceAdapter, IAsyncDisposable
         {
             lock (subscriptions)
             {
-                foreach (var nodeId in nodeIds)
+                try
                 {
-                    // An unknown id throws partway through; the ids already added stay subscribed.
-                    if (!store.ContainsKey(nodeId))
-                        throw new KeyNotFoundException($"Node \"{nodeId}\" doesn't exist");
-
-                    subscriptions.Add(nodeId);
-                }
-
-                using (this.workThreadLock.EnterScope())
-                {
-                    // Only one worker runs at a time, and each worker owns its own exit event.
-                    if (subscriptions.Count > 0 && workThreadExitEvent is null)
+                    foreach (var nodeId in nodeIds)
                     {
-                        this.workThreadExitEvent = new ManualResetEventSlim(false);
-                        Console.Error.WriteLine($" Subscribe6 Subscribe6 Subscribe6 Subscribe6");
-                        var thread = new Thread(new ParameterizedThreadStart(Worker));
-                        thread.Start(this.workThreadExitEvent);
+                        // An unknown id throws partway through; the ids already added stay subscribed.
+                        if (!store.ContainsKey(nodeId))
+                            throw new KeyNotFoundException($"Node \"{nodeId}\" doesn't exist");
+
+                        subscriptions.Add(nodeId);
+                    }
+                }
+                finally
+                {
+                    using (this.workThreadLock.EnterScope())
+                    {
+                        // Only one worker runs at a time, and each worker owns its own exit event.
+                        if (subscriptions.Count > 0 && workThreadExitEvent is null)
+                        {
+                            this.workThreadExitEvent = new ManualResetEventSlim(false);
+                            Console.Error.WriteLine($" Subscribe6 Subscribe6 Subscribe6 Subscribe6");
+                            var thread = new Thread(new ParameterizedThreadStart(Worker));
+                            thread.Start(this.workThreadExitEvent);
+                        }
                     }
                 }
             }
