@@ -94,6 +94,7 @@ public sealed class TrendDriver : DeviceDriver, IPseudoDriverHost
             {
                 // Добавляем теги в сервер
                 var validAddrs = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+                var currentTags = new HashSet<MainTag>(ReferenceEqualityComparer.Instance);
                 foreach (var chMapRule in profile.ChannelMap)
                 {
                     var devAddr = PseudoMapAddr.Parse(chMapRule.DeviceAddr);
@@ -114,6 +115,7 @@ public sealed class TrendDriver : DeviceDriver, IPseudoDriverHost
                         PseudoSubtags.EnsureTrendSubtags(tag);
 
                         updater.AddOrUpdate(tag);
+                        currentTags.Add(tag);
                     }
                 }
                 
@@ -121,9 +123,9 @@ public sealed class TrendDriver : DeviceDriver, IPseudoDriverHost
                 foreach (var tag in updater.Items.ToArray())
                 {
                     // Tags whose address was not produced by an Out rule in this profile are
-                    // dropped, and so are tags left from an earlier profile. Addresses are
-                    // compared case-insensitively, so "Pump1" and "pump1" count as the same tag.
-                    if (!validAddrs.Contains(tag.Addr))
+                    // dropped, and so are tags left from an earlier profile, including those kept
+                    // under an old category or letter case.
+                    if (!validAddrs.Contains(tag.Addr) || !currentTags.Contains(tag))
                     {
                         updater.Remove(tag);
                     }
