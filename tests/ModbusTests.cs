@@ -14,7 +14,7 @@ namespace Galvotra.Tests;
 /// <summary>MbDriver (with Galvotra.Modbus.Client) against Galvotra.Modbus.Server on a loopback port.</summary>
 public class ModbusTests
 {
-    const string Float = "h=40001;type=float", Int = "hr:40005", Coil = "c=3";
+    const string Float = "h=40001;type=float", Int = "hr:40005", Coil = "c=3", UInt32 = "h=40010;type=uint32";
 
     static string Map(params string[] deviceAddrs) => JsonSerializer.Serialize(new
     {
@@ -23,7 +23,7 @@ public class ModbusTests
         {
             Name = $"C{i}",
             DeviceAddr = a,
-            DataTypeName = a == Coil ? "bool" : a == Int ? "int" : "float",
+            DataTypeName = a == Coil ? "bool" : a is Int or UInt32 ? "int" : "float",
             CategoryName = "Val",
         }),
     });
@@ -119,8 +119,10 @@ public class ModbusTests
         await ServerWrite(server, Float, 12.5);
         await ServerWrite(server, Int, 321);
         await ServerWrite(server, Coil, true);
-        using var driver = StartDriver(port, Map(Float, Int, Coil));
+        await ServerWrite(server, UInt32, 3_000_000_000);
+        using var driver = StartDriver(port, Map(Float, Int, Coil, UInt32));
         await Until(() => Holds(Tag(driver, Float), 12.5f, TagQuality.Good), "the float register");
+        await Until(() => Holds(Tag(driver, UInt32), 3_000_000_000L, TagQuality.Good), "the uint32 register above the int range");
         await Until(() => Holds(Tag(driver, Int), 321L, TagQuality.Good), "the int register");
         await Until(() => Holds(Tag(driver, Coil), true, TagQuality.Good), "the coil");
         Assert.Equal(DriverState.Running, driver.State);

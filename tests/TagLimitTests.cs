@@ -19,6 +19,10 @@ public class TagLimitTests
 
         tag.Value = 12L;
         Assert.Equal(1, tag.AlarmLevel);
+        Set(tag, TagCategory.Alarmable, false);
+        Assert.Equal(0, tag.AlarmLevel);
+        Set(tag, TagCategory.Alarmable, true);
+        Assert.Equal(1, tag.AlarmLevel);
         tag.Value = 9L; // back below the threshold, but within the hysteresis
         Assert.Equal(1, tag.AlarmLevel);
         tag.Value = 7L;
