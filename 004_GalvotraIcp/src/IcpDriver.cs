@@ -397,7 +397,8 @@ public sealed class IcpDriver : PluginDriver
     if (vt == TagValueType.Int)
     {
       if (v is int i) return i;
-      if (v is long l) return (int)l;
+      // An Int tag holds a long, so a value outside the int range is kept, not wrapped.
+      if (v is long l) return l;
       if (v is string s) return TagValueType.Int.ConvertFromString(s);
       return Convert.ToInt32(v, CultureInfo.InvariantCulture);
     }
