@@ -1,5 +1,5 @@
 // Stands in for a VK vibration controller (device model 1, driven by Galvotra.Vk.VkDriver): a small TCP server on
-// 127.0.0.1 in the VK wire format as 012_GalvotraVk fixes it (24-byte CommandRequest in; 9-byte header, payload and
+// 127.0.0.1 in the VK wire format as Galvotra.Vk fixes it (24-byte CommandRequest in; 9-byte header, payload and
 // 8 bytes 0x55 out). It answers profile read/write, RMS and spectrum/signal requests from its own state; the values
 // change with every RMS poll. Like the controller, it drops the connection once it has taken a new profile.
 // Start: Galvotra.VkDevice [port]   (default 1234)
