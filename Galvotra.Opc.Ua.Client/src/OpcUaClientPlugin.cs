@@ -156,10 +156,7 @@ internal class OpcUaClientPlugin : Galvotra.PluginBase
             return new PluginErrorMessage($"empty nodes are not allowed");
         }
 
-        // Evaluated lazily, so ResolveTargetAddress runs once for the log line and again inside
-        // Subscribe.
         IEnumerable<string> target_ids = nodeIds.Select(ResolveTargetAddress);
-        Console.Error.WriteLine($"SUBSCRIBING TO TARGETS: {string.Join(", ", target_ids)}");
         device.Subscribe(target_ids);
         return new PluginOkMessage(null);
     }

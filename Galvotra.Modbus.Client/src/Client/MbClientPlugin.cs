@@ -49,14 +49,11 @@ internal class MbClientPlugin : PluginBase
 
     PluginMessage HandleSubscription(SubscriptionRequest request, string? requestId, CancellationToken ct)
     {
-        Console.Error.WriteLine("SUBSCRIBING enter");
         // A missing list subscribes to nothing rather than failing.
         var nodeIds = request.NodeIds ?? [];
-        Console.Error.WriteLine("SUBSCRIBING TO: " + string.Join(", ", nodeIds));
         device.Subscribe(nodeIds);
         subscriptions.Clear();
         subscriptions.UnionWith(nodeIds.Select(MbAddr.Parse));
-        Console.Error.WriteLine("OkoKOk");
         return new PluginOkMessage();
     }    
 

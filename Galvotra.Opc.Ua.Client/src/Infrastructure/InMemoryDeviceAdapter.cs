@@ -108,7 +108,6 @@ internal sealed class InMemoryDeviceAdapter : IDeviceAdapter, IAsyncDisposable
                         if (subscriptions.Count > 0 && workThreadExitEvent is null)
                         {
                             this.workThreadExitEvent = new ManualResetEventSlim(false);
-                            Console.Error.WriteLine($" Subscribe6 Subscribe6 Subscribe6 Subscribe6");
                             var thread = new Thread(new ParameterizedThreadStart(Worker));
                             thread.Start(this.workThreadExitEvent);
                         }
