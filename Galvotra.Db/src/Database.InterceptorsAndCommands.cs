@@ -95,7 +95,7 @@ public partial class Database : IDisposable, IHubDataSource, IDiagnosticHistoryD
     {
         public override async Task ConnectionOpenedAsync(ConnectionEventData eventData, System.Data.Common.DbConnection connection, CancellationToken cancellationToken = default)
         {
-            var cmd = (NpgsqlCommand)((NpgsqlConnection)connection).CreateCommand();
+            var cmd = ((NpgsqlConnection)connection).CreateCommand();
             cmd.CommandText = """
                 CREATE TEMP TABLE "tag_data_tmp"
                 (id INTEGER NOT NULL, value TEXT);

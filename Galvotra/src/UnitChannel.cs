@@ -65,9 +65,9 @@ public class UnitChannel : ITagsOwner, IDisposable, IHaveUpdateTimestamp, ICalcC
                     {
                         // copy main tag status
                         newMainTag.SetStatus(MainTag.GetStatus());
-                        updater.RemoveKey((Tag)MainTag);
+                        updater.RemoveKey(MainTag);
                     }
-                    updater.AddOrUpdate((Tag)newMainTag);
+                    updater.AddOrUpdate(newMainTag);
                 });
                 // Assigned after the cache edit, so Tags observers pick up the new main tag only
                 // once it is in the cache.

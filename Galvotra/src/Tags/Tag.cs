@@ -157,7 +157,7 @@ namespace Galvotra.Tags;
                          else value = (float)f64; break;
         case decimal d: if ((double)d > Math.Ceiling(float.MaxValue)) value = float.MaxValue;
                         else if ((double)d < Math.Floor(float.MinValue)) value = float.MinValue;
-                        else value = (float)(float)d; break;
+                        else value = (float)d; break;
 
       }
 
