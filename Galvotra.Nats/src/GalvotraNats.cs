@@ -249,7 +249,7 @@ public class GalvotraNats : IHubDataSource, IDiagnosticHistoryDataSource, IDiagn
         try
         {
             logger.LogInformation("sending initial announce to API server");
-            await conn.PublishAsync("galvotra.hub.connected", me, serializer: (INatsSerialize<Announce>)serializer, cancellationToken: threadShutdownSource.Token);
+            await conn.PublishAsync("galvotra.hub.connected", me, serializer: serializer, cancellationToken: threadShutdownSource.Token);
         }
         catch (Exception e)
         {

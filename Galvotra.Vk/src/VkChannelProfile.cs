@@ -502,9 +502,9 @@ public record VkChannelProfile(int ChannelNo, int UnitNo = 0, int MountNo = 0, D
         }
 
         writer.Write(sep);
-        writer.Write((int)OutAddr);
+        writer.Write(OutAddr);
         writer.Write(sep);
-        writer.Write((int)OutChannelNo);
+        writer.Write(OutChannelNo);
         writer.Write(sep);
         writer.Write(WarnSpeed);
         writer.Write(sep);

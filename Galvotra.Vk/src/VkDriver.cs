@@ -491,7 +491,7 @@ public class VkDriver : TcpDeviceDriver
         {
             if (meas.SamplesResults.TryGetValue(new(samplesReq), out var samplesRes)
                 && samplesRes.SampleRequest.AcsType == AcsType.Spectrum
-                && (long)request.F3 == samplesRes.SampleRequest.AcsId)
+                && request.F3 == samplesRes.SampleRequest.AcsId)
             {
                 var devChannel = ((VkProfile)meas.DeviceProfile).Channels[samplesRes.SampleRequest.DeviceChannelNo - 1];
                 ReadOnlySpan<float> samplesSpan = MemoryMarshal.Cast<byte, float>(response.Payload.Span);

@@ -178,7 +178,7 @@ internal static class UaBrowsing
                 Value: val,
                 NodeId: nid.ToString(),
                 Address: $"opcua:{nid}",
-                Namespace: (int)nid.NamespaceIndex,
+                Namespace: nid.NamespaceIndex,
                 BrowsePath: rd.DisplayName?.Text,
                 Access: access,
                 SourceTimestamp: ts,

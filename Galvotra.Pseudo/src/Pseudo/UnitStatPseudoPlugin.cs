@@ -377,7 +377,7 @@ namespace Galvotra.Pseudo
                     stObj.BaseCaptured   = false;
                     stObj.BaseValuesJson = null;
 
-                    driver.TrySetSubtagValue(outRule.TagAddr, outRule.Category, TagCategory.WorkBaseValues, (string)null);
+                    driver.TrySetSubtagValue(outRule.TagAddr, outRule.Category, TagCategory.WorkBaseValues, null);
                 }
 
                 if (stObj.IsRunning == true)
