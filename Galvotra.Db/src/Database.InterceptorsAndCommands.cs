@@ -280,9 +280,7 @@ public partial class Database : IDisposable, IHubDataSource, IDiagnosticHistoryD
     {
         using var _ = logger.LogTraceScope($"{nameof(Database)}.{nameof(LoadFromArchive)}: ");
 
-        var res = new List<ArchiveRecord>();
-
-        return res;
+        return [];
     }
 
     public void SendErrorResponse(long requestId, string errText)
