@@ -581,9 +581,7 @@ public class VkDriver : TcpDeviceDriver
             rqId++;
             // Each retry builds a new record copy, so the instance already stored under another ID
             // is left unchanged.
-            var cmd2 = cmd with { };
-            cmd2.RequestId = rqId;
-            cmd = cmd2;
+            cmd = cmd with { RequestId = rqId };
         }
         lastRequestId = rqId;
         if (AppConfig.Verbose)

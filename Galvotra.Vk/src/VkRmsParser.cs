@@ -95,8 +95,7 @@ public static class VkRmsParser
             status = TagStatus.NotConnected;
         };
 
-        var result = new ChannelRms( status, controlledOverallValue, rms, controlledMainValue, safetyLevel );
-        return result;
+        return new ChannelRms( status, controlledOverallValue, rms, controlledMainValue, safetyLevel );
     }
 
     /// <summary>
@@ -125,8 +124,6 @@ public static class VkRmsParser
         // The overall value read from the buffer is not the first value here; that slot gets rms /
         // 2√2, e.g. rms 2.828427 gives 1. The DC component is the sensor voltage, the frequency the
         // rotation frequency.
-        var result = new ChannelRms( status, rms / shiftFactor, rms, controlledMainValue, safetyLevel, SpeedLf: controlledOverallValue, Voltage: dcComponent, Fo: frequency );
-
-        return result;
+        return new ChannelRms( status, rms / shiftFactor, rms, controlledMainValue, safetyLevel, SpeedLf: controlledOverallValue, Voltage: dcComponent, Fo: frequency );
     }
 }
