@@ -197,11 +197,11 @@ public class VkDriver : TcpDeviceDriver
                 // ВК вдруг начнёт использовать более 8-ми байтов для маркера
                 i += eodMarkerSize - EOD_MARKER_SIZE;
                 int remainderStart = unparsedOffs;
-                // The 9 subtracted here is the fixed reply header that CommandResponse is built
-                // over. It makes replyDataLength the payload length between the header and the
+                // The HeaderSize (9) subtracted here is the fixed reply header that CommandResponse is
+                // built over. It makes replyDataLength the payload length between the header and the
                 // marker. For example, a reply starting at 0 with its marker at 20 has 11 payload
                 // bytes.
-                int replyDataLength = i - unparsedOffs - 9;
+                int replyDataLength = i - unparsedOffs - CommandResponse.HeaderSize;
                 // Пропускаем маркер, чтобы он не был воспринят
                 // как начало следующего ответа в следующей итерации цикла
                 unparsedOffs = i + EOD_MARKER_SIZE;
@@ -216,7 +216,7 @@ public class VkDriver : TcpDeviceDriver
                 }
                 // The response only holds a slice of readBuffer. That slice is shifted or replaced
                 // on the next call, so the response must be handled before this method returns.
-                CommandResponse response = new(readBuffer.AsMemory(remainderStart, 9 + replyDataLength));
+                CommandResponse response = new(readBuffer.AsMemory(remainderStart, CommandResponse.HeaderSize + replyDataLength));
                 CommandRequest? request;
                 // A reply's ID is removed at most once. A second reply carrying the same ID
                 // arrives with a null request.

@@ -66,7 +66,7 @@ public record class VkProfile(
             int count = 0;
             // Scanning starts at byte 15, and any other byte resets the run. The loop stops as
             // soon as 8 markers in a row are seen.
-            for (int i = 15; count < 8 && i < buffer.Length; ++i)
+            for (int i = 15; count < EOD_MARKER_SIZE && i < buffer.Length; ++i)
                 if (buffer[i] == EOD_MARKER_CODE)
                     ++count;
                 else
