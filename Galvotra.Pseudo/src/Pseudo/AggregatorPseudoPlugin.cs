@@ -331,9 +331,9 @@ namespace Galvotra.Pseudo
 			}
 
 			// states
-			var states = new int[9 + 9 + 1];
+			var states = new int[TagCategory.MaxNumberOfLimitLevels + TagCategory.MaxNumberOfLimitLevels + 1];
 			foreach (var s in samples)
-				states[s.AlarmLevel + 9]++;
+				states[s.AlarmLevel + TagCategory.MaxNumberOfLimitLevels]++;
 
 			int alarm = op switch
 			{
@@ -644,10 +644,10 @@ namespace Galvotra.Pseudo
 		/// </summary>
 		private static int GetStateGt(int nChannels, IReadOnlyList<int> stateCounts)
 		{
-			for (int i = 9; i >= 1; i--)
+			for (int i = TagCategory.MaxNumberOfLimitLevels; i >= 1; i--)
 			{
-				if (stateCounts[9 + i] >= nChannels) return i;
-				if (stateCounts[9 - i] >= nChannels) return -i;
+				if (stateCounts[TagCategory.MaxNumberOfLimitLevels + i] >= nChannels) return i;
+				if (stateCounts[TagCategory.MaxNumberOfLimitLevels - i] >= nChannels) return -i;
 			}
 			return 0;
 		}
@@ -661,16 +661,16 @@ namespace Galvotra.Pseudo
 		{
 			int cnt = 0;
 
-			for (int i = 9; i >= 0; i--)
+			for (int i = TagCategory.MaxNumberOfLimitLevels; i >= 0; i--)
 			{
-				cnt += stateCounts[9 + i];
+				cnt += stateCounts[TagCategory.MaxNumberOfLimitLevels + i];
 				if (cnt == nChannels) return i;
 			}
 
 			cnt = 0;
-			for (int i = 9; i >= 0; i--)
+			for (int i = TagCategory.MaxNumberOfLimitLevels; i >= 0; i--)
 			{
-				cnt += stateCounts[9 - i];
+				cnt += stateCounts[TagCategory.MaxNumberOfLimitLevels - i];
 				if (cnt == nChannels) return -i;
 			}
 

@@ -87,9 +87,9 @@ public class MainTag: Tag
         }
 
         // "Limits" must be set up before the main tag observers below
-        ValueLimit[] limits = new ValueLimit[9];
+        ValueLimit[] limits = new ValueLimit[TagCategory.MaxNumberOfLimitLevels];
         Limits = limits;
-        for (int i = 0; i < 9; i++)
+        for (int i = 0; i < TagCategory.MaxNumberOfLimitLevels; i++)
         {
             TagCategory.LimitCatsBundle bundle = LimitCatsPerLevel[i + 1];
 
