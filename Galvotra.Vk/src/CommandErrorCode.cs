@@ -6,7 +6,7 @@ namespace Galvotra.Vk
     /// Кода ошибок обработки запроса к контроллеру
     /// </summary>
     /// <remarks>
-    /// Взят <a href="cxx/packet/sadkoutils/vkcmd.h.md"> отсюда </a>
+    /// Взят из vkcmd.h
     /// </remarks>
     public enum CommandErrorCode : uint
     {
