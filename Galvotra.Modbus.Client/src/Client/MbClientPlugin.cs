@@ -34,9 +34,9 @@ internal class MbClientPlugin : PluginBase
             // Only malformed JSON is turned into an error reply here; other exceptions from
             // handlers leave this method.
             return op switch {
-                "ReadTag" => await HandleValueRead(dm<ReadTagRequest>(request), ct),
-                "WriteTag" => await HandleValueWrite(dm<WriteTagRequest>(request), ct),
-                "Subscription" => HandleSubscription(dm<SubscriptionRequest>(request), requestId, ct),
+                "ReadTag" => await HandleValueRead(Deserialize<ReadTagRequest>(request), ct),
+                "WriteTag" => await HandleValueWrite(Deserialize<WriteTagRequest>(request), ct),
+                "Subscription" => HandleSubscription(Deserialize<SubscriptionRequest>(request), requestId, ct),
                 "Status" => HandleStatus(),
                 _ => PluginErrorMessage.InvalidOp(op),
             };
@@ -103,5 +103,5 @@ internal class MbClientPlugin : PluginBase
         
     }
 
-    internal static T dm<T>(JsonElement json) => JsonSerializer.Deserialize<T>(json, PluginBase.JsonOptions)!;
+    internal static T Deserialize<T>(JsonElement json) => JsonSerializer.Deserialize<T>(json, PluginBase.JsonOptions)!;
 }
