@@ -87,9 +87,9 @@ internal class MbClientPlugin : PluginBase
             await sem.WaitAsync(ct);
             try
             {
-                var values = await device.ReadAsync(tagId, ct);
+                var value = await device.ReadAsync(tagId, ct);
                 // Callbacks finish on different threads, so dictionary writes are locked.
-                lock (result) result[tagId] = values;
+                lock (result) result[tagId] = value;
             }
             catch (Exception ex)
             {
