@@ -12,24 +12,24 @@ namespace Galvotra;
 /// </summary>
 public sealed partial class Hub : IServerDataSource
 {
-    private readonly ConcurrentDictionary<UnitChannelKey, (BehaviorSubject<UnitChannel?> Channel, ConcurrentDictionary<object, byte> Interesants)> interests = new();
+    private readonly ConcurrentDictionary<UnitChannelKey, (BehaviorSubject<UnitChannel?> Channel, ConcurrentDictionary<object, byte> Subscribers)> interests = new();
 
     private UnitChannel? FindChannel(UnitChannelKey key)
         => units.TryGetValue(key.Uid, out var unit) && unit.Channels.Lookup(key) is { HasValue: true } channel ? channel.Value : null;
 
-    public IObservableCache<Tag, TagKey> RecordUnitChannelInterest(object interesant, UnitChannelKey unitChannelKey)
+    public IObservableCache<Tag, TagKey> RecordUnitChannelInterest(object subscriber, UnitChannelKey unitChannelKey)
     {
         var interest = interests.GetOrAdd(unitChannelKey, key => (new BehaviorSubject<UnitChannel?>(FindChannel(key)), new()));
-        interest.Interesants.TryAdd(interesant, 0);
+        interest.Subscribers.TryAdd(subscriber, 0);
         return interest.Channel
             .Select(channel => channel?.Tags ?? new SourceCache<Tag, TagKey>(t => t.Key).AsObservableCache())
             .Switch().AutoRefresh(t => t.Value).AsObservableCache();
     }
 
-    public void ForgetUnitChannelInterest(object interesant, UnitChannelKey unitChannelKey)
+    public void ForgetUnitChannelInterest(object subscriber, UnitChannelKey unitChannelKey)
     {
-        if (interests.TryGetValue(unitChannelKey, out var interest) && interest.Interesants.TryRemove(interesant, out _)
-            && interest.Interesants.IsEmpty && interests.TryRemove(unitChannelKey, out _))
+        if (interests.TryGetValue(unitChannelKey, out var interest) && interest.Subscribers.TryRemove(subscriber, out _)
+            && interest.Subscribers.IsEmpty && interests.TryRemove(unitChannelKey, out _))
             interest.Channel.OnCompleted();
     }
 

@@ -7,13 +7,13 @@ namespace Galvotra.Tags;
 public interface IServerDataSource
 {
 	// They use DynamicData cache interface, so long lasting clients will receive incremental updates
-	DynamicData.IObservableCache<Tag, TagKey> RecordUnitChannelInterest(object interesant, UnitChannelKey unitChannelKey);
+	DynamicData.IObservableCache<Tag, TagKey> RecordUnitChannelInterest(object subscriber, UnitChannelKey unitChannelKey);
 	
 	/// <summary>
-	/// Call with the same interesant and key that were passed to RecordUnitChannelInterest, so the
+	/// Call with the same subscriber and key that were passed to RecordUnitChannelInterest, so the
 	/// interest recorded earlier is the one released.
 	/// </summary>
-	void ForgetUnitChannelInterest(object interesant, UnitChannelKey unitChannelKey);
+	void ForgetUnitChannelInterest(object subscriber, UnitChannelKey unitChannelKey);
 	
 	Tag LookupTag(TagKey tagKey);
 	
