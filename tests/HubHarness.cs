@@ -12,7 +12,7 @@ public abstract class HubHarness : IDisposable
     protected static readonly Guid Node = Guid.Parse("5d0a9d3e-7c1b-4b7e-9f3a-2f6c1e8b4a10");
 
     protected readonly TestDb testDb = new();
-    readonly ManualResetEventSlim wannaExit = new();
+    readonly ManualResetEventSlim stopRequested = new();
     Task? run;
 
     protected HubHarness()
@@ -23,16 +23,16 @@ public abstract class HubHarness : IDisposable
 
     protected Hub Start()
     {
-        var hub = new Hub(new Database(TestDb.Host, TestDb.Port, testDb.Name, TestDb.Login, TestDb.Password), wannaExit);
+        var hub = new Hub(new Database(TestDb.Host, TestDb.Port, testDb.Name, TestDb.Login, TestDb.Password), stopRequested);
         run = Task.Run(hub.Run);
         return hub;
     }
 
     protected void Stop()
     {
-        wannaExit.Set();
+        stopRequested.Set();
         run?.Wait(TimeSpan.FromSeconds(20));
-        wannaExit.Reset();
+        stopRequested.Reset();
     }
 
     protected int AddDevice(int modelId, string uri, string profile)

@@ -35,7 +35,7 @@ public sealed class NatsTests : IDisposable
 
     readonly string dir = Directory.CreateTempSubdirectory("galvotra-nats-").FullName;
     readonly List<Process> processes = [];
-    readonly ManualResetEventSlim wannaExit = new();
+    readonly ManualResetEventSlim stopRequested = new();
     readonly string url;
     readonly ConcurrentQueue<string> apiLog;
     Task? run;
@@ -81,7 +81,7 @@ public sealed class NatsTests : IDisposable
 
     Hub StartHub()
     {
-        var hub = new Hub(new GalvotraNats([new Uri(url)], clusterOutConnPolicy: ServerConnPolicy.AsDefined), wannaExit);
+        var hub = new Hub(new GalvotraNats([new Uri(url)], clusterOutConnPolicy: ServerConnPolicy.AsDefined), stopRequested);
         run = Task.Run(hub.Run);
         return hub;
     }
@@ -217,7 +217,7 @@ public sealed class NatsTests : IDisposable
 
     public void Dispose()
     {
-        wannaExit.Set();
+        stopRequested.Set();
         run?.Wait(TimeSpan.FromSeconds(10));
         foreach (var process in Enumerable.Reverse(processes))
         {

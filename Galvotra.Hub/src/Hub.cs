@@ -8,9 +8,9 @@ namespace Galvotra;
 
 /// <summary>
 /// The data hub of this node: it keeps the devices, units and tags of the node in step with the data source and
-/// runs until the stop signal (Ctrl+C, SIGTERM or the shared wannaExit event).
+/// runs until the stop signal (Ctrl+C, SIGTERM or the shared stopRequested event).
 /// </summary>
-public sealed partial class Hub(IHubDataSource dataSource, ManualResetEventSlim wannaExit)
+public sealed partial class Hub(IHubDataSource dataSource, ManualResetEventSlim stopRequested)
 {
     private static readonly ILogger logger = AppConfig.GetLogger<Hub>();
     private readonly Lock syncLock = new();
@@ -33,7 +33,7 @@ public sealed partial class Hub(IHubDataSource dataSource, ManualResetEventSlim 
         }
         using var dbCommands = dataSource is Database db ? ListenOnDatabase(db) : null;
         dataSource.Init();
-        await Task.Run(wannaExit.Wait);
+        await Task.Run(stopRequested.Wait);
         logger.LogInformation("hub {node} stopping", AppConfig.NodeGuid);
         dataSource.NeedSync -= OnNeedSync;
         stop.Cancel();
@@ -50,7 +50,7 @@ public sealed partial class Hub(IHubDataSource dataSource, ManualResetEventSlim 
     private void OnStopSignal(PosixSignalContext ctx)
     {
         ctx.Cancel = true;
-        wannaExit.Set();
+        stopRequested.Set();
     }
 
     private void OnNeedSync(object? sender, EventArgs e)

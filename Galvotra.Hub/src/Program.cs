@@ -25,7 +25,7 @@ static partial class Program
     /// <summary>
     /// This event is shared by Main and the hub; the hub receives it as its stop signal.
     /// </summary>
-    static readonly System.Threading.ManualResetEventSlim wannaExit = new();
+    static readonly System.Threading.ManualResetEventSlim stopRequested = new();
 
     static int Usage(params IEnumerable<string> errors)
     {
@@ -208,9 +208,9 @@ static partial class Program
         // built but before the hub runs, so it also checks construction errors.
         if (checkOnly)
             return 0;
-        // This blocks the main thread until Hub.Run finishes. wannaExit is the signal that the hub
+        // This blocks the main thread until Hub.Run finishes. stopRequested is the signal that the hub
         // receives for stopping.
-        Task.Run((new Hub(dataSource, wannaExit)).Run).GetAwaiter().GetResult();
+        Task.Run((new Hub(dataSource, stopRequested)).Run).GetAwaiter().GetResult();
         // The logger factory is disposed only after the hub has stopped, so buffered log output is
         // flushed. Early returns skip this step.
         AppConfig.MainLoggerFactory?.Dispose();
