@@ -199,8 +199,8 @@ public partial class Database : IHubDataSource, IDisposable, IDiagnosticHistoryD
 				{
 					result.Add(groupTag.Key, groupTag);
 				}
-				IEnumerable<MainTag> tagTmp = groupTags.Values.OfType<MainTag>();
-				MainTag mainTag = tagTmp.FirstOrDefault();
+				IEnumerable<MainTag> mainTags = groupTags.Values.OfType<MainTag>();
+				MainTag mainTag = mainTags.FirstOrDefault();
 				if (mainTag == null)
 				{
 					logger.LogWarning("No main tag for {key}, while having subtags", group.Key);
@@ -208,7 +208,7 @@ public partial class Database : IHubDataSource, IDisposable, IDiagnosticHistoryD
 				}
 				// When several main tags share a group, the first one found receives all the
 				// subtags.
-				if (tagTmp.Count() > 1)
+				if (mainTags.Count() > 1)
 				{
 					logger.LogWarning("More than one main tag for {key}, using the '{cat}' one", group.Key, ((EnumLikeBase<TagCategory>)((Tag)mainTag).Category).Code);
 				}
