@@ -424,12 +424,12 @@ public partial class Database : IHubDataSource, IDisposable, IDiagnosticHistoryD
 					// each its database id and config timestamp keyed by TagKey.
 					Dictionary<TagKey, TagConfigRecord> tagConfigRecords = MainConnection.Query<TagConfigRecord>(configSqlBuilder.ToString(), configSqlParams.ToArray()).ToDictionary((TagConfigRecord x) => x.Key);
 					List<TagKey> nullIdTags = null;
-					foreach (Tag newTag2 in newTags)
+					foreach (Tag tag in newTags)
 					{
-						if (tagConfigRecords.TryGetValue(newTag2.Key, out var value))
+						if (tagConfigRecords.TryGetValue(tag.Key, out var value))
 						{
-							newTag2.Id = value.Id;
-							newTag2.ConfigLastUpdatedAt = value.LastUpdatedAt;
+							tag.Id = value.Id;
+							tag.ConfigLastUpdatedAt = value.LastUpdatedAt;
 						}
 						else
 						{
@@ -437,7 +437,7 @@ public partial class Database : IHubDataSource, IDisposable, IDiagnosticHistoryD
 							{
 								nullIdTags = new List<TagKey>();
 							}
-							nullIdTags.Add(newTag2.Key);
+							nullIdTags.Add(tag.Key);
 						}
 					}
 					// Every tag must have come back with an id, since the data rows below are
@@ -449,15 +449,15 @@ public partial class Database : IHubDataSource, IDisposable, IDiagnosticHistoryD
 					// Numbering restarts at $1 for the second statement, which has its own
 					// parameter array.
 					paramNum = 0;
-					foreach (Tag newTag3 in newTags)
+					foreach (Tag tag in newTags)
 					{
 						dataSqlParams.Add(new DataParameter
 						{
-							Value = newTag3.Id
+							Value = tag.Id
 						});
 						dataSqlParams.Add(new DataParameter
 						{
-							Value = (object)newTag3.GetStringValue() ?? DBNull.Value
+							Value = (object)tag.GetStringValue() ?? DBNull.Value
 						});
 						if (dataSqlParams.Count % nDataCols != 0)
 						{
@@ -474,12 +474,12 @@ public partial class Database : IHubDataSource, IDisposable, IDiagnosticHistoryD
 					dataSqlBuilder.AppendLine().AppendLine("ON CONFLICT(id) DO UPDATE SET").AppendLine("value = EXCLUDED.value")
 						.AppendLine("RETURNING *");
 					Dictionary<int, TagDataRecord> dataRecords = MainConnection.Query<TagDataRecord>(dataSqlBuilder.ToString(), dataSqlParams.ToArray()).ToDictionary((TagDataRecord x) => x.Id);
-					foreach (Tag newTag4 in newTags)
+					foreach (Tag tag in newTags)
 					{
 						// Throws if the data upsert returned no row for a tag id; that exception
 						// is caught and logged below.
-						TagDataRecord tagDataRecord = dataRecords[newTag4.Id];
-						newTag4.DataLastUpdatedAt = tagDataRecord.LastUpdatedAt;
+						TagDataRecord tagDataRecord = dataRecords[tag.Id];
+						tag.DataLastUpdatedAt = tagDataRecord.LastUpdatedAt;
 					}
 				}
 				catch (Exception exception)
