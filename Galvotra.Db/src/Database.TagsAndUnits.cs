@@ -492,9 +492,9 @@ public partial class Database : IHubDataSource, IDisposable, IDiagnosticHistoryD
 				log.Log(level, prefix + " finished.");
 			}
 		}
-		catch (Exception exception2) when (log.IsEnabled(LogLevel.Warning))
+		catch (Exception exception) when (log.IsEnabled(LogLevel.Warning))
 		{
-			log.Log(LogLevel.Warning, exception2, prefix + " failed");
+			log.Log(LogLevel.Warning, exception, prefix + " failed");
 			throw;
 		}
 	}
