@@ -33,7 +33,7 @@ public partial class Database : IHubDataSource, IDisposable, IDiagnosticHistoryD
 			{
 				Value = unitId
 			};
-			Run(true, (Action)delegate
+			Run(true, delegate
 			{
 				// The same parameter is reused for both queries; the channels query runs only when
 				// the unit exists, so Channels is null for a missing unit.
@@ -73,7 +73,7 @@ public partial class Database : IHubDataSource, IDisposable, IDiagnosticHistoryD
 			// Count() enumerates channels once here and again in the loop, so the sequence must
 			// give the same items each time.
 			List<UnitChannelRecord> updatedChannels = new List<UnitChannelRecord>(channels.Count());
-			Run(true, (Action)delegate
+			Run(true, delegate
 			{
 				using (DataConnectionTransaction transaction = MainConnection.BeginTransaction())
 				{
@@ -130,7 +130,7 @@ public partial class Database : IHubDataSource, IDisposable, IDiagnosticHistoryD
 			IEnumerable<TagDataRecord> tagData = Array.Empty<TagDataRecord>();
 			Dictionary<MainTagKey, Dictionary<TagCategory, Tag>> tags = new Dictionary<MainTagKey, Dictionary<TagCategory, Tag>>();
 			int? count = 0;
-			Run(true, (Action)delegate
+			Run(true, delegate
 			{
 				tagConfigs = MainConnection.Query<TagConfigRecord>("SELECT * FROM \"tagConfig\" ").ToDictionary((TagConfigRecord tc) => tc.Id);
 				tagData = MainConnection.Query<TagDataRecord>("SELECT * FROM \"tagData\" ");
@@ -263,7 +263,7 @@ public partial class Database : IHubDataSource, IDisposable, IDiagnosticHistoryD
 					Value = ((EnumLikeBase<TagCategory>)tagKey.Category).Id
 				}
 			};
-			Run(false, (Action)delegate
+			Run(false, delegate
 			{
 				MainConnection.Execute(sql, dbParams);
 			}, false);
@@ -322,7 +322,7 @@ public partial class Database : IHubDataSource, IDisposable, IDiagnosticHistoryD
 			// collection yields invalid SQL.
 			sqlBuilder[sqlBuilder.Length - 1 - Environment.NewLine.Length] = ')';
 			string sql = sqlBuilder.ToString();
-			Run(false, (Action)delegate
+			Run(false, delegate
 			{
 				MainConnection.Execute(sql, dbParams);
 			}, false);
@@ -416,7 +416,7 @@ public partial class Database : IHubDataSource, IDisposable, IDiagnosticHistoryD
 			dataSqlBuilder.AppendLine("INSERT INTO \"tagData\" (id, value) VALUES");
 			int nDataCols = dataSqlBuilder.ToString().Count((char c) => c == ',') + 1;
 			List<DataParameter> dataSqlParams = new List<DataParameter>(tagCnt * nDataCols);
-			Run(true, (Action)delegate
+			Run(true, delegate
 			{
 				try
 				{
@@ -526,7 +526,7 @@ public partial class Database : IHubDataSource, IDisposable, IDiagnosticHistoryD
 				}
 			};
 			DateTimeOffset? lastUpdatedAt = null;
-			Run(true, (Action)delegate
+			Run(true, delegate
 			{
 				lastUpdatedAt = MainConnection.Query<DateTimeOffset?>(updateSql, dataSqlParams).FirstOrDefault();
 			}, false);
