@@ -163,12 +163,12 @@ public partial class Database : IHubDataSource, IDisposable, IDiagnosticHistoryD
 					// value null and is logged, so one bad value does not stop loading.
 					try
 					{
-						tag.Value = ((item.Value == null) ? null : (object)tag.ValueType.ConvertFromString(item.Value));
+						tag.Value = ((item.Value == null) ? null : tag.ValueType.ConvertFromString(item.Value));
 					}
 					catch (ArgumentException ex)
 					{
 						tag.Value = null;
-						logger.LogError("Invalid value for tag '{key}' of '{type}' type: {msg}", tag.Key, ((EnumLikeBase<TagValueType>)tag.ValueType).Code, ex.Message);
+						logger.LogError("Invalid value for tag '{key}' of '{type}' type: {msg}", tag.Key, tag.ValueType.Code, ex.Message);
 					}
 					// Groups tags by MainKey, then by category. Two rows with the same MainKey and
 					// category make Dictionary.Add throw.
@@ -210,9 +210,9 @@ public partial class Database : IHubDataSource, IDisposable, IDiagnosticHistoryD
 				// subtags.
 				if (mainTags.Count() > 1)
 				{
-					logger.LogWarning("More than one main tag for {key}, using the '{cat}' one", group.Key, ((EnumLikeBase<TagCategory>)((Tag)mainTag).Category).Code);
+					logger.LogWarning("More than one main tag for {key}, using the '{cat}' one", group.Key, mainTag.Category.Code);
 				}
-				((ISourceCache<Subtag, TagKey>)mainTag.Subtags).AddOrUpdate(groupTags.Values.OfType<Subtag>());
+				mainTag.Subtags.AddOrUpdate(groupTags.Values.OfType<Subtag>());
 			}
 			Dictionary<TagKey, Tag> dictionary = result;
 			if (isEnabled)
@@ -260,7 +260,7 @@ public partial class Database : IHubDataSource, IDisposable, IDiagnosticHistoryD
 				},
 				new DataParameter
 				{
-					Value = ((EnumLikeBase<TagCategory>)tagKey.Category).Id
+					Value = tagKey.Category.Id
 				}
 			};
 			Run(false, delegate
@@ -314,7 +314,7 @@ public partial class Database : IHubDataSource, IDisposable, IDiagnosticHistoryD
 				};
 				dbParams[paramNum++] = new DataParameter
 				{
-					Value = ((EnumLikeBase<TagCategory>)tagKey.Category).Id
+					Value = tagKey.Category.Id
 				};
 			}
 			// Each key appended "(...),\n"; this swaps the last comma for ')' to close the IN
@@ -375,11 +375,11 @@ public partial class Database : IHubDataSource, IDisposable, IDiagnosticHistoryD
 				});
 				configSqlParams.Add(new DataParameter
 				{
-					Value = ((EnumLikeBase<TagCategory>)newTag.Category).Id
+					Value = newTag.Category.Id
 				});
 				configSqlParams.Add(new DataParameter
 				{
-					Value = ((EnumLikeBase<TagValueType>)newTag.ValueType).Id
+					Value = newTag.ValueType.Id
 				});
 				configSqlParams.Add(new DataParameter
 				{
