@@ -214,12 +214,11 @@ public partial class Database : IHubDataSource, IDisposable, IDiagnosticHistoryD
 				}
 				mainTag.Subtags.AddOrUpdate(groupTags.Values.OfType<Subtag>());
 			}
-			Dictionary<TagKey, Tag> dictionary = result;
 			if (isEnabled)
 			{
 				log.Log(level, prefix + " finished.");
 			}
-			return dictionary;
+			return result;
 		}
 		catch (Exception exception) when (log.IsEnabled(LogLevel.Warning))
 		{
