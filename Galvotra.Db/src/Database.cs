@@ -211,24 +211,24 @@ public partial class Database : IDisposable,
             new() { Value = to },
         ];
 
-        var sql2 = sql;
+        var query = sql;
         if (acsType.HasValue) {
-            sql2 += $" AND \"acsType\" = ${sqlParams.Count + 1}";
+            query += $" AND \"acsType\" = ${sqlParams.Count + 1}";
             // The enum is bound as smallint to match the column type.
             sqlParams.Add(new DataParameter { Value = (short)acsType.Value });
         }
 
         // ORDER BY must come before LIMIT, so newest samples are the ones a limit keeps; the
         // acsType filter has to be appended before this line.
-        sql2 += " ORDER BY ts DESC";
+        query += " ORDER BY ts DESC";
         if (limit.HasValue) {
-            sql2 += $" LIMIT ${sqlParams.Count + 1}";
+            query += $" LIMIT ${sqlParams.Count + 1}";
             sqlParams.Add(new DataParameter { Value = limit.Value });
         }
 
         List<MeasurementSamplesDbRow> rows = [];
         Run(true, () => {
-            rows = MainConnection.Query<MeasurementSamplesDbRow>(sql2, sqlParams.ToArray()).ToList();
+            rows = MainConnection.Query<MeasurementSamplesDbRow>(query, sqlParams.ToArray()).ToList();
         }, useTransaction: false);
         return rows.Select(x => x.ToRecord()).ToList();
     }
