@@ -112,25 +112,25 @@ public class VkDriver : TcpDeviceDriver
         VkProfile.Serialize(s, VkProfile.Version);
         var p = s.ToArray();
         var crc = Crc16.Calc(p);
-        uint length, crc2;
+        uint wireLength, wireCrc;
         // Length and CRC go out as little-endian numbers. On a big-endian host the bytes are
         // swapped here, so the value passed on has the same byte order as on a little-endian one.
         if (BitConverter.IsLittleEndian)
         {
-            length = (uint)s.Length;
-            crc2 = crc;
+            wireLength = (uint)s.Length;
+            wireCrc = crc;
         }
         else
         {
             Span<byte> bytes = stackalloc byte[4];
             BinaryPrimitives.WriteUInt32BigEndian(bytes, (uint)s.Length);
-            length = BinaryPrimitives.ReadUInt32LittleEndian(bytes);
+            wireLength = BinaryPrimitives.ReadUInt32LittleEndian(bytes);
             BinaryPrimitives.WriteUInt32BigEndian(bytes, crc);
-            crc2 = BinaryPrimitives.ReadUInt32LittleEndian(bytes);
+            wireCrc = BinaryPrimitives.ReadUInt32LittleEndian(bytes);
         }
         // The command carries the profile bytes; SendCommand sets profileToUpload when it sends it,
         // and later commands then wait in pendingCommands.
-        var cmd = new CommandRequest(p, 0, 0, CommandCode.ConfigChange, 0, 0, length, crc2);
+        var cmd = new CommandRequest(p, 0, 0, CommandCode.ConfigChange, 0, 0, wireLength, wireCrc);
         SendOrQueueCommand(cmd);
 
         if(Profile is not null)
