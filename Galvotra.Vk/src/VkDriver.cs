@@ -460,14 +460,14 @@ public class VkDriver : TcpDeviceDriver
                 VkProfile devProfile = (VkProfile)meas.DeviceProfile;
                 var sp = devProfile.Channels[samplesRes.SampleRequest.DeviceChannelNo - 1]
                     .Signals[samplesRes.SampleRequest.AcsId];
-                uint reqF2;
+                uint sampleCount;
                 // The requested sample count is truncated. For example, 2560 Hz for 0.5 s gives
                 // 1280. It must equal the value computed in AddMeasurementRequest for the reply to
                 // match.
                 double samples = sp.Frequency * sp.Duration.TotalSeconds;
-                reqF2 = (uint)samples;
+                sampleCount = (uint)samples;
                 int freqIdx = sp.GetFreqIdx(devProfile.SampleRate);
-                if(request.F1 == freqIdx && request.F2 == reqF2)
+                if(request.F1 == freqIdx && request.F2 == sampleCount)
                 {
                     // The payload is read as raw floats in host byte order. Any trailing bytes
                     // short of 4 are dropped.
@@ -681,15 +681,15 @@ public class VkDriver : TcpDeviceDriver
                         if (samplesReq.AcsId < 0 || samplesReq.AcsId >= channel.Signals.Count)
                             throw new ArgumentException($"Запрошен недопустимый номер профиля сигнала {samplesReq.AcsId} для канала {samplesReq.DeviceChannelNo}");
                         var sp = channel.Signals[samplesReq.AcsId];
-                        uint reqF2;
+                        uint sampleCount;
                         double samples = sp.Frequency * sp.Duration.TotalSeconds;
-                        reqF2 = (uint)samples;
+                        sampleCount = (uint)samples;
                         int freqIdx = sp.GetFreqIdx(Profile.SampleRate);
                         var useFilter = sp.UseFilter;
                         var useDecimation = Profile.Version >= 2 ? sp.UseDecimation : true;
                         queryParams = new (samplesReq,
                             0, (byte)(samplesReq.DeviceChannelNo - 1), CommandCode.Signal,
-                            0, freqIdx, reqF2, (uint)(useDecimation ? 1 : 0), useFilter ? 0 : 1);
+                            0, freqIdx, sampleCount, (uint)(useDecimation ? 1 : 0), useFilter ? 0 : 1);
                         break;
                     default:
                         throw new ArgumentException($"Запрошен не поддерживаемый тип акустических данных {samplesReq.AcsType} для канала {samplesReq.DeviceChannelNo}");
