@@ -145,13 +145,13 @@ public record class VkProfile(
 
         var profile = buffer.Slice(TO_PROF, profileSize);
         var checksum = Crc16.Calc(profile);
-        var checksum2 = BinaryPrimitives.ReverseEndianness(expectedChecksum);
+        var swappedExpectedChecksum = BinaryPrimitives.ReverseEndianness(expectedChecksum);
         // The checksum is accepted in either byte order. For example, expected 0x1234 also matches
         // 0x3412.
-        if (checksum != expectedChecksum && checksum != checksum2)
+        if (checksum != expectedChecksum && checksum != swappedExpectedChecksum)
         {
             logger.LogError("Не сошлась контрольная сумма профиля: ожидалось {expectedChecksum} или {expectedChecksum2}, получено {actualChecksum}",
-                expectedChecksum, checksum2, checksum);
+                expectedChecksum, swappedExpectedChecksum, checksum);
             return false;
         }
 
