@@ -259,21 +259,21 @@ namespace Galvotra.Pseudo
                     continue;
                 }
 
-                AggrState st2;
+                AggrState sampleState;
                 float limit;
 
                 if (hasLimits == true)
                 {
-                    st2   = CalcStateFromLimits(v, limits);
-                    limit = limits.GetLimit(st2);
+                    sampleState = CalcStateFromLimits(v, limits);
+                    limit = limits.GetLimit(sampleState);
                 }
                 else
                 {
-                    st2   = AggrState.Normal;
+                    sampleState = AggrState.Normal;
                     limit = 0f;
                 }
 
-                samples.Add(new Sample(Value: v, State: st2, Limit: limit));
+                samples.Add(new Sample(Value: v, State: sampleState, Limit: limit));
             }
 
             var channelsCount = samples.Count;
