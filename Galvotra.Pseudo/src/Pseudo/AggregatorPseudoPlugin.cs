@@ -363,13 +363,13 @@ namespace Galvotra.Pseudo
 					info = $"Alarm {alarm} ({val:F2} | {lim2:F2})";
 			}
 
-			var outStatus2 = TagStatus.FromQuality(bad > 0 || uncertain > 0 ? TagQuality.Uncertain : TagQuality.Good);
+			var resultStatus = TagStatus.FromQuality(bad > 0 || uncertain > 0 ? TagQuality.Uncertain : TagQuality.Good);
 
 			var outLimit = alarm > 0 ? OpcLimitState.High :
 						   alarm < 0 ? OpcLimitState.Low :
 						   OpcLimitState.None;
 
-			outStatus2 = outStatus2 with { Limit = outLimit };
+			resultStatus = resultStatus with { Limit = outLimit };
 
 			// The delay is looked up only for high alarms; low alarms always use zero delay and
 			// are written at once.
@@ -386,12 +386,12 @@ namespace Galvotra.Pseudo
 			{
 				var now = GalvotraTime.UtcNow;
 				if (!prev.TryGetValue(key, out var prv) || now > prv.TimeUtc.Add(delay))
-					prev[key] = new PrevOut(outValue, info, outStatus2, alarm, now);
+					prev[key] = new PrevOut(outValue, info, resultStatus, alarm, now);
 				else
 				{
 					outValue = prv.Value;
 					info = prv.Info;
-					outStatus2 = prv.Status;
+					resultStatus = prv.Status;
 					alarm = prv.AlarmLevel;
 				}
 			}
@@ -399,10 +399,10 @@ namespace Galvotra.Pseudo
 			{
 				// With no alarm or no delay, the current result is always stored, so the next
 				// alarm's hold window starts from this moment.
-				prev[key] = new PrevOut(outValue, info, outStatus2, alarm, GalvotraTime.UtcNow);
+				prev[key] = new PrevOut(outValue, info, resultStatus, alarm, GalvotraTime.UtcNow);
 			}
 
-			WriteOutput(outRule, outValue, info, outStatus2, alarm);
+			WriteOutput(outRule, outValue, info, resultStatus, alarm);
 		}
 
 		private void WriteOutput(DeviceChannelMappingRule outRule, object outValue, string notes, TagStatus status, long alarmLevel)
