@@ -347,7 +347,7 @@ namespace Galvotra.Pseudo
 			};
 
 			string? info = null;
-			float lim2 = 0;
+			float limitValue = 0;
 
 			object outValue;
 
@@ -357,10 +357,10 @@ namespace Galvotra.Pseudo
 			{
 				var (val, lim) = CalcAnalogValue(samples, alarm, op, nForGeN);
 				outValue = val;
-				lim2 = lim;
+				limitValue = lim;
 
 				if (info == null && alarm != 0)
-					info = $"Alarm {alarm} ({val:F2} | {lim2:F2})";
+					info = $"Alarm {alarm} ({val:F2} | {limitValue:F2})";
 			}
 
 			var resultStatus = TagStatus.FromQuality(bad > 0 || uncertain > 0 ? TagQuality.Uncertain : TagQuality.Good);
