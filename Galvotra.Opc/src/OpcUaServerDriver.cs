@@ -277,11 +277,11 @@ public sealed class OpcUaServerDriver : PluginDriver, IServerDriver, IPseudoDriv
         if (_channelCaches.TryGetValue(key, out var cache)) return cache;
 
         // try re-record (in case cache cleared)
-        var cache2 = _dataSource!.RecordUnitChannelInterest(this, key);
-        if (cache2 is not null)
+        var recorded = _dataSource!.RecordUnitChannelInterest(this, key);
+        if (recorded is not null)
         {
-            _channelCaches[key] = cache2;
-            return cache2;
+            _channelCaches[key] = recorded;
+            return recorded;
         }
 
         return null;
