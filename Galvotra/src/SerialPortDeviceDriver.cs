@@ -26,8 +26,8 @@ public abstract class SerialPortDeviceDriver : DeviceDriver
     // "9600", and a key without '=' maps to an empty string.
     var query = uri.Query.TrimStart('?').Split('&', StringSplitOptions.RemoveEmptyEntries)
         .Select(x => {
-          var xx = x.Split('=', 2);
-          return KeyValuePair.Create(xx[0].ToLowerInvariant(), xx.Length > 1 ? xx[1] : "");
+          var keyValue = x.Split('=', 2);
+          return KeyValuePair.Create(keyValue[0].ToLowerInvariant(), keyValue.Length > 1 ? keyValue[1] : "");
         })
         .ToDictionary();
 
