@@ -524,15 +524,15 @@ public class GalvotraNats : IHubDataSource, IDiagnosticHistoryDataSource, IDiagn
                 x.Bouncer?.ReplyError($"null request for '{method}'");
                 return;
             }
-            if (validationCtxObj != null && request is IValidatableObject wrValidatable)
+            if (validationCtxObj != null && request is IValidatableObject validatable)
             {
                 var validationContext = new ValidationContext(validationCtxObj);
-                var result = wrValidatable.Validate(validationContext);
+                var result = validatable.Validate(validationContext);
                 if (result.Any())
                 {
-                    List<object?> lArgs = [typeof(RequestT).FullName];
-                    lArgs.AddRange(result);
-                    logger.LogWarning("incoming {type} request failed validation: {errors}", lArgs.ToArray());
+                    List<object?> logArgs = [typeof(RequestT).FullName];
+                    logArgs.AddRange(result);
+                    logger.LogWarning("incoming {type} request failed validation: {errors}", logArgs.ToArray());
                     x.Bouncer?.ReplyError(string.Join("; ", result.Select(r => r.ErrorMessage)));
                     return;
                 }
