@@ -156,8 +156,8 @@ internal class OpcUaClientPlugin : Galvotra.PluginBase
             return new PluginErrorMessage($"empty nodes are not allowed");
         }
 
-        IEnumerable<string> target_ids = nodeIds.Select(ResolveTargetAddress);
-        device.Subscribe(target_ids);
+        IEnumerable<string> targetIds = nodeIds.Select(ResolveTargetAddress);
+        device.Subscribe(targetIds);
         return new PluginOkMessage(null);
     }
 
