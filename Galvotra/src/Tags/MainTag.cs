@@ -189,7 +189,7 @@ public class MainTag: Tag
                 return subtag.Value;
             };
         
-        PropertyChangedEventHandler propChanedHandler = (x, e) =>
+        PropertyChangedEventHandler propChangedHandler = (x, e) =>
         {
             if (x is Subtag subtag && e.PropertyName is nameof(Tag.Value) or nameof(Tag.ValueType))
                 newValueHandler(extractor(subtag));
@@ -200,18 +200,18 @@ public class MainTag: Tag
             {
                 // The handler is detached on replace and removal so that a discarded subtag no
                 // longer drives this tag.
-                x.PropertyChanged += propChanedHandler;
+                x.PropertyChanged += propChangedHandler;
                 newValueHandler(extractor(x));
             })
             .OnItemUpdated((cur, old) =>
             {
-                old.PropertyChanged -= propChanedHandler;
-                cur.PropertyChanged += propChanedHandler;
+                old.PropertyChanged -= propChangedHandler;
+                cur.PropertyChanged += propChangedHandler;
                 newValueHandler(extractor(cur));
             })
             .OnItemRemoved(x =>
             {
-                x.PropertyChanged -= propChanedHandler;
+                x.PropertyChanged -= propChangedHandler;
                 newValueHandler(default);
             })
             .AutoRefresh(x => x.Value)
