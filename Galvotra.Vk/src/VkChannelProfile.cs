@@ -65,7 +65,7 @@ public record VkChannelProfile(int ChannelNo, int UnitNo = 0, int MountNo = 0, D
         ..commonCats,
         TagCategory.Val, TagCategory.Fo, TagCategory.Phase
     ];
-    static readonly TagCategory[] rotorBendindCats = [
+    static readonly TagCategory[] rotorBendingCats = [
         ..commonCats,
         TagCategory.RotBend, TagCategory.Fo, TagCategory.Phase
     ];
@@ -588,7 +588,7 @@ public record VkChannelProfile(int ChannelNo, int UnitNo = 0, int MountNo = 0, D
                 cats = valueCats;
                 break;
             case Direction.IndicatorRot:
-                cats = rotorBendindCats;
+                cats = rotorBendingCats;
                 break;
             default:
                 // An unknown direction yields no tags instead of failing the whole device.
