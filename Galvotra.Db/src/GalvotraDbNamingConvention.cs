@@ -38,7 +38,7 @@ internal class GalvotraDbNamingConvention : MappingSchema
             .Entity<ProcessedSamplesRecord>().HasTableName("processedSamples").HasSchemaName(null!).IsColumnNotRequired()
                 .Property(x => x.What).HasDataType(DataType.Text)
             .Entity<TagConfigRecord>().Property(x => x.TagCategoryId).HasColumnName("tagGroupId")
-            .Entity<CmdRequestRecord>().Property(x => x.RecieverNode).HasColumnName("receiverNode")
+            .Entity<CmdRequestRecord>().Property(x => x.ReceiverNode).HasColumnName("receiverNode")
             .Entity<MeasurementSamplesRecord>().Property(x => x.UnitId).HasColumnName("uid")
             .Build();
     }

@@ -3,8 +3,7 @@ using System.Text.Json.Serialization;
 namespace Galvotra;
 
 /// <summary>
-/// Attributes pin the JSON names, so renaming a parameter, even RecieverNode, keeps the wire
-/// format.
+/// Attributes pin the JSON names, so renaming a parameter keeps the wire format.
 /// </summary>
 public record CmdRequestRecord([property: JsonPropertyName("id")] long Id,
     [property: JsonPropertyName("sent")] DateTimeOffset Sent,
@@ -12,7 +11,7 @@ public record CmdRequestRecord([property: JsonPropertyName("id")] long Id,
     [property: JsonPropertyName("senderApp")] string SenderApp,
     [property: JsonPropertyName("senderNode")] Guid SenderNode,
     [property: JsonPropertyName("receiverApp")] string ReceiverApp,
-    [property: JsonPropertyName("receiverNode")] Guid? RecieverNode,
+    [property: JsonPropertyName("receiverNode")] Guid? ReceiverNode,
     [property: JsonPropertyName("request")] AnyRequest Request,
     [property: JsonPropertyName("alsoNotify")] string[] AlsoNotify);
 
