@@ -36,5 +36,8 @@ public sealed class DatabaseTagTests(TestDb testDb) : IClassFixture<TestDb>, IDi
         var row = Assert.Single(rows);
         Assert.Equal("4.5", row.Value);
         Assert.Empty(db.GetArchive(3, 1, ts.AddSeconds(1), ts.AddSeconds(2)));
+        // A limit keeps the newest rows of the range.
+        db.SendToArchive([new ArchiveRecord(0, 3, 1, ts.AddMilliseconds(500), "5", 0)]);
+        Assert.Equal("5", Assert.Single(db.GetArchive(3, 1, ts.AddSeconds(-1), ts.AddSeconds(1), limit: 1)).Value);
     }
 }
