@@ -67,7 +67,7 @@ public partial class Database : IDisposable,
                     }
                 }
             }
-            logger.LogTrace("Database.UpdateTagData:  finished.".ToString());
+            logger.LogTrace("Database.UpdateTagData:  finished.");
         } catch (Exception ex) when (logger.IsEnabled(Microsoft.Extensions.Logging.LogLevel.Warning)) {
             logger.LogWarning(ex, "Database.UpdateTagData: " + " failed");
             throw;
@@ -105,9 +105,8 @@ public partial class Database : IDisposable,
             }, useTransaction: false);
             // The result holds only tags that were not refreshed, not the ones that were. For
             // GetTagValues that means tags with no "tagData" row at all.
-            var res = left;
-            logger.LogTrace("Database.GetTagValuesSince:  finished.".ToString());
-            return res;
+            logger.LogTrace("Database.GetTagValuesSince:  finished.");
+            return left;
         } catch (Exception ex) when (logger.IsEnabled(Microsoft.Extensions.Logging.LogLevel.Warning)) {
             logger.LogWarning(ex, "Database.GetTagValuesSince: " + " failed");
             throw;
@@ -130,7 +129,7 @@ public partial class Database : IDisposable,
             Run(true, () => {
                 MainConnection.BulkCopy(opts, arcRecords);
             }, useTransaction: false);
-            logger.LogTrace("Database.SendToArchive:  finished.".ToString());
+            logger.LogTrace("Database.SendToArchive:  finished.");
         } catch (Exception ex) when (logger.IsEnabled(Microsoft.Extensions.Logging.LogLevel.Warning)) {
             logger.LogWarning(ex, "Database.SendToArchive: " + " failed");
             throw;
