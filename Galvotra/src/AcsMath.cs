@@ -64,11 +64,11 @@ public static class AcsMath
       for (int i = 1; i < lastIndex; i++)
          dst[i] = (float) (src[i] * dt + dst[i - 1]);
 
-      // The carry is taken before Center runs, so the next block continues the raw, uncentred sum.
-      state.SumR1 = (float)(src[lastIndex] * dt + dst[lastIndex - 1]);
-
       // The loop stops one short; the final sample is added to the running sum here.
       dst[lastIndex] = (float)(src[lastIndex] * dt + dst[lastIndex - 1]);
+
+      // The carry is taken before Center runs, so the next block continues the raw, uncentred sum.
+      state.SumR1 = dst[lastIndex];
       Center(dst);
       
    }

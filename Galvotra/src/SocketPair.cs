@@ -16,8 +16,7 @@ public class SocketPair : IDisposable
         Socket1 = listener.AcceptSocket();
         Socket1.Blocking = blocking;
         client.Client.Blocking = blocking;
-        // Only the listener is closed; the accepted socket stays open and belongs to this pair.
-        listener.Dispose();
+        // Only the listener is closed (by the using); the accepted socket stays open and belongs to this pair.
     }
     public Socket Socket1 { get; }
     public Socket Socket2 { get => client.Client; }

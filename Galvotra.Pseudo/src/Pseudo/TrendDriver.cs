@@ -93,7 +93,6 @@ public sealed class TrendDriver : DeviceDriver, IPseudoDriverHost
             tags.Edit(updater =>
             {
                 // Добавляем теги в сервер
-                var validAddrs = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
                 var currentTags = new HashSet<MainTag>(ReferenceEqualityComparer.Instance);
                 foreach (var chMapRule in profile.ChannelMap)
                 {
@@ -105,8 +104,6 @@ public sealed class TrendDriver : DeviceDriver, IPseudoDriverHost
                     // publish nothing.
                     if (devAddr.Dir == PseudoDir.Out)
                     {
-                        validAddrs.Add(addr);
-
                         var tag = new MainTag(DeviceId, 0, addr, chMapRule.Category,
                             chMapRule.Name, chMapRule.ValueType, true);
 
@@ -122,10 +119,10 @@ public sealed class TrendDriver : DeviceDriver, IPseudoDriverHost
                 // Удаляем теги, которых нету в профиле
                 foreach (var tag in updater.Items.ToArray())
                 {
-                    // Tags whose address was not produced by an Out rule in this profile are
-                    // dropped, and so are tags left from an earlier profile, including those kept
-                    // under an old category or letter case.
-                    if (!validAddrs.Contains(tag.Addr) || !currentTags.Contains(tag))
+                    // Tags not built from an Out rule of this profile are dropped, and so are tags
+                    // left from an earlier profile, including those kept under an old category or
+                    // letter case.
+                    if (!currentTags.Contains(tag))
                     {
                         updater.Remove(tag);
                     }
