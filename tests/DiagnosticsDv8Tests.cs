@@ -160,6 +160,13 @@ public class DiagnosticsDv8Tests : IDisposable
         Assert.Equal(0, (int)summary["velocityWithinToleranceCount"]!);
         Assert.Contains("Дефект подшипника 4", File.ReadAllText(PathOf("comparison.md")));
         Assert.True(File.Exists(PathOf("comparison.csv")));
+
+        // An RMS of point 4 in High scores below the threshold for bearing 4: the report still misses that defect,
+        // and the RMS counts as unexpected.
+        result["result"]!["states"]!.AsArray().Single(x => (int)x!["diagnosisParameterId"]! == 83004)!["state"] = "High";
+        File.WriteAllText(PathOf("result.json"), result.ToJsonString());
+        summary = RunToJson("comparison.json", "compare-expected-report", "--expected", PathOf("expected.json"), "--actual", PathOf("result.json"))["summary"]!;
+        Assert.Equal((1, 1), ((int)summary["missingDefectCount"]!, (int)summary["unexpectedDefectCount"]!));
     }
 
     [Fact]

@@ -77,7 +77,7 @@ public static partial class DiagnosticLegacyExpectedReportComparer
             ActualDefectCount: actualDefects.Length,
             MatchedDefectCount: defectComparisons.Count(x => x.IsMatched),
             MissingDefectCount: defectComparisons.Count(x => !x.IsMatched),
-            UnexpectedDefectCount: actualDefects.Count(x => !defectComparisons.Any(c => c.Actual == x)),
+            UnexpectedDefectCount: actualDefects.Count(x => !defectComparisons.Any(c => c.IsMatched && c.Actual == x)),
             ExpectedVelocityCount: expected.SupportVelocities?.Count ?? 0,
             PreferredVelocityMatchCount: velocityComparisons.Count(x => x.PreferredActual is not null),
             ClosestVelocityMatchCount: velocityComparisons.Count(x => x.ClosestActual is not null),
