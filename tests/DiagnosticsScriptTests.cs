@@ -29,6 +29,13 @@ public class DiagnosticsScriptTests
         Assert.Equal(8, Evaluate("return x+1", ("x", 7)));
     }
 
+    [Fact]
+    public void SignOfANonFiniteArgumentIsUnsupported()
+    {
+        var result = DiagnosticProcessorScriptEvaluator.TryEvaluate("sign(sqrt(x))", new ProcessorScriptContext(new Dictionary<string, double> { ["x"] = -1 }));
+        Assert.Equal(ProcessorScriptStatus.Unsupported, result.Status);
+    }
+
     static DiagnosticPrognosisQuality Quality(int points, int aheadDays, string model, double forecastSeverity)
     {
         var start = new DateOnly(2025, 1, 1);

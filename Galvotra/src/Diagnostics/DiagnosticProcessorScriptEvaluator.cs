@@ -791,7 +791,7 @@ public static class DiagnosticProcessorScriptEvaluator
             return lower switch
             {
                 "abs" => Unary(args, Math.Abs, name),
-                "sign" => Unary(args, x => Math.Sign(x), name),
+                "sign" => Unary(args, x => double.IsNaN(x) ? double.NaN : Math.Sign(x), name),
                 "trunc" or "truncate" => Unary(args, Math.Truncate, name),
                 "frac" => Unary(args, FractionalPart, name),
                 "deg" or "degrees" => Unary(args, RadiansToDegrees, name),
