@@ -410,9 +410,9 @@ public sealed class IcpDriver : PluginDriver
       if (v is TimeSpan ts) return ts;
       if (v is string s)
       {
-        if (TimeSpan.TryParse(s, CultureInfo.InvariantCulture, out var pts)) return pts;
         if (double.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out var sec))
           return TimeSpan.FromSeconds(sec);
+        if (TimeSpan.TryParse(s, CultureInfo.InvariantCulture, out var pts)) return pts;
         return null;
       }
       if (v is IConvertible)

@@ -267,12 +267,12 @@ namespace Galvotra.Modbus
                     return ts;
                 if (v is string s)
                 {
-                    // The TimeSpan text form is tried first, so "90" is read as 90 days; only text
-                    // it rejects, such as "1.5", is taken as seconds, here 1.5 s.
-                    if (TimeSpan.TryParse(s, CultureInfo.InvariantCulture, out var iso))
-                        return iso;
+                    // Number text is taken as seconds, as numbers are, so "90" is 90 s and "1.5" is
+                    // 1.5 s; other text, such as "00:01:30", is read in the TimeSpan form.
                     if (double.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out var secs))
                         return TimeSpan.FromSeconds(secs);
+                    if (TimeSpan.TryParse(s, CultureInfo.InvariantCulture, out var iso))
+                        return iso;
                     return null;
                 }
                 if (v is IConvertible)
