@@ -187,5 +187,7 @@ public class OpcUaTests
         Assert.Equal(OpcDaStatus.Good, (OpcDaStatus)TagStatus.FromUa(0));
         Assert.Equal(TagQuality.Good, OpcDaStatus.Good.ToQuality());
         Assert.Equal(OpcLimitState.Low, new TagStatus(0x00300000, OpcQualityMapper.UaStatusToDaQualityWord(0x00300000, OpcQualityMapper.ClampDirection.Low)).Limit);
+        // A status sent as JSON keeps its quality.
+        Assert.Equal(TagQuality.Bad, JsonSerializer.Deserialize<TagStatus>(JsonSerializer.Serialize(TagStatus.NotConnected)).Quality);
     }
 }

@@ -117,7 +117,7 @@ namespace Galvotra.Nats {
                 var unitResult = dataSource.GetArchive(filter.Uid, unitChannelNo, filter.From.Value, filter.Till.Value, null, filter.Limit);
                 // A null status list keeps all records, while an empty list drops every record.
                 if (filter.Statuses is not null) {
-                    // A status comes over JSON as its DA word only (UaStatus reads back 0): rows are kept by its quality.
+                    // A status comes over JSON as its DA word only (UaStatus reads back as its base quality): rows are kept by its quality.
                     var qualities = filter.Statuses.Select(x => TagQuality.FromDa(x.DaStatus)).ToHashSet();
                     unitResult = unitResult.Where(x => qualities.Contains(TagQuality.FromUa((uint)x.Quality))).ToList();
                 }
