@@ -39,6 +39,7 @@ public sealed class NatsTests : IDisposable
     readonly string url;
     readonly ConcurrentQueue<string> apiLog;
     Task? run;
+    GalvotraNats? nats;
 
     string StorePath => Path.Combine(dir, "store.json");
 
@@ -81,7 +82,7 @@ public sealed class NatsTests : IDisposable
 
     Hub StartHub()
     {
-        var hub = new Hub(new GalvotraNats([new Uri(url)], clusterOutConnPolicy: ServerConnPolicy.AsDefined), stopRequested);
+        var hub = new Hub(nats = new GalvotraNats([new Uri(url)], clusterOutConnPolicy: ServerConnPolicy.AsDefined), stopRequested);
         run = Task.Run(hub.Run);
         return hub;
     }
@@ -156,6 +157,8 @@ public sealed class NatsTests : IDisposable
             """);   // DA word 0: Bad
         Assert.True(exitCode == 0, replies);
         Assert.Equal((true, false), (replies.Contains("\"13\""), replies.Contains("\"42\"")));
+        // The hub's own archive read asks the API server for Good rows alone.
+        Assert.Equal("42", Assert.Single(nats!.GetArchive(Uid, 1, new(2023, 12, 31, 0, 0, 0, TimeSpan.Zero), new(2024, 1, 2, 0, 0, 0, TimeSpan.Zero), quality: 0)).Value);
 
         // A put sent to the hub is the hub's to answer ({"ok":true}); the API server keeps only the copy the hub passes on.
         (exitCode, replies) = Send("putDiagnosticHistory", $$"""

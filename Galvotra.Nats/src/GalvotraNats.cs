@@ -748,7 +748,7 @@ public class GalvotraNats : IHubDataSource, IDiagnosticHistoryDataSource, IDiagn
     
     public List<ArchiveRecord> GetArchive(int uid, int unitChannelNo, DateTimeOffset from, DateTimeOffset to, int? quality = null, int? limit = null)
     {
-        var filter = new ArchiveFilter(uid, [unitChannelNo], from, to, null, limit);
+        var filter = new ArchiveFilter(uid, [unitChannelNo], from, to, quality is null ? null : [TagStatus.FromUa((uint)quality)], limit);
         var payload = JsonSerializer.SerializeToNode(filter, Json.Options);
         var cmd = new ApiCommand(ApiIface.Hub, "getArchive", payload);
         var result = Request(cmd).GetAwaiter().GetResult();
