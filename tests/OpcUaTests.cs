@@ -151,6 +151,16 @@ public class OpcUaTests
         await Until(() => browsing.State == DriverState.Running && Equals(Value(browsing, "ns=2;s=Pump.Value"), 2.5f), "the listed tags");
         source.Tag.Value = 3.5f;
         await Until(() => Equals(Value(browsing, "ns=2;s=Pump.Value"), 3.5f), "a subscribed listed tag");
+
+        // Credentials in the URI need a secured endpoint; the server offers only None, so the client
+        // exits instead of signing in over it, and reads nothing.
+        using var signingIn = new OpcUaDriver(4, new Uri($"opc.tcp://user:pw@127.0.0.1:{uri.Port}")) { RestartInterval = TimeSpan.FromMilliseconds(200) };
+        var errors = new List<DeviceError>();
+        signingIn.DeviceError += (_, e) => { lock (errors) errors.Add(e.Error); };
+        signingIn.LoadProfileFromJson(Profile("ns=2;s=Pump.Value"));
+        signingIn.Kick();
+        await Until(() => { lock (errors) return errors.Count > 0; }, "the client to exit");
+        Assert.Null(Value(signingIn, "Val MapAddr \"ns=2;s=Pump.Value\""));
     }
 
     [Fact]

@@ -337,7 +337,7 @@ internal sealed class SdkDeviceAdapter : IDeviceAdapter, IAsyncDisposable, ISdkB
             }
         }
 
-        // Prefer match by security, else first
+        // Prefer match by security, else first unless security is wanted
         EndpointDescription? selected = null;
         foreach (var ep in endpoints)
         {
@@ -349,9 +349,10 @@ internal sealed class SdkDeviceAdapter : IDeviceAdapter, IAsyncDisposable, ISdkB
                 break;
             }
         }
-        // With no endpoint matching the wanted security the first one is used, so a sign-in may go
-        // over an unsecured endpoint; an empty list throws here.
-        return selected ?? endpoints[0];
+        // With no endpoint matching the wanted security the first one is used only when no security
+        // is wanted, while credentials with no secured endpoint fail the connect rather than go out
+        // in clear; an empty list throws here.
+        return selected ?? (useSecurity ? throw new InvalidOperationException("The server offers no secured endpoint for the credentials") : endpoints[0]);
     }
 
     ISession GetSessionOrThrow() => session ?? throw new InvalidOperationException("UA client not connected");
