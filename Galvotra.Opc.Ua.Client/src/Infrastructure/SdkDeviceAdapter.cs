@@ -77,7 +77,7 @@ internal sealed class SdkDeviceAdapter : IDeviceAdapter, IAsyncDisposable, ISdkB
             // "user:" gives an empty password and ":pw" gives an empty user name, which then signs
             // in anonymously.
             if (parts.Length > 1 || (parts.Length == 1 && !string.IsNullOrEmpty(parts[0])))
-            { user = parts[0]; pass = parts.Length > 1 ? parts[1] : string.Empty; }
+            { user = Uri.UnescapeDataString(parts[0]); pass = parts.Length > 1 ? Uri.UnescapeDataString(parts[1]) : string.Empty; }
         }
 
         // Ensure PKI directories exist
