@@ -102,6 +102,7 @@ public class OpcUaTests
         Assert.Equal(6, all.Count);
         Assert.Equal(1.5, all["ns=2;s=Pump.Value"].GetProperty("value").GetDouble());
         Assert.Equal("UInt32", all["ns=2;s=Pump.LastUpdate"].GetProperty("dataType").GetString());
+        Assert.Equal("Pump", all["ns=2;s=Pump.Value"].GetProperty("parent").GetProperty("browseName").GetString());
 
         Assert.Equal(1000, (await client.Request("ReadTag", new ReadTagRequest("ns=2;s=Pump.LastUpdate"), "ReadTag")).GetProperty("value").GetInt32());
 

@@ -128,6 +128,7 @@ namespace Opc.Ua.Client
         readonly int timeout;
         readonly ConcurrentDictionary<int, TaskCompletionSource<WireMessage>> pending = new();
         readonly List<Subscription> subscriptions = [];
+        readonly ConcurrentDictionary<NodeId, string> names = new();
         int nextId;
 
         internal Session(TcpClient tcp, int operationTimeout)
@@ -241,11 +242,13 @@ namespace Opc.Ua.Client
                         ReferenceTypeId = NodeId.Parse(r.ReferenceType), IsForward = d.BrowseDirection == BrowseDirection.Forward,
                     })],
                 });
+                foreach (var r in reply.Refs!)
+                    names[NodeId.Parse(r.Node)] = r.Name;
             }
             return new BrowseResponse { Results = results };
         }
 
-        /// <summary>Names of the standard nodes met in browsing: data types and reference types.</summary>
+        /// <summary>Names of the standard nodes met in browsing (data types and reference types) and of the nodes named in this session's browse results.</summary>
         ValueTask<string?> INodeCache.GetDisplayTextAsync(ExpandedNodeId nodeId, CancellationToken ct)
             => ValueTask.FromResult(ExpandedNodeId.ToNodeId(nodeId, NamespaceUris) switch
             {
@@ -253,7 +256,7 @@ namespace Opc.Ua.Client
                 { NamespaceIndex: 0, Identifier: uint id and <= 25 } => ((BuiltInType)id).ToString(),
                 var id when id == ReferenceTypeIds.Organizes => "Organizes",
                 var id when id == ReferenceTypeIds.HasComponent => "HasComponent",
-                _ => null,
+                var id => names.GetValueOrDefault(id),
             });
 
         public Task<StatusCode> CloseAsync(CancellationToken ct = default)

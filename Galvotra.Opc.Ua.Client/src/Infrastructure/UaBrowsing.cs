@@ -165,7 +165,7 @@ internal static class UaBrowsing
 
             var refParent = new UaParentLink(
                 NodeId: parent.ToString(),
-                BrowseName: rd.BrowseName?.Name,
+                BrowseName: await session.NodeCache.GetDisplayTextAsync(parent).ConfigureAwait(false),
                 ReferenceTypeId: rd.ReferenceTypeId.ToString(),
                 ReferenceTypeName: await session.NodeCache
                     .GetDisplayTextAsync(rd.ReferenceTypeId)
