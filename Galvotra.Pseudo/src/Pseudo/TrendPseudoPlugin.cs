@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
+using System.Reactive.Concurrency;
 using System.Reactive.Disposables;
 using System.Reactive.Linq;
 using System.Runtime.CompilerServices;
@@ -170,6 +171,9 @@ public sealed class TrendPseudoPlugin : IPseudoPlugin, IDisposable
     private readonly Dictionary<TagKey, TimeSeriesBuffer> bufs = new();
     private readonly Dictionary<TagKey, BaseState> bases = new();
     private readonly Dictionary<TagKey, LatchState> latches = new();
+    // The profile update, the cache changes, the timer and Dispose all run on this one thread, so
+    // the dictionaries above are never changed from two threads at once.
+    private readonly EventLoopScheduler workScheduler = new(ts => new Thread(ts) { IsBackground = true, Name = "TrendPseudoPlugin" });
 
     public TrendPseudoPlugin(IPseudoDriverHost driver, IServerDataSource dataSource)
     {
@@ -180,7 +184,7 @@ public sealed class TrendPseudoPlugin : IPseudoPlugin, IDisposable
     /// <summary>
     /// A new profile drops all buffers, bases and latches, so trends start again from empty.
     /// </summary>
-    public void OnProfileUpdated(PseudoProfile profile)
+    public void OnProfileUpdated(PseudoProfile profile) => workScheduler.Schedule(() =>
     {
         this.profile = profile;
         inputsByName.Clear();
@@ -202,7 +206,7 @@ public sealed class TrendPseudoPlugin : IPseudoPlugin, IDisposable
 
         BuildSubscriptions(profile);
         RecalcAll();
-    }
+    });
 
     /// <summary>
     /// Streams one thinned archive response per requested unit channel, in request order, so a
@@ -275,7 +279,7 @@ public sealed class TrendPseudoPlugin : IPseudoPlugin, IDisposable
         }
     }
 
-    public void Dispose()
+    public void Dispose() => workScheduler.Schedule(() =>
     {
         timerSub?.Dispose();
         timerSub = null;
@@ -285,7 +289,8 @@ public sealed class TrendPseudoPlugin : IPseudoPlugin, IDisposable
         bufs.Clear();
         bases.Clear();
         latches.Clear();
-    }
+        workScheduler.Dispose();
+    });
 
     /// <summary>
     /// Rebuilds all subscriptions. Each unit channel is subscribed to only once, however many
@@ -305,7 +310,7 @@ public sealed class TrendPseudoPlugin : IPseudoPlugin, IDisposable
             {
                 var cache = dataSource.RecordUnitChannelInterest(this, key);
                 interests[key] = cache;
-                var sub = cache.Connect().Subscribe(_ =>
+                var sub = cache.Connect().ObserveOn(workScheduler).Subscribe(_ =>
                 {
                     UpdatePseudoInputsFor(key);
                     RecalcAll();
@@ -332,7 +337,7 @@ public sealed class TrendPseudoPlugin : IPseudoPlugin, IDisposable
 
         // The timer is also added to the disposables, so clearing them on the next rebuild stops
         // it as well.
-        timerSub = Observable.Interval(interval).Subscribe(_ => RecalcAll());
+        timerSub = Observable.Interval(interval, workScheduler).Subscribe(_ => RecalcAll());
         disposables.Add(timerSub);
     }
 
