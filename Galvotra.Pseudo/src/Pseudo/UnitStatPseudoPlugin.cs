@@ -3,9 +3,11 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using System.Reactive;
+using System.Reactive.Concurrency;
 using System.Reactive.Disposables;
 using System.Reactive.Linq;
 using System.Text.Json;
+using System.Threading;
 
 using DynamicData;
 
@@ -28,6 +30,12 @@ namespace Galvotra.Pseudo
 
         private readonly Dictionary<TagKey, StatState> states = new Dictionary<TagKey, StatState>();
 
+        // The profile update, the channel changes, the timer and Dispose all run on this one
+        // thread, so the dictionaries above and their StatState objects are never changed from two
+        // threads at once.
+        private readonly EventLoopScheduler workScheduler =
+            new EventLoopScheduler(ts => new Thread(ts) { IsBackground = true, Name = "UnitStatPseudoPlugin" });
+
         public UnitStatPseudoPlugin(IPseudoDriverHost driver, IServerDataSource dataSource)
         {
             this.driver     = driver;
@@ -36,7 +44,7 @@ namespace Galvotra.Pseudo
 
         private PseudoProfile profile;
 
-        public void OnProfileUpdated(PseudoProfile profile)
+        public void OnProfileUpdated(PseudoProfile profile) => workScheduler.Schedule(() =>
         {
             // Inputs are mapped before the subscriptions are built, because the initial read at
             // the end of BuildSubscriptions walks inputsByName.
@@ -62,20 +70,22 @@ namespace Galvotra.Pseudo
 
             BuildSubscriptions(profile);
             RecalcAll();
-        }
+        });
 
         /// <summary>
         /// Disposing stops every subscription and the timer before the lookup tables are emptied,
         /// so no callback runs against cleared state.
         /// </summary>
-        public void Dispose()
+        public void Dispose() => workScheduler.Schedule(() =>
         {
             disposables.Dispose();
 
             interests.Clear();
             inputsByName.Clear();
             states.Clear();
-        }
+
+            workScheduler.Dispose();
+        });
 
         // ------------------- Подписки / состояние --------------------
 
@@ -112,6 +122,7 @@ namespace Galvotra.Pseudo
                 // Any change in a channel's cache pushes the mirrored inputs and then recalculates
                 // every output.
                 var d = cache.Connect()
+                    .ObserveOn(workScheduler)
                     .Subscribe(_ =>
                     {
                         UpdatePseudoInputsFor(key);
@@ -122,7 +133,7 @@ namespace Galvotra.Pseudo
             }
 
             // тик раз в секунду
-            var timer = Observable.Interval(TimeSpan.FromSeconds(1))
+            var timer = Observable.Interval(TimeSpan.FromSeconds(1), workScheduler)
                 .Subscribe(_ => Tick());
 
             disposables.Add(timer);
